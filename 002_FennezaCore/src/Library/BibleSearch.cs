@@ -1,0 +1,2 @@
+namespace Fenneza.Library;
+public sealed record BibleSearch(IReadOnlyList<VerseInfo> Verses, int Total);
