@@ -48,7 +48,7 @@ public sealed class SongUsage : IDisposable
         uses = store.Load();
     }
 
-    public bool ReadOnly => store.State is Stored.ReadOnlyArchive or Stored.ReadOnlyInterrupted or Stored.ReadOnlyFuture;
+    public bool ReadOnly => store.State is Stored.Unreadable or Stored.Unavailable or Stored.Newer;
 
     public string Health => ReadOnly
         ? store.Health("곡 사용 기록") + " · 지금 부르는 곡은 기록하지 않음"

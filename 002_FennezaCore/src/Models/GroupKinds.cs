@@ -33,7 +33,7 @@ public sealed class GroupKinds : IDisposable
     public List<GroupKind> Kinds { get; private set; }
 
     public string? Problem => stored.Health("그룹 종류");
-    public bool Readable => stored.State is Stored.Readable or Stored.Saved;
+    public bool Readable => stored.State is Stored.Read or Stored.Nothing;
 
     /// <summary>표준 목록과 같은지.</summary>
     public bool IsStandard => Kinds.SequenceEqual(Standard);
@@ -92,7 +92,7 @@ public sealed class GroupKinds : IDisposable
 
     private void Save()
     {
-        if (stored.State is not (Stored.Readable or Stored.Saved)) return;
+        if (stored.State is not (Stored.Read or Stored.Nothing)) return;
         try { stored.Save(Kinds); } catch (EngineException) { /* 저장에 실패해도 목록은 그대로 남는다. */ }
     }
 

@@ -84,7 +84,7 @@ public static class ServiceCheck
                     missing.Add(Path.GetFileName(audio));
 
                 IReadOnlyList<string> fallbacks;
-                try { fallbacks = library.Scene(item.Path, i).Fallbacks; }
+                try { fallbacks = library.Scene(item.Path, i).Problems; }
                 catch (Engine.EngineException) { continue; }
                 foreach (var f in fallbacks)
                 {

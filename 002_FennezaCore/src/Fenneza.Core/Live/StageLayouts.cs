@@ -85,8 +85,8 @@ public sealed class StageLayouts : IDisposable
 
     public string? Problem => stored.Health("스테이지 레이아웃");
 
-    /// <summary>Whether the stored list is readable (<see cref="Stored.Missing"/> counts as readable).</summary>
-    public bool Readable => stored.State is Stored.Found or Stored.Missing;
+    /// <summary>Whether the stored list is readable (<see cref="Stored.Nothing"/> counts as readable).</summary>
+    public bool Readable => stored.State is Stored.Read or Stored.Nothing;
 
     public static string NewId() => Guid.NewGuid().ToString().ToUpperInvariant();
 
@@ -155,7 +155,7 @@ public sealed class StageLayouts : IDisposable
 
     void Save()
     {
-        if (stored.State is Stored.Found or Stored.Missing)
+        if (stored.State is Stored.Read or Stored.Nothing)
         {
             try { stored.Save(Layouts); }
             catch (EngineException) { /* the disk write is best-effort */ }

@@ -134,7 +134,7 @@ public sealed class DovetailAccount(HttpClient http)
         // The saved session has lapsed; any other failure passes through as it is.
         catch (AccountException e) when (e.SignedOut)
         {
-            throw new AccountException("로그인이 끝났습니다. 다시 로그인해 주십시오.", SignedOut: true);
+            throw new AccountException("로그인이 끝났습니다. 다시 로그인해 주십시오.", signedOut: true);
         }
         return Keys(reply);
     }

@@ -68,17 +68,17 @@ public sealed class EngineLive : IDisposable
 			StopwatchStarted: node["stopwatchStarted"]?.GetValue<double>(),
 			StopwatchBanked: node["stopwatchBanked"]!.GetValue<double>(),
 			MessageStyle:  node["messageStyle"]!.GetValue<string>(),
-			ResendCurrent:node["resend"]?.GetValue<int>(),
+			Resend:       node["resend"]?.GetValue<int>(),
 			AutoOn:       node["autoOn"]!.GetValue<bool>(),
 			AutoSeconds:  node["autoSeconds"]!.GetValue<double>(),
 			AutoLoops:    node["autoLoops"]!.GetValue<bool>(),
 			AutoDue:      node["autoDue"]?.GetValue<double>(),
 			AutoGo:       node["autoGo"]?.GetValue<int>(),
-			AutoOffGo:    node["autoOff"]!.GetValue<bool>(),
+			AutoOff:      node["autoOff"]!.GetValue<bool>(),
 
-			BackgroundCue: Cue(node["background"]),
-			ClipCue:       Cue(node["clip"]),
-			ForegroundCue:Cue(node["foreground"]),
+			Background:   Cue(node["background"]),
+			Clip:         Cue(node["clip"]),
+			Foreground:   Cue(node["foreground"]),
 			Queue:         node["queue"]!.AsArray().Select(Cue).OfType<MediaCue>().ToList(),
 			StagedBackground: Cue(node["stagedBackground"]),
 			StagedMedia:      Cue(node["stagedMedia"]),
@@ -90,7 +90,7 @@ public sealed class EngineLive : IDisposable
 				: null,
 			Props:        node["props"]!.AsArray().Select(p => p!.GetValue<string>()).ToList(),
 			CaptureBehind:node["captureBehind"]!.GetValue<bool>(),
-			Transport:    node["transportLevel"] is { } transport
+			TransportLevel: node["transportLevel"] is { } transport
 				? new TransportLevelState(
 					transport["volume"]!.GetValue<double>(), transport["muted"]!.GetValue<bool>())
 				: null,

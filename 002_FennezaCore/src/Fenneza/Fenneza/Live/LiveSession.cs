@@ -403,6 +403,12 @@ public sealed partial class LiveSession(SongLibrary library, Func<DateTimeOffset
     /// (ADR-0048 · F33).
     public bool IsServiceCountdownStaged => core.State.StagedCountdown?.Service == true;
 
+    /// Whether the countdown running (or paused) is the service's own.
+    public bool IsServiceCountdown => core.State.CountdownService;
+
+    /// Whether a countdown is up, running or paused.
+    public bool ShowsCountdown => core.State.CountdownTarget is not null || core.State.CountdownPaused is not null;
+
     /// The service countdown's size and corners (ADR-0073): audience and stage each
     /// their own. Read when the service countdown is toggled onto the air or staged;
     /// a live one updates as the fields move.

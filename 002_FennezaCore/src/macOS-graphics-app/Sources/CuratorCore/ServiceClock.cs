@@ -8,6 +8,9 @@ public sealed partial class ServiceClock
     /// <summary>송출을 시작한 시각. 멈추면 비운다.</summary>
     public DateTimeOffset? StartedAt { get; private set; }
 
+    /// <summary>송출 시간을 재는 중인지.</summary>
+    public bool IsRunning => StartedAt != null;
+
     /// <summary>지금 실행 중인 항목.</summary>
     public string? CurrentItem { get; private set; }
 

@@ -63,6 +63,39 @@ public sealed class SafeList<T> : IDisposable
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
     }
 
+    /// <summary>
+    /// 저장소를 읽는다. 기계는 <c>{"state","items","skipped","fromBackup"}</c>로 답하고, 읽지 못한 항목·파일은
+    /// 옆에 사본을 남긴 뒤 뺀다. 열 수 없으면 빈 목록과 <see cref="Stored.Unavailable"/>.
+    /// </summary>
+    public List<T> Load()
+    {
+        string? reply;
+        lock (gate) reply = Native.Take(Native.StoreLoad(Live));
+        if (reply is null)
+        {
+            State = Stored.Unavailable;
+            Unavailable = Native.LastError() ?? "저장소를 열 수 없음";
+            return [];
+        }
+        var answer = JsonDocument.Parse(reply).RootElement;
+        State = Enum.TryParse<Stored>(answer.GetProperty("state").GetString(), true, out var state) ? state : Stored.Unreadable;
+        FromBackup = answer.TryGetProperty("fromBackup", out var backup) && backup.GetBoolean();
+        Skipped = answer.TryGetProperty("skipped", out var skipped) ? skipped.GetInt32() : 0;
+        var items = new List<T>();
+        if (answer.TryGetProperty("items", out var list) && list.ValueKind == JsonValueKind.Array)
+            foreach (var item in list.EnumerateArray())
+            {
+                try
+                {
+                    if (item.Deserialize<T>(Json) is { } read) items.Add(read);
+                    else Skipped++;
+                }
+                catch (JsonException) { Skipped++; }
+            }
+        if (State == Stored.Unreadable || Skipped > 0 || FromBackup) KeptAside = SetAside();
+        return items;
+    }
+
     /// <summary>항목들을 저장한다. 읽지 못한 항목의 사본이 없으면 저장하지 않는다.</summary>
     public void Save(IEnumerable<T> items)
     {
