@@ -70,14 +70,12 @@ static text span(text p)
 /* The value of key in the JSON object json, its length in *n; NULL when absent. */
 static text field(text json, text key, int *n)
 {
-    text p = ws(json), e, v;
+    text p = ws(json), k, v, e;
     if (!p || *p != '{') return NULL;
     for (p = ws(p + 1); *p == '"'; p = ws(p + 1)) {
-        if (!(e = span(p)) || *(v = ws(e)) != ':' || !(e = span(v = ws(v + 1)))) return NULL;
-        if ((size_t)(ws(v - 1) - p) && strlen(key) == (size_t)(strchr(p + 1, '"') - p - 1) && !strncmp(p + 1, key, strlen(key))) {
-            *n = (int)(e - v);
-            return v;
-        }
+        if (!(k = span(p)) || *(v = ws(k)) != ':' || !(e = span(v + 1))) return NULL;
+        v = ws(v + 1);
+        if ((size_t)(k - p - 2) == strlen(key) && !strncmp(p + 1, key, strlen(key))) { *n = (int)(e - v); return v; }
         if (*(p = ws(e)) != ',') return NULL;
     }
     return NULL;
@@ -245,7 +243,7 @@ static int spill(text path, text data)
     int ok = f && fputs(data, f) >= 0;
     if (f && fclose(f)) ok = 0;
     ok = ok && !rename(saving, path);
-    if (!ok) remove(saving);
+    if (!ok) { int e = errno; remove(saving); errno = e; }
     free(saving);
     return ok;
 }
@@ -333,8 +331,10 @@ char *fenneza_text_matches(text request)
     text p = field(request, "texts", &n);
     char *answer = dup("{\"matches\":[");
     if (p && *p == '[')
-        for (p = ws(p + 1); *p && *p != ']' && (p = span(p)); p = ws(*(p = ws(p)) == ',' ? p + 1 : p))
+        for (p = ws(p + 1); *p && *p != ']' && (p = span(p)); ) {
             answer = cat(answer, dup(answer[12] ? ",false" : "false"));
+            if (*(p = ws(p)) == ',') p = ws(p + 1);
+        }
     return cat(answer, dup("]}"));
 }
 

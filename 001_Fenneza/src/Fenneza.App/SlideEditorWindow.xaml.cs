@@ -13,6 +13,7 @@ using System.Windows.Threading;
 using Fenneza.Engine;
 using Fenneza.Library;
 using WinPath = System.IO.Path;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -148,7 +149,7 @@ public partial class SlideEditorWindow : Window
         }
         catch (EngineException exception)
         {
-            Status.Text = Korean.KeepAll(exception.Message);
+            Status.Text = KoreanText.KeepAll(exception.Message);
             return;
         }
         count += 1;
@@ -192,7 +193,7 @@ public partial class SlideEditorWindow : Window
         {
             e.Cancel = true;
             closingAnyway = true;
-            Status.Text = Korean.KeepAll(Status.Text + " — 입력한 것은 그대로 있습니다. 닫기를 한 번 더 누르면 저장하지 않고 닫습니다.");
+            Status.Text = KoreanText.KeepAll(Status.Text + " — 입력한 것은 그대로 있습니다. 닫기를 한 번 더 누르면 저장하지 않고 닫습니다.");
         }
     }
 
@@ -206,7 +207,7 @@ public partial class SlideEditorWindow : Window
         }
         catch (EngineException exception)
         {
-            Status.Text = Korean.KeepAll(exception.Message);
+            Status.Text = KoreanText.KeepAll(exception.Message);
             return;
         }
         if (selected != null && layout.Elements.All(e => e.Uuid != selected))
@@ -273,7 +274,7 @@ public partial class SlideEditorWindow : Window
         }
         catch (EngineException exception)
         {
-            Status.Text = Korean.KeepAll(exception.Message);
+            Status.Text = KoreanText.KeepAll(exception.Message);
         }
         DrawOutlines();
     }
@@ -931,7 +932,7 @@ public partial class SlideEditorWindow : Window
         }
         catch (EngineException exception)
         {
-            Status.Text = Korean.KeepAll(exception.Message);
+            Status.Text = KoreanText.KeepAll(exception.Message);
             return null;
         }
     }
@@ -1279,7 +1280,7 @@ public partial class SlideEditorWindow : Window
         }
         catch (EngineException exception)
         {
-            Status.Text = Korean.KeepAll(exception.Message);
+            Status.Text = KoreanText.KeepAll(exception.Message);
             applyFailed = true;  // 실패를 닫기에 알림 — 적은 글이 소리 없이 사라지지 않게
         }
         if (reload)

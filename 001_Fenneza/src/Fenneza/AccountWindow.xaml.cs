@@ -1,5 +1,6 @@
 using System.Windows;
 using Fenneza.Accounts;
+using Fenneza.Text;
 namespace Fenneza;
 
 /// Sign-in in a few steps. Sign-up takes a verification code rather than trusting the address someone typed.
@@ -31,7 +32,7 @@ public partial class AccountWindow : Window
 	{
 		InitializeComponent();
 		this.account = account;
-		Reason.Text = Korean.KeepAll(reason);
+		Reason.Text = KoreanText.KeepAll(reason);
 		Show(Step.SignIn);
 		Loaded += (_, _) => Email.Focus();
 	}
@@ -62,7 +63,7 @@ public partial class AccountWindow : Window
 		VerifyHead.Visibility = When(next == Step.Verify);
 		StepHead.Visibility = When(next is Step.SignUp or Step.Forgot or Step.Reset);
 		Heading.Text = title;
-		Lead.Text = Korean.KeepAll(text);
+		Lead.Text = KoreanText.KeepAll(text);
 		VerifyLead.Text = $"{Address} 로 보낸 6자리\n처음 한 번만";
 		Go.Content = go;
 		Go.Visibility = When(go.Length > 0);
@@ -92,7 +93,7 @@ public partial class AccountWindow : Window
 
 	private void Say(string? words, bool problem = true)
 	{
-		Problem.Text = words is null ? "" : Korean.KeepAll(words);
+		Problem.Text = words is null ? "" : KoreanText.KeepAll(words);
 		Problem.Foreground = problem ? ProblemInk : NoticeInk;
 		Problem.Visibility = When(words is not null);
 	}

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using Fenneza.Captions;
 using Fenneza.Library;
 using Fenneza.Live;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -26,7 +27,7 @@ public partial class CopyrightWindow : Window
     public LiveSession.CreditPlacement Chosen => (LiveSession.CreditPlacement)Math.Max(Placement.SelectedIndex, 0);
 
     void OnTyped(object sender, TextChangedEventArgs e)
-        => Line.Text = Edited.Line() is { } line ? Korean.KeepAll("화면: " + line) : "";
+        => Line.Text = Edited.Line() is { } line ? KoreanText.KeepAll("화면: " + line) : "";
 
     void OnSave(object sender, RoutedEventArgs e) => DialogResult = true;
 }

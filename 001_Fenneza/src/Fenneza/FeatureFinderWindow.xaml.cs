@@ -157,7 +157,7 @@ public sealed class FeatureFinderWindow : Window
         Action? run = feature.Run;
         if (run is null)
         {
-            said.Text = Korean.KeepAll($"'{feature.Title}'은(는) {feature.Place}에 있습니다.");
+            said.Text = KoreanText.KeepAll($"'{feature.Title}'은(는) {feature.Place}에 있습니다.");
             return;
         }
         Close();

@@ -4,6 +4,7 @@ using System.Windows.Media;
 using Fenneza.Diagnostics;
 using Fenneza.Fonts;
 using Microsoft.Win32;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -78,7 +79,7 @@ public partial class FontWindow : Window
         row.Action = row.Busy ? "받는 중…" : installed ? "이 글꼴 지우기" : "받기";
         row.CanAct = !row.Busy && !(installed && idle);
         row.Hint = installed ? (idle ? "송출 중에는 지울 수 없습니다" : "이 글꼴을 쓴 곡은 지우면 기본 글꼴로 보입니다") : null;
-        row.Message = work == FontDownloads.State.Failed ? Korean.KeepAll(message) : null;
+        row.Message = work == FontDownloads.State.Failed ? KoreanText.KeepAll(message) : null;
         row.Sample = installed ? FamilyIn(downloads.DirectoryOf(row.Entry)) : null;
         row.Changed();
     }

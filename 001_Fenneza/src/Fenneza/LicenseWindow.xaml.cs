@@ -6,6 +6,7 @@ using System.Windows.Input;
 using Fenneza.Diagnostics;
 using Fenneza.Engine;
 using Fenneza.Licensing;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -76,7 +77,7 @@ public partial class LicenseWindow : Window
                     try
                     {
                         await store.Install(key, cancel);
-                        BuyText.Text = Korean.KeepAll("활성화되었습니다. 키는 메일로도 보냈습니다.");
+                        BuyText.Text = KoreanText.KeepAll("활성화되었습니다. 키는 메일로도 보냈습니다.");
                         BuyState.Text = "활성화 완료";
                         BuyAgain.Visibility = Visibility.Collapsed;
                         Refresh();
@@ -105,8 +106,8 @@ public partial class LicenseWindow : Window
 
     private void Refresh(string? problem = null)
     {
-        Summary.Text = Korean.KeepAll(store.Summary());
-        Advice.Text = Korean.KeepAll(store.Advice());
+        Summary.Text = KoreanText.KeepAll(store.Summary());
+        Advice.Text = KoreanText.KeepAll(store.Advice());
         Advice.Visibility = Advice.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         Remove.IsEnabled = store.State.License != null;
         ActivateKey.Visibility = store.State.State == "needsActivation" ? Visibility.Visible : Visibility.Collapsed;
@@ -114,7 +115,7 @@ public partial class LicenseWindow : Window
         var terminal = store.State.State is "trial" or "demo" or "updatesExpired" or "revoked" or "expired";
         Buy.Visibility = terminal ? Visibility.Visible : Visibility.Collapsed;
         FromAccount.Visibility = Buy.Visibility;
-        Problem.Text = Korean.KeepAll(problem);
+        Problem.Text = KoreanText.KeepAll(problem);
     }
 
     private async void OnActivate(object sender, RoutedEventArgs e)

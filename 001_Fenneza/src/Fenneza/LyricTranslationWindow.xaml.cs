@@ -4,6 +4,7 @@ using System.Windows.Media;
 using Fenneza.Captions;
 using Fenneza.Diagnostics;
 using Fenneza.Library;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -118,7 +119,7 @@ public partial class LyricTranslationWindow : Window
         finally { running.Dispose(); running = null; }
         finished = true;
         bool lineReady = job.TranslatedSlides > 0 && turnOnLine();
-        Summary.Text = Korean.KeepAll(job.Summary(lineReady));
+        Summary.Text = KoreanText.KeepAll(job.Summary(lineReady));
         Summary.Visibility = Visibility.Visible;
         AppLog.Note("captions", $"가사 번역 끝 · {job.Written.Count}곡 {job.TranslatedSlides}장");
         CancelButton.Visibility = Visibility.Collapsed;

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using Fenneza.Library;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -42,7 +43,7 @@ internal static class LyricsPrint
                 Foreground = brush,
                 Margin = new Thickness(0, 0, 0, space),
             };
-            var rows = Korean.KeepAll(line.Text).Split('\n');
+            var rows = KoreanText.KeepAll(line.Text).Split('\n');
             for (var i = 0; i < rows.Length; i++)
             {
                 if (i > 0) paragraph.Inlines.Add(new LineBreak());

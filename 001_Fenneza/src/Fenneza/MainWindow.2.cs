@@ -13,6 +13,7 @@ using Fenneza.Engine;
 using Fenneza.Library;
 using Fenneza.Live;
 using Fenneza.Media;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -102,7 +103,7 @@ public partial class MainWindow : Window, Fenneza.Remote.IRemoteHost
             CaptionShareOn.IsChecked = false;
             settings.LiveShareOn = false;
             settings.Save();
-            Status.Text = Korean.KeepAll("폰으로 보기 주소를 읽거나 저장하지 못했습니다: " + error.Message);
+            Status.Text = KoreanText.KeepAll("폰으로 보기 주소를 읽거나 저장하지 못했습니다: " + error.Message);
             return;
         }
         share.Changed += () => Dispatcher.BeginInvoke(ShowCaptionShare);
@@ -132,7 +133,7 @@ public partial class MainWindow : Window, Fenneza.Remote.IRemoteHost
         CaptionSharePanel.Visibility = sharing ? Visibility.Visible : Visibility.Collapsed;
         if (share is null) return;
         CaptionShareAddress.Text = share.Address.ToString();
-        CaptionShareStatus.Text = Korean.KeepAll(share.Status switch
+        CaptionShareStatus.Text = KoreanText.KeepAll(share.Status switch
         {
             LiveCaptionShare.State.Connected => share.Viewers > 0 ? $"연결됨 · 보는 사람 {share.Viewers}명" : "연결됨 · 아직 보는 사람 없음",
             LiveCaptionShare.State.Lost => share.Problem + " — 다시 연결하는 중",
@@ -166,11 +167,11 @@ public partial class MainWindow : Window, Fenneza.Remote.IRemoteHost
         try
         {
             File.Copy(card, dialog.FileName, overwrite: true);
-            Status.Text = Korean.KeepAll("QR 카드를 저장했습니다: " + dialog.FileName);
+            Status.Text = KoreanText.KeepAll("QR 카드를 저장했습니다: " + dialog.FileName);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
-            Status.Text = Korean.KeepAll("저장하지 못했습니다: " + error.Message);
+            Status.Text = KoreanText.KeepAll("저장하지 못했습니다: " + error.Message);
         }
     }
 
@@ -362,13 +363,13 @@ public partial class MainWindow : Window, Fenneza.Remote.IRemoteHost
             var (moved, failed) = library.SetCategory(paths, category);
             ShowSongs();
             var done = said ?? (category is null ? $"{moved}곡을 분류 없음으로" : $"{moved}곡을 '{category}' 분류로");
-            Status.Text = Korean.KeepAll(failed.Count == 0 ? done
+            Status.Text = KoreanText.KeepAll(failed.Count == 0 ? done
                 : $"{done} · 못 바꾼 곡 {failed.Count}: {string.Join(", ", failed.Take(3))}");
             Diagnostics.AppLog.Note("library", $"분류 바꾸기 · {category ?? "(없음)"} · {moved}곡 · 실패 {failed.Count}");
         }
         catch (EngineException error)
         {
-            Status.Text = Korean.KeepAll("분류를 바꾸지 못했습니다: " + error.Message);
+            Status.Text = KoreanText.KeepAll("분류를 바꾸지 못했습니다: " + error.Message);
         }
     }
 

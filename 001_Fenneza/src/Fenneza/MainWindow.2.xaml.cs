@@ -8,6 +8,7 @@ using Fenneza.Diagnostics;
 using Fenneza.Media;
 using Fenneza.Remote;
 using Microsoft.Win32;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -175,7 +176,7 @@ public partial class MainWindow : Window, IRemoteHost
             try { imported = await Task.Run(() => MediaStore.Import([path], AppPaths.Root, into)); }
             catch (Exception fault)
             {
-                Status.Text = Korean.KeepAll("복사하지 못했습니다: " + fault.Message);
+                Status.Text = KoreanText.KeepAll("복사하지 못했습니다: " + fault.Message);
                 AppLog.Note("media", "미디어 폴더로 복사 실패 · " + fault.GetType().Name + ": " + fault.Message);
                 return;
             }

@@ -26,6 +26,7 @@ using Fenneza.Remote;
 using Microsoft.Win32;
 using WpfMedia = System.Windows.Media;
 using MediaStore = Fenneza.Media.MediaStore;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -99,7 +100,7 @@ public partial class MainWindow : IRemoteHost
         if (AudioDetails.LoudnessOf(path) != lufs && !AudioDetails.SetLoudness(path, lufs) && !loudnessUnsavedSaid)
         {
             loudnessUnsavedSaid = true; // 그 뒤로는 또 알리지 않는다 — 다음 실행 때 다시 잰다.
-            Status.Text = Korean.KeepAll("잰 음량을 저장하지 못했습니다" + (AudioDetails.Problem is { } s ? $" · {s}" : "") + " — 다음 실행 때 다시 잽니다");
+            Status.Text = KoreanText.KeepAll("잰 음량을 저장하지 못했습니다" + (AudioDetails.Problem is { } s ? $" · {s}" : "") + " — 다음 실행 때 다시 잽니다");
         }
         Music.LoudnessMeasured(path, lufs);
     }

@@ -14,6 +14,7 @@ using Fenneza.Engine;
 using Fenneza.Library;
 using Fenneza.Media;
 using Fenneza.Remote;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -62,7 +63,7 @@ public partial class MainWindow : Window, IRemoteHost
         {
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true }); }
             catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
-            { Status.Text = Korean.KeepAll($"탐색기를 열지 못했습니다: {ex.Message}"); }
+            { Status.Text = KoreanText.KeepAll($"탐색기를 열지 못했습니다: {ex.Message}"); }
         };
         menu.Items.Add(reveal);
 
@@ -111,7 +112,7 @@ public partial class MainWindow : Window, IRemoteHost
         settings.Save();
         ShowPlaylistItems((PlaylistItems.SelectedItem as PlaylistRow)?.Item.Id);
         ShowBackgrounds();
-        Status.Text = Korean.KeepAll(skipped.Count == 0
+        Status.Text = KoreanText.KeepAll(skipped.Count == 0
             ? $"{moved}개를 {to} 칸으로 옮겼습니다"
             : $"{moved}개 옮김 · 못 옮김: {string.Join(", ", skipped.Take(3))}");
         AppLog.Note("media", $"옮기기 → {to} · {moved}개 · 못 옮김 {skipped.Count}");
@@ -210,7 +211,7 @@ public partial class MainWindow : Window, IRemoteHost
 
         settings.Save();
         ShowBackgrounds();
-        Status.Text = Korean.KeepAll(skipped.Count == 0
+        Status.Text = KoreanText.KeepAll(skipped.Count == 0
             ? $"{deleted}개를 휴지통으로 옮겼습니다"
             : $"{deleted}개 지움 · 못 지움: {string.Join(", ", skipped.Take(3))}");
         AppLog.Note("media", $"삭제(휴지통) · {deleted}개 · 못 지움 {skipped.Count}");
@@ -286,7 +287,7 @@ public partial class MainWindow : Window, IRemoteHost
     private void SayMediaMissing()
     {
         if (!AppPaths.MediaMissing) return;
-        Status.Text = Korean.KeepAll($"미디어 저장 위치({AppPaths.Root})가 연결되어 있지 않습니다 — 배경과 영상을 쓸 수 없습니다. 디스크를 연결하거나 설정 → 파일에서 바꿉니다.");
+        Status.Text = KoreanText.KeepAll($"미디어 저장 위치({AppPaths.Root})가 연결되어 있지 않습니다 — 배경과 영상을 쓸 수 없습니다. 디스크를 연결하거나 설정 → 파일에서 바꿉니다.");
         AppLog.Note("media", $"저장 위치 없음 · {AppPaths.Root}");
     }
 
@@ -375,14 +376,14 @@ public partial class MainWindow : Window, IRemoteHost
             Send();
             ShowBackgrounds();
 
-            Status.Text = Korean.KeepAll(placed > 0
+            Status.Text = KoreanText.KeepAll(placed > 0
                 ? $"곡 배경으로 — 자기 배경이 없는 슬라이드 {placed}장"
                 : "모든 슬라이드에 자기 배경이 있어 곡에는 넣지 않고 지금 화면에만");
             AppLog.Note("library", $"곡 배경 · {Path.GetFileName(source)} · {placed}장");
         }
         catch (Exception ex) when (ex is EngineException or IOException or UnauthorizedAccessException)
         {
-            Status.Text = Korean.KeepAll($"곡 배경을 넣지 못했습니다: {ex.Message}");
+            Status.Text = KoreanText.KeepAll($"곡 배경을 넣지 못했습니다: {ex.Message}");
         }
     }
 
@@ -429,7 +430,7 @@ public partial class MainWindow : Window, IRemoteHost
         }
         catch (Exception ex) when (ex is EngineException or IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException or JsonException)
         {
-            Status.Text = Korean.KeepAll($"슬라이드로 넣지 못했습니다: {ex.Message}");
+            Status.Text = KoreanText.KeepAll($"슬라이드로 넣지 못했습니다: {ex.Message}");
         }
     }
 

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -237,7 +238,7 @@ public partial class MainWindow
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                Status.Text = Korean.KeepAll($"폴더를 읽지 못했습니다: {ex.Message}");
+                Status.Text = KoreanText.KeepAll($"폴더를 읽지 못했습니다: {ex.Message}");
             }
         }
         if (files.Count > 0)

@@ -17,6 +17,7 @@ using Fenneza.Library;
 using Fenneza.Live;
 using Fenneza.Media;
 using Fenneza.Remote;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -240,7 +241,7 @@ public partial class MainWindow : Window, IRemoteHost
             ShowTemplate();
             Send();
         }
-        Status.Text = Korean.KeepAll(failures.Count == 0 ? $"{done}곡에 '{name}' 템플릿" : $"{done}곡에 '{name}' · 못 넣은 곡: {string.Join(", ", failures.Take(3))}");
+        Status.Text = KoreanText.KeepAll(failures.Count == 0 ? $"{done}곡에 '{name}' 템플릿" : $"{done}곡에 '{name}' · 못 넣은 곡: {string.Join(", ", failures.Take(3))}");
     }
     /// <summary>고른 곡을 휴지통으로 보낸다.</summary>
     private void DeleteSongs(IReadOnlyList<SongEntry> songs)
@@ -250,7 +251,7 @@ public partial class MainWindow : Window, IRemoteHost
         {
             // 송출 중인 곡이 들어 있으면 아무것도 지우지 않는다.
             if (live.LivePosition is not null && songs.Any(s => string.Equals(s.Path, open.Path, StringComparison.OrdinalIgnoreCase)))
-            { Status.Text = Korean.KeepAll($"'{open.Title ?? open.StoredTitle}'은(는) 지금 송출 중이라 지우지 않습니다. 화면에서 내린 뒤에 지웁니다."); return; }
+            { Status.Text = KoreanText.KeepAll($"'{open.Title ?? open.StoredTitle}'은(는) 지금 송출 중이라 지우지 않습니다. 화면에서 내린 뒤에 지웁니다."); return; }
         }
         if (MessageBox.Show(this, $"{songs.Count}곡을 휴지통으로 보냅니다.", "곡 지우기",
             MessageBoxButton.OKCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel) != MessageBoxResult.OK) return;

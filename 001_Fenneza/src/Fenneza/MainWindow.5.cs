@@ -19,6 +19,7 @@ using Fenneza.Live;
 using Fenneza.Media;
 using Fenneza.Remote;
 using Microsoft.Win32;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -409,7 +410,7 @@ public partial class MainWindow : Window, IRemoteHost
         if (string.IsNullOrEmpty(key))
         {
             YouTubeButton.IsChecked = false;
-            YouTubeNote.Text = Korean.KeepAll("스트림 키가 없습니다 — 설정 → 유튜브 라이브");
+            YouTubeNote.Text = KoreanText.KeepAll("스트림 키가 없습니다 — 설정 → 유튜브 라이브");
             return;
         }
         var (width, height, kbps) = settings.StreamQuality == "hd720" ? (1280, 720, 4500) : (1920, 1080, 6000);
@@ -455,12 +456,12 @@ public partial class MainWindow : Window, IRemoteHost
             music?.StopInput();
             streamMusic = null;
             YouTubeButton.IsChecked = false;
-            YouTubeNote.Text = Korean.KeepAll(error.Message);
+            YouTubeNote.Text = KoreanText.KeepAll(error.Message);
             AppLog.Note("youtube", "못 켬 · " + error.Message);
             return;
         }
         ShowYouTube();
-        if (inputProblem != null) YouTubeNote.Text = Korean.KeepAll(YouTubeNote.Text + " · 소리 입력: " + inputProblem);
+        if (inputProblem != null) YouTubeNote.Text = KoreanText.KeepAll(YouTubeNote.Text + " · 소리 입력: " + inputProblem);
     }
 
     private void OnMusicReplaced(MusicPlayer old, MusicPlayer now)
@@ -482,7 +483,7 @@ public partial class MainWindow : Window, IRemoteHost
         }
         catch (EngineException error)
         {
-            YouTubeNote.Text = Korean.KeepAll("소리 입력: " + error.Message);
+            YouTubeNote.Text = KoreanText.KeepAll("소리 입력: " + error.Message);
             AppLog.Note("youtube", "입력 못 옮김 · " + error.Message);
         }
     }
@@ -497,7 +498,7 @@ public partial class MainWindow : Window, IRemoteHost
             streamMusic?.StopInput();
             streamMusic = null;
             YouTubeButton.IsChecked = false;
-            YouTubeNote.Text = Korean.KeepAll(state.Reason ?? "송출을 시작하지 못했습니다");
+            YouTubeNote.Text = KoreanText.KeepAll(state.Reason ?? "송출을 시작하지 못했습니다");
             AppLog.Note("youtube", "못 켬 · " + state.Reason);
             return;
         }
@@ -527,7 +528,7 @@ public partial class MainWindow : Window, IRemoteHost
             "stopped" => "멈춤",
             _ => "연결 중…",
         };
-        YouTubeNote.Text = Korean.KeepAll(input == null ? text : text + " · " + input);
+        YouTubeNote.Text = KoreanText.KeepAll(input == null ? text : text + " · " + input);
     }
 
     private string? InputNote()
@@ -571,7 +572,7 @@ public partial class MainWindow : Window, IRemoteHost
 
     private void ShowBroadcastNote(string? note)
     {
-        BroadcastNote.Text = Korean.KeepAll(note);
+        BroadcastNote.Text = KoreanText.KeepAll(note);
         BroadcastNote.Visibility = note == null ? Visibility.Collapsed : Visibility.Visible;
     }
 

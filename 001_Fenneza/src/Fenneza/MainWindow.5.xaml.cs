@@ -2,12 +2,12 @@ using System.Windows;
 using System.Windows.Controls;
 using Fenneza.Cuebook;
 using Fenneza.Diagnostics;
-using Fenneza.Display;
 using Fenneza.Engine;
 using Fenneza.Library;
 using Fenneza.Live;
 using Fenneza.Playlists;
 using Fenneza.Remote;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -130,7 +130,7 @@ public partial class MainWindow : Window, IRemoteHost
         // 송출 중인 곡은 지우지 않음
         if (OnAir && live?.LivePosition != null && string.Equals(live.Song?.Path, path, StringComparison.OrdinalIgnoreCase))
         {
-            this.Status.Text = Korean.KeepAll($"'{title}'은(는) 지금 송출 중이라 지우지 않습니다. 화면에서 내린 뒤에 지웁니다.");
+            this.Status.Text = KoreanText.KeepAll($"'{title}'은(는) 지금 송출 중이라 지우지 않습니다. 화면에서 내린 뒤에 지웁니다.");
             return false;
         }
 

@@ -13,7 +13,6 @@ using Fenneza.Diagnostics;
 using Fenneza.Engine;
 using Fenneza.Library;
 using Fenneza.Live;
-using Fenneza.Output;
 
 namespace Fenneza;
 

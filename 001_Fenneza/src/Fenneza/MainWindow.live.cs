@@ -9,7 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Fenneza.Impress;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -165,7 +165,7 @@ public partial class MainWindow
     private void StartBackup()
     {
         googleBackup = new(settings);
-        googleBackup.Reported += said => Dispatcher.BeginInvoke(() => Status.Text = Korean.KeepAll(said));
+        googleBackup.Reported += said => Dispatcher.BeginInvoke(() => Status.Text = KoreanText.KeepAll(said));
         googleBackup.Service.StartPeriodic(() => streamingNow);
         var pending = App.Restored;
         if (pending is { } done && done.Restored.Count + done.Left.Count > 0)
@@ -173,7 +173,7 @@ public partial class MainWindow
             string said = $"백업에서 {done.Restored.Count}개 복원함" +
                 (done.KeptAt is not null ? " · 바뀌기 전 파일은 따로 보관" : "") +
                 (done.Left.Count > 0 ? $" · {done.Left.Count}개는 열려 있어 다음 실행 때" : "");
-            Status.Text = Korean.KeepAll(said + " · " + Status.Text);
+            Status.Text = KoreanText.KeepAll(said + " · " + Status.Text);
         }
     }
 

@@ -7,6 +7,7 @@ using System.Windows.Threading;
 using Fenneza.Diagnostics;
 using Fenneza.Engine;
 using Fenneza.Media;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -443,7 +444,7 @@ public partial class MusicCard : System.Windows.Controls.UserControl
             ?? (shown.Failed is { } bad ? "재생할 수 없는 파일: " + Path.GetFileName(bad) : null)
             ?? (shown.DeviceMissing ? "선택한 출력 장치를 찾을 수 없어 기본 출력으로 재생합니다" : null)
             ?? (output == "offline" ? "소리 끔 — 설정 → 소리 출력에서 바꾸기" : null);
-        Note.Text = Korean.KeepAll(text);
+        Note.Text = KoreanText.KeepAll(text);
         Note.Visibility = text is null ? Visibility.Collapsed : Visibility.Visible;
     }
 

@@ -11,6 +11,7 @@ using System.Windows.Media.Imaging;
 using Fenneza.Diagnostics;
 using Fenneza.Engine;
 using Fenneza.Library;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -927,11 +928,11 @@ public partial class TemplateWindow : Window
 
             Picture.Source = picture;
             PictureHint.Visibility = Visibility.Collapsed;
-            PreviewProblems.Text = Korean.KeepAll(string.Join(" · ", problems));
+            PreviewProblems.Text = KoreanText.KeepAll(string.Join(" · ", problems));
         }
         catch (EngineException ex)
         {
-            PreviewProblems.Text = Korean.KeepAll(ex.Message);
+            PreviewProblems.Text = KoreanText.KeepAll(ex.Message);
         }
 
         ShowOutline();
@@ -1069,7 +1070,7 @@ public partial class TemplateWindow : Window
 
         SaveButton.IsEnabled = Dirty;
 
-        BoxNote.Text = Korean.KeepAll(draft["fontSize"] == null
+        BoxNote.Text = KoreanText.KeepAll(draft["fontSize"] == null
             ? "상자 높이를 바꾸면 글자도 같은 비율로 커지고 작아집니다"
             : "글자 크기를 직접 정해 두어서 상자를 바꿔도 글자는 그대로입니다");
 

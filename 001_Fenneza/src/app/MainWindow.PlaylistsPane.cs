@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -68,7 +69,7 @@ public partial class MainWindow
     PlaylistItems.ItemsSource = rows;
     PlaylistItems.SelectedItem = rows.FirstOrDefault(r => r.Item.Id == keep);
     filling = false;
-    PlaylistMemo.Text = Korean.KeepAll(selected?.Memo);
+    PlaylistMemo.Text = KoreanText.KeepAll(selected?.Memo);
     PlaylistMemo.Visibility = string.IsNullOrWhiteSpace(PlaylistMemo.Text)
       ? Visibility.Collapsed : Visibility.Visible;
     var trouble = playlists.IsUnavailable
@@ -86,7 +87,7 @@ public partial class MainWindow
       : playlists.Skipped > 0
       ? $"플레이리스트 {playlists.Skipped}개를 읽지 못해 뺌 · 원래 파일은 옆에 사본으로 남김"
       : null;
-    PlaylistTroubleText.Text = Korean.KeepAll(trouble);
+    PlaylistTroubleText.Text = KoreanText.KeepAll(trouble);
     PlaylistTrouble.Visibility = trouble is null ? Visibility.Collapsed : Visibility.Visible;
     PlaylistStartOver.Visibility = playlists.CanStartOver ? Visibility.Visible : Visibility.Collapsed;
     PlaylistTryAgain.Visibility = playlists.IsUnavailable

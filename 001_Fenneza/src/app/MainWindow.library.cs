@@ -9,7 +9,7 @@ using Fenneza.Library;
 using Fenneza.Live;
 using Microsoft.Win32;
 using Fenneza.Playlists;
-using Fenneza.Setup;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -91,11 +91,11 @@ public partial class MainWindow
     {
         var empty = library?.Status().Songs == 0;
         GridHint.Text = empty
-            ? Korean.KeepAll(
+            ? KoreanText.KeepAll(
                 "아직 곡이 없습니다.\n" +
                 "'새 곡'에 가사를 붙여넣어 만들거나,\n" +
                 "'가져오기'로 곡 파일·가사 문서(txt·docx)를 가져옵니다.")
-            : Korean.KeepAll(
+            : KoreanText.KeepAll(
                 "왼쪽 곡 목록에서 곡을 고르면 슬라이드가 여기에 나옵니다.\n" +
                 "슬라이드를 누르면 바로 송출됩니다.");
         GridHint.Visibility = slides.Count == 0 ? Visibility.Visible : Visibility.Collapsed;

@@ -13,6 +13,7 @@ using Fenneza.Live;
 using Fenneza.Playlists;
 using Fenneza.Remote;
 using Fenneza.Updates;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -122,7 +123,7 @@ public partial class MainWindow : Window, IRemoteHost
             usage?.Health,
         }.OfType<string>().ToList();
         foreach (var n in stored) AppLog.Note("storage", n);
-        if (stored.Count > 0) Status.Text = Korean.KeepAll(string.Join(" · ", stored) + " · " + Status.Text);
+        if (stored.Count > 0) Status.Text = KoreanText.KeepAll(string.Join(" · ", stored) + " · " + Status.Text);
         if (blocked is not null) SayFolderBlocked(blocked);
         ApplyControl();
         ApplyMidi();
@@ -227,7 +228,7 @@ public partial class MainWindow : Window, IRemoteHost
     private async void OnUpdate(object sender, System.Windows.RoutedEventArgs e)
     {
         if (offered is not { } release) return;
-        if (OnAir) { Status.Text = Korean.KeepAll("송출 중에는 업데이트를 설치하지 않습니다. 회중 화면·스테이지·방송을 모두 끈 뒤에 누릅니다."); return; }
+        if (OnAir) { Status.Text = KoreanText.KeepAll("송출 중에는 업데이트를 설치하지 않습니다. 회중 화면·스테이지·방송을 모두 끈 뒤에 누릅니다."); return; }
         if (readyInstaller is { } waiting && File.Exists(waiting)) { Install(waiting); return; }
         if (System.Windows.MessageBox.Show(this, "새 버전(" + release.Version + ")을 받아 설치합니다. 설치하는 동안 앱이 닫힙니다.", "업데이트",
             System.Windows.MessageBoxButton.OKCancel, System.Windows.MessageBoxImage.Information) != System.Windows.MessageBoxResult.OK) return;
@@ -236,13 +237,13 @@ public partial class MainWindow : Window, IRemoteHost
         {
             var moving = new Progress<double>(share => UpdateButton.Content = $"받는 중 {share:P0}");
             var installer = await UpdateFeed.Download(Web, release, UpdateFolder, moving);
-            if (OnAir) { readyInstaller = installer; UpdateButton.Content = "송출 뒤 업데이트 설치"; UpdateButton.IsEnabled = true; Status.Text = Korean.KeepAll("업데이트를 받아 두었습니다. 송출을 모두 끈 뒤 '송출 뒤 업데이트 설치'를 누릅니다."); return; }
+            if (OnAir) { readyInstaller = installer; UpdateButton.Content = "송출 뒤 업데이트 설치"; UpdateButton.IsEnabled = true; Status.Text = KoreanText.KeepAll("업데이트를 받아 두었습니다. 송출을 모두 끈 뒤 '송출 뒤 업데이트 설치'를 누릅니다."); return; }
             Install(installer);
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException
             or TimeoutException or OperationCanceledException or System.ComponentModel.Win32Exception
             or UnauthorizedAccessException or InvalidOperationException or NotSupportedException)
-        { AppLog.Note("update", $"받지 못함 · {ex.GetType().Name} · {ex.Message}"); Status.Text = Korean.KeepAll("업데이트를 받지 못했습니다: " + ex.Message); UpdateButton.Content = "새 버전 " + release.Version + " 설치"; UpdateButton.IsEnabled = true; }
+        { AppLog.Note("update", $"받지 못함 · {ex.GetType().Name} · {ex.Message}"); Status.Text = KoreanText.KeepAll("업데이트를 받지 못했습니다: " + ex.Message); UpdateButton.Content = "새 버전 " + release.Version + " 설치"; UpdateButton.IsEnabled = true; }
     }
 
     private void Install(string installer)
@@ -257,12 +258,12 @@ public partial class MainWindow : Window, IRemoteHost
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException)
         {
-            Status.Text = Korean.KeepAll("설치를 시작하지 못했습니다: " + ex.Message);
+            Status.Text = KoreanText.KeepAll("설치를 시작하지 못했습니다: " + ex.Message);
             UpdateButton.IsEnabled = true;
             return;
         }
         AppLog.Note("update", "설치 프로그램 시작 · " + Path.GetFileName(installer));
-        Status.Text = Korean.KeepAll("업데이트 설치 중입니다. Fenneza가 잠시 닫혔다가 다 되면 저절로 다시 켜집니다.");
+        Status.Text = KoreanText.KeepAll("업데이트 설치 중입니다. Fenneza가 잠시 닫혔다가 다 되면 저절로 다시 켜집니다.");
         UpdateButton.IsEnabled = true;
     }
 }

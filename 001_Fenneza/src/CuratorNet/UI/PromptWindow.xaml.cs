@@ -1,13 +1,14 @@
 namespace Fenneza;
 
 using System.Windows;
+using Fenneza.Text;
 
 /// <summary>A modal one-field dialog.</summary>
 public partial class PromptWindow : Window {
     private PromptWindow(string title, string question, string text, bool lines) {
         InitializeComponent();
         Title = title;
-        Question.Text = Korean.KeepAll(question);
+        Question.Text = KoreanText.KeepAll(question);
         Answer.Text = text;
         if (lines) {
             Answer.AcceptsReturn = true;

@@ -37,6 +37,7 @@ using ScrollBar = System.Windows.Controls.Primitives.ScrollBar;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
+using Fenneza.Text;
 
 public partial class MainWindow
 {
@@ -106,16 +107,16 @@ public partial class MainWindow
         switch (mode)
         {
             case LiveSession.TimelineModes.Record:
-                TimelineNote.Text = Korean.KeepAll($"기록 중 — 손으로 넘기기 · {live!.RecordedCues.Count}개");
+                TimelineNote.Text = KoreanText.KeepAll($"기록 중 — 손으로 넘기기 · {live!.RecordedCues.Count}개");
                 (TimelinePrimary.Content, TimelineSecondary.Content) = ("기록 끝", "취소");
                 break;
             case LiveSession.TimelineModes.Play:
-                TimelineNote.Text = Korean.KeepAll("재생 중 — 슬라이드를 누르면 멈춥니다");
+                TimelineNote.Text = KoreanText.KeepAll("재생 중 — 슬라이드를 누르면 멈춥니다");
                 TimelinePrimary.Content = "멈춤";
                 break;
             default:
                 SongTimeline? recorded = live?.Song?.Timeline;
-                TimelineNote.Text = Korean.KeepAll(recorded is null
+                TimelineNote.Text = KoreanText.KeepAll(recorded is null
                     ? "기록된 넘김 없음"
                     : $"넘김 {recorded.Cues.Count}개" + (recorded.AudioPath is null ? "" : " · " + System.IO.Path.GetFileName(recorded.AudioPath)));
                 TimelineTrack.Text = timelineTrack is null ? "음원 없이" : System.IO.Path.GetFileName(timelineTrack);
@@ -169,7 +170,7 @@ public partial class MainWindow
                         {
                             AppLog.Note("timeline",
                                 "저장 못 한 기록 · " + song.Path + " · " + JsonSerializer.Serialize(timeline));
-                            Status.Text = Korean.KeepAll("타임라인을 저장하지 못했습니다: " + oops.Message + " · 기록은 기록 파일에 남김(정보 → 문제 보고)");
+                            Status.Text = KoreanText.KeepAll("타임라인을 저장하지 못했습니다: " + oops.Message + " · 기록은 기록 파일에 남김(정보 → 문제 보고)");
                         }
                     break;
                 }

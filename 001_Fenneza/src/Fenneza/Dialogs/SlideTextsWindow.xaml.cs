@@ -1,5 +1,6 @@
 using System.Windows;
 using Fenneza.Library;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -20,7 +21,7 @@ public partial class SlideTextsWindow : Window
         rows = song.Slides
             .Where(s => !string.IsNullOrWhiteSpace(s.Text))
             .Select(s => new Row(s.Id, song.Groups[s.Group].Name,
-                Korean.KeepAll(s.Text.Trim()), field == "chords" ? s.Chords ?? "" : s.Translation ?? ""))
+                KoreanText.KeepAll(s.Text.Trim()), field == "chords" ? s.Chords ?? "" : s.Translation ?? ""))
             .ToList();
         hidden = song.Slides
             .Where(s => string.IsNullOrWhiteSpace(s.Text) && (field == "chords" ? s.Chords : s.Translation) != null)

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using Fenneza.Library;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -44,7 +45,7 @@ public partial class SongTextWindow : Window
         var problem = apply(Lyrics.Text);
         if (problem != null)
         {
-            Problem.Text = Korean.KeepAll(problem);
+            Problem.Text = KoreanText.KeepAll(problem);
             return;
         }
 

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Fenneza.Accounts;
 using Fenneza.Cuebook;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -74,7 +75,7 @@ public partial class CuebookWindow : Window
             TeamPicker.ItemsSource = teams;
             TeamPicker.Visibility = teams.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             AccountNote.Text = teams.Count == 0
-                ? Korean.KeepAll(session.Email + " · 이 계정에 연결된 Cuebook 팀이 없습니다. Cuebook 앱에서 팀을 만들거나 초대를 받아 주십시오.")
+                ? KoreanText.KeepAll(session.Email + " · 이 계정에 연결된 Cuebook 팀이 없습니다. Cuebook 앱에서 팀을 만들거나 초대를 받아 주십시오.")
                 : session.Email;
             var chosen = teams.ToList().FindIndex(t => t.Id == settings.CuebookTeam);
             if (chosen >= 0)
@@ -90,7 +91,7 @@ public partial class CuebookWindow : Window
         }
         catch (AccountException ex)
         {
-            AccountNote.Text = Korean.KeepAll(ex.Message);
+            AccountNote.Text = KoreanText.KeepAll(ex.Message);
         }
     }
 
@@ -122,7 +123,7 @@ public partial class CuebookWindow : Window
         var address = Server.Text.Trim();
         if (!Uri.TryCreate(address, UriKind.Absolute, out var url) || !CuebookClient.IsAllowed(url))
         {
-            ConnectionProblem.Text = Korean.KeepAll("주소가 올바르지 않습니다 — https로, 또는 교회 안 네트워크의 http 주소로");
+            ConnectionProblem.Text = KoreanText.KeepAll("주소가 올바르지 않습니다 — https로, 또는 교회 안 네트워크의 http 주소로");
             return;
         }
         if (!CredentialStore.Write(TokenTarget, Token.Password.Trim()))
@@ -161,7 +162,7 @@ public partial class CuebookWindow : Window
             ServicesNote.Text = feed.Services.Count == 0 ? "다가오는 예배가 없습니다" : "";
             foreach (var service in feed.Services) ServiceRows.Children.Add(Row(service));
         }
-        catch (CuebookException ex) { ServicesNote.Text = Korean.KeepAll(ex.Message); }
+        catch (CuebookException ex) { ServicesNote.Text = KoreanText.KeepAll(ex.Message); }
         finally { Reload.IsEnabled = true; }
     }
 
@@ -200,7 +201,7 @@ public partial class CuebookWindow : Window
 
     private void ShowDone(CuebookImport.Result result)
     {
-        Report.Text = Korean.KeepAll(ReportText(new[] { result }));
+        Report.Text = KoreanText.KeepAll(ReportText(new[] { result }));
         Show(Done);
     }
 

@@ -12,6 +12,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Fenneza.Engine;
 using Fenneza.Library;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -211,7 +212,7 @@ public partial class BibleWindow : Window
             browsing = Lookup(books[browsingBook].Abbreviation + " 1");
 
         attribution = (passage ?? browsing)?.Attribution ?? attribution;
-        StatusLine.Text = Korean.KeepAll(Status());
+        StatusLine.Text = KoreanText.KeepAll(Status());
         StatusLine.Foreground = (Brush)FindResource(passage?.Verses is { Count: 0 } ? "Danger" : "SecondaryText");
 
         bool searching = IsSearching;
@@ -220,7 +221,7 @@ public partial class BibleWindow : Window
         {
             centred = null;
             Verses.ItemsSource = found?.Hits.Verses
-                .Select(v => new VerseRow(v, v.Short, Korean.KeepAll(v.Text), false, PickFound, new GridLength(72)))
+                .Select(v => new VerseRow(v, v.Short, KoreanText.KeepAll(v.Text), false, PickFound, new GridLength(72)))
                 .ToList();
         }
         else
@@ -235,7 +236,7 @@ public partial class BibleWindow : Window
                 : new HashSet<(int Chapter, int Number)>();
             IReadOnlyList<VerseInfo> context = (passage ?? browsing)?.Context ?? Array.Empty<VerseInfo>();
             List<VerseRow> rows = context.Take(400)
-                .Select(v => new VerseRow(v, v.Label, Korean.KeepAll(v.Text), chosen.Contains((v.Chapter, v.Number)), Pick, new GridLength(52)))
+                .Select(v => new VerseRow(v, v.Label, KoreanText.KeepAll(v.Text), chosen.Contains((v.Chapter, v.Number)), Pick, new GridLength(52)))
                 .ToList();
             Verses.ItemsSource = rows;
 

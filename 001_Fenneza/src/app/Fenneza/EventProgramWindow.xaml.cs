@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Fenneza.Library;
 using Kind = Fenneza.Library.EventProgram.Kind;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -14,7 +15,7 @@ public partial class EventProgramWindow : Window
     public EventProgramWindow()
     {
         InitializeComponent();
-        Hint.Text = Korean.KeepAll("제목 슬라이드와 순서마다 한 장씩, 같은 이름의 플레이리스트도 만듭니다.");
+        Hint.Text = KoreanText.KeepAll("제목 슬라이드와 순서마다 한 장씩, 같은 이름의 플레이리스트도 만듭니다.");
         Kinds.ItemsSource = Fenneza.Library.EventProgram.Kinds;
         Kinds.SelectedIndex = 0;
         Loaded += (_, _) => EventTitle.Focus();

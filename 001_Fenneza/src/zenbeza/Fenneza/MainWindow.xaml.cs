@@ -11,6 +11,7 @@ using Fenneza.Engine;
 using Fenneza.Live;
 using Fenneza.Media;
 using Fenneza.Remote;
+using Fenneza.Text;
 
 namespace Fenneza;
 
@@ -57,7 +58,7 @@ public partial class MainWindow : Window, IRemoteHost
                 Children =
                 {
                 head
-                  , new TextBlock { Text = Korean.KeepAll(step.Text()), FontSize = 15, Margin = new Thickness(0, 12, 0, 0), TextWrapping = TextWrapping.Wrap, LineHeight = 22, Foreground = (Brush)FindResource("SecondaryText") }
+                  , new TextBlock { Text = KoreanText.KeepAll(step.Text()), FontSize = 15, Margin = new Thickness(0, 12, 0, 0), TextWrapping = TextWrapping.Wrap, LineHeight = 22, Foreground = (Brush)FindResource("SecondaryText") }
                   , new DockPanel { Margin = new Thickness(0, 16, 0, 0), LastChildFill = false, Children = { next, hide } }
                 },
             },
