@@ -274,7 +274,6 @@ public partial class MainWindow : Window, IRemoteHost
                 {
                     list.SelectedItem = choice;    // route through OnOutputChanged(s) so normalize + live-apply runs
                     if (tag == "output") Displays.Move(this, list);
-                    else if (tag == "broadcast") Displays.Move(broadcast, list);
                 };
                 menu.Items.Add(item);
             }
@@ -326,18 +325,18 @@ public partial class MainWindow : Window, IRemoteHost
             run: () =>
             {
                 var input = new ServiceCheckInput(
-                    DisplayCount: Displays.Attached().Count,
-                    OutputOpen: output != null,
-                    AppFolder: AppPaths.Root,
+                    Displays: Displays.Attached().Count,
+                    OutputOn: output != null,
+                    MediaRoot: AppPaths.Root,
                     LinkedFolders: [.. settings.LinkedMediaFolders],
-                    Plan: playlists?.Selected is { } p ? new Playlists.Playlist { Name = p.Name, Items = [.. p.Items] } : null);
+                    Playlist: playlists?.Selected is { } p ? new Playlists.Playlist { Name = p.Name, Items = [.. p.Items] } : null);
                 return Task.Run(() =>
                 {
                     using var library = SeparateLibrary();      // क्यो: its own library connection — the check runs off the UI thread
                     return ServiceCheck.Run(input, library);
                 });
             },
-            context: plan) { Owner = this };
+            scope: plan) { Owner = this };
         window.Show();
         return window;
     }

@@ -185,7 +185,8 @@ int fenneza_frames_hold(text id, int held) { return OK; }
 int fenneza_capture_start(text id, int kind, int64_t handle) { return OK; }
 int fenneza_capture_stop(text id) { return OK; }
 char *fenneza_capture_status(text id) { return NULL; }
-int fenneza_sound_meters(float *levels, size_t count) { if (levels) memset(levels, 0, count * sizeof *levels); return OK; }
+/* Room for four sources of five numbers each; all silent. */
+int fenneza_sound_meters(float *levels, size_t count) { if (levels) memset(levels, 0, count * sizeof *levels); return 20; }
 char *fenneza_displays(void) { return dup("[]"); }
 char *fenneza_sound_outputs(void) { return dup("[]"); }
 char *fenneza_sound_inputs(void) { return dup("[]"); }
@@ -338,13 +339,166 @@ char *fenneza_text_matches(text request)
     return cat(answer, dup("]}"));
 }
 
-/* ------------------------------------------------------------------ backup */
+/* ------------------------------------------------------------------ backup
+ * Plain answers of the shapes EngineBackup (Fenneza.Backup) reads. The manifest is
+ * {"rootFolderId":s,"lastCompleted":seconds since 2001,"files":{"<part folder>/<path>":{"id","size","modified"}}}.
+ * diff walks each chosen part's root (in settings leaving out the manifest and the 복원-대기 staging);
+ * a file is unchanged when the manifest holds it with the same size and modified time. */
+#include <dirent.h>
+#include <sys/stat.h>
 
-char *fenneza_backup_diff(text request) { return dup("{\"files\":0,\"upload\":[],\"unchanged\":0,\"removed\":[],\"bytes\":0}"); }
-char *fenneza_backup_record(text request) { return dup("{}"); }
+static const char *backup_parts[][2] = {
+    {"songs", "곡"}, {"background", "배경"}, {"video", "영상"}, {"image", "이미지"},
+    {"audio", "음악"}, {"slideImages", "슬라이드 이미지"}, {"settings", "설정"},
+};
+
+/* The text of the string at key, NULL when absent or not a string. */
+static char *backup_text(text json, text key) { int n = 0; text v = field(json, key, &n); return v && *v == '"' ? unquote(v, n) : NULL; }
+static double backup_number(text json, text key, double otherwise)
+{
+    int n = 0; text v = field(json, key, &n);
+    return v && (*v == '-' || (*v >= '0' && *v <= '9')) ? strtod(v, NULL) : otherwise;
+}
+/* Whether the JSON array at key holds the string s. */
+static int backup_holds(text json, text key, text s)
+{
+    int n = 0; text p = field(json, key, &n), e;
+    if (!p || *p != '[') return 0;
+    for (p = ws(p + 1); *p == '"' && (e = span(p)); p = ws(p)) {
+        char *t = unquote(p, (int)(e - p)); int same = !strcmp(t, s); free(t);
+        if (same) return 1;
+        p = ws(e); if (*p == ',') p++;
+    }
+    return 0;
+}
+
+typedef struct { char *upload; int files, unchanged; long long bytes; char *manifest; } BackupWalk;
+
+static void backup_walk(BackupWalk *w, const char *dir, const char *rel, int settings)
+{
+    DIR *d = opendir(dir);
+    if (!d) return;
+    for (struct dirent *e; (e = readdir(d)); ) {
+        if (!strcmp(e->d_name, ".") || !strcmp(e->d_name, "..")) continue;
+        if (settings && (!strcmp(e->d_name, "backup-manifest.json") || !strcmp(e->d_name, ".backup-manifest.json.saving") || !strcmp(e->d_name, "복원-대기"))) continue;
+        char *path = fmt("%s/%s", dir, e->d_name), *relative = fmt("%s/%s", rel, e->d_name);
+        struct stat st;
+        if (stat(path, &st)) { free(path); free(relative); continue; }
+        if (S_ISDIR(st.st_mode)) backup_walk(w, path, relative, 0);
+        else if (S_ISREG(st.st_mode)) {
+            double modified = (double)(st.st_mtim.tv_sec - 978307200) + st.st_mtim.tv_nsec / 1e9;
+            int n = 0; text files = w->manifest ? field(w->manifest, "files", &n) : NULL;
+            text known = files ? field(files, relative, &n) : NULL;
+            char *id = known ? backup_text(known, "id") : NULL;
+            w->files++; w->bytes += st.st_size;
+            if (known && backup_number(known, "size", -1) == (double)st.st_size && backup_number(known, "modified", 0) - modified < 0.01 && modified - backup_number(known, "modified", 0) < 0.01) w->unchanged++;
+            else {
+                char *qp = quote(path), *qr = quote(relative), *qi = id ? quote(id) : dup("null");
+                w->upload = cat(w->upload, fmt("%s{\"path\":%s,\"relativePath\":%s,\"size\":%lld,\"modified\":%.3f,\"replaces\":%s}",
+                    w->upload[1] ? "," : "", qp, qr, (long long)st.st_size, modified, qi));
+                free(qp); free(qr); free(qi);
+            }
+            free(id);
+        }
+        free(path); free(relative);
+    }
+    closedir(d);
+}
+
+char *fenneza_backup_diff(text request)
+{
+    int n = 0;
+    text plan = field(request, "plan", &n), roots = field(request, "roots", &n);
+    if (!plan || !roots) return fail("backup diff: no plan or roots");
+    BackupWalk w = { dup("["), 0, 0, 0, backup_text(request, "manifest") };
+    for (size_t i = 0; i < sizeof backup_parts / sizeof *backup_parts; i++) {
+        if (!backup_holds(plan, "parts", backup_parts[i][0])) continue;
+        char *root = backup_text(roots, backup_parts[i][0]);
+        if (root) backup_walk(&w, root, backup_parts[i][1], !strcmp(backup_parts[i][0], "settings"));
+        free(root);
+    }
+    char *answer = fmt("{\"files\":%d,\"upload\":%s],\"unchanged\":%d,\"removed\":[],\"bytes\":%lld}", w.files, w.upload, w.unchanged, w.bytes);
+    free(w.upload); free(w.manifest);
+    return answer;
+}
+
+char *fenneza_backup_record(text request)
+{
+    int n = 0;
+    char *manifest = backup_text(request, "manifest"), *root = backup_text(request, "rootFolderId");
+    if (!root && manifest) root = backup_text(manifest, "rootFolderId");
+    text completed = field(request, "completed", &n);
+    char *last = completed && *completed != 'n' ? fmt("%.*s", n, completed)
+               : manifest && field(manifest, "lastCompleted", &n) ? fmt("%.*s", n, field(manifest, "lastCompleted", &n)) : dup("null");
+    char *files = dup("{");
+    text p = field(request, "recorded", &n), e;
+    char *written = dup("\n");                                     /* the keys written, each between newlines */
+    if (p && *p == '[')
+        for (p = ws(p + 1); *p == '{' && (e = span(p)); p = ws(p)) {
+            char *item = fmt("%.*s", (int)(e - p), p), *rel = backup_text(item, "relativePath"), *id = backup_text(item, "driveFileId");
+            int sn = 0, mn = 0; text size = field(item, "size", &sn), modified = field(item, "modified", &mn);
+            char *qr = quote(rel ? rel : ""), *qi = quote(id ? id : "");
+            files = cat(files, fmt("%s%s:{\"id\":%s,\"size\":%.*s,\"modified\":%.*s}", files[1] ? "," : "", qr, qi,
+                size ? sn : 4, size ? size : "null", modified ? mn : 4, modified ? modified : "null"));
+            written = cat(written, fmt("%s\n", rel ? rel : ""));
+            free(item); free(rel); free(id); free(qr); free(qi);
+            p = ws(e); if (*p == ',') p++;
+        }
+    text old = manifest ? field(manifest, "files", &n) : NULL, k, v, end;
+    if (old && *old == '{')
+        for (p = ws(old + 1); *p == '"' && (k = span(p)) && *(v = ws(k)) == ':' && (end = span(v + 1)); p = ws(p)) {
+            char *key = unquote(p, (int)(k - p)), *line = fmt("\n%s\n", key);
+            if (!strstr(written, line)) files = cat(files, fmt("%s%.*s", files[1] ? "," : "", (int)(end - p), p));
+            free(key); free(line);
+            p = ws(end); if (*p == ',') p++;
+        }
+    char *qroot = root ? quote(root) : dup("null");
+    char *answer = fmt("{\"rootFolderId\":%s,\"lastCompleted\":%s,\"files\":%s}}", qroot, last, files);
+    free(manifest); free(root); free(last); free(files); free(written); free(qroot);
+    return answer;
+}
+
 char *fenneza_backup_restore_plan(text request)
 {
-    return dup("{\"parts\":{},\"download\":[],\"unchanged\":0,\"kept\":[],\"fits\":true,\"bytes\":0,\"spareBytes\":0}");
+    int n = 0;
+    text entries = field(request, "entries", &n), roots = field(request, "roots", &n), p, e;
+    int overwrite = field(request, "overwrite", &n) && !strncmp(field(request, "overwrite", &n), "true", 4);
+    double free_space = backup_number(request, "free", -1);
+    long long bytes = 0, count[7] = {0}, size_of[7] = {0}, spare = 100LL << 20;
+    int unchanged = 0;
+    char *download = dup("["), *kept = dup("[");
+    if (entries && *entries == '[')
+        for (p = ws(entries + 1); *p == '{' && (e = span(p)); p = ws(p)) {
+            char *item = fmt("%.*s", (int)(e - p), p), *path = backup_text(item, "path"), *id = backup_text(item, "id");
+            long long size = (long long)backup_number(item, "size", 0);
+            char *slash = path ? strchr(path, '/') : NULL;
+            for (size_t i = 0; slash && i < 7; i++) {
+                if (strncmp(path, backup_parts[i][1], (size_t)(slash - path)) || backup_parts[i][1][slash - path]) continue;
+                if (!backup_holds(request, "parts", backup_parts[i][0])) break;
+                count[i]++; size_of[i] += size;
+                char *root = backup_text(roots, backup_parts[i][0]), *destination = fmt("%s%s", root ? root : "", slash);
+                struct stat st;
+                int there = !stat(destination, &st);
+                if (there && st.st_size == size) unchanged++;
+                else if (there && !overwrite) { char *q = quote(path); kept = cat(kept, fmt("%s%s", kept[1] ? "," : "", q)); free(q); }
+                else {
+                    char *qi = quote(id ? id : ""), *qd = quote(destination);
+                    download = cat(download, fmt("%s{\"id\":%s,\"destination\":%s}", download[1] ? "," : "", qi, qd));
+                    bytes += size; free(qi); free(qd);
+                }
+                free(root); free(destination);
+                break;
+            }
+            free(item); free(path); free(id);
+            p = ws(e); if (*p == ',') p++;
+        }
+    char *parts = dup("{");
+    for (size_t i = 0; i < 7; i++)
+        if (count[i]) parts = cat(parts, fmt("%s\"%s\":{\"count\":%lld,\"bytes\":%lld}", parts[1] ? "," : "", backup_parts[i][0], count[i], size_of[i]));
+    char *answer = fmt("{\"parts\":%s},\"download\":%s],\"unchanged\":%d,\"kept\":%s],\"fits\":%s,\"bytes\":%lld,\"spareBytes\":%lld}",
+        parts, download, unchanged, kept, free_space < 0 || free_space - bytes >= spare ? "true" : "false", bytes, spare);
+    free(parts); free(download); free(kept);
+    return answer;
 }
 
 /* ------------------------------------------------------------------ licence and updates: unlicensed, refusing */

@@ -62,12 +62,12 @@ public partial class MainWindow
 
     private void RunMedia(PlaylistItem item)
     {
-        if (MediaStore.KindOf(item.Path) == MediaStore.Kind.Music) { Music.PlayNow(item.Path); return; }
+        if (MediaStore.KindOf(item.Path) == MediaStore.Kind.Sound) { Music.PlayNow(item.Path); return; }
         if (live is not null)
         {
             // Music plays beside the slide; a picture or video in the list goes to the screen
             // as its background.
-            var picture = MediaStore.KindOf(item.Path) == MediaStore.Kind.Video;
+            var picture = MediaStore.KindOf(item.Path) == MediaStore.Kind.Clip;
             live.SetBackground(new(item.Path, File.Exists(item.Path), picture ? "video" : "image", true, 1.0, "loop",
                 BackgroundFitOf(item.Path)));
             Send();
@@ -372,7 +372,7 @@ public partial class MainWindow
         Entry("새 플레이리스트…", true, () =>
         {
             var (ok, name) = TextPrompt.Ask(this, "새 플레이리스트", "이름", TodaysName());
-            if (ok && playlists.CreatePlaylist(name) is { } made)
+            if (ok && playlists.Create(name, true) is { } made)
             {
                 ShowPlaylists(); ShowPlaylistItems(made.Id);
                 Status.Text = "담을 곡을 보관함에서 골라 끌어다 놓거나, 카드의 목록 버튼을 쓰십시오";
@@ -396,13 +396,13 @@ public partial class MainWindow
         Entry("Cuebook에서 가져오기…", library is not null, OnCuebook);
         Entry("Cuebook 파일 열기…", library is not null, () =>
         {
-            var dialog = new OpenFileDialog { Filter = "Cuebook 파일 (*.cbb;*.cbbp)|*.cbb;*.cbbp", Multiselect = true };
+            var dialog = new OpenFileDialog { Filter = "Cuebook 파일 (*.cuebook)|*.cuebook", Multiselect = true };
             if (dialog.ShowDialog(this) == true) OpenFiles(dialog.FileNames);
         });
         menu.Items.Add(new Separator());
         Entry("순서지 인쇄…", selected is not null, () =>
         {
-            if (selected is not null && MusicStore.Records(OrderSheet(selected)) is { Count: > 0 } lines)
+            if (selected is not null && OrderSheet(selected) is { Count: > 0 } lines)
                 LyricsPrint.Print(this, lines, $"{selected.Name} 순서지");
             else Status.Text = "인쇄할 항목이 없습니다";
         });

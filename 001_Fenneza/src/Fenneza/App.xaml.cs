@@ -54,6 +54,7 @@ public partial class App : Application
 			else OpenedWith.AddRange(files);
 		});
 
+		AppLog.Folder = Path.Combine(AppPaths.Support, "기록");
 		AppLog.Prune();
 		// A restore has to land before MainWindow exists, or the window writes its untouched first frame on
 		// top of the file the user asked to put back. Failing is not fatal.

@@ -47,7 +47,7 @@ public partial class FontWindow : Window
 
     private async void OnAct(object sender, RoutedEventArgs e)
     {
-        if ((sender as Button)?.Tag is not FontRow row || downloads.StateOf(row.Entry).Item1 == FontDownloads.State.Busy)
+        if ((sender as Button)?.Tag is not FontRow row || downloads.StateOf(row.Entry).Item1 == FontDownloads.State.Downloading)
             return;
         if (downloads.IsInstalled(row.Entry))
         {
@@ -75,7 +75,7 @@ public partial class FontWindow : Window
         (FontDownloads.State work, string message) = downloads.StateOf(row.Entry);
         bool installed = work == FontDownloads.State.Installed;
         bool idle = live();
-        row.Busy = work == FontDownloads.State.Busy;
+        row.Busy = work == FontDownloads.State.Downloading;
         row.Action = row.Busy ? "받는 중…" : installed ? "이 글꼴 지우기" : "받기";
         row.CanAct = !row.Busy && !(installed && idle);
         row.Hint = installed ? (idle ? "송출 중에는 지울 수 없습니다" : "이 글꼴을 쓴 곡은 지우면 기본 글꼴로 보입니다") : null;

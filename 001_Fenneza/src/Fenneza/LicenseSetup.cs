@@ -49,6 +49,37 @@ internal static partial class LicenseSetup
         { return Environment.MachineName; }
     }
 
+    /// <summary>
+    /// The board's system UUID from the SMBIOS table (type 1, System Information), as Windows writes
+    /// it; null when the firmware gives none or only zeros/ones.
+    /// </summary>
+    private static string? FirmwareUuid()
+    {
+        const uint Rsmb = 0x52534D42; // 'RSMB'
+        var size = GetSystemFirmwareTable(Rsmb, 0, [], 0);
+        if (size == 0) return null;
+        var table = new byte[size];
+        if (GetSystemFirmwareTable(Rsmb, 0, table, size) != size || size < 8) return null;
+        var end = Math.Min(table.Length, 8 + (int)BitConverter.ToUInt32(table, 4)); // the header: 4 bytes, then the length
+        for (var at = 8; at + 4 <= end;)
+        {
+            int type = table[at], length = table[at + 1];
+            if (length < 4) return null;
+            if (type == 1 && length >= 0x19 && at + 0x18 <= end)
+            {
+                var uuid = table.AsSpan(at + 8, 16);
+                if (uuid.IndexOfAnyExcept((byte)0) < 0 || uuid.IndexOfAnyExcept((byte)0xFF) < 0) return null;
+                return new Guid(uuid).ToString("D").ToUpperInvariant();
+            }
+            if (type == 127) return null;
+            // the strings after the structure end with two zero bytes
+            var next = at + length;
+            while (next + 1 < end && (table[next] != 0 || table[next + 1] != 0)) next++;
+            at = next + 2;
+        }
+        return null;
+    }
+
     private static DateTimeOffset FeatureDate()
     {
         var value = Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>()

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Input;
+using Fenneza.Accounts;
 using Fenneza.Diagnostics;
 using Fenneza.Engine;
 using Fenneza.Licensing;
@@ -145,6 +146,35 @@ public partial class LicenseWindow : Window
         Busy(true);
         try { await store.Remove(); Refresh(); Changed?.Invoke(); }
         catch (Exception x) when (x is LicenseException or EngineException or IOException or UnauthorizedAccessException)
+        { Refresh(x.Message); }
+        finally { Busy(false); }
+    }
+
+    /// <summary>Signs in when needed and puts in the best key the account holds.</summary>
+    private async void OnFromAccount(object sender, RoutedEventArgs e)
+    {
+        if (AccountSignIn.Current == null &&
+            !await AccountSignIn.Ask(this, "계정에 있는 라이선스 키를 받으려면 로그인해 주십시오.")) return;
+        if (AccountSignIn.Current is not { } session) return;
+        Busy(true);
+        try
+        {
+            var keys = await AccountSignIn.Account.Licenses(session);
+            if (DovetailAccount.Best(keys, DateTimeOffset.UtcNow) is not { } best)
+            {
+                Refresh("이 계정에는 라이선스 키가 없습니다. 구매한 이메일로 로그인했는지 확인해 주십시오.");
+                return;
+            }
+            await store.Install(best.Block);
+            Refresh();
+            Changed?.Invoke();
+        }
+        catch (AccountException x) when (x.SignedOut)
+        {
+            AccountSignIn.Current = null;
+            Refresh(x.Message);
+        }
+        catch (Exception x) when (x is AccountException or LicenseException or EngineException or IOException or UnauthorizedAccessException)
         { Refresh(x.Message); }
         finally { Busy(false); }
     }

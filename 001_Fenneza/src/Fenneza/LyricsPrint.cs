@@ -29,11 +29,11 @@ internal static class LyricsPrint
         {
             var (size, weight, brush, space) = line.Kind switch
             {
-                LyricsSheet.Kind.Heading => (17.0, FontWeights.Bold, Brushes.Black, 2.0),
-                LyricsSheet.Kind.Footer => (9.0, FontWeights.Normal, Brushes.DimGray, 4.0),
-                LyricsSheet.Kind.Source => (10.0, FontWeights.Normal, Brushes.DimGray, 4.0),
-                LyricsSheet.Kind.Group => (10.0, FontWeights.SemiBold, Brushes.Gray, 2.0),
-                LyricsSheet.Kind.Scripture => (12.0, FontWeights.Normal, Brushes.Black, 8.0),
+                LyricsSheet.Kind.Title => (17.0, FontWeights.Bold, Brushes.Black, 2.0),
+                LyricsSheet.Kind.Credit => (9.0, FontWeights.Normal, Brushes.DimGray, 4.0),
+                LyricsSheet.Kind.Note => (10.0, FontWeights.Normal, Brushes.DimGray, 4.0),
+                LyricsSheet.Kind.Part => (10.0, FontWeights.SemiBold, Brushes.Gray, 2.0),
+                LyricsSheet.Kind.Words => (12.0, FontWeights.Normal, Brushes.Black, 8.0),
                 _ => (6.0, FontWeights.Normal, Brushes.Black, 0.0),
             };
             var paragraph = new Paragraph

@@ -136,7 +136,7 @@ public partial class MainWindow : Window, Fenneza.Remote.IRemoteHost
         CaptionShareStatus.Text = KoreanText.KeepAll(share.Status switch
         {
             LiveCaptionShare.State.Connected => share.Viewers > 0 ? $"연결됨 · 보는 사람 {share.Viewers}명" : "연결됨 · 아직 보는 사람 없음",
-            LiveCaptionShare.State.Lost => share.Problem + " — 다시 연결하는 중",
+            LiveCaptionShare.State.Failed => share.Problem + " — 다시 연결하는 중",
             _ => "연결하는 중…",
         });
         CaptionShareQr.IsChecked = live?.Props.Contains(QrCardPath) == true;
@@ -280,7 +280,7 @@ public partial class MainWindow : Window, Fenneza.Remote.IRemoteHost
         try
         {
             var window = CaptureSources.WindowOf(path);
-            await Task.Run(() => FrameSources.CaptureStart(CaptureId(path), window is not null ? 2 : 0, window ?? 0));
+            await Task.Run(() => FrameSources.CaptureStart(CaptureId(path), window is not null ? 1 : 0, window ?? 0));
             captureRunning.Add(path);
             SyncCapture(); // 열 동안 내려놓은 것이 있을 수 있습니다
         }

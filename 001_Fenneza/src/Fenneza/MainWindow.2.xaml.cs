@@ -28,7 +28,7 @@ public partial class MainWindow : Window, IRemoteHost
         {
             Header = "거꾸로 (큰 것·최근 것 먼저)",
             IsChecked = settings.MediaSortDescending,
-            IsEnabled = ChosenMediaSort != MediaSort.Own,
+            IsEnabled = ChosenMediaSort != MediaSort.Custom,
         };
         reversed.Click += (_, _) => { settings.MediaSortDescending = !settings.MediaSortDescending; settings.Save(); ShowBackgrounds(); };
         menu.Items.Add(reversed);
@@ -333,7 +333,7 @@ public partial class MainWindow : Window, IRemoteHost
             {
                 Title = "연결할 파일 — 복사하지 않고 그 자리에서 씁니다",
                 Multiselect = true,
-                Filter = "미디어|" + string.Join(";", MediaTile.Pictures.Concat(MediaTile.Clips).Concat(MediaStore.Sounds).Select(x => "*" + x)),
+                Filter = "미디어|" + string.Join(";", MediaStore.Pictures.Concat(MediaStore.Clips).Concat(MediaStore.Sounds).Select(x => "*" + x)),
             };
             if (dialog.ShowDialog(this) == true)
             {
@@ -386,6 +386,19 @@ public partial class MainWindow : Window, IRemoteHost
                 AddSourceEntry(Path.GetFileName(folder) + (Directory.Exists(folder) ? "" : " (찾을 수 없음)"), folder, folder);
         }
         menu.IsOpen = true;
+
+        // One source the wall can show: everything (null), only the media folder, or one linked folder.
+        void AddSourceEntry(string label, string? source, string? folder)
+        {
+            var item = new MenuItem
+            {
+                Header = label.Length > 0 ? label : source is null ? "전체" : "미디어 폴더만",
+                ToolTip = folder,
+                IsChecked = string.Equals(mediaSource, source, StringComparison.OrdinalIgnoreCase),
+            };
+            item.Click += (_, _) => { mediaSource = source; ShowBackgrounds(); };
+            menu.Items.Add(item);
+        }
     }
 
     void OpenInExplorer(string folder)

@@ -303,7 +303,7 @@ public partial class MainWindow : IRemoteHost
 
     private void ReadDurations(List<string> files)
     {
-        var missing = files.Where(f => (MediaStore.KindOf(f) == MediaStore.Kind.Video || MediaStore.Sounds.Contains(Path.GetExtension(f).ToLowerInvariant()))
+        var missing = files.Where(f => (MediaStore.KindOf(f) == MediaStore.Kind.Clip || MediaStore.Sounds.Contains(Path.GetExtension(f).ToLowerInvariant()))
             && !(durations.TryGetValue(f, out var known) && known.Item1 == File.GetLastWriteTimeUtc(f))).ToList();
         if (missing.Count == 0 || readingDurations) return;
         readingDurations = true;

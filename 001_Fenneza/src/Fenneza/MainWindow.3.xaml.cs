@@ -30,7 +30,7 @@ public partial class MainWindow : Window, IRemoteHost
 
         // 이미지·영상은 배경이 될 수 있습니다
         var kind = MediaStore.KindOf(path);
-        if (kind is MediaStore.Kind.Image or MediaStore.Kind.Video)
+        if (kind is MediaStore.Kind.Picture or MediaStore.Kind.Clip)
         {
             var background = new MenuItem { Header = "배경으로 지정" };
             background.Click += (_, _) =>
@@ -294,7 +294,7 @@ public partial class MainWindow : Window, IRemoteHost
     private static List<string>? DroppedMedia(DragEventArgs e)
     {
         if (e.Data.GetData(DataFormats.FileDrop) is not string[] files) return null;
-        return [.. files.Where(f => MediaStore.KindOf(f) is MediaStore.Kind.Image or MediaStore.Kind.Video)];
+        return [.. files.Where(f => MediaStore.KindOf(f) is MediaStore.Kind.Picture or MediaStore.Kind.Clip)];
     }
 
     /// <summary>미디어 폴더의 전체 경로, 끝에 구분자를 붙인 것.</summary>
@@ -314,7 +314,7 @@ public partial class MainWindow : Window, IRemoteHost
             if (shelf is "배경" or "음악") return false;
         }
         var kind = MediaStore.KindOf(file);
-        return kind is MediaStore.Kind.Image or MediaStore.Kind.Video;
+        return kind is MediaStore.Kind.Picture or MediaStore.Kind.Clip;
     }
 
     private void OnGridDragOver(object sender, DragEventArgs e)
@@ -371,7 +371,7 @@ public partial class MainWindow : Window, IRemoteHost
             }
 
             // 들어온 파일은 지금 보이는 화면에도 올립니다
-            var cue = new MediaCue(source, true, MediaStore.KindOf(source) == MediaStore.Kind.Video ? "video" : "image", true, 1, "loop", BackgroundFitOf(source));
+            var cue = new MediaCue(source, true, MediaStore.KindOf(source) == MediaStore.Kind.Clip ? "video" : "image", true, 1, "loop", BackgroundFitOf(source));
             if (live.PreviewMode) live.StageBackground(cue); else live.SetBackground(cue);
             Send();
             ShowBackgrounds();
@@ -466,7 +466,7 @@ public partial class MainWindow : Window, IRemoteHost
                     File.Copy(file, source);
                 }
 
-                if (MediaStore.KindOf(file) == MediaStore.Kind.Video)
+                if (MediaStore.KindOf(file) == MediaStore.Kind.Clip)
                 {
                     pages.Add(blank);
                     videos.Add([(source, 1.0)]);

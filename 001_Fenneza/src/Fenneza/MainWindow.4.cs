@@ -4,6 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using Fenneza.Diagnostics;
+using Fenneza.Library;
 using Fenneza.Text;
 
 namespace Fenneza;
@@ -192,7 +194,7 @@ public partial class MainWindow
         var accent = (Brush)FindResource("Accent");
         void Highlight(TextBlock verb, bool on)
         {
-            verb.Foreground = on ? accent : (Brush)FindResource("TextSecondary");
+            verb.Foreground = on ? accent : (Brush)FindResource("SecondaryText");
             verb.FontWeight = on ? FontWeights.SemiBold : FontWeights.Normal;
         }
         Highlight(DropCopy, !linking);
@@ -321,7 +323,8 @@ public partial class MainWindow
             {
                 try
                 {
-                    await MediaStream.ReelAsync(sequence, tile.Path);
+                    PlaySequence(sequence, tile);
+                    Send();
                     Status.Text = "고른 영상부터 차례로 틉니다";
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
@@ -371,9 +374,7 @@ public partial class MainWindow
                 var item = new MenuItem { Header = order.Name };
                 item.Click += (_, _) =>
                 {
-                    Playlists.Playlists.Add(order.Id, tile.Path);
-                    Playlists.Save();
-                    ShowLookList();
+                    AddMediaToOrder(orders, order, tile);
                     Status.Text = $"「{order.Name}」에 넣었습니다";
                 };
                 toOrder.Items.Add(item);
@@ -594,6 +595,8 @@ public partial class MainWindow
 
     void OnSettings(object sender, RoutedEventArgs e)
     {
+        // the feature finder names the page to open; the window reads it while it is built
+        Environment.SetEnvironmentVariable("FENNEZA_SETTINGS_TAB", sender as string);
         var settingsWindow = new SettingsWindow(settings,
             () =>
             {
@@ -642,6 +645,7 @@ public partial class MainWindow
             this.Opened(() => GroupKindList),
             this.Opened(() => StageLayoutList))
         { Owner = this };
+        Environment.SetEnvironmentVariable("FENNEZA_SETTINGS_TAB", null);
         settingsWindow.ShowDialog();
     }
 

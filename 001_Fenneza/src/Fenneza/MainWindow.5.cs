@@ -78,11 +78,11 @@ public partial class MainWindow : Window, IRemoteHost
         {
             // 이 모니터가 입력에서 그림까지 걸리는 시간 — 화면을 붙일 때 한 번 잼
             var lag = new PresentLag();
-            var shown = choice.Display;
+            var screen = choice.Display;
             _ = Task.Run(() =>
             {
-                lag.DisplayMilliseconds = PresentTiming.DisplayMilliseconds(shown);
-                if (lag.DisplayMilliseconds > 0) AppLog.Note("output", $"화면 자체 지연 {lag.DisplayMilliseconds:0}ms · 영상 그림을 그만큼 앞당겨 그림 · {shown?.Label}");
+                lag.DisplayMilliseconds = PresentTiming.DisplayMilliseconds(screen);
+                if (lag.DisplayMilliseconds > 0) AppLog.Note("output", $"화면 자체 지연 {lag.DisplayMilliseconds:0}ms · 영상 그림을 그만큼 앞당겨 그림 · {screen?.Label}");
             });
             output = new ThreadedOutput(new ProgramPainter(engine, lag), choice.Display, width, height, "출력", aside: true,
                 onAir: () => onAirNow,
@@ -231,7 +231,6 @@ public partial class MainWindow : Window, IRemoteHost
             stageOutput?.Resize(width, height);
             if (engine != null)
             {
-                engine.ScreenSize(width, height);
                 stageSet = null;
                 Send();
             }

@@ -252,7 +252,7 @@ public partial class MainWindow : Window, IRemoteHost
     private static List<string>? MediaFiles(DragEventArgs e)
     {
         if (e.Data.GetData(DataFormats.FileDrop) is not string[] files) return null;
-        return files.Where(f => Media.MediaStore.KindOf(f) != Media.MediaStore.Kind.None).ToList();
+        return files.Where(f => Media.MediaStore.KindOf(f) != Media.MediaStore.Kind.Other).ToList();
     }
 
     private static List<string>? CuebookFiles(DragEventArgs e) =>
@@ -319,8 +319,8 @@ public partial class MainWindow : Window, IRemoteHost
     {
         if (playlists == null || library == null) return;
         new CuebookWindow(settings,
-            compile: service => CuebookImport.Make(service, CuebookLibrary(), AppPaths.Songs),
-            take: service =>
+            plan: service => CuebookImport.Make(service, CuebookLibrary(), AppPaths.Songs),
+            import: service =>
             {
                 var result = CuebookImport.Make(service, CuebookLibrary(), AppPaths.Songs);
                 playlists.UpsertCuebook(service.Id, result.Name, result.Items);
@@ -328,7 +328,7 @@ public partial class MainWindow : Window, IRemoteHost
                 AppLog.Note("cuebook", $"서버 · 곡 {result.Items.Count} · 없음 {result.Missing.Count}");
                 return result;
             },
-            has: id => playlists.Playlists.Any(p => p.CuebookServiceId == id)) { Owner = this }.ShowDialog();
+            imported: id => playlists.Playlists.Any(p => p.CuebookServiceId == id)) { Owner = this }.ShowDialog();
     }
 
     private void OnDuplicates(object sender, RoutedEventArgs e)
@@ -336,14 +336,14 @@ public partial class MainWindow : Window, IRemoteHost
         if (library == null) return;
         DuplicatesWindow? window = null;
         window = new DuplicatesWindow(SeparateLibrary, settings,
-        select: path =>
+        open: path =>
         {
             ShowSongs();
             // 이미 열린 곡이면 다시 열지 않음
             Songs.SelectedItem = (Songs.ItemsSource as IEnumerable<SongEntry>)?.FirstOrDefault(s => s.Path == path);
             if (live?.Song?.Path != path) Open(path);
         },
-        deleted: path => DeleteSong(path, Path.GetFileNameWithoutExtension(path), window!)) { Owner = this };
+        delete: path => DeleteSong(path, Path.GetFileNameWithoutExtension(path), window!)) { Owner = this };
         window.ShowDialog();
     }
 

@@ -139,7 +139,7 @@ public partial class MainWindow : Window, IRemoteHost
 
     private AudioCue CueFor(string path)
     {
-        if (previewCue is { } preview && string.Equals(preview.Location, path, StringComparison.OrdinalIgnoreCase))
+        if (previewCue is { } preview && string.Equals(preview.Path, path, StringComparison.OrdinalIgnoreCase))
             return preview.Cue;
         return AudioDetails.CueOf(path);
     }

@@ -23,10 +23,10 @@ public partial class MainWindow
         try
         {
             // 자격 증명 관리자에 실제로 저장되고 읽히고 지워지는지.
-            credentials.SetKey("deepl-smoke-key:fx", TranslationEngine.Cloud, CloudProvider.DeepL);
-            Check(credentials.Key(TranslationEngine.Cloud, CloudProvider.DeepL) == "deepl-smoke-key:fx", "자격 증명 관리자에 저장·읽기");
-            credentials.SetKey(null, TranslationEngine.Cloud, CloudProvider.DeepL);
-            Check(credentials.Key(TranslationEngine.Cloud, CloudProvider.DeepL) is null, "지우면 없음");
+            credentials.SetKey("deepl-smoke-key:fx", TranslationEngine.DeepL, CloudProvider.OpenAI);
+            Check(credentials.Key(TranslationEngine.DeepL, CloudProvider.OpenAI) == "deepl-smoke-key:fx", "자격 증명 관리자에 저장·읽기");
+            credentials.SetKey(null, TranslationEngine.DeepL, CloudProvider.OpenAI);
+            Check(credentials.Key(TranslationEngine.DeepL, CloudProvider.OpenAI) is null, "지우면 없음");
 
             TranslateOn.IsChecked = true;
             OnTranslateOn(this, new RoutedEventArgs());
@@ -46,7 +46,7 @@ public partial class MainWindow
                 await Task.Delay(50);
             Check(live.LiveCaption == "주님은 나의 목자시니\nEN:주님은 나의 목자시니" && live.BroadcastText().Contains("EN:"),
                   $"방송 자막에 한국어 + 번역: {live.LiveCaption.Replace("\n", " / ")}");
-            captions.Display = CaptionDisplay.Translation;
+            captions.Display = CaptionDisplay.TranslationOnly;
             captions.Handle(new Heard.Words("내게 부족함이 없으리로다", true), DateTimeOffset.Now);
             for (var wait = 0; wait < 40 && !live.LiveCaption.Contains("부족함"); wait++)
                 await Task.Delay(50);
@@ -71,7 +71,7 @@ public partial class MainWindow
         }
         finally
         {
-            credentials.SetKey(null, TranslationEngine.Cloud, CloudProvider.DeepL);
+            credentials.SetKey(null, TranslationEngine.DeepL, CloudProvider.OpenAI);
             await captions.Stop();
             captions.Tick(DateTimeOffset.Now.AddMinutes(5));
             settings.CaptionTranslate = translate;

@@ -229,7 +229,7 @@ public partial class MainWindow
             Header = "기본 (" + TransitionName(live.TransitionStyle) + ")",
             IsChecked = own.Style is null
         };
-        defaultStyle.Click += (_, _) => SetSongTransition(path => library.SetSongStyle(path, null), song);
+        defaultStyle.Click += (_, _) => SetSongTransition(song.Path, null, own.Seconds);
         menu.Items.Add(defaultStyle);
         foreach ((string value, string label) in new[] {
             ("dissolve", "디졸브"), ("rise", "올라오기"),
@@ -237,7 +237,7 @@ public partial class MainWindow
         })
         {
             MenuItem item = new() { Header = label, IsChecked = own.Style == value };
-            item.Click += (_, _) => SetSongTransition(path => library.SetSongStyle(path, value), song);
+            item.Click += (_, _) => SetSongTransition(song.Path, value, own.Seconds);
             menu.Items.Add(item);
         }
         menu.Items.Add(new Separator());
@@ -246,7 +246,7 @@ public partial class MainWindow
             Header = "기본 시간 (" + (live.TransitionSeconds <= 0 ? "컷" : $"{live.TransitionSeconds:0.#}초") + ")",
             IsChecked = own.Seconds is null
         };
-        defaultTime.Click += (_, _) => SetSongTransition(path => library.SetSongSeconds(path, null), song);
+        defaultTime.Click += (_, _) => SetSongTransition(song.Path, own.Style, null);
         menu.Items.Add(defaultTime);
         foreach (double seconds in new[] { 0, 0.2, 0.3, 0.5, 0.8, 1.0, 1.5, 2.0, 3.0 })
         {
@@ -255,7 +255,7 @@ public partial class MainWindow
                 Header = seconds == 0 ? "컷 (바로)" : $"{seconds:0.#}초",
                 IsChecked = own.Seconds is { } s && Math.Abs(s - seconds) < 0.05
             };
-            item.Click += (_, _) => SetSongTransition(path => library.SetSongSeconds(path, seconds), song);
+            item.Click += (_, _) => SetSongTransition(song.Path, own.Style, seconds);
             menu.Items.Add(item);
         }
         menu.IsOpen = true;

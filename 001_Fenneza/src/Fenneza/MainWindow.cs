@@ -50,7 +50,7 @@ public partial class MainWindow : Window, IRemoteHost
     Point? bandFrom;                        // where a drag of the card grid's background began
     bool bandDrawn;
 
-    GoogleBackup googleBackup = new(StorageLocation.BackupStatePath);
+    GoogleBackup? googleBackup;
     bool closeAfterBackup;
     bool quitOnAir;                        // quit once the final backup is done, rather than close again
 
@@ -88,7 +88,8 @@ public partial class MainWindow : Window, IRemoteHost
     readonly HashSet<string> contentFailed = [];                   // to finish, but could not, so the row can say so
     readonly Dictionary<string, ProgressBar> contentBars = [];     // the live bar on a fetching row, by its item
 
-    readonly List<LayerRow> layerRows = [];
+    readonly List<LayerRow> layerRows = [new("logo", "로고"), new("clock", "시계"), new("message", "메시지"), new("props", "소품"),
+        new("words", "가사"), new("media", "미디어"), new("background", "배경")];
     readonly HashSet<string> openCategories = [];
     bool settingCategory;
     readonly DispatcherTimer mediaSearchTimer = new() { Interval = TimeSpan.FromMilliseconds(300) };
@@ -101,7 +102,7 @@ public partial class MainWindow : Window, IRemoteHost
     readonly HashSet<string> unmeasurable = [];   // files that could not be gauged, so they are not retried every tick
     bool loudnessUnsavedSaid;              // so the notice about an unsaved file is shown only once
     const double LoupeFactor = 1.25;       // how far a listing item grows while held, so an overlapped neighbour can be reached
-    MediaNames mediaNames = new(StorageLocation.MediaNamesPath);
+    MediaNames? mediaNames;
 
     // A media file's length in seconds, with the time it was read, so one left untouched is not read again.
     readonly Dictionary<string, (DateTime Read, double? Seconds)> durations = [];
@@ -133,7 +134,7 @@ public partial class MainWindow : Window, IRemoteHost
     DateTime lastCpuAt;
     string? toolShown;              // the tool last drawn, so its buttons are coloured once on selection rather than every tick
 
-    (string Path, List<(PlaylistItem Item, int At)> Items)? lastRemoved;   // what a negative selection took away, and where each was
+    (string Playlist, List<(PlaylistItem Item, int At)> Removed)? lastRemoved;   // what a negative selection took away, and where each was
 
     // Every slide's picture, as it was when a device last asked, so only an added or a changed one goes out again.
     readonly Dictionary<string, byte[]> remotePictures = [];
@@ -165,7 +166,7 @@ public partial class MainWindow : Window, IRemoteHost
     readonly ObservableCollection<MediaTile> tracks = [];
     readonly DispatcherTimer reshelve = new() { Interval = TimeSpan.FromSeconds(1) };
     FileSystemWatcher? shelfWatcher;            // the folder the backgrounds and tracks are drawn from, watched for edits
-    readonly WindowsSettings settings;
+    readonly WindowsSettings settings = WindowsSettings.Load();
     StageLayouts stageLayoutStore;   // the layouts saved under the current stage within this session
     readonly DispatcherTimer reload = new() { Interval = TimeSpan.FromMilliseconds(400) };
     readonly DispatcherTimer rewatch = new() { Interval = TimeSpan.FromSeconds(2) };
@@ -258,14 +259,14 @@ public partial class MainWindow : Window, IRemoteHost
     readonly ServiceClock serviceClock = new();
     int serviceTicks;         // a count of the drawn frames, for the few things that flash rather than hold still
 
-    BibleText bible = new(AppPaths.BibleFolder);   // replaced with the folder's own by the reload tick
+    BibleText? bible;            // loaded the first time a passage is opened
     bool openingBible;           // so a second request is not started while that window is still coming up
-    SongUsage usage = new(StorageLocation.UsagePath);
+    SongUsage? usage;
     readonly HashSet<string> decksConverting = [];   // sources being converted by the row being changed, so its own reload leaves them alone
     int thumbnailHidden;     // a row that could never be made is not converted again, until something changes
 
     IReadOnlyList<TemplateInfo> templates = [];
-    IReadOnlyList<(string File, string Name)> templateChoices = [];
+    IReadOnlyList<(string Name, string? Id)> templateChoices = [];
 
     readonly DispatcherTimer autoAdvance = new();
     DateTime autoAdvanceClosed = DateTime.MinValue;
@@ -278,7 +279,7 @@ public partial class MainWindow : Window, IRemoteHost
     (FrameworkElement Element, Point At, int Index)? mediaPressed;
     bool? dropHalf;
     readonly Dictionary<string, string> messageValues = [];
-    readonly FontDownloads fontDownloads;
+    readonly FontDownloads fontDownloads = new(AppPaths.DownloadedFonts, (uri, cancel) => fontClient.GetByteArrayAsync(uri, cancel));
     int slideSoundTurn;
     string? pushedState;
     string? pushedStage;
@@ -287,7 +288,7 @@ public partial class MainWindow : Window, IRemoteHost
     MusicPlayer? streamMusic;
     bool streamStarting;
     string? streamSaid;
-    readonly StreamPace streamPace;
+    readonly StreamPace streamPace = new();
     bool streamSlow;
     long inputBlocks;
     DateTime inputSending;

@@ -27,7 +27,7 @@ public partial class MainWindow
             var held = song.Groups[g].Count;
             into.Add(Entry(
                 $"{song.Groups[g].Name} 그룹 — {held + 1}장에서 {held + picked.Count}장",
-                canDo: true,
+                enabled: true,
                 () => Arranged(() => library!.MoveToGroup(song.Path, picked, group))));
         }
 
@@ -54,8 +54,8 @@ public partial class MainWindow
         var unmoved = live?.Arrangement is null;   // execution order is live state — nothing moves under it
         foreach (var (label, to) in new (string, Library.SlideSteps.Target?)[]
         {
-            ("맨 앞으로", t.First), ("한 칸 앞으로", t.Earlier),
-            ("한 칸 뒤로", t.Later), ("맨 뒤로", t.Last),
+            ("맨 앞으로", t.OffBackward), ("한 칸 앞으로", t.Backward),
+            ("한 칸 뒤로", t.Forward), ("맨 뒤로", t.OffForward),
         })
         {
             into.Add(Entry(label, unmoved && to.HasValue, () => Arranged(() =>
@@ -103,7 +103,7 @@ public partial class MainWindow
         menu.Items.Add(Entry("이름 바꾸기…", true, () =>
         {
             var typed = PromptWindow.Ask(this, "그룹 이름 바꾸기",
-                "그룹 이름 — 1절, 후렴처럼 쓰면 그 색이 됩니다", current, keepEmptyLines: false);
+                "그룹 이름 — 1절, 후렴처럼 쓰면 그 색이 됩니다", current, lines: false);
             if (typed?.Trim() is { Length: > 0 })
                 Arranged(() => library!.RenameGroup(song.Path, group, typed.Trim()));
         }));
@@ -367,7 +367,7 @@ public partial class MainWindow
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, () =>
             {
                 if (pass != browsePass) return;   // the grid moved on while this ran
-                var full = Thumbnail(item.Index, song: song);
+                var full = Thumbnail(item.Index, null, of: song);
                 browseThumbs[key] = full;
                 item.Thumbnail = full;
             });

@@ -84,7 +84,7 @@ public partial class MusicCard : System.Windows.Controls.UserControl
     {
         InitializeComponent();
         Queue.ItemsSource = rows;
-        RepeatChoice.ItemsSource = MusicPlayer.RepeatModes.Select(m => m.Label).ToList();
+        RepeatChoice.ItemsSource = MusicPlayer.RepeatModes.Select(m => m.Title).ToList();
         RepeatChoice.SelectedIndex = 0;
         ((RadioButton)Crossfades.Children[0]).IsChecked = true;
 
@@ -531,7 +531,7 @@ public partial class MusicCard : System.Windows.Controls.UserControl
     private void OnRepeat(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
         if (RepeatChoice.SelectedIndex < 0) return;
-        repeat = MusicPlayer.RepeatModes[RepeatChoice.SelectedIndex].Mode;
+        repeat = MusicPlayer.RepeatModes[RepeatChoice.SelectedIndex].Id;
         if (!filling) Send(p => p.SetRepeat(repeat));
     }
 }

@@ -275,7 +275,7 @@ public sealed class MusicEditWindow : Window
         fadeOut.Value = draft.FadeOut;
         fadeInText.Text = $"{draft.FadeIn:0.#}초";
         fadeOutText.Text = $"{draft.FadeOut:0.#}초";
-        endAction.SelectedIndex = Math.Max(0, Fenneza.Media.AudioCue.EndActions.ToList().FindIndex(a => a.Id == draft.EndAction));
+        endAction.SelectedIndex = Math.Max(0, Fenneza.Media.AudioCue.EndActions.ToList().FindIndex(a => a.Value == draft.EndAction));
         markers.Clear();
         foreach (var marker in draft.SortedMarkers) markers.Add(new MarkerRow(marker));
         filling = false;
@@ -303,7 +303,7 @@ public sealed class MusicEditWindow : Window
             End = Parse(endBox, draft.End, "끝"),
             FadeIn = fadeIn.Value,
             FadeOut = fadeOut.Value,
-            EndAction = Fenneza.Media.AudioCue.EndActions[Math.Max(endAction.SelectedIndex, 0)].Id,
+            EndAction = Fenneza.Media.AudioCue.EndActions[Math.Max(endAction.SelectedIndex, 0)].Value,
             LoopStart = Parse(loopStartBox, draft.LoopStart, "구간 반복 시작"),
             LoopEnd = Parse(loopEndBox, draft.LoopEnd, "구간 반복 끝"),
             Markers = [.. markers.Select(m =>

@@ -243,10 +243,10 @@ public partial class NewSongWindow : Window
             Title: title,
             Lyrics: Lyrics.Text.Replace("\r\n", "\n"),
             Category: string.IsNullOrWhiteSpace(Category.Text) ? null : Category.Text.Trim(),
-            MaximumLines: Lines.SelectedIndex + 1,
+            Lines: Lines.SelectedIndex + 1,
             SplitsLong: SplitsLong.IsChecked == true,
             Font: "Pretendard-Bold",
-            TemplateId: TemplateChoice.SelectedIndex > 0 ? templates[TemplateChoice.SelectedIndex - 1].Id : null);
+            Template: TemplateChoice.SelectedIndex > 0 ? templates[TemplateChoice.SelectedIndex - 1].Id : null);
     }
 
     /// The clipboard's text, or null when there is none or another program holds the clipboard

@@ -62,17 +62,17 @@ internal sealed class ThreadedOutput : IOutput
     private static int failNextDraws;
 
     public ThreadedOutput(IOutputPainter painter, DisplayInfo display, int width, int height,
-                          string name = "출력", bool trial = true, Func<bool>? onAir = null,
-                          Action<EngineException>? onProblem = null, Action? onFault = null)
+                          string name = "출력", bool aside = true, Func<bool>? onAir = null,
+                          Action<EngineException>? fail = null, Action? lost = null)
     {
-        this.onFault = onFault;
+        this.onFault = lost;
         this.painter = painter;
         this.display = display;
         this.name = name;
         this.onAir = onAir ?? (() => true);
-        this.onProblem = onProblem;
+        this.onProblem = fail;
 
-        thread = new Thread(() => Run(display, width, height, trial))
+        thread = new Thread(() => Run(display, width, height, aside))
         {
             Name = "output " + name, IsBackground = true
         };
@@ -114,7 +114,7 @@ internal sealed class ThreadedOutput : IOutput
     /// Runs on the output's own thread, which owns the window and its
     /// dispatcher. The picture is allocated here too, so its pixels end up on
     /// the thread that writes them.
-    private void Run(DisplayInfo placed, int width, int height, bool trial)
+    private void Run(DisplayInfo placed, int width, int height, bool aside)
     {
         try
         {
@@ -129,7 +129,7 @@ internal sealed class ThreadedOutput : IOutput
             };
 
             bitmap = NewPicture(width, height);
-            window = new OutputWindow(placed, bitmap, name, trial);
+            window = new OutputWindow(placed, bitmap, name, aside);
             window.Closed += (_, _) =>
             {
                 stopping = true;

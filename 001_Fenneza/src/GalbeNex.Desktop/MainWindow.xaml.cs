@@ -25,6 +25,7 @@ public partial class MainWindow : Window, IRemoteHost
     public MainWindow()
     {
         InitializeComponent();
+        program = Picture(1280, 720);
         Program.Source = program;
         YouTubeButton.Checked += (_, _) => ProgramMeter.Streaming = streamingNow = true;
         YouTubeButton.Unchecked += (_, _) => ProgramMeter.Streaming = streamingNow = false;
@@ -190,8 +191,6 @@ public partial class MainWindow : Window, IRemoteHost
 
     private static WriteableBitmap Picture(int width, int height) =>
         new(width, height, 96, 96, PixelFormats.Pbgra32, null);
-
-    private static byte Byte(double channel) => (byte)Math.Round(Math.Clamp(channel, 0, 1) * 255);
 
     private static SolidColorBrush Frozen(Color color)
     {

@@ -165,7 +165,7 @@ public partial class MacroWindow : Window
         this.AddChoice(menu, macro, "공지 추가…", () =>
         {
             var text = PromptWindow.Ask(this, "공지", "띄울 공지 문구", "");
-            return text == null || string.IsNullOrWhiteSpace(text) ? null : new MacroStep("message", text: text.Trim());
+            return text == null || string.IsNullOrWhiteSpace(text) ? null : new MacroStep("message", Text: text.Trim());
         });
         this.AddChoice(menu, macro, "카운트다운…", () =>
         {
@@ -175,7 +175,7 @@ public partial class MacroWindow : Window
                 return null;
             }
 
-            return new MacroStep("countdown", minutes: m);
+            return new MacroStep("countdown", Minutes: m);
         });
         menu.IsOpen = true;
     }

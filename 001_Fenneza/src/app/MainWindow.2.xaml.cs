@@ -138,11 +138,11 @@ public partial class MainWindow
                         await Task.Delay(TimeSpan.FromSeconds(1.5));
                         ShowVideo();
                         var captured = FrameSources.CaptureStatus("frames:screen"[("frames:".Length)..]);
-                        Expect(captured is { frames: > 0, failed: false, error: null }
+                        Expect(captured is { Frames: > 0, Gone: false, Failure: null }
                                 && Card_video.Visibility == Visibility.Visible
                                 && VideoRemaining.Text == "공유 중"
                                 && VideoSeek.Visibility == Visibility.Collapsed,
-                                $"화면을 띄우면 엔진이 가져오고 영상 카드가 '공유 중'으로: {captured?.frames}장 {VideoRemaining.Text}");
+                                $"화면을 띄우면 엔진이 가져오고 영상 카드가 '공유 중'으로: {captured?.Frames}장 {VideoRemaining.Text}");
                         Expect(shareScreens[0].IsOn, "띄운 줄에 표시");
                         // 멈추면 화면이 선 채로 서고 단추는 '이어서 보이기'로 바뀜
                         OnVideoPlay(this, new RoutedEventArgs());
@@ -164,8 +164,8 @@ public partial class MainWindow
                         ShowVideo();
                         SmokeWindows.Save(this, Path.Combine(AppPaths.Support, "smoke-공유-창.png"));
                         var crossing = FrameSources.CaptureStatus(windowPath[("frames:".Length)..]);
-                        Expect(crossing is { frames: > 0, failed: false, error: null },
-                                $"창을 가져옴: {crossing?.frames}장");
+                        Expect(crossing is { Frames: > 0, Gone: false, Failure: null },
+                                $"창을 가져옴: {crossing?.Frames}장");
                         Expect(layerRows.First(r => r.Key == "media").Summary.StartsWith("창 · "),
                                 "송출 레이어 이름: " + layerRows.First(r => r.Key == "media").Summary);
                         // 없는 창은 말하고 내림

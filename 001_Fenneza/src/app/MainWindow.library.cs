@@ -373,11 +373,11 @@ public partial class MainWindow
             MissingBackground = slide.Background is { } backing && !backing.Exists
                 ? $"배경 파일이 없습니다: {Path.GetFileName(backing.Path)}" : null,
             IsLive = position >= 0 && live.LivePosition == position,
-            IsStaged = position >= 0 && live.PreviewMode && live.PreviewPosition == position
+            IsStaged = position >= 0 && live.PreviewMode && live.PreviewPosition == position,
+            PartColor = color.Length == 4 && color[3] > 0.01
+                ? Frozen(Color.FromArgb(Byte(color[3]), Byte(color[0]), Byte(color[1]), Byte(color[2])))
+                : null
         };
-        item.PartColor = color.Length == 4 && color[3] > 0.01
-            ? Frozen(Color.FromArgb(Byte(color[3]), Byte(color[0]), Byte(color[1]), Byte(color[2])))
-            : null;
         return item;
     }
 }

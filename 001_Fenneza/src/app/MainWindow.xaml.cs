@@ -79,11 +79,11 @@ public partial class MainWindow : Window, IRemoteHost
             Look = LookList.FirstOrDefault(l => l.Name == settings.Look).Layers ?? new LiveSession.Layers(true, true, true, true, true, true, true),
             ClockStyle = settings.ClockStyle ?? new LiveSession.ClockLook(),
             ServiceLook = settings.ServiceCountdownLook ?? new CountdownLook(),
-            Credit = Enum.TryParse<LiveSession.CreditPlacement>(settings.CreditPlacement, out var credit) ? credit : LiveSession.CreditPlacement.Bottom,
+            Credit = Enum.TryParse<LiveSession.CreditPlacement>(settings.CreditPlacement, out var credit) ? credit : LiveSession.CreditPlacement.Last,
             ShowsTranslation = settings.ShowsTranslation,
             TranslationInLines = settings.TranslationInLines,
             MediaFit = FitOf,
-            CaptionPriority = settings.CaptionPriority == "Caption" ? CaptionPriority.Caption : CaptionPriority.Song,
+            CaptionPriority = settings.CaptionPriority == "Caption" ? CaptionPriority.Caption : CaptionPriority.Slide,
             CaptionsOnAudience = settings.CaptionOnAudience,
             CaptionPlate = settings.CaptionPlate,
             CaptionsOnStage = settings.CaptionOnStage,
@@ -95,7 +95,7 @@ public partial class MainWindow : Window, IRemoteHost
         ShowLookList();
         live.Arrived += OnSlideArrived;
         live.LockRefused += OnLockRefused;
-        try { usage = new SongUsage(Path.Combine(AppPaths.Support, "song-usage.json")); live.Sung += OnSongSung; }
+        try { usage = new SongUsage(Path.Combine(AppPaths.Support, "song-usage.json")); live.Sung += RecordUsage; }
         catch (Exception ex) { AppLog.Error("usage", ex); }
         try { macros = new MacroStore(Path.Combine(AppPaths.Support, "macros.json")); }
         catch (Exception ex) { AppLog.Error("macros", ex); }

@@ -99,18 +99,18 @@ public partial class MainWindow
     /// </summary>
     private void ShowTimeline()
     {
-        LiveSession.TimelineModes mode = live?.TimelineMode ?? LiveSession.TimelineModes.Off;
-        TimelinePanel.Visibility = settings.TimelineOn || mode != LiveSession.TimelineModes.Off ? Visibility.Visible : Visibility.Collapsed;
-        TimelineTrackRow.Visibility = mode == LiveSession.TimelineModes.Off ? Visibility.Visible : Visibility.Collapsed;
-        TimelineSecondary.Visibility = mode == LiveSession.TimelineModes.Play ? Visibility.Collapsed : Visibility.Visible;
-        TimelineNote.Foreground = (System.Windows.Media.Brush)FindResource(mode == LiveSession.TimelineModes.Record ? "Danger" : "SecondaryText");
+        LiveSession.TimelineModes mode = live?.TimelineMode ?? LiveSession.TimelineModes.Idle;
+        TimelinePanel.Visibility = settings.TimelineOn || mode != LiveSession.TimelineModes.Idle ? Visibility.Visible : Visibility.Collapsed;
+        TimelineTrackRow.Visibility = mode == LiveSession.TimelineModes.Idle ? Visibility.Visible : Visibility.Collapsed;
+        TimelineSecondary.Visibility = mode == LiveSession.TimelineModes.Playing ? Visibility.Collapsed : Visibility.Visible;
+        TimelineNote.Foreground = (System.Windows.Media.Brush)FindResource(mode == LiveSession.TimelineModes.Recording ? "Danger" : "SecondaryText");
         switch (mode)
         {
-            case LiveSession.TimelineModes.Record:
+            case LiveSession.TimelineModes.Recording:
                 TimelineNote.Text = KoreanText.KeepAll($"기록 중 — 손으로 넘기기 · {live!.RecordedCues.Count}개");
                 (TimelinePrimary.Content, TimelineSecondary.Content) = ("기록 끝", "취소");
                 break;
-            case LiveSession.TimelineModes.Play:
+            case LiveSession.TimelineModes.Playing:
                 TimelineNote.Text = KoreanText.KeepAll("재생 중 — 슬라이드를 누르면 멈춥니다");
                 TimelinePrimary.Content = "멈춤";
                 break;
@@ -148,12 +148,12 @@ public partial class MainWindow
         if (live is null || library is null) { return; }
         switch (live.TimelineMode)
         {
-            case LiveSession.TimelineModes.Off:
+            case LiveSession.TimelineModes.Idle:
                 live.TrackPosition = TimelineTrackPosition;
                 if (timelineTrack is not null) { Music.PlayNow(timelineTrack); }
                 live.StartTimelineRecording(timelineTrack);
                 break;
-            case LiveSession.TimelineModes.Record:
+            case LiveSession.TimelineModes.Recording:
                 {
                     SongDetail? song = live.Song;
                     if (song is null) { live.StopTimeline(); }
@@ -187,7 +187,7 @@ public partial class MainWindow
     private void OnTimelineSecondary(object sender, RoutedEventArgs e)
     {
         if (live is null) { return; }
-        if (live.TimelineMode == LiveSession.TimelineModes.Record) { live.StopTimeline(); ShowTimeline(); return; }
+        if (live.TimelineMode == LiveSession.TimelineModes.Recording) { live.StopTimeline(); ShowTimeline(); return; }
         live.TrackPosition = TimelineTrackPosition;
         string? track = live.Song?.Timeline?.AudioPath;
         if (track is not null && File.Exists(track)) { Music.PlayNow(track); }
@@ -205,7 +205,7 @@ public partial class MainWindow
     /// </summary>
     private void OnTimelineTick(object? sender, EventArgs e)
     {
-        if (live is null || live.TimelineMode != LiveSession.TimelineModes.Play) { timelineTicks.Stop(); ShowTimeline(); return; }
+        if (live is null || live.TimelineMode != LiveSession.TimelineModes.Playing) { timelineTicks.Stop(); ShowTimeline(); return; }
         if (live.TimelineTick(live.TimelineElapsed())) { Send(); }
     }
 

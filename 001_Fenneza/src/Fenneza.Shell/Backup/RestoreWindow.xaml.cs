@@ -189,9 +189,9 @@ public partial class RestoreWindow
             result = await google.Service.Restore(
                 available,
                 overwrite: Overwrite.IsChecked == true,
-                planVersion: ChosenVersion,
+                settingsVersion: ChosenVersion,
                 parts: [.. parts],
-                onProgress: (file, done, total) => Dispatcher.BeginInvoke(() =>
+                progress: (file, done, total) => Dispatcher.BeginInvoke(() =>
                 {
                     Bar.Value = total > 0 ? (double)done / total : 0;
                     FetchText.Text = $"받는 중 {done}/{total} · {file}";

@@ -33,9 +33,9 @@ public partial class ServiceCheckWindow : Window
         catch (Exception ex)
         {
             AppLog.Error("check", ex);
-            findings = [new CheckFinding(CheckSeverity.Error, "점검을 끝내지 못했습니다", ex.Message)];
+            findings = [new CheckFinding(CheckSeverity.Failure, "점검을 끝내지 못했습니다", ex.Message)];
         }
-        var errors = findings.Count(f => f.Severity == CheckSeverity.Error);
+        var errors = findings.Count(f => f.Severity == CheckSeverity.Failure);
         var warnings = findings.Count(f => f.Severity == CheckSeverity.Warning);
         Summary.Text = errors + warnings == 0 ? "문제 없음 — 예배를 시작해도 됩니다"
             : errors > 0 ? $"고칠 것 {errors}개{(warnings > 0 ? $" · 확인할 것 {warnings}개" : "")}"
@@ -46,8 +46,8 @@ public partial class ServiceCheckWindow : Window
             ? [new CheckRow("\uE73E", (Brush)FindResource("Accent"),
                 "모두 있습니다", "화면·미디어 폴더·플레이리스트의 파일·배경·글꼴")]
             : findings.OrderByDescending(f => f.Severity)
-                .Select(f => new CheckRow(f.Severity == CheckSeverity.Error ? "\uEA39" : "\uE7BA",
-                    (Brush)FindResource(f.Severity == CheckSeverity.Error ? "Danger" : "Warning"),
+                .Select(f => new CheckRow(f.Severity == CheckSeverity.Failure ? "\uEA39" : "\uE7BA",
+                    (Brush)FindResource(f.Severity == CheckSeverity.Failure ? "Danger" : "Warning"),
                     f.Title, f.Detail)).ToList();
         Again.IsEnabled = true;
     }

@@ -16,8 +16,6 @@ namespace Fenneza;
 // The caption console (섹션 24).
 public partial class MainWindow
 {
-    bool fillingCaptions = false;   // values are being put into the controls — no events
-    CancellationTokenSource modelDownload;
 
     void SendCaption()
     {
@@ -51,7 +49,7 @@ public partial class MainWindow
         if (live != null)
         {
             live.CaptionPriority = settings.CaptionPriority == "Caption"
-                ? Captions.CaptionPriority.Caption : Captions.CaptionPriority.SearchResults;
+                ? Captions.CaptionPriority.Caption : Captions.CaptionPriority.Slide;
             live.CaptionsOnAudience = settings.CaptionOnAudience;
             live.CaptionPlate = settings.CaptionPlate;
             live.CaptionsOnStage = settings.CaptionOnStage;
@@ -102,7 +100,7 @@ public partial class MainWindow
         var language = TranslationLanguage.Named(settings.TranslationLanguage);
         captions.Display = settings.CaptionDisplay switch
         {
-            "TranslationOnly" => CaptionDisplay.Translation,
+            "TranslationOnly" => CaptionDisplay.TranslationOnly,
             "Korean" => CaptionDisplay.Korean,
             _ => CaptionDisplay.Both,
         };
@@ -133,7 +131,7 @@ public partial class MainWindow
         CaptionLevel.Value = running ? captions.Level : 0;
         CaptionState.Text = captions.Phase switch
         {
-            CaptionPhase.Opening => "모델 여는 중…",
+            CaptionPhase.Starting => "모델 여는 중…",
             CaptionPhase.Listening => $"듣는 중{(WhisperListener.Runtime is {} runtime ? " · " + runtime : "")}" +
                                       " — 말이 끝나면 자막이 올라갑니다",
             CaptionPhase.Failed => captions.Problem ?? "멈췄습니다",
@@ -303,7 +301,7 @@ public partial class MainWindow
         if (live != null)
         {
             live.CaptionPriority = tag == "Caption"
-                ? Captions.CaptionPriority.Caption : Captions.CaptionPriority.SearchResults;
+                ? Captions.CaptionPriority.Caption : Captions.CaptionPriority.Slide;
             SendCaption();
         }
     }

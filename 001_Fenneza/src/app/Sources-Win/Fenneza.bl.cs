@@ -58,7 +58,7 @@ public partial class MainWindow {
 				("설정-단축키", () => SettingsOn("shortcuts", settings)),
 				("설정-스테이지", () => {
 					var ws = WindowsSettings.Load(Path.Combine(Path.GetTempPath(), $"fenneza-smoke-stage-settings-{Environment.ProcessId}.json"));
-					return SettingsOn("stage", ws, stageLayouts: new(Path.Combine(Path.GetTempPath(), $"fenneza-smoke-stage-{Environment.ProcessId}.json")));
+					return SettingsOn("stage", ws, stages: new(Path.Combine(Path.GetTempPath(), $"fenneza-smoke-stage-{Environment.ProcessId}.json")));
 				}),
 				("설정-룩", () => { var shown = SettingsOn("output", settings); shown.ContentRendered += (_, _) => shown.PaneScroll.ScrollToVerticalOffset(Math.Max(shown.LookRows.TranslatePoint(new(), (UIElement)shown.PaneScroll.Content).Y - 40, 0)); return shown; }),
 				("설정-그룹", () => SettingsOn("groups", settings, new(Path.Combine(Path.GetTempPath(), $"fenneza-smoke-groups-{Environment.ProcessId}.json")))),

@@ -33,7 +33,7 @@ public partial class MainWindow : IRemoteHost
                 for (int i = 0; i < 100 && bye.captions.Phase == CaptionPhase.Starting; i++)
                     await Task.Delay(100);
                 TimeSpan opening = DateTime.UtcNow - started;
-                abe(bye.captions.Phase == CaptionPhase.Listening, $"켜짐: {bye.captions.Phase} {bye.captions.Problem}");
+                Expect(bye.captions.Phase == CaptionPhase.Listening, $"켜짐: {bye.captions.Phase} {bye.captions.Problem}");
 
                 string broadcast = "";
                 string audience = "";
@@ -60,11 +60,11 @@ public partial class MainWindow : IRemoteHost
                 List<double> lineSeconds = bye.captions.Lines.Select(l => (l.End - l.Start).TotalSeconds).ToList();
                 AppLog.Note("captions", $"스모크 · {bye.captions.Lines.Count}문장 · {heard}");
                 AppLog.Note("captions", $"스모크 늦음 안내 · {bye.CaptionSlowRow.Visibility} · {bye.CaptionSlowText.Text} · {bye.CaptionSlowButton.Content}");
-                abe(bye.captions.Lines.Count >= 4 && heard.Contains("요한복음") && heard.Contains("하나님"), $"받아씀: {bye.captions.Lines.Count}문장 · {heard}");
-                abe(broadcast.Length > 0 && audience.Length > 0, "방송 자막과 회중 화면에 자막이 나감(지운 화면이라 슬라이드가 없음)");
+                Expect(bye.captions.Lines.Count >= 4 && heard.Contains("요한복음") && heard.Contains("하나님"), $"받아씀: {bye.captions.Lines.Count}문장 · {heard}");
+                Expect(broadcast.Length > 0 && audience.Length > 0, "방송 자막과 회중 화면에 자막이 나감(지운 화면이라 슬라이드가 없음)");
 
                 await bye.captions.Stop();
-                abe(bye.captions.Phase == CaptionPhase.Off && bye.live.LiveCaption == "" && bye.CaptionToggle.IsChecked == false, "");
+                Expect(bye.captions.Phase == CaptionPhase.Off && bye.live.LiveCaption == "" && bye.CaptionToggle.IsChecked == false, "");
 
                 return $"{bye.ChosenModel.Id} · {WhisperListener.Runtime} · 여는 데 {opening.TotalSeconds:0.0}초 · {bye.captions.Lines.Count}문장 · 추측 {guesses}번 · 문장 끝까지 걸린 시간 {lineSeconds.Min():0.0}~{lineSeconds.Max():0.0}초 · \"{heard.Substring(0, Math.Min(80, heard.Length))}…\"";
             }

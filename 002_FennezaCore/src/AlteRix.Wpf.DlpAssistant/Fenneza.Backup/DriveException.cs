@@ -9,6 +9,8 @@ public class DriveException : Exception
         Passing = passing;
     }
 
+    public DriveException(String message) : this(message, null, false, null) { }
+
     public int? Status { get; }
     public bool Passing { get; }
 }

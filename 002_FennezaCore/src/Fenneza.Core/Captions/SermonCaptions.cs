@@ -303,7 +303,7 @@ public sealed class SermonCaptions
 
         if (text.Length == 0) Translation = "";
 
-        string image = Translates && Display != CaptionDisplay.Off
+        string image = Translates && Display != CaptionDisplay.Korean
             ? TranslatedCaption.Text(text, Translation, Display, Language.CharactersPerLine, TranslationLines)
             : text;
 
@@ -356,7 +356,7 @@ public sealed class SermonCaptions
 
         // Every passage said in the sentence moves to the front of the list, in the order it was said,
         // so the first thing preached comes first rather than the last one mentioned in the same breath.
-        foreach (string reference in SpokenPassages.In(sentence).Reverse())
+        foreach (string reference in Enumerable.Reverse(SpokenPassages.In(sentence)))
         {
             heardPassages.Remove(reference);
             heardPassages.Insert(0, reference);

@@ -10,7 +10,7 @@ public static class SoundMeters
         try
         {
             fixed (float* at = buffer)
-                if (Native.SoundMeters(at, (nuint)buffer.Length) != 0) return null;
+                if (Native.SoundMeters(at, (nuint)buffer.Length) < buffer.Length) return null;
         }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { return null; }
         return Reading(buffer);

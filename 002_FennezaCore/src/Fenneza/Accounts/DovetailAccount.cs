@@ -27,7 +27,7 @@ public sealed class DovetailAccount(HttpClient http)
     public static readonly Uri Cuebook = new("https://book.example/");
     public static readonly Uri Shop = new("https://store.example/");
 
-    public async Task<Session> SignIn(string email, string password,
+    public async Task<Session?> SignIn(string email, string password,
         CancellationToken cancel = default)
     {
         var cuebook = await Post(new Uri(Cuebook, "api/login"), new JsonObject
@@ -38,7 +38,7 @@ public sealed class DovetailAccount(HttpClient http)
         return await Finish(cuebook, cancel);
     }
 
-    public async Task<Session> SignUp(string name, string email, string password,
+    public async Task<Session?> SignUp(string name, string email, string password,
         CancellationToken cancel = default)
     {
         var cuebook = await Post(new Uri(Cuebook, "api/signup"), new JsonObject

@@ -38,6 +38,26 @@ public sealed class ControlServer : IDisposable
     private IntPtr server;
     private int disposed;                               // 스윕 스레드와 앱 스레드가 함께 닫을 수 있어 Interlocked
 
+    /// <summary>주소·포트(0이면 시스템이 고름)에서 엽니다. <paramref name="key"/>와 <paramref name="act"/>는 주소창 동작을,
+    /// <paramref name="remote"/>는 휴대폰 리모컨·무대 화면·웹 편집기를 엽니다. 열지 못하면 <see cref="EngineException"/>.</summary>
+    public unsafe ControlServer(IPAddress address, int port, string? key, Func<ControlAction, Task<JsonObject>>? act, RemoteOptions? remote)
+    {
+        this.act = act!;
+        this.remote = remote;
+        self = GCHandle.Alloc(this);
+        var config = JsonSerializer.Serialize(new
+        {
+            address = address.ToString(), port, key,
+            page = remote?.Page, stagePage = remote?.StagePage, editorPage = remote?.EditorPage,
+        }, ConfigJson);
+        server = Native.RemoteServerStart(config, remote?.Access.Handle ?? 0, &OnCall, GCHandle.ToIntPtr(self));
+        if (server == IntPtr.Zero)
+        {
+            self.Free();
+            throw new EngineException(Native.LastError() ?? "원격 서버를 열지 못했습니다");
+        }
+    }
+
     /// <summary>입력기를 여는 데 쓰는 무작위 열쇠(헷갈리는 글자를 뺀 24자).</summary>
     public static string NewKey() =>
         new(Enumerable.Range(0, 24).Select(_ => "abcdefghijkmnpqrstuvwxyzABCDEFGHJKLMNPQRSTUVWXYZ23456789"[
@@ -73,6 +93,7 @@ public sealed class ControlServer : IDisposable
         gone.TrySetResult();
         Native.RemoteServerStop(server);
         server = IntPtr.Zero;
+        if (self.IsAllocated) self.Free();
     }
 
     /// <summary>포트를 직접 고르지 않은 경우(0) 실제로 잡힌 포트.</summary>
@@ -189,7 +210,7 @@ public sealed class ControlServer : IDisposable
                 break;
             case "editorSong":
                 if (Wait(host.EditorSong(body!["title"]!.GetValue<string>(), body["lyrics"]!.GetValue<string>(),
-                                         body["playlist"]?.GetValue<string>()), out var saved)) Say(reply, saved.Item1, saved.Item2);
+                                         body["playlist"]?.GetValue<string>() ?? ""), out var saved)) Say(reply, saved.Item1, saved.Item2);
                 break;
             case "picture":
                 if (Wait(host.Picture(body!["name"]!.GetValue<string>()), out var found) && found is { } image)

@@ -70,6 +70,10 @@ internal static partial class Native
     public static unsafe nint RemoteAccessNew(string config) { fixed (byte* a = Utf8(config)) return fenneza_remote_access_new(a); }
     public static unsafe nint RemoteAccessSend(nint access, string command) { fixed (byte* a = Utf8(command)) return fenneza_remote_access_send(access, a); }
     public static unsafe nint RemoteCheck(string question) { fixed (byte* a = Utf8(question)) return fenneza_remote_check(a); }
+    public static unsafe nint BackupDiff(string request) { fixed (byte* a = Utf8(request)) return fenneza_backup_diff(a); }
+    public static unsafe nint BackupRecord(string request) { fixed (byte* a = Utf8(request)) return fenneza_backup_record(a); }
+    public static unsafe nint BackupRestorePlan(string request) { fixed (byte* a = Utf8(request)) return fenneza_backup_restore_plan(a); }
+    public static unsafe nint RemoteServerStart(string config, nint access, delegate* unmanaged[Cdecl]<nint, byte*, byte*, nint, void> call, nint user) { fixed (byte* a = Utf8(config)) return fenneza_remote_server_start(a, access, call, user); }
     public static unsafe int RemoteServerHasListeners(nint server, string channel) { fixed (byte* a = Utf8(channel)) return fenneza_remote_server_has_listeners(server, a); }
     public static unsafe int RemoteServerPublish(nint server, string channel, string json) { fixed (byte* a = Utf8(channel)) fixed (byte* b = Utf8(json)) return fenneza_remote_server_publish(server, a, b); }
     public static unsafe void RemoteReply(nint reply, int status, string json) { fixed (byte* a = Utf8(json)) fenneza_remote_reply(reply, status, a); }
@@ -87,6 +91,13 @@ internal static partial class Native
     public static unsafe nint LicenseCovers(string request) { fixed (byte* a = Utf8(request)) return fenneza_license_covers(a); }
     public static unsafe nint LicenseMachine(string hardware) { fixed (byte* a = Utf8(hardware)) return fenneza_license_machine(a); }
     public static unsafe int UpdateVerify(string path, string signature) { fixed (byte* a = Utf8(path)) fixed (byte* b = Utf8(signature)) return fenneza_update_verify(a, b); }
+
+    // --------------------------------------------------------------- caption
+
+    public static unsafe nint CaptionNew(string config) { fixed (byte* a = Utf8(config)) return fenneza_caption_new(a); }
+    public static unsafe nint CaptionReceive(nint caption, string text, int isFinal, double now) { fixed (byte* a = Utf8(text)) return fenneza_caption_receive(caption, a, isFinal, now); }
+    public static unsafe int CaptionConfigure(nint caption, string config) { fixed (byte* a = Utf8(config)) return fenneza_caption_configure(caption, a); }
+    public static unsafe nint CaptionWrap(string request) { fixed (byte* a = Utf8(request)) return fenneza_caption_wrap(a); }
 
     // ----------------------------------------------------------------- bible
 

@@ -261,11 +261,10 @@ namespace Fenneza
                 string savedPath;
                 try
                 {
-                    savedPath = library!.CreateSong(title, lyrics);
+                    savedPath = library!.NewSong(new Library.NewSongRequest(title, lyrics));
                 }
                 catch (UnauthorizedAccessException) { return (403, Error("라이브러리 폴더에 쓸 수 없습니다")); }
                 catch (IOException) { return (500, Error("곡을 저장하지 못했습니다")); }
-                library.Save();
 
                 return new(200, new JsonObject
                 {

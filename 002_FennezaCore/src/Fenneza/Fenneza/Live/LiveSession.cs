@@ -548,7 +548,7 @@ public sealed partial class LiveSession(SongLibrary library, Func<DateTimeOffset
     public void PlayInSequence(IReadOnlyList<string> clips, int from)
     {
         var cues = clips.Skip(from).Select(path => new Fenneza.Library.MediaCue(
-            path, File.Exists(path), "video", false, 1.0, "black", MediaFit(path))).ToList();
+            path, File.Exists(path), MediaStore.KindOf(path) == MediaStore.Kind.Clip ? "video" : "image", false, 1.0, "black", MediaFit(path))).ToList();
         Rule(new { playQueue = cues });
     }
 

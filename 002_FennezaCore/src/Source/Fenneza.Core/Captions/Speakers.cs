@@ -34,8 +34,8 @@ public enum TranslationEngine { DeepL, Cloud }
 /// </summary>
 public interface ITranslationKeys
 {
-    string Key(TranslationEngine engine, CloudProvider provider);
-    void SetKey(string key, TranslationEngine engine, CloudProvider provider);
+    string? Key(TranslationEngine engine, CloudProvider provider);
+    void SetKey(string? key, TranslationEngine engine, CloudProvider provider);
 }
 
 #endregion

@@ -25,6 +25,6 @@ public interface IRemoteHost
     /// <summary>Writes a song through the desk's own editor.</summary>
     Task<(int Status, JsonObject? Body)> EditorSong(string title, string lyrics, string playlist);
 
-    /// <summary>A lane picture as its bytes and content type, or none for a bad name.</summary>
-    Task<(byte[] Bytes, string ContentType)?> Picture(string name);
+    /// <summary>A lane picture as its JPEG bytes and revision, or none for a bad name.</summary>
+    Task<(byte[] Jpeg, string Revision)?> Picture(string name);
 }

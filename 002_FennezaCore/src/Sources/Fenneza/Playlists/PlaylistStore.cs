@@ -299,6 +299,17 @@ public sealed class PlaylistStore : IDisposable
         Apply(engine.Send(new { insert = new { id, items = handed, gap } }));
     }
 
+    /// A song put at the end of the playlist with this name, which is
+    /// made (and not selected) when there is none: what the web editor
+    /// saves into. Returns the item as the list keeps it.
+    public PlaylistItem? Add(string name, string path)
+    {
+        var playlist = Playlists.FirstOrDefault(p => p.Name == name) ?? Create(name, select: false);
+        var item = new PlaylistItem { Path = path, Title = Path.GetFileNameWithoutExtension(path) };
+        Insert(playlist.Id, [item]);
+        return Find(playlist.Id)?.Items.FirstOrDefault(i => i.Id == item.Id);
+    }
+
     public void Remove(string id, string itemId) => Apply(engine.Send(new { remove = new { id, item = itemId } }));
 
     /// Whether the move changed anything; the editor can stop its

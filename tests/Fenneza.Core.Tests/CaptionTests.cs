@@ -1,0 +1,315 @@
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using Fenneza.Captions;
+using Fenneza.Library;
+
+namespace Fenneza.Core.Tests;
+
+/// <summary>Live captions, their translation, subtitles, phone reading and lyric translation, on the engine stand-in.</summary>
+public sealed class CaptionTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("fenneza-captions-").FullName;
+    private static readonly DateTimeOffset Began = new(2026, 3, 1, 11, 0, 0, TimeSpan.Zero);
+    private DateTimeOffset now = Began;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    /// <summary>A microphone the test speaks into.</summary>
+    private sealed class Microphone : ISermonListener
+    {
+        public Action<Heard> Say = _ => { };
+        public Task Start(Action<Heard> heard, CancellationToken cancel) { Say = heard; return Task.CompletedTask; }
+        public Task Stop() => Task.CompletedTask;
+    }
+
+    /// <summary>Puts "EN:" before the Korean, after failing as often as it is told to.</summary>
+    private sealed class Translator(int failures = 0, Exception? failure = null) : ISermonTranslator
+    {
+        public int Calls;
+        public async Task<string> Translate(string korean, TranslationLanguage language, CancellationToken cancel)
+        {
+            await Task.Yield();
+            if (Interlocked.Increment(ref Calls) <= failures) throw failure ?? new TranslationFailure("번역 서버가 바쁨");
+            return "EN:" + korean;
+        }
+    }
+
+    private async Task<(SermonCaptions, Microphone)> Listening()
+    {
+        var captions = new SermonCaptions { TranscriptFolder = folder };
+        var microphone = new Microphone();
+        await captions.Start(microphone, run => run(), () => now);
+        return (captions, microphone);
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int wait = 0; wait < 200 && !done(); wait++) await Task.Delay(25);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public async Task HeardWordsBecomeLinesAndTheTranscript()
+    {
+        var (captions, microphone) = await Listening();
+        Assert.Equal(CaptionPhase.Listening, captions.Phase);
+
+        microphone.Say(new Heard.Words("오늘 말씀은", false));
+        Assert.Equal("오늘 말씀은", captions.Pending);
+        Assert.Empty(captions.Lines);
+
+        now = Began.AddSeconds(4);
+        microphone.Say(new Heard.Words(" [음악]  오늘 말씀은   요한복음입니다 ", true));
+        now = Began.AddSeconds(7);
+        microphone.Say(new Heard.Words("요한복음입니다 하나님이 세상을", true));
+        microphone.Say(new Heard.Words("하나님이 세상을", true));
+
+        Assert.Equal(["오늘 말씀은 요한복음입니다", "하나님이 세상을"], captions.Lines.Select(l => l.Text));
+        Assert.Equal("", captions.Pending);
+        Assert.Equal(TimeSpan.FromSeconds(4), captions.Lines[0].End);
+
+        await captions.Stop();
+        Assert.Equal(CaptionPhase.Off, captions.Phase);
+        Assert.Equal(["오늘 말씀은 요한복음입니다", "하나님이 세상을"], File.ReadAllLines(captions.TranscriptPath!));
+    }
+
+    [Fact]
+    public async Task TranslatorFailureIsShownAndRetried()
+    {
+        var (captions, microphone) = await Listening();
+
+        // One failure, one retry: the line still gets its translation.
+        var flaky = new Translator(failures: 1);
+        captions.UseTranslator(flaky, TranslationLanguage.English, TimeSpan.FromSeconds(5), 1, run => run());
+        microphone.Say(new Heard.Words("주님은 나의 목자시니", true));
+        await Until(() => captions.Lines[0].Translation is not null);
+        Assert.Equal(("EN:주님은 나의 목자시니", 2), (captions.Lines[0].Translation, flaky.Calls));
+        Assert.Null(captions.TranslationStatus);
+        Assert.Contains("EN:주님은 나의 목자시니", captions.TranslatedSrt());
+
+        // Out of retries: the operator is told why.
+        captions.UseTranslator(new Translator(failures: 9, new TranslationFailure("DeepL 키가 맞지 않습니다")),
+            TranslationLanguage.English, TimeSpan.FromSeconds(5), 1, run => run());
+        microphone.Say(new Heard.Words("내게 부족함이 없으리로다", true));
+        await Until(() => captions.TranslationStatus is not null);
+        Assert.Equal("DeepL 키가 맞지 않습니다", captions.TranslationStatus);
+
+        // A translator that never answers is given up on within its time.
+        captions.UseTranslator(new Stuck(), TranslationLanguage.English, TimeSpan.FromMilliseconds(100), 0, run => run());
+        microphone.Say(new Heard.Words("그가 나를 푸른 풀밭에 누이시며", true));
+        await Until(() => captions.TranslationStatus == TranslationFailure.TimedOut.Message);
+
+        // Asked for with no key: nothing is sent, and the reason stands.
+        captions.UseTranslator(null, TranslationLanguage.English, TimeSpan.FromSeconds(4), 0, run => run(), "API 키를 넣어 주세요");
+        microphone.Say(new Heard.Words("쉴 만한 물가로 인도하시는도다", true));
+        Assert.Equal("API 키를 넣어 주세요", captions.TranslationStatus);
+        Assert.Null(captions.Lines[^1].Translation);
+    }
+
+    private sealed class Stuck : ISermonTranslator
+    {
+        public async Task<string> Translate(string korean, TranslationLanguage language, CancellationToken cancel)
+        {
+            await Task.Delay(Timeout.Infinite, cancel);
+            return "";
+        }
+    }
+
+    /// <summary>Answers only when let go.</summary>
+    private sealed class Held : ISermonTranslator
+    {
+        public readonly TaskCompletionSource Asked = new(), Go = new();
+        public async Task<string> Translate(string korean, TranslationLanguage language, CancellationToken cancel)
+        {
+            Asked.TrySetResult();
+            await Go.Task;
+            return "EN:" + korean;
+        }
+    }
+
+    [Fact]
+    public async Task RestartDropsTranslationsInFlight()
+    {
+        var queue = new TranslationQueue(run => run());
+        var arrived = new List<(int, string)>();
+        queue.Translated += (index, text) => { lock (arrived) arrived.Add((index, text)); };
+        var held = new Held();
+        queue.Use(held, TranslationLanguage.English, TimeSpan.FromSeconds(5), 0);
+
+        queue.Submit("지난 예배의 문장", 0);
+        await held.Asked.Task;
+        queue.Restart();
+        held.Go.SetResult();
+        queue.Submit("새 예배의 문장", 0);
+
+        await Until(() => { lock (arrived) return arrived.Count > 0; });
+        Assert.Equal([(0, "EN:새 예배의 문장")], arrived);
+    }
+
+    [Fact]
+    public async Task SubtitlesAreWrittenAsSrt()
+    {
+        var (captions, microphone) = await Listening();
+        now = Began.AddSeconds(5);
+        microphone.Say(new Heard.Words("은혜와 평강이 있기를", true, TimeSpan.FromSeconds(2)));
+        now = Began.AddSeconds(13);
+        microphone.Say(new Heard.Words("하나님이 세상을 이처럼 사랑하사 독생자를 주셨으니 이는 그를 믿는 자마다 멸망하지 않고 영생을 얻게 하려 하심이라", true));
+
+        // Each line is a cue for as long as it stood, split two lines to a frame, its time shared by length.
+        Assert.Equal("""
+            1
+            00:00:02,000 --> 00:00:05,000
+            은혜와 평강이 있기를
+
+            2
+            00:00:05,000 --> 00:00:10,806
+            하나님이 세상을 이처럼 사랑하사 독생자를
+            주셨으니 이는 그를 믿는 자마다 멸망하지
+
+            3
+            00:00:10,806 --> 00:00:13,000
+            않고 영생을 얻게 하려 하심이라
+
+            """.ReplaceLineEndings("\n"), captions.Srt());
+        Assert.Equal("", captions.TranslatedSrt());
+        Assert.False(captions.HasTranslations);
+    }
+
+    [Fact]
+    public void SpokenPassagesAreAskedOfTheEngine()
+    {
+        // The stand-in names no passage; the real engine reads "요한복음 3장 16절" as "요한복음 3:16".
+        Assert.Empty(SpokenPassages.In("오늘은 찬양으로 예배를 드립니다"));
+    }
+
+    [Fact]
+    public void SegmenterCutsSpeechAtPauses()
+    {
+        static float[] Sound(double seconds, float loudness) =>
+            [.. Enumerable.Range(0, (int)(seconds * SpeechSegmenter.Rate)).Select(i => loudness * MathF.Sin(i * 0.2f))];
+
+        var segmenter = new SpeechSegmenter();
+        var pieces = segmenter.Push([.. Sound(1, 0), .. Sound(2, 0.3f), .. Sound(1, 0)]);
+
+        // A guess while speaking, then the phrase once the pause has lasted.
+        Assert.Equal([false, true], pieces.Select(p => p.Final));
+        var phrase = pieces[^1];
+        Assert.Equal(1, phrase.Utterance);
+        Assert.InRange(phrase.Samples.Length / (double)SpeechSegmenter.Rate, 2.0, 2.6);
+
+        // Speech without a pause is cut at the longest a phrase may be.
+        var running = segmenter.Push(Sound(13, 0.3f));
+        Assert.Contains(running, p => p.Final && p.Samples.Length <= 12 * SpeechSegmenter.Rate);
+        Assert.Null(new SpeechSegmenter().Flush());
+    }
+
+    [Fact]
+    public void LagWatchTellsOnceWhenCaptionsFallBehind()
+    {
+        var watch = new LagWatch();
+        Assert.All(Enumerable.Range(0, 7), _ => Assert.Null(watch.Add(5)));
+        Assert.Equal(5, watch.Add(5));
+        Assert.Null(watch.Add(9));
+        Assert.Null(watch.Dropped(9));
+
+        var quick = new LagWatch();
+        Assert.All(Enumerable.Range(0, 8), _ => Assert.Null(quick.Add(1)));
+        Assert.Equal(LagWatch.SlowAfter, quick.Dropped(1));
+    }
+
+    [Fact]
+    public async Task ShareSendsTheSnapshotToTheRelay()
+    {
+        var (listener, port) = Relay();
+        using var _ = listener;
+        var identity = ShareIdentity.Make();
+        using var share = new LiveCaptionShare(identity, $"127.0.0.1:{port}");
+        Assert.Equal(new Uri($"http://127.0.0.1:{port}/{identity.Code}"), share.Address);
+
+        var heard = new List<JsonObject>();
+        var relay = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            Assert.Equal($"/{identity.Code}/mac", context.Request.Url!.AbsolutePath);
+            Assert.Equal(identity.Key, context.Request.Headers["X-Live-Key"]);
+            using var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+            var buffer = new byte[4096];
+            while (!heard.Any(m => (string?)m["t"] == "line"))
+            {
+                var got = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                string text = Encoding.UTF8.GetString(buffer, 0, got.Count);
+                if (text == "ping")
+                {
+                    await socket.SendAsync(Encoding.UTF8.GetBytes("pong"), WebSocketMessageType.Text, true, CancellationToken.None);
+                    await socket.SendAsync(Encoding.UTF8.GetBytes("""{"t":"viewers","n":3}"""), WebSocketMessageType.Text, true, CancellationToken.None);
+                }
+                else lock (heard) heard.Add(JsonNode.Parse(text)!.AsObject());
+            }
+        });
+
+        share.Offer(new ShareSnapshot("은혜교회", "English", true, [("주님은 나의 목자시니", "The Lord is my shepherd")], ""));
+        share.Start();
+        await relay.WaitAsync(TimeSpan.FromSeconds(20));
+        await Until(() => share.Viewers == 3);
+
+        Assert.Equal(LiveCaptionShare.State.Connected, share.Status);
+        Assert.Contains(heard, m => (string?)m["t"] == "info" && (string?)m["title"] == "은혜교회" && (string?)m["lang"] == "English");
+        Assert.Contains(heard, m => (string?)m["t"] == "line" && (int?)m["i"] == 0 && (string?)m["ko"] == "주님은 나의 목자시니" && (string?)m["tr"] == "The Lord is my shepherd");
+    }
+
+    [Fact]
+    public async Task ShareSaysWhenAnotherComputerHoldsTheAddress()
+    {
+        var (listener, port) = Relay();
+        using var _ = listener;
+        using var share = new LiveCaptionShare(ShareIdentity.Make(), $"127.0.0.1:{port}");
+        var refusing = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            context.Response.StatusCode = 403;
+            context.Response.Close();
+        });
+
+        share.Start();
+        await refusing;
+        await Until(() => share.Status == LiveCaptionShare.State.Failed);
+        Assert.Equal("다른 컴퓨터가 이 주소를 쓰고 있습니다", share.Problem);
+    }
+
+    /// <summary>A phone-reading relay on this machine, at a port that was free.</summary>
+    private static (HttpListener, int) Relay()
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        return (listener, port);
+    }
+
+    [Fact]
+    public async Task LyricJobGoesThroughEverySongWithItsTranslator()
+    {
+        using var library = new SongLibrary(new LibrarySettings(folder, folder, [], folder));
+        var songs = new[] { "주 하나님 지으신 모든 세계", "내 주를 가까이 하게 함은" }
+            .Select(title => library.NewSong(new NewSongRequest(title, title))).ToList();
+        var job = new LyricTranslationJob(library, songs, Path.Combine(folder, "백업"));
+        var told = new List<int>();
+        job.Changed += told.Add;
+        var translator = new Translator();
+
+        await job.Run(translator, TranslationLanguage.English, CancellationToken.None);
+
+        // The stand-in gives no Korean lines to translate, so each song says so and nothing is written.
+        Assert.Equal([0, 1], told);
+        Assert.All(job.States, state => Assert.IsType<LyricTranslationState.Nothing>(state));
+        Assert.Equal(0, translator.Calls);
+        Assert.Empty(job.Written);
+        Assert.Equal("새로 넣은 번역이 없습니다.", job.Summary(false));
+        Assert.Equal("Lord / have mercy", LyricTranslationJob.OneLine(" Lord \n\n have mercy\r\n"));
+    }
+}
