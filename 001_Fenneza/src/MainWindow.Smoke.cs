@@ -73,7 +73,7 @@ public partial class MainWindow
         rightClicked = null;
         Songs.SelectedItems.Clear();
         Songs.SelectedItem = Songs.Items.OfType<SongEntry>()
-            .FirstOrDefault(candidate => candidate.HasTrack(open));
+            .FirstOrDefault(candidate => SamePath(candidate.Path, open));
 
         if (!keptOpenSong || targets.Count != 2 || menu != "2곡 플레이리스트에 넣기" || !nameOff || !both)
         {
@@ -100,7 +100,7 @@ public partial class MainWindow
 
         FileUnder([song.Path], was);
         bool restored = !CategoriesInUse().Keys.Any(k => k.StartsWith(test, StringComparison.Ordinal))
-            && Songs.Items.OfType<SongEntry>().Any(s => s.HasTrack(song.Path));
+            && Songs.Items.OfType<SongEntry>().Any(s => SamePath(s.Path, song.Path));
 
         if (!isNew || !renamed || !restored)
         {

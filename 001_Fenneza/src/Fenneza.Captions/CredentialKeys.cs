@@ -17,7 +17,7 @@ public sealed class CredentialKeys(string prefix) : ITranslationKeys
     public string? Key(TranslationEngine engine, CloudProvider provider) => Read(InMemoryKeys.Account(engine, provider));
 
     public void SetKey(string? key, TranslationEngine engine, CloudProvider provider) =>
-        Write(InMemoryKeys.Account(engine, provider), key?.Trim() ?? "");
+        Write(InMemoryKeys.Account(engine, provider), key ?? "");
 }
 
 /// <summary>Where the translation keys are kept.</summary>

@@ -25,10 +25,11 @@ public partial class MainWindow : Window, IRemoteHost
     {
         if (library == null || playlists == null) throw new InvalidOperationException("라이브러리나 플레이리스트 없음");
         string? before = live.Song?.Path;
-        string first = library.NewSong(new NewSongRequest("전체 모드 첫째", "1절\r\n가\r\n\r\n나", null, 2, Reveal: true,
-            SlideFont: "Pretendard-Bold", RandomTransition: true));
-        string second = library.NewSong(new NewSongRequest("전체 모드 둘째", "1절\r\n다\r\n\r\n라\r\n\r\n마", null, 2, Reveal: true,
-            SlideFont: "Pretendard-Bold", RandomTransition: true));
+        string Slides() => new SmokeTests(this).GridText();
+        string first = library.NewSong(new NewSongRequest("전체 모드 첫째", "1절\r\n가\r\n\r\n나", null, 2,
+            Font: "Pretendard-Bold"));
+        string second = library.NewSong(new NewSongRequest("전체 모드 둘째", "1절\r\n다\r\n\r\n라\r\n\r\n마", null, 2,
+            Font: "Pretendard-Bold"));
         Playlist playlist = playlists.Create("전체 모드 시험", true);
         playlists.Insert(playlist.Id, new[]
         {
@@ -64,7 +65,7 @@ public partial class MainWindow : Window, IRemoteHost
             Require((PlaylistItems.SelectedItem as PlaylistRow)?.Item.Path == second,
                 "플레이리스트의 줄이 따라옴");
             Songs.SelectedItem = (Songs.ItemsSource as IEnumerable<SongEntry>)?.FirstOrDefault(e
-                => PathsMatch(e.Path, first));
+                => SamePath(e.Path, first));
             Require(!IsBrowsing && Slides() == "가나" && SongTitle.Text == "전체 모드 첫째",
                 "라이브러리의 곡을 고르면 평소로: " + Slides() + " " + SongTitle.Text);
             return "구분선과 모든 곡 · 다른 곡 슬라이드를 누르면 그 곡이 열려 나감 · 라이브러리 곡을 고르면 평소 모드";

@@ -11,6 +11,22 @@ public partial class MainWindow
     /// <summary>The folder of the shelf shown, under the media root.</summary>
     string ShelfFolder => Path.Combine(AppPaths.Root, shelf is "영상" or "이미지" or "음악" ? shelf : "배경");
 
+    /// <summary>A shelf chosen: the wall shows its files, the music list, the share list or the content catalogue.</summary>
+    void OnShelf(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: string chosen }) return;
+        shelf = chosen;
+        if (Backgrounds is null || Tracks is null || SharePanel is null || ContentPane is null) return;   // still being built
+        bool share = chosen == "공유", content = chosen == "콘텐츠", music = chosen == "음악";
+        Backgrounds.Visibility = share || content || music ? Visibility.Collapsed : Visibility.Visible;
+        Tracks.Visibility = music ? Visibility.Visible : Visibility.Collapsed;
+        SharePanel.Visibility = share ? Visibility.Visible : Visibility.Collapsed;
+        ContentPane.Visibility = content ? Visibility.Visible : Visibility.Collapsed;
+        if (share) ShowShare();
+        else if (content) ShowContent();
+        else ShowBackgrounds();
+    }
+
     /// <summary>Shows one media list on the wall, or the whole bin when <paramref name="id"/> is null.</summary>
     void ShowStoredMedia(Guid? id)
     {

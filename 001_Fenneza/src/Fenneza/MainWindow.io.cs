@@ -155,7 +155,7 @@ public partial class MainWindow
                 await Task.Delay(300);
                 var kept = !bye.backgrounds.Any(b => b.Path == outside) && File.Exists(outside);
                 bye.Links.Link([outside]);
-                var taken = await Task.Run(() => bye.Links.Take([outside]));
+                var taken = await Task.Run(() => ImportBackground(outside));
                 if (taken.Copied.Count > 0) bye.Links.RemoveFromBin(outside);
                 bye.ShowBackgrounds();
                 await Task.Delay(300);

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Fenneza.Engine;
 
@@ -23,14 +22,16 @@ public static class TranslatedCaption
         };
     }
 
-    /// <summary>Through <c>fenneza_caption_wrap</c>: one entry per paragraph, each its lines.</summary>
+    /// <summary>Through <c>fenneza_caption_wrap</c>: one entry per paragraph, its lines as a list or joined by line breaks.</summary>
     static string Wrapped(string text, int width, int lines)
     {
         if (text.Trim().Length == 0) return "";
         string request = new JsonObject { ["text"] = text, ["width"] = width }.ToJsonString();
         string json = Native.Take(Native.CaptionWrap(request))
             ?? throw new EngineException(Native.LastError() ?? "번역 자막을 나누지 못했습니다");
-        var all = JsonSerializer.Deserialize<List<List<string>>>(json) ?? [];
-        return string.Join("\n", all.SelectMany(paragraph => paragraph).TakeLast(lines));
+        var all = JsonNode.Parse(json)?.AsArray() ?? [];
+        return string.Join("\n", all.SelectMany(paragraph => paragraph is JsonArray broken
+            ? broken.Select(line => line?.GetValue<string>() ?? "")
+            : (paragraph?.GetValue<string>() ?? "").Split('\n')).TakeLast(lines));
     }
 }
