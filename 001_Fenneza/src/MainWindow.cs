@@ -99,7 +99,7 @@ namespace Fenneza {
 			ShelfBackground.IsChecked = true;
 			ShowDropHalves(true);
 			await Task.Delay(400);
-			bool lit = DropLink.BorderThickness.Left > 2 && DropCopy.BorderThickness.Left < 2 && DropHalves.IsVisible;
+			bool lit = DropLink.FontWeight == FontWeights.SemiBold && DropCopy.FontWeight != FontWeights.SemiBold && DropHalves.IsVisible;
 			SmokeWindows.Save(this, Path.Combine(AppPaths.Support, "smoke-빈-끌어놓기.png"));
 			ShowDropHalves(default(bool?));
 			if (!lit || DropHalves.Visibility == Visibility.Visible) throw new InvalidOperationException($"연결만 칸 밝힘 {lit}, 끝나고 숨김 {DropHalves.Visibility != Visibility.Visible}");

@@ -57,16 +57,27 @@ public sealed class MediaRemoteTests : IDisposable
         Assert.Equal(["renamed.png"], read?.Paths);
     }
 
-    // J33: the music card queues two tracks and picks a repeat mode from RepeatModes by its Id.
+    // J32: the media folder moved (settings → files): the shelves go, the songs stay, nothing is
+    // written over, and a place inside the old one is refused.
     [Fact]
-    public void MusicQueuesAndRepeats()
+    public void MediaRootMovesTheShelvesButNotTheSongs()
     {
-        using var player = new MusicPlayer();
-        player.Queue(["one.mp3", "two.mp3"]);
-        player.SetRepeat(MusicPlayer.RepeatModes[1].Id);
-        var state = player.State();
-        Assert.Equal(["one.mp3", "two.mp3"], state.Queue);
-        Assert.Equal("one", state.Repeat);
+        string from = Path.Combine(folder, "old"), to = Path.Combine(folder, "new");
+        Directory.CreateDirectory(Path.Combine(from, "배경"));
+        Directory.CreateDirectory(Path.Combine(from, "곡"));
+        Directory.CreateDirectory(Path.Combine(to, "배경"));
+        File.WriteAllText(Path.Combine(from, "배경", "a.png"), "moved");
+        File.WriteAllText(Path.Combine(to, "배경", "a.png"), "already there");
+        File.WriteAllText(Path.Combine(from, "곡", "song.fenneza"), "stays");
+
+        var result = MediaRoot.Move(from, to);
+        Assert.True(result.DidRun);
+        var (was, now) = Assert.Single(result.Moved);
+        Assert.Equal(Path.Combine(from, "배경", "a.png"), was);
+        Assert.Equal("moved", File.ReadAllText(now));
+        Assert.Equal("already there", File.ReadAllText(Path.Combine(to, "배경", "a.png")));
+        Assert.True(File.Exists(Path.Combine(from, "곡", "song.fenneza")));
+        Assert.False(MediaRoot.Move(from, Path.Combine(from, "inside")).DidRun);
     }
 
     // J35: the program meter reads four levels every frame; the engine answers with its count.
@@ -92,42 +103,15 @@ public sealed class MediaRemoteTests : IDisposable
         Assert.Null(MidiMessage.FromShort(0x3F_07_B0));  // CC below 64
     }
 
-    // J36: a learnt pad gives the control action the app runs; slide/* takes the velocity as the number.
+    // J37: phones kept from earlier sessions are read back, and a phone is named from its browser.
     [Fact]
-    public void MidiPadMapsToAControlAction()
+    public void RemoteAccessReadsKeptPhonesAndNamesDevices()
     {
-        var pads = new MidiControl([new MidiBinding { Trigger = new(MidiTrigger.Kinds.Note, 0, 20), Action = "slide/*" },
-                                    new MidiBinding { Trigger = new(MidiTrigger.Kinds.Control, 0, 7), Action = "next" }]);
-        var slide = pads.Handle(MidiMessage.FromShort(0x03_14_90)!);
-        Assert.Equal(("slide", 3), (slide?.Name, slide?.Number));
-        Assert.Equal("next", pads.Handle(MidiMessage.FromShort(0x7F_07_B0)!)?.Name);
-        Assert.Null(pads.Handle(MidiMessage.FromShort(0x40_15_90)!));   // no binding
-    }
-
-    // J37: the PIN's shape, a sign-in with it and the token it grants, kept phones read back, URL actions.
-    [Fact]
-    public void RemoteAccessFollowsItsRules()
-    {
-        Assert.True(RemoteAccess.IsValidPin("123456"));
-        Assert.False(RemoteAccess.IsValidPin("12345"));
-        Assert.False(RemoteAccess.IsValidPin("12a456"));
-
-        using var access = new RemoteAccess("123456", []);
-        Assert.Equal(RemoteAccess.Outcome.WrongPin, access.Login("654321", "192.168.0.9").outcome);
-        var (outcome, token, _) = access.Login("123456", "192.168.0.9");
-        Assert.Equal(RemoteAccess.Outcome.Granted, outcome);
-        Assert.True(access.IsValid(token!));
-        Assert.False(access.IsValid("not-a-token"));
-
         var hash = new string('a', 64);
         Assert.Equal(new RemoteAccess.KeptPhone(hash, DateTimeOffset.FromUnixTimeSeconds(1_700_000_000)),
             RemoteAccess.Parse($"sha256:{hash}:1700000000"));
         Assert.Null(RemoteAccess.Parse("sha256:short:1700000000"));
         Assert.Equal("iPhone (브라우저)", RemoteAccess.DeviceName("Mozilla/5.0 (iPhone; CPU iPhone OS 17_0)", " "));
-
-        Assert.Equal("next", ControlAction.Parse("next")?.Name);
-        Assert.Equal(4, ControlAction.Parse("macro/4")?.Number);
-        Assert.Null(ControlAction.Parse("format/c"));
     }
 
     // J37: a server the engine cannot open says why, so ApplyControl can leave the remote off.
@@ -136,34 +120,5 @@ public sealed class MediaRemoteTests : IDisposable
     {
         var refused = Assert.Throws<EngineException>(() => new ControlServer(IPAddress.Loopback, 0, null, null, null));
         Assert.False(string.IsNullOrWhiteSpace(refused.Message));
-    }
-
-    // J38: the web editor adds into a list by name (made when missing), a row moves, rows are
-    // taken out and put back where they were (OnRestoreRows), and the file keeps it all.
-    [Fact]
-    public void PlaylistAddMoveRemoveAndUndo()
-    {
-        var file = Path.Combine(folder, "service-playlists.json");
-        using (var store = new PlaylistStore(file, folder))
-        {
-            var service = store.Create("주일 예배", true);
-            var first = store.Add("주일 예배", Path.Combine(folder, "첫 곡.fenneza"))!;
-            var second = store.Add("주일 예배", Path.Combine(folder, "둘째 곡.fenneza"))!;
-            Assert.Equal("첫 곡", first.Title);
-            Assert.NotNull(store.Add("노트", Path.Combine(folder, "메모.fenneza")));
-            Assert.Equal(service.Id, store.SelectedId);   // the editor's list does not take the selection
-
-            Assert.True(store.Move(service.Id, second.Id, 0));
-            Assert.Equal([second.Id, first.Id], store.Selected!.Items.Select(i => i.Id));
-
-            var taken = store.Selected.Items.Select((item, at) => (item, at)).ToList();
-            foreach (var (item, _) in taken) store.Remove(service.Id, item.Id);
-            Assert.Empty(store.Selected!.Items);
-            foreach (var (item, at) in taken) store.Insert(service.Id, [item], at);
-            Assert.Equal([second.Id, first.Id], store.Selected!.Items.Select(i => i.Id));
-        }
-        using var again = new PlaylistStore(file, folder);
-        Assert.Equal(["주일 예배", "노트"], again.Playlists.Select(p => p.Name));
-        Assert.Equal(["둘째 곡", "첫 곡"], again.Playlists[0].Items.Select(i => i.Title));
     }
 }

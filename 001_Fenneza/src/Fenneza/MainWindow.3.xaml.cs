@@ -260,17 +260,17 @@ public partial class MainWindow : Window, IRemoteHost
 
         foreach (var (old, now) in result.Moved)
         {
-            RemapWithoutDelay("이름", () => MediaNames.Move(old, now));
+            Repoint("이름", () => MediaNames.Move(old, now));
             if (settings.MediaFits.Remove(old, out var fit)) settings.MediaFits[now] = fit;
-            RemapWithoutDelay("미디어 목록", () => MediaLists.Repoint(old, now));
-            RemapWithoutDelay("플레이리스트", () => playlists?.RepointMedia(old, now));
+            Repoint("미디어 목록", () => MediaLists.Repoint(old, now));
+            Repoint("플레이리스트", () => playlists?.RepointMedia(old, now));
         }
-        RemapWithoutDelay("음악 정보", () => AudioDetails.Repoint(result.Moved));
-        RemapWithoutDelay("미디어 순서", () => MediaOrders.Repoint(result.Moved));
+        Repoint("음악 정보", () => AudioDetails.Repoint(result.Moved));
+        Repoint("미디어 순서", () => MediaOrders.Repoint(result.Moved));
         settings.Save();
 
         if (libraryPlace is { } p) libraryPlace = p with { Media = folder };
-        RemapWithoutDelay("곡 라이브러리", () => library?.SetMediaRoot(folder));
+        Repoint("곡 라이브러리", () => library?.SetMediaRoot(folder));
 
         shelfWatcher?.Dispose();
         WatchShelf();

@@ -72,7 +72,7 @@ public partial class MainWindow
         if (shelf == "배경")
         {
             var turningOff = live.Background?.Path == tile.Path;
-            var cue = new MediaCue(tile.Path, true, kind, true, 1.0, "loop", BackgroundFitOf(tile.Path));
+            var cue = new MediaCue(tile.Path, true, kind, true, 1.0, settings.BackgroundMotions.GetValueOrDefault(tile.Path, "loop"), BackgroundFitOf(tile.Path));
             if (live.PreviewMode && !turningOff)
             {
                 live.StageBackground(cue);
@@ -85,7 +85,7 @@ public partial class MainWindow
         else
         {
             var motion = Path.GetExtension(tile.Path).Equals(".gif", StringComparison.OrdinalIgnoreCase) ? "loop" : "holdLastFrame";
-            var clip = new MediaCue(tile.Path, true, kind, false, 1.0, motion, FitOf(tile.Path));
+            var clip = new MediaCue(tile.Path, true, kind, false, 1.0, settings.MediaMotions.GetValueOrDefault(tile.Path, motion), FitOf(tile.Path));
             if (live.PreviewMode)
             {
                 live.StageMedia(clip);
@@ -315,7 +315,7 @@ public partial class MainWindow
         if (tile.IsVideo)
         {
             Add("끝나면 마지막 프레임 유지", () => Motion("holdLastFrame"));
-            Add("끝나면 블랙", () => Motion("blackout"));
+            Add("끝나면 블랙", () => Motion("black"));
             Add("반복 재생", () => Motion("loop"));
 
             var sequence = backgrounds.Where(t => t.IsVideo).Select(t => t.Path).ToList();

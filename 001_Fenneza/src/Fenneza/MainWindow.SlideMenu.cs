@@ -29,6 +29,24 @@ public partial class MainWindow
         return editor;
     }
 
+    /// <summary>슬라이드 격자 위 '디자인' — 고른 장(없으면 첫 장)부터 슬라이드 디자인 창으로.</summary>
+    private void OnSlideEdit(object sender, RoutedEventArgs e) => OpenSlideEditor(chosen.Count > 0 ? chosen.Min() : 0);
+
+    private void OpenSlideEditor(int index)
+    {
+        if (library is null || live?.Song is not { } song || song.Slides.Count == 0) { return; }
+        new SlideEditorWindow(library, engine, song.Path, index, song.Slides.Count, _ =>
+        {
+            live.Reflowed();
+            BuildGrid();
+            Send();
+        })
+        { Owner = this, Settings = settings, Rearranged = () => { live.Reflowed(); BuildGrid(); } }.ShowDialog();
+    }
+
+    /// <summary>라이브러리 ⋯ → 글꼴 — 글꼴 받기·지우기 창.</summary>
+    private void OnFonts(object sender, RoutedEventArgs e) => OpenFonts(this);
+
     /// <summary>한 장의 이름표·단축키·전환·소리·음악·배경을 바꾼다 — 준 것만.</summary>
     private void SetSlide(SlideItem item, string? label, string? hotKey, string? transition,
         bool clearBackground, string? audio, string? musicAction, string? background)
@@ -51,13 +69,7 @@ public partial class MainWindow
         var slide = song.Slides[item.Index];
         var menu = new ContextMenu();
         menu.Items.Add(Entry("빠른 편집", item.QuickEdit, () => BeginQuickEdit(item, element)));
-        menu.Items.Add(Entry("디자인…", true, () =>
-            new SlideEditorWindow(library, engine, song.Path, item.Index, song.Slides.Count, _ =>
-            {
-                live.Reflowed();
-                BuildGrid();
-                Send();
-            }) { Owner = this }.ShowDialog()));
+        menu.Items.Add(Entry("디자인…", true, () => OpenSlideEditor(item.Index)));
         menu.Items.Add(new Separator());
 
         menu.Items.Add(Entry("이름표…", true, () =>

@@ -14,13 +14,13 @@ public partial class MainWindow
 {
     /// <summary>The three output lists from the monitors attached now (the operator's own left out).
     /// A running output keeps its monitor, listed as missing while it is unplugged so the output waits
-    /// for it; the stage and broadcast outputs come back on the monitor they were last given.</summary>
+    /// for it; an output not running comes back on the monitor it was last given.</summary>
     private void FillOutputs()
     {
         var holding = Displays.Holding(new WindowInteropHelper(this).Handle);
         var others = Displays.Attached().Where(d => d.Device != holding).ToList();
         filling = true;
-        var audience = Fill(Outputs, "회중 화면 끔", "창으로 보기", output, null);
+        var audience = Fill(Outputs, "회중 화면 끔", "창으로 보기", output, settings.OutputKey ?? settings.Output);
         var stage = Fill(StageOutputs, "스테이지 끔", "창으로 보기", stageOutput, settings.StageOutputKey ?? settings.StageOutput);
         var broadcast = Fill(BroadcastOutputs, "방송 자막 끔", "창으로 보기", broadcastOutput, settings.BroadcastOutputKey ?? settings.BroadcastOutput);
         filling = false;
@@ -36,7 +36,7 @@ public partial class MainWindow
             if (running is { Display: null }) want = choices[^1];
             else if (running?.Display is { } on)
             {
-                want = choices.FirstOrDefault(c => c.Display is { } d && DisplayId(d) == DisplayId(on));
+                want = choices.FirstOrDefault(c => SameMonitor(c.Display, on));
                 if (want is null) choices.Insert(1, want = new OutputChoice(on.Label, on, false, true));
             }
             else if (saved is not null)

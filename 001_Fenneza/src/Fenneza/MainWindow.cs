@@ -268,7 +268,7 @@ public partial class MainWindow : Window, IRemoteHost
     IReadOnlyList<TemplateInfo> templates = [];
     IReadOnlyList<(string Name, string? Id)> templateChoices = [];
 
-    readonly DispatcherTimer autoAdvance = new();
+    readonly DispatcherTimer autoAdvance = new() { Interval = TimeSpan.FromMilliseconds(250) };   // four ticks a second
     DateTime autoAdvanceClosed = DateTime.MinValue;
 
     int ndiTicks, captureTicks;

@@ -433,7 +433,7 @@ public partial class MainWindow
         if (!IsBrowsing) return;
         Dispatcher.BeginInvoke(
             System.Windows.Threading.DispatcherPriority.Loaded,
-            () => Animate(PutAtTop, () => GridScroll.ScrollToBottom()));
+            () => { GridScroll.ScrollToBottom(); GridScroll.UpdateLayout(); ShowDivider(path); });   // from the bottom, bringing it into view puts it at the top
     }
 
     /// <summary>Idempotent against what is already running. First the camera shared on air,

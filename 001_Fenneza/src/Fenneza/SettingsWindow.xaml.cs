@@ -149,8 +149,8 @@ public partial class SettingsWindow : Window
 
     private static void Choices(ComboBox box, string[] values, string chosen)
     {
-        box.ItemsSource = values;
-        box.SelectedItem = values.Contains(chosen) ? chosen : values[0];
+        box.ItemsSource = values.Contains(chosen) ? values : [.. values, chosen]; // a value this list lacks is kept
+        box.SelectedItem = chosen;
     }
 
     private void AddLookRow(string name, LiveSession.Layers layers)
@@ -368,7 +368,7 @@ public partial class SettingsWindow : Window
         {
             if (double.TryParse(box.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && value >= low && value <= high)
                 return value;
-            problems.Add($"'{box.Text}'는 {low}~{high} 사이 숫자가 아닙니다");
+            problems.Add(high == double.MaxValue ? $"'{box.Text}'는 0 이상의 숫자가 아닙니다" : $"'{box.Text}'는 {low}~{high} 사이 숫자가 아닙니다");
             return null;
         }
 
@@ -384,11 +384,11 @@ public partial class SettingsWindow : Window
         }).ToList();
         if (!edited.SequenceEqual(shownLooks)) settings.Looks = [.. edited.Select(l => new SavedLook(l.Name, l.Layers))];
         settings.TransitionStyle = TransitionNames[Math.Max(0, Transition.SelectedIndex)].Key;
-        if (Read(TransitionSeconds, 0, 10) is { } seconds) settings.TransitionSeconds = seconds;
-        if (Read(MaskTop, 0, 0.5) is { } top) settings.MaskTop = top;
-        if (Read(MaskBottom, 0, 0.5) is { } bottom) settings.MaskBottom = bottom;
-        if (Read(MaskLeft, 0, 0.5) is { } left) settings.MaskLeft = left;
-        if (Read(MaskRight, 0, 0.5) is { } right) settings.MaskRight = right;
+        if (Read(TransitionSeconds, 0, double.MaxValue) is { } seconds) settings.TransitionSeconds = seconds;
+        if (Read(MaskTop, 0, double.MaxValue) is { } top) settings.MaskTop = top;
+        if (Read(MaskBottom, 0, double.MaxValue) is { } bottom) settings.MaskBottom = bottom;
+        if (Read(MaskLeft, 0, double.MaxValue) is { } left) settings.MaskLeft = left;
+        if (Read(MaskRight, 0, double.MaxValue) is { } right) settings.MaskRight = right;
         settings.BroadcastKey = (string)BroadcastKey.SelectedItem;
         settings.BroadcastPosition = (string)BroadcastPosition.SelectedItem;
         settings.BroadcastSize = (string)BroadcastSize.SelectedItem;
@@ -396,11 +396,9 @@ public partial class SettingsWindow : Window
         settings.LoudnessMatch = LoudnessMatch.IsChecked == true;
 
         settings.RemoteOn = RemoteOn.IsChecked == true;
-        var pin = RemotePin.Text.Trim();
-        if (pin.Length == 0 || pin.All(char.IsAsciiDigit)) settings.RemotePin = pin.Length > 0 ? pin : null;
-        else problems.Add("PIN은 숫자만 씁니다");
+        settings.RemotePin = RemotePin.Text.Trim() is { Length: > 0 } pin ? pin : null;
         settings.ControlOn = ControlOn.IsChecked == true;
-        if (Read(ControlPort, 1024, 65535) is { } port) settings.ControlPort = (int)port;
+        if (Read(ControlPort, 1, 65535) is { } port) settings.ControlPort = (int)port;
         settings.RemoteTokens = tokens;
         settings.RemotePhoneNames = phoneNames;
 

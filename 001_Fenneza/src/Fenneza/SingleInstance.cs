@@ -35,11 +35,11 @@ internal static class SingleInstance
 			writer.WriteLine();
 			writer.Flush();
 			using var reader = new StreamReader(pipe, Encoding.UTF8);
-			pipe.ReadTimeout = 3000;
-			return reader.ReadLine() == "ok" ? Outcome.HandedOver : Outcome.NotAnswering;
+			var answer = reader.ReadLineAsync();
+			return answer.Wait(TimeSpan.FromSeconds(5)) && answer.Result == "ok" ? Outcome.HandedOver : Outcome.NotAnswering;
 		}
 		catch (UnauthorizedAccessException) { return Outcome.OtherRights; }
-		catch (Exception error) when (error is TimeoutException or IOException or InvalidOperationException) { return Outcome.NotAnswering; }
+		catch (Exception error) when (error is TimeoutException or IOException or AggregateException) { return Outcome.NotAnswering; }
 	}
 
 	/// Takes files handed over by later launches and gives them to `files` on the window's thread.
@@ -56,10 +56,12 @@ internal static class SingleInstance
 					var reader = new StreamReader(pipe, Encoding.UTF8);
 					List<string> handed = [];
 					for (var line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine()) handed.Add(line);
+					// "ok" only once the window's thread has taken them, so a copy that hangs is told from one that answers.
+					var taken = dispatcher.BeginInvoke(() => files(handed)).Wait(TimeSpan.FromSeconds(3));
+					if (taken != DispatcherOperationStatus.Completed) continue;
 					var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
 					writer.WriteLine("ok");
 					pipe.WaitForPipeDrain();
-					dispatcher.BeginInvoke(() => files(handed));
 				}
 				catch (IOException) { /* the other launch went away mid-way; wait for the next */ }
 			}

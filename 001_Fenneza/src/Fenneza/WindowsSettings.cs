@@ -166,6 +166,8 @@ public sealed class WindowsSettings
     public string CreditPlacement { get; set; } = "Last";
     public string Look { get; set; } = "기본";
     public Dictionary<string, string> MediaFits { get; set; } = new();
+    public Dictionary<string, string> BackgroundMotions { get; set; } = new();   // how a clip chosen from the tile menu ends, by path
+    public Dictionary<string, string> MediaMotions { get; set; } = new();
 
     public string MediaSort { get; set; } = "Name";
 

@@ -48,3 +48,49 @@ public sealed record ShadowLook(double Blur, double Alpha);
 
 /// <summary>An outline, per element: the Width (points) and the Color; drawn inside the element's frame (a shape's or a picture's stroke); a stroke on a flat text element reads as a painted box behind the glyphs, so the host skips it there.</summary>
 public sealed record OutlineLook(double Width, SlideColor Color);
+
+
+/// <summary>Frame arithmetic for dragging elements on the slide canvas.</summary>
+public static class SlideGeometry
+{
+    /// <summary>
+    /// The frame moved onto the canvas's edges or middle where its own edges or middle come within
+    /// <paramref name="tolerance"/> of them, each axis on its nearest; and the guide lines that caught it.
+    /// </summary>
+    public static (SlideFrame Snapped, IEnumerable<(bool Vertical, double At)> Guides) Snap(
+        SlideFrame f, double width, double height, double tolerance)
+    {
+        var guides = new List<(bool Vertical, double At)>();
+        var dx = Nearest([f.X, f.X + f.Width / 2, f.X + f.Width], [0, width / 2, width], tolerance);
+        var dy = Nearest([f.Y, f.Y + f.Height / 2, f.Y + f.Height], [0, height / 2, height], tolerance);
+        if (dx is { } x) guides.Add((true, x.At));
+        if (dy is { } y) guides.Add((false, y.At));
+        return (f with { X = f.X + (dx?.By ?? 0), Y = f.Y + (dy?.By ?? 0) }, guides);
+    }
+
+    static (double By, double At)? Nearest(double[] edges, double[] lines, double tolerance)
+    {
+        (double By, double At)? best = null;
+        foreach (var edge in edges)
+            foreach (var line in lines)
+                if (Math.Abs(line - edge) <= tolerance && (best is null || Math.Abs(line - edge) < Math.Abs(best.Value.By)))
+                    best = (line - edge, line);
+        return best;
+    }
+
+    /// <summary>
+    /// The <paramref name="resized"/> frame brought back to <paramref name="frame"/>'s proportions, by the larger of its
+    /// two stretches and no side under <paramref name="minimum"/>, the corner opposite the dragged one staying put.
+    /// </summary>
+    public static SlideFrame Proportional(SlideFrame frame, SlideFrame resized, bool fromLeft, bool fromTop, double minimum)
+    {
+        if (frame.Width <= 0 || frame.Height <= 0) return resized;
+        var stretch = Math.Max(Math.Max(resized.Width / frame.Width, resized.Height / frame.Height),
+            Math.Max(minimum / frame.Width, minimum / frame.Height));
+        double width = frame.Width * stretch, height = frame.Height * stretch;
+        return new SlideFrame(
+            fromLeft ? frame.X + frame.Width - width : frame.X,
+            fromTop ? frame.Y + frame.Height - height : frame.Y,
+            width, height);
+    }
+}

@@ -1,0 +1,192 @@
+using System.Diagnostics.CodeAnalysis;
+using Fenneza.Library;
+using Fenneza.Live;
+using Fenneza.Playlists;
+
+namespace Fenneza.Core.Tests;
+
+/// <summary>The live desk's jobs (J23–J31) through the core as the app calls it, on the engine stand-in.
+/// The stand-in's live board keeps no rules (its answer never moves) and its songs have no slides, so
+/// these assert what the C# decides itself: the macro's order, the timeline's modes and clock, the
+/// saved countdown's time and the service look, the service check and the stream pace.</summary>
+public sealed class LiveTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("fenneza-live-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    private SongLibrary Library() => new(new LibrarySettings(folder, folder, [], folder));
+
+    /// A macro's steps run in the order they were put in: the music callback, the message's
+    /// words filled from the desk's values, the countdown reading the session's clock.
+    [Fact]
+    public void MacroRunsItsStepsInOrder()
+    {
+        using var library = Library();
+        var heard = new List<string>();
+        var live = new LiveSession(library, () => { heard.Add("countdown"); return DateTimeOffset.UnixEpoch; });
+        var macro = new Macro
+        {
+            Name = "예배 시작",
+            Steps = [new("stopMusic"), new("message", Text: "{교회} 환영합니다"), new("countdown", Minutes: 5), new("stopMusic")],
+        };
+
+        live.Run(macro, () => heard.Add("stopMusic"), new Values(heard));
+
+        Assert.Equal(["stopMusic", "message", "countdown", "stopMusic"], heard);
+    }
+
+    /// What the macro window hands back is what the next start reads, steps and their values kept.
+    [Fact]
+    public void EditedMacrosAreSavedAndReadBack()
+    {
+        var file = Path.Combine(folder, "macros.json");
+        using (var store = new MacroStore(file))
+        {
+            store.Macros.Add(new Macro { Name = "광고", Steps = [new("blackOff"), new("message", Text: "환영합니다"), new("countdown", Minutes: 5)] });
+            store.Save();
+            Assert.Null(store.Problem);
+        }
+
+        using var again = new MacroStore(file);
+
+        var macro = Assert.Single(again.Macros);
+        Assert.Equal("블랙 끄기 → 공지: 환영합니다 → 카운트다운 5분", macro.Summary());
+    }
+
+    /// Recording needs an open song and a resting timeline; the track is its clock when it plays,
+    /// else the session's own; a recording with no turn saves nothing, and only a saved timeline plays.
+    [Fact]
+    public void TimelineRecordsThenPlaysOnlyWhatWasSaved()
+    {
+        using var library = Library();
+        var path = library.NewSong(new NewSongRequest("주 하나님 지으신 모든 세계", "주 하나님 지으신 모든 세계"));
+        var live = new LiveSession(library);
+        var start = DateTimeOffset.UnixEpoch;
+
+        live.StartTimelineRecording(null, start);
+        Assert.Equal(LiveSession.TimelineModes.Idle, live.TimelineMode);
+
+        live.Open(path);
+        live.StartTimelineRecording("반주.mp3", start);
+        Assert.Equal(LiveSession.TimelineModes.Recording, live.TimelineMode);
+        Assert.False(live.PlayTimeline());
+        Assert.Equal(3, live.TimelineElapsed(start.AddSeconds(3)));
+        live.TrackPosition = track => track == "반주.mp3" ? 42.5 : null;
+        Assert.Equal(42.5, live.TimelineElapsed(start.AddSeconds(3)));
+
+        Assert.Null(live.FinishTimelineRecording());
+        Assert.Equal(LiveSession.TimelineModes.Idle, live.TimelineMode);
+        Assert.False(live.PlayTimeline());
+        Assert.Equal(LiveSession.TimelineModes.Idle, live.TimelineMode);
+    }
+
+    /// A saved countdown to a time of day starts toward today's, or tomorrow's once today's has passed.
+    [Fact]
+    public void SavedCountdownCountsToTheNextTimeOfDay()
+    {
+        var now = new DateTimeOffset(2026, 12, 13, 10, 30, 0, TimeSpan.FromHours(9));
+
+        Assert.Equal(new DateTimeOffset(2026, 12, 13, 11, 0, 0, TimeSpan.FromHours(9)), SavedCountdown.NextOccurrence(11 * 60, now));
+        Assert.Equal(new DateTimeOffset(2026, 12, 14, 10, 30, 0, TimeSpan.FromHours(9)), SavedCountdown.NextOccurrence(10 * 60 + 30, now));
+    }
+
+    /// The service countdown's look says which screens show it, and a bad look read from a file is mended.
+    [Fact]
+    public void ServiceCountdownLookChoosesItsScreens()
+    {
+        var look = CountdownLook.Sane(new CountdownLook { Screens = "audience", Corner = "나중에", Size = 3, EndText = " 예배를 시작합니다 " });
+
+        var audience = look.Apply([], true);
+        var stage = look.Apply([], false);
+
+        Assert.True(audience["countdownHere"]!.GetValue<bool>());
+        Assert.False(stage["countdownHere"]!.GetValue<bool>());
+        Assert.Equal(("center", 0.35), (look.Corner, look.Size));
+        Assert.Equal(("예배를 시작합니다", "hold"), (audience["endText"]!.GetValue<string>(), audience["zero"]!.GetValue<string>()));
+    }
+
+    /// The check finds what would go wrong in the service: no output on, a linked folder gone, a file
+    /// of the plan missing — and what it reads of a song that is there says nothing.
+    [Fact]
+    public void ServiceCheckNamesWhatThePlanLacks()
+    {
+        using var library = Library();
+        var song = Path.Combine(folder, "주 하나님 지으신 모든 세계.pro6");
+        File.WriteAllText(song, "");
+        var plan = new Playlist
+        {
+            Name = "주일 2부 예배",
+            Items =
+            [
+                new PlaylistItem { Kind = "song", Path = song, Title = "주 하나님 지으신 모든 세계" },
+                new PlaylistItem { Kind = "media", Path = Path.Combine(folder, "광고.mp4"), Title = "광고" },
+            ],
+        };
+
+        var findings = ServiceCheck.Run(new ServiceCheckInput(2, false, folder, [Path.Combine(folder, "없는 폴더")], plan), library);
+
+        Assert.Equal(
+            [
+                (CheckSeverity.Warning, "송출이 시작되지 않았습니다"),
+                (CheckSeverity.Failure, "연결한 폴더를 찾을 수 없습니다"),
+                (CheckSeverity.Failure, "파일이 없습니다: 광고"),
+            ],
+            findings.Select(f => (f.Severity, f.Title)));
+    }
+
+    /// With one screen and no plan, or with an empty plan, the check says so and goes no further.
+    [Fact]
+    public void ServiceCheckStopsAtAMissingOrEmptyPlan()
+    {
+        using var library = Library();
+
+        var none = ServiceCheck.Run(new ServiceCheckInput(1, false, Path.Combine(folder, "없는 미디어"), [], null), library);
+        var empty = ServiceCheck.Run(new ServiceCheckInput(2, true, folder, [], new Playlist { Name = "수요 예배" }), library);
+
+        Assert.Equal(["외부 디스플레이가 없습니다", "미디어 폴더를 찾을 수 없습니다", "플레이리스트가 선택되지 않았습니다"], none.Select(f => f.Title));
+        Assert.Equal(["'수요 예배'이(가) 비어 있습니다"], empty.Select(f => f.Title));
+    }
+
+    /// The stream is slow only over five seconds of readings with more than 5% of frames late; a
+    /// reconnect restarts the counters and the old readings go.
+    [Fact]
+    public void StreamPaceIsSlowAfterFiveSecondsOfLateFrames()
+    {
+        var pace = new StreamPace();
+        var start = DateTimeOffset.UnixEpoch;
+
+        pace.Add(start, 0, 0);
+        pace.Add(start.AddSeconds(4), 90, 10);
+        Assert.Equal(0.1, pace.LateShare, 6);
+        Assert.False(pace.IsSlow);
+        pace.Add(start.AddSeconds(5), 190, 10);
+        Assert.False(pace.IsSlow);
+        pace.Add(start.AddSeconds(6), 280, 20);
+        Assert.True(pace.IsSlow);
+
+        pace.Add(start.AddSeconds(7), 30, 0);
+        Assert.Equal(0, pace.LateShare);
+        Assert.False(pace.IsSlow);
+    }
+
+    /// The desk's message values, noting each time a step reads one.
+    private sealed class Values(List<string> heard) : IReadOnlyDictionary<string, string>
+    {
+        private readonly Dictionary<string, string> values = new() { ["교회"] = "사랑의교회" };
+
+        public bool TryGetValue(string key, [MaybeNullWhen(false)] out string value)
+        {
+            heard.Add("message");
+            return values.TryGetValue(key, out value);
+        }
+
+        public string this[string key] => values[key];
+        public IEnumerable<string> Keys => values.Keys;
+        public IEnumerable<string> Values => values.Values;
+        public int Count => values.Count;
+        public bool ContainsKey(string key) => values.ContainsKey(key);
+        public IEnumerator<KeyValuePair<string, string>> GetEnumerator() => values.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => values.GetEnumerator();
+    }
+}
