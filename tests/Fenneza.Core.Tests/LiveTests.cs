@@ -31,7 +31,7 @@ public sealed class LiveTests : IDisposable
             Steps = [new("stopMusic"), new("message", Text: "{교회} 환영합니다"), new("countdown", Minutes: 5), new("stopMusic")],
         };
 
-        live.Run(macro, () => heard.Add("stopMusic"), new Values(heard));
+        live.Run(macro, () => heard.Add("stopMusic"), new MessageValues(heard));
 
         Assert.Equal(["stopMusic", "message", "countdown", "stopMusic"], heard);
     }
@@ -97,8 +97,8 @@ public sealed class LiveTests : IDisposable
     {
         var look = CountdownLook.Sane(new CountdownLook { Screens = "audience", Corner = "나중에", Size = 3, EndText = " 예배를 시작합니다 " });
 
-        var audience = look.Apply([], true);
-        var stage = look.Apply([], false);
+        var audience = look.Apply(new(), true);
+        var stage = look.Apply(new(), false);
 
         Assert.True(audience["countdownHere"]!.GetValue<bool>());
         Assert.False(stage["countdownHere"]!.GetValue<bool>());
@@ -171,7 +171,7 @@ public sealed class LiveTests : IDisposable
     }
 
     /// The desk's message values, noting each time a step reads one.
-    private sealed class Values(List<string> heard) : IReadOnlyDictionary<string, string>
+    private sealed class MessageValues(List<string> heard) : IReadOnlyDictionary<string, string>
     {
         private readonly Dictionary<string, string> values = new() { ["교회"] = "사랑의교회" };
 

@@ -537,7 +537,7 @@ public partial class MainWindow
     {
         foreach (var token in Text.MessageTokens.In(text))
         {
-            var value = PromptWindow.Ask(this, "공지", token, messageValues.GetValueOrDefault(token, ""), wide: false);
+            var value = PromptWindow.Ask(this, "공지", token, messageValues.GetValueOrDefault(token, ""), lines: false);
             if (value is null)
             {
                 return null;

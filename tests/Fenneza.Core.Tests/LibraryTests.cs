@@ -1,0 +1,243 @@
+using System.IO.Compression;
+using System.Net;
+using System.Text;
+using System.Text.Json.Nodes;
+using Fenneza.Cuebook;
+using Fenneza.Library;
+using Fenneza.Text;
+
+namespace Fenneza.Core.Tests;
+
+/// <summary>The rules the core holds for the library's jobs, as the app calls them.</summary>
+public sealed class LibraryTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("fenneza-library-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    [Fact]
+    public void UsageCountsASongOnceADayAndByPeriod()
+    {
+        var file = Path.Combine(folder, "song-usage.json");
+        var noon = new DateTimeOffset(DateTime.Today.AddHours(12));
+        using (var usage = new SongUsage(file))
+        {
+            Assert.True(usage.Record("a.fenneza", "가", null, null, noon.AddDays(-40)));
+            Assert.True(usage.Record("a.fenneza", "가", "123", "주일", noon));
+            Assert.False(usage.Record("a.fenneza", "가", null, null, noon.AddHours(2)));
+            Assert.True(usage.Record("b.fenneza", "나", " ", null, noon));
+        }
+
+        using var again = new SongUsage(file);
+        var all = again.Counts(null);
+        Assert.Equal(["a.fenneza", "b.fenneza"], all.Select(c => c.Path));
+        Assert.Equal((2, "123"), (all[0].Times, all[0].Ccli));
+        Assert.Null(all[1].Ccli);
+        Assert.All(again.Counts(noon.AddDays(-30)), c => Assert.Equal(1, c.Times));
+        Assert.Equal(2, again.Days(null).Count);
+    }
+
+    [Fact]
+    public void EventProgramBecomesASongAndPhotosComeInNaturalOrder()
+    {
+        var song = EventProgram.Song("결혼식", EventProgram.Items("개식 선언\r\n\n  혼인 서약  \n"));
+        Assert.Equal("식순 — 결혼식", song.Title);
+        Assert.Equal("[식순]\n결혼식\n\n개식 선언\n\n혼인 서약", song.Lyrics.Replace("\r", ""));
+        Assert.Equal(("행사", 4), (song.Category, song.Lines));
+
+        foreach (var name in new[] { "사진10.jpg", "사진2.JPG", "메모.txt", "사진1.png" })
+            File.WriteAllText(Path.Combine(folder, name), "");
+        Assert.Equal(["사진1.png", "사진2.JPG", "사진10.jpg"], EventProgram.Photos(folder).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public void LyricDocumentsTakeWordTextAndExplainWhatTheyCannotRead()
+    {
+        Assert.Equal("1절\n가\n나\n\n다", LyricDocuments.FromWord("1절\r\u0007가\u000B나\u000C\r다\u0001"));
+        Assert.True(LyricDocuments.CanRead("가사.DOCX"));
+        Assert.False(LyricDocuments.CanRead("가사.hwp"));
+        Assert.Contains("한글", LyricDocuments.WhyNot("가사.hwp"));
+        Assert.Equal("읽을 수 없는 형식", LyricDocuments.WhyNot("가사.xyz"));
+    }
+
+    [Fact]
+    public void ResizeBacksUpEachChangedSongOnceAndSkipsTheOneOnAir()
+    {
+        var songs = Path.Combine(folder, "곡");
+        Directory.CreateDirectory(songs);
+        using var library = new SongLibrary(new LibrarySettings(songs, folder, [], folder));
+        var paths = new[] { "하나", "둘" }.Select(t => library.NewSong(new NewSongRequest(t, t))).ToList();
+        foreach (var path in paths) File.WriteAllText(path, "원본");
+        var backup = Path.Combine(folder, "백업");
+
+        var result = LibraryResize.All(library, songs, 1280, 720, backup, onAir: p => p == paths[1]);
+
+        Assert.True(File.Exists(Path.Combine(backup, Path.GetFileName(paths[0]))));
+        Assert.False(File.Exists(Path.Combine(backup, Path.GetFileName(paths[1]))));
+        Assert.Contains("둘(송출 중이라 건너뜀)", result.Failed);
+        File.WriteAllText(paths[0], "바뀜");
+        LibraryResize.All(library, songs, 1280, 720, backup);
+        Assert.Equal("원본", File.ReadAllText(Path.Combine(backup, Path.GetFileName(paths[0]))));
+
+        // A library already at the size asked for is left as it is, with no backup.
+        var same = LibraryResize.All(library, songs, 1920, 1080, Path.Combine(folder, "같은 크기"));
+        Assert.Equal((0, 2), (same.Changed, same.Skipped));
+        Assert.False(Directory.Exists(Path.Combine(folder, "같은 크기")));
+    }
+
+    [Fact]
+    public void DuplicatesAreIgnoredByOrderedPathPairs()
+    {
+        var group = new DuplicateGroup(["c", "a", "b"], "가사가 같음");
+        Assert.Equal(["a|c", "b|c", "a|b"], group.Pairs());
+    }
+
+    [Fact]
+    public void SearchAndNaturalOrder()
+    {
+        Assert.Equal([false, false], TextSearch.Matches("  ", ["주님", "은혜"]));
+        Assert.Empty(TextSearch.Matches("주님", []));
+        Assert.True(NaturalOrder.Instance.Compare("Liebe2", "Liebe10") < 0);
+        Assert.Equal(0, NaturalOrder.Instance.Compare("곡 0001", "곡 1"));
+        Assert.Equal(0, NaturalOrder.Instance.Compare("ABC", "abc"));
+    }
+
+    [Fact]
+    public void LyricsAreToldFromCodeAndNumbers()
+    {
+        Assert.True(LyricsGuess.LooksLikeLyrics("주 하나님 지으신 모든 세계\r\n내 마음 속에 그리어 볼 때"));
+        Assert.False(LyricsGuess.LooksLikeLyrics("<html><body>가사</body></html>"));
+        Assert.False(LyricsGuess.LooksLikeLyrics("2024-10-11 12:30 / 3,000원"));
+        Assert.False(LyricsGuess.LooksLikeLyrics(new string('가', 161)));
+    }
+
+    [Fact]
+    public void GroupKindsAddRenameRemoveAndKeepThem()
+    {
+        var file = Path.Combine(folder, "group-presets.json");
+        using (var kinds = new GroupKinds(file))
+        {
+            Assert.True(kinds.IsStandard);
+            var added = kinds.AddNew();
+            Assert.Equal("새 그룹", added.Name);
+            Assert.Equal(GroupKinds.Palette[1].Color, added.Color);   // blue is Verse 1's
+            Assert.Equal("같은 이름의 그룹 종류가 이미 있습니다", kinds.Rename(kinds.Kinds.Count - 1, " verse 1 "));
+            Assert.Null(kinds.Rename(kinds.Kinds.Count - 1, "간주"));
+        }
+        using (var again = new GroupKinds(file))
+        {
+            Assert.Equal("간주", again.Kinds[^1].Name);
+            while (again.Kinds.Count > 1) Assert.Null(again.Remove(0));
+            Assert.NotNull(again.Remove(0));
+        }
+    }
+
+    private const string Bundle = "{\"church\":{\"id\":\"c\",\"name\":\"시험 교회\"},\"services\":[{\"id\":\"s-1\",\"name\":\"주일 예배\"," +
+        "\"startsAt\":\"2026-10-11T02:00:00Z\",\"updatedAt\":1,\"items\":[" +
+        "{\"position\":2,\"kind\":\"song\",\"title\":\"\",\"song\":{\"id\":\"x\",\"title\":\"없는 곡\"}}," +
+        "{\"position\":0,\"kind\":\"song\",\"title\":\"\",\"song\":{\"id\":\"y\",\"title\":\"주 하나님  지으신\"}}," +
+        "{\"position\":1,\"kind\":\"header\",\"title\":\"말씀\"}]}]}";
+
+    [Fact]
+    public void CuebookServiceBecomesAPlaylistOfLibrarySongs()
+    {
+        var service = Assert.Single(CuebookClient.Decode(Bundle).Services);
+        var songs = Path.Combine(folder, "곡");
+        var result = CuebookImport.Make(service, [("주 하나님 지으신", Path.Combine(songs, "a.fenneza"))], songs);
+
+        Assert.Equal($"{service.StartsAt.ToLocalTime().Month}월 {service.StartsAt.ToLocalTime().Day}일 주일 예배", result.Name);
+        Assert.Equal([Path.Combine(songs, "a.fenneza"), Path.Combine(songs, "없는 곡.fenneza")], result.Items.Select(i => i.Path));
+        Assert.Equal(["없는 곡"], result.Missing);
+        Assert.Throws<CuebookException>(() => CuebookClient.Decode("{\"church\":{\"id\":\"c\",\"name\":\"n\"}}"));
+    }
+
+    [Fact]
+    public async Task CuebookFetchesWithTheCodeAndSaysWhenRefused()
+    {
+        Assert.True(CuebookClient.IsAllowed(new Uri("https://book.example/")));
+        Assert.True(CuebookClient.IsAllowed(new Uri("http://192.168.0.10:8080/")));
+        Assert.False(CuebookClient.IsAllowed(new Uri("http://book.example/")));
+
+        var port = Random.Shared.Next(20000, 60000);
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var answering = Task.Run(async () =>
+        {
+            foreach (var _ in new[] { 1, 2 })
+            {
+                var context = await listener.GetContextAsync();
+                var good = context.Request.Headers["Authorization"] == "Bearer 코드-1" && context.Request.Url!.AbsolutePath == "/api/services";
+                context.Response.StatusCode = good ? 200 : 401;
+                if (good) await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(Bundle));
+                context.Response.Close();
+            }
+        });
+        using var http = new HttpClient();
+
+        var feed = await CuebookClient.Fetch(http, $"http://127.0.0.1:{port}", "코드-1");
+        Assert.Equal("시험 교회", feed.Church.Name);
+        var refused = await Assert.ThrowsAsync<CuebookException>(() => CuebookClient.Fetch(http, $"http://127.0.0.1:{port}/", "틀린 코드"));
+        Assert.Contains("연결 코드", refused.Message);
+        await answering;
+    }
+
+    [Fact]
+    public void DeckSlidesBecomeTextAndPictureElements()
+    {
+        var pptx = Path.Combine(folder, "덱.pptx");
+        using (var zip = ZipFile.Open(pptx, ZipArchiveMode.Create))
+        {
+            void Add(string name, string text) { using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(text); }
+            const string p = "xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"";
+            const string rels = "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">";
+            Add("ppt/presentation.xml", $"<p:presentation {p}><p:sldIdLst><p:sldId id=\"256\" r:id=\"rId7\"/></p:sldIdLst><p:sldSz cx=\"12192000\" cy=\"6858000\"/></p:presentation>");
+            Add("ppt/_rels/presentation.xml.rels", rels + "<Relationship Id=\"rId7\" Type=\"slide\" Target=\"slides/slide1.xml\"/></Relationships>");
+            Add("ppt/slides/slide1.xml", $"<p:sld {p}><p:cSld><p:bg><p:bgPr><a:solidFill><a:srgbClr val=\"102030\"/></a:solidFill></p:bgPr></p:bg><p:spTree>" +
+                "<p:sp><p:spPr><a:xfrm><a:off x=\"1219200\" y=\"685800\"/><a:ext cx=\"6096000\" cy=\"1371600\"/></a:xfrm></p:spPr>" +
+                "<p:txBody><a:p><a:pPr algn=\"ctr\"/><a:r><a:rPr sz=\"4000\"><a:solidFill><a:srgbClr val=\"FF0000\"/></a:solidFill><a:ea typeface=\"맑은 고딕\"/></a:rPr><a:t>주님의</a:t></a:r><a:br/><a:r><a:t>은혜</a:t></a:r></a:p></p:txBody></p:sp>" +
+                "<p:pic><p:blipFill><a:blip r:embed=\"rId2\"/></p:blipFill><p:spPr><a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext cx=\"6096000\" cy=\"6858000\"/></a:xfrm></p:spPr></p:pic>" +
+                "<p:pic><p:nvPicPr><p:nvPr><a:videoFile r:link=\"rId3\"/></p:nvPr></p:nvPicPr><p:blipFill><a:blip r:embed=\"rId2\"/></p:blipFill><p:spPr><a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext cx=\"6096000\" cy=\"3429000\"/></a:xfrm></p:spPr></p:pic>" +
+                "</p:spTree></p:cSld></p:sld>");
+            Add("ppt/slides/_rels/slide1.xml.rels", rels + "<Relationship Id=\"rId2\" Type=\"image\" Target=\"../media/image1.png\"/><Relationship Id=\"rId3\" Type=\"video\" Target=\"../media/media1.mp4\"/></Relationships>");
+            Add("ppt/media/image1.png", "그림");
+            Add("ppt/media/media1.mp4", "영상");
+        }
+        var pictures = Path.Combine(folder, "장");
+
+        var slides = PowerPointObjects.Slides(pptx, 2, pictures, face => face + " Bold", 1920);
+
+        Assert.Null(slides[1]);
+        var page = slides[0]!;
+        Assert.Equal(new PowerPointObjects.Colour(0x10, 0x20, 0x30), page.BackgroundColor);
+        var elements = page.Elements.AsArray().Select(e => e!.AsObject()).ToList();
+        Assert.Equal(["text", "image", "image"], elements.Select(e => (string)e["kind"]!));
+        var text = elements[0];
+        Assert.Equal("주님의\n은혜", (string)text["text"]!);
+        Assert.Equal(("맑은 고딕 Bold", 80.0, 1), ((string)text["fontName"]!, (double)text["pointSize"]!, (int)text["alignment"]!));
+        Assert.Equal((192.0, 108.0, 960.0, 216.0), ((double)text["frame"]!["x"]!, (double)text["frame"]!["y"]!,
+            (double)text["frame"]!["width"]!, (double)text["frame"]!["height"]!));
+        Assert.Equal(1.0, (double)text["color"]!["red"]!);
+        Assert.Equal("그림", File.ReadAllText((string)elements[1]["path"]!));
+
+        // The video on the slide, for the deck's pages.
+        var parts = PowerPointParts.Read(pptx)!;
+        Assert.Null(parts.SlidesForPages(2));
+        var video = Assert.Single(parts.SlidesForPages(1)![0].Videos);
+        Assert.Equal(("ppt/media/media1.mp4", 0.25), (video.Entry, video.Coverage));
+        parts.Extract(video.Entry, Path.Combine(folder, "영상.mp4"));
+        Assert.Equal("영상", File.ReadAllText(Path.Combine(folder, "영상.mp4")));
+        Assert.Null(PowerPointParts.Read(Path.Combine(folder, "없는.pptx")));
+    }
+
+    [Fact]
+    public void DraggedFramesSnapToTheMiddleAndKeepTheirProportions()
+    {
+        var (snapped, guides) = SlideGeometry.Snap(new SlideFrame(855, 10, 200, 100), 1920, 1080, 6);
+        Assert.Equal(new SlideFrame(860, 10, 200, 100), snapped);
+        Assert.Equal([(true, 960.0)], guides);
+
+        var grown = SlideGeometry.Proportional(new SlideFrame(100, 100, 200, 100), new SlideFrame(50, 90, 250, 110), true, true, 10);
+        Assert.Equal(new SlideFrame(50, 75, 250, 125), grown);
+    }
+}
