@@ -167,7 +167,7 @@ public sealed class LibraryTests : IDisposable
             foreach (var _ in new[] { 1, 2 })
             {
                 var context = await listener.GetContextAsync();
-                var good = context.Request.Headers["Authorization"] == "Bearer 코드-1" && context.Request.Url!.AbsolutePath == "/api/services";
+                var good = context.Request.Headers["Authorization"] == "Bearer code-1" && context.Request.Url!.AbsolutePath == "/api/services";
                 context.Response.StatusCode = good ? 200 : 401;
                 if (good) await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(Bundle));
                 context.Response.Close();
@@ -175,9 +175,9 @@ public sealed class LibraryTests : IDisposable
         });
         using var http = new HttpClient();
 
-        var feed = await CuebookClient.Fetch(http, $"http://127.0.0.1:{port}", "코드-1");
+        var feed = await CuebookClient.Fetch(http, $"http://127.0.0.1:{port}", "code-1");
         Assert.Equal("시험 교회", feed.Church.Name);
-        var refused = await Assert.ThrowsAsync<CuebookException>(() => CuebookClient.Fetch(http, $"http://127.0.0.1:{port}/", "틀린 코드"));
+        var refused = await Assert.ThrowsAsync<CuebookException>(() => CuebookClient.Fetch(http, $"http://127.0.0.1:{port}/", "wrong"));
         Assert.Contains("연결 코드", refused.Message);
         await answering;
     }

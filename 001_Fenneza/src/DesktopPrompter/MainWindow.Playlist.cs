@@ -394,11 +394,7 @@ public partial class MainWindow
         });
         menu.Items.Add(new Separator());
         Entry("Cuebook에서 가져오기…", library is not null, OnCuebook);
-        Entry("Cuebook 파일 열기…", library is not null, () =>
-        {
-            var dialog = new OpenFileDialog { Filter = "Cuebook 파일 (*.cuebook)|*.cuebook", Multiselect = true };
-            if (dialog.ShowDialog(this) == true) OpenFiles(dialog.FileNames);
-        });
+        Entry("Cuebook 파일 열기…", library is not null, ImportCuebook);
         menu.Items.Add(new Separator());
         Entry("순서지 인쇄…", selected is not null, () =>
         {

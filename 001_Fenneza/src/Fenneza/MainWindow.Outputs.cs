@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using System.Windows.Media;
 using Fenneza.Diagnostics;
 using Fenneza.Live;
@@ -66,6 +67,59 @@ public partial class MainWindow
         list.SelectedItem = choices.FirstOrDefault(c => current != null && !c.Missing
             && (current.Display == null ? c.Window : SameMonitor(c.Display, current.Display))) ?? choices.FirstOrDefault();
         filling = false;
+    }
+
+    /// <summary>새로 꽂힌 화면: 회중 화면이 꺼져 있으면 그 화면 가운데에 묻는 창을 띄우고, 누르면 그리로 송출한다.</summary>
+    private void OfferNewDisplay()
+    {
+        var holding = Displays.Holding(new WindowInteropHelper(this).Handle) ?? "";
+        var attached = Displays.Attached();
+        var before = knownDisplays ?? [];
+        knownDisplays = attached.Select(DisplayId).ToHashSet();
+        if (output != null || attached.FirstOrDefault(d => IsNewDisplay(d, holding, before)) is not { } fresh) return;
+
+        var use = new Button { Content = "여기에 회중 화면 띄우기", Padding = new Thickness(12, 6, 12, 6), Margin = new Thickness(0, 12, 0, 6) };
+        var no = new Button { Content = "닫기", Padding = new Thickness(12, 4, 12, 4) };
+        var panel = new StackPanel { Margin = new Thickness(24), VerticalAlignment = VerticalAlignment.Center };
+        panel.Children.Add(new TextBlock { Text = "새 화면이 연결되었습니다", FontSize = 18, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center });
+        panel.Children.Add(new TextBlock { Text = fresh.Label, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(use);
+        panel.Children.Add(no);
+        var offer = new Window
+        {
+            Title = "Fenneza 새 화면",
+            WindowStyle = WindowStyle.None,
+            ResizeMode = ResizeMode.NoResize,
+            ShowInTaskbar = false,
+            Topmost = true,
+            Background = new SolidColorBrush(Color.FromRgb(28, 29, 33)),
+            Content = panel,
+            Width = 360,
+            Height = 220,
+        };
+        offer.SourceInitialized += (_, _) => CenterOn(offer, fresh, Math.Max(300, Math.Min(fresh.Width, fresh.Height) / 3));
+        use.Click += (_, _) =>
+        {
+            offer.Close();
+            if ((Outputs.ItemsSource as IEnumerable<OutputChoice>)?.FirstOrDefault(c => SameMonitor(c.Display, fresh)) is { } choice)
+                Outputs.SelectedItem = choice;
+        };
+        no.Click += (_, _) => offer.Close();
+        offer.Show();
+        AppLog.Note("output", "새 화면 연결 · " + fresh.Label);
+    }
+
+    /// <summary>송출 잠금 단추의 글 — 잠겼으면 '송출 잠김'으로 붉게. 글이 바뀔 때만 다시 그린다.</summary>
+    private void ShowLock()
+    {
+        var locked = live?.IsOutputLocked == true;
+        var shown = locked ? "송출 잠김" : "송출 잠금";
+        if (shown == lockShown || FindName("LockButton") is not ContentControl pill) return;
+        lockShown = shown;
+        pill.Content = shown;
+        pill.ToolTip = locked ? "송출 잠김 — 화면을 바꾸는 조작을 막습니다 · 눌러서 풀기" : "송출 잠금 — 실수로 화면이 바뀌지 않게";
+        if (locked) pill.Foreground = (Brush)FindResource("Danger");
+        else pill.ClearValue(ForegroundProperty);
     }
 
     /// <summary>멀티뷰 한 칸의 그림과 한 줄 — 송출 그림 자체를 넘겨 그려지는 대로 보인다.</summary>

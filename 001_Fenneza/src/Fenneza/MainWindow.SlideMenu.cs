@@ -34,7 +34,7 @@ public partial class MainWindow
 
     private void OpenSlideEditor(int index)
     {
-        if (library is null || live?.Song is not { } song || song.Slides.Count == 0) { return; }
+        if (library is null || engine is null || live?.Song is not { } song || song.Slides.Count == 0) { return; }
         new SlideEditorWindow(library, engine, song.Path, index, song.Slides.Count, _ =>
         {
             live.Reflowed();

@@ -403,7 +403,7 @@ public partial class MainWindow
     {
         if (filling || live is null || Looks.SelectedItem is not string name) return;
         if (RefusedByLock()) { ShowLayers(); return; }
-        live.Look = LookList.FirstOrDefault(l => l.Name == name).Look ?? new(true, true, true, true, true, true, true);
+        live.Look = LookList.FirstOrDefault(l => l.Name == name).Layers ?? new(true, true, true, true, true, true, true);
         settings.Look = name;
         settings.Save();
         AppLog.Note("output", "룩 · " + name);

@@ -66,7 +66,7 @@ public partial class SongUsageWindow : Window
         else
         {
             // 한 번도 쓰이지 않았거나 그 기간 전에만 쓰인 곡 — 가장 최근에 쓰인 곡이 앞에, 기록 없는 곡은 끝에 온다.
-            var start = since ?? DateTimeOffset.MaxValue;
+            var start = since ?? DateTimeOffset.MinValue;
             if (usage.Uses.Count > 0)
                 rows.AddRange(library.Songs("").Songs
                     .Where(song => song.Category != "성경" && !song.ImageDeck)

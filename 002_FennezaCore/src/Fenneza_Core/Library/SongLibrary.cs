@@ -549,7 +549,7 @@ public sealed class SongLibrary : IDisposable
     /// <summary>Change a song's text, found by what it shows.</summary>
     public bool SetSongText(string path, string shown, string text)
     {
-        var request = new JsonObject { ["path"] = path, ["shown"] = shown, ["text"] = text };
+        var request = new JsonObject { ["path"] = path, ["shown"] = shown, ["text"] = text.Replace("\r\n", "\n") };
         return Node(Native.LibrarySetSongText(Live, request.ToJsonString()))["changed"]!.GetValue<bool>();
     }
 
