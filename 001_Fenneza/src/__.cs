@@ -273,7 +273,6 @@ public partial class MainWindow : Window, IRemoteHost
                 item.Click += (_, _) =>
                 {
                     list.SelectedItem = choice;    // route through OnOutputChanged(s) so normalize + live-apply runs
-                    if (tag == "output") Displays.Move(this, list);
                 };
                 menu.Items.Add(item);
             }

@@ -230,6 +230,34 @@ public partial class MainWindow
         }
     }
 
+    /// 끌고 있는 슬라이드가 놓일 쪽을 그 칸에 표시한다.
+    private void OnSlideDragOver(object sender, DragEventArgs e)
+    {
+        if (!e.Data.GetDataPresent(SlideDrag) || sender is not FrameworkElement { DataContext: SlideItem item } cell)
+        {
+            return;
+        }
+
+        e.Effects = Elsewhere(item) ? DragDropEffects.None : DragDropEffects.Move;
+        MarkDrop(Elsewhere(item) ? null : item, e.GetPosition(cell).X > cell.ActualWidth / 2 ? 1 : -1);
+        e.Handled = true;
+    }
+
+    private void OnSlideDrop(object sender, DragEventArgs e)
+    {
+        if (!e.Data.GetDataPresent(SlideDrag) || sender is not FrameworkElement { DataContext: SlideItem item } cell)
+        {
+            return;
+        }
+
+        e.Handled = true;
+        MarkDrop(null, 0);
+        if (!Elsewhere(item))
+        {
+            DropSlides(e, item, cell);
+        }
+    }
+
     private void DropSlides(DragEventArgs e, SlideItem target, FrameworkElement cell)
     {
         if (e.Data.GetData(SlideDrag) is not int[] moving || live?.Song is not { } song)

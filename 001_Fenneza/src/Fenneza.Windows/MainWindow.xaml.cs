@@ -112,7 +112,7 @@ public partial class MainWindow : Window, IRemoteHost
         cue.Headers.Add("X-Remote-Token", token);
         HttpResponseMessage cueResponse = await http.SendAsync(cue);
         JsonNode? cueState = JsonNode.Parse(await cueResponse.Content.ReadAsStringAsync());
-        if (!editor.Contains("웹 편집기") || !cueResponse.IsSuccessStatusCode || cueState?["slides"]?.GetValue<int>() != 2)
+        if (!editor.Contains("웹 편집기") || !cueResponse.IsSuccessStatusCode || cueState?["path"] is null)
             throw new InvalidOperationException($"웹 편집기 {(int)cueResponse.StatusCode} · {cueState}");
         SongEntry? cueSong = library?.Songs("웹 편집기 시험", null).Songs.FirstOrDefault();
         if (cueSong != null) File.Delete(cueSong.Path); // 시험 곡을 흩어 두지 않는다

@@ -18,12 +18,14 @@ internal sealed class GoogleBackup
     private readonly HttpClient http = new();
     private GoogleAccount? account;
     private DriveClient? drive;
+    private GoogleTokens? tokens;
 
     public GoogleBackup(WindowsSettings settings)
     {
         this.settings = settings;
         Service = new BackupService(BackupRoots.Of(AppPaths.Root, AppPaths.Songs, AppPaths.Support), () => drive) { Plan = Plan };
         Use(vault.Load());
+        Service.Changed += KeepRotated;
     }
 
     public BackupService Service { get; }
@@ -103,6 +105,13 @@ internal sealed class GoogleBackup
     private void Use(GoogleAccount? signedIn)
     {
         account = signedIn;
-        drive = signedIn is null ? null : new DriveClient(new GoogleTokens(signedIn, http), http);
+        tokens = signedIn is null ? null : new GoogleTokens(signedIn, http);
+        drive = tokens is null ? null : new DriveClient(tokens, http);
+    }
+
+    /// <summary>구글이 갱신 토큰을 갈아 주었으면 보관함에도 새 것을 둡니다 —— 다음 실행이 옛 토큰으로 막히지 않게.</summary>
+    private void KeepRotated()
+    {
+        if (tokens?.Account is { } now && account is not null && now != account) { account = now; vault.Save(now); }
     }
 }

@@ -373,7 +373,7 @@ public partial class MainWindow : Window, IRemoteHost
     {
         var menu = new ContextMenu { PlacementTarget = FolderButton, Placement = PlacementMode.Bottom };
         var shelfItem = new MenuItem { Header = mediaSource is { } f && f != StoreOnly ? "'" + Path.GetFileName(f) + "' 폴더 열기" : shelf + " 폴더 열기" };
-        shelfItem.Click += (_, _) => { if (mediaSource is { } f) OpenInExplorer(f); };
+        shelfItem.Click += (_, _) => OpenInExplorer(mediaSource is { } f && f != StoreOnly ? f : ShelfFolder);
         menu.Items.Add(shelfItem);
 
         if (settings.LinkedMediaFolders.Count > 0)

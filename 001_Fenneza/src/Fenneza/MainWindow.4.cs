@@ -67,6 +67,7 @@ public partial class MainWindow
         {
             other.IsPicked = false;
         }
+        if (Media.MediaStore.KindOf(tile.Path) == Media.MediaStore.Kind.Sound) { Music.PlayNow(tile.Path); return; }
 
         var kind = tile.IsVideo ? "video" : "image";
         if (shelf == "배경")

@@ -279,7 +279,7 @@ public partial class MainWindow : Window, IRemoteHost
     (FrameworkElement Element, Point At, int Index)? mediaPressed;
     bool? dropHalf;
     readonly Dictionary<string, string> messageValues = [];
-    readonly FontDownloads fontDownloads = new(AppPaths.DownloadedFonts, (uri, cancel) => fontClient.GetByteArrayAsync(uri, cancel));
+    readonly FontDownloads fontDownloads = new(AppPaths.DownloadedFonts, FetchFont);
     int slideSoundTurn;
     string? pushedState;
     string? pushedStage;

@@ -40,7 +40,7 @@ public partial class MainWindow
             {
                 var group = g;
                 tidy.Items.Add(Entry($"{song.Groups[g].Name} 그룹", true,
-                    () => Arranged(() => library!.PurgeEmptyGroups(song.Path))));
+                    () => Arranged(() => library!.DeleteGroup(song.Path, group))));
             }
             into.Add(tidy);
         }

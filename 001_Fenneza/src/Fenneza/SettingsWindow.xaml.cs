@@ -83,7 +83,7 @@ public partial class SettingsWindow : Window
         MaskBottom.Text = Number(settings.MaskBottom);
         MaskLeft.Text = Number(settings.MaskLeft);
         MaskRight.Text = Number(settings.MaskRight);
-        Choices(BroadcastKey, ["green", "blue"], settings.BroadcastKey);
+        Choices(BroadcastKey, ["green", "black"], settings.BroadcastKey);
         Choices(BroadcastPosition, ["bottom", "top"], settings.BroadcastPosition);
         Choices(BroadcastSize, ["small", "medium", "large"], settings.BroadcastSize);
         List<Engine.EngineSession.SoundOutput> outputs = [new("default", "시스템 기본", true), new("off", "끄기", false)];
@@ -101,6 +101,17 @@ public partial class SettingsWindow : Window
         tokens = [.. settings.RemoteTokens];
         phoneNames = new(settings.RemotePhoneNames);
         ShowPhones();
+
+        // 유튜브 라이브
+        StreamKeyNote.Text = string.IsNullOrEmpty(CredentialStore.Read(StreamKeyTarget)) ? "스트림 키가 없습니다" : "저장된 키가 있습니다 — 바꿀 때만 넣으세요";
+        Choices(StreamQuality, ["hd1080", "hd720"], settings.StreamQuality);
+        List<Engine.EngineSession.SoundInput> inputs = [new("none", "없음 (음악 · 영상 소리만)", 0, false), new("default", "시스템 기본 입력", 2, true)];
+        try { inputs.AddRange(Engine.EngineSession.SoundInputs()); }
+        catch (Exception x) when (x is Engine.EngineException or DllNotFoundException or EntryPointNotFoundException) { }
+        StreamInput.ItemsSource = inputs;
+        StreamInput.SelectedValue = settings.StreamInput;
+        StreamInputLevel.Text = Number(settings.StreamInputLevel);
+        StreamClipLevel.Text = Number(settings.StreamClipLevel);
 
         // 단축키
         foreach (var action in Enum.GetValues<ShortcutAction>())
@@ -144,6 +155,9 @@ public partial class SettingsWindow : Window
         Pages.SelectedItem = Pages.Items.OfType<ListBoxItem>().FirstOrDefault(i => i.Tag as string == page) ?? Pages.Items[0];
         if (settings.ReadOnly) Said.Text = "설정 파일을 읽지 못해 이번에는 저장하지 않습니다: " + settings.Problem;
     }
+
+    /// 유튜브 스트림 키가 자격 증명 관리자에 있는 이름 — 송출 단추가 같은 이름으로 읽는다.
+    private const string StreamKeyTarget = "Fenneza 유튜브 스트림 키";
 
     private static string Number(double value) => value.ToString("0.###", CultureInfo.InvariantCulture);
 
@@ -401,6 +415,13 @@ public partial class SettingsWindow : Window
         if (Read(ControlPort, 1, 65535) is { } port) settings.ControlPort = (int)port;
         settings.RemoteTokens = tokens;
         settings.RemotePhoneNames = phoneNames;
+
+        if (StreamKey.Password.Trim() is { Length: > 0 } key && !CredentialStore.Write(StreamKeyTarget, key))
+            problems.Add("스트림 키를 저장하지 못했습니다");
+        settings.StreamQuality = (string)StreamQuality.SelectedItem;
+        if (StreamInput.SelectedValue is string input) settings.StreamInput = input;
+        if (Read(StreamInputLevel, 0, 1) is { } inputLevel) settings.StreamInputLevel = inputLevel;
+        if (Read(StreamClipLevel, 0, 1) is { } clipLevel) settings.StreamClipLevel = clipLevel;
 
         foreach (var (action, box) in shortcutBoxes)
         {

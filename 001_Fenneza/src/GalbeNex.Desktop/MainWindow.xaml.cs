@@ -50,6 +50,7 @@ public partial class MainWindow : Window, IRemoteHost
         stageClock.Tick += (_, _) =>
         {
             tileStageDue = true;
+            stageDirty = true;             // the stage monitor's clock and countdown move on too
             stageClock.Interval = TimeSpan.FromMilliseconds(1000 - DateTime.Now.Millisecond + 10);
         };
         awake.Tick += (_, _) => KeepAwake.Hold(OnAir);

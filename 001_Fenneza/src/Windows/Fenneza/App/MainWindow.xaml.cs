@@ -266,10 +266,12 @@ namespace Fenneza
                 catch (UnauthorizedAccessException) { return (403, Error("라이브러리 폴더에 쓸 수 없습니다")); }
                 catch (IOException) { return (500, Error("곡을 저장하지 못했습니다")); }
 
+                var added = playlists?.Add(playlist.Trim() is { Length: > 0 } name ? name : "노트", savedPath);
+                ShowPlaylists();
                 return new(200, new JsonObject
                 {
                     ["path"] = savedPath,
-                    ["item"] = playlists?.Add(playlist.Trim() is { Length: > 0 } name ? name : "노트", savedPath)?.Id,
+                    ["item"] = added?.Id,
                 });
             }, DispatcherPriority.Background).Task;
 
