@@ -42,6 +42,7 @@ internal sealed class OutputWindow : Window
             WindowStyle = WindowStyle.None;
             ResizeMode = ResizeMode.NoResize;
             ShowInTaskbar = false;
+            ShowActivated = false;            // the operator's keys stay on the main window
             WindowStartupLocation = WindowStartupLocation.Manual;
             Left = display.X;
             Top = display.Y;

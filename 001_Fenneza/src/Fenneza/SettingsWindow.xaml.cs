@@ -101,6 +101,8 @@ public partial class SettingsWindow : Window
         tokens = [.. settings.RemoteTokens];
         phoneNames = new(settings.RemotePhoneNames);
         ShowPhones();
+        RemoteAddresses.Text = string.Join("\n", Fenneza.Remote.ControlServer.LocalAddresses().Select(address => $"http://{address}:{settings.ControlPort}/"))
+            + (settings.ControlKey is { } controlKey ? "\n주소창 동작 열쇠: " + controlKey : "");
 
         // 유튜브 라이브
         StreamKeyNote.Text = string.IsNullOrEmpty(CredentialStore.Read(StreamKeyTarget)) ? "스트림 키가 없습니다" : "저장된 키가 있습니다 — 바꿀 때만 넣으세요";
