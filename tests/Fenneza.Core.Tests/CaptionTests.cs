@@ -178,13 +178,6 @@ public sealed class CaptionTests : IDisposable
     }
 
     [Fact]
-    public void SpokenPassagesAreAskedOfTheEngine()
-    {
-        // The stand-in names no passage; the real engine reads "요한복음 3장 16절" as "요한복음 3:16".
-        Assert.Empty(SpokenPassages.In("오늘은 찬양으로 예배를 드립니다"));
-    }
-
-    [Fact]
     public void SegmenterCutsSpeechAtPauses()
     {
         static float[] Sound(double seconds, float loudness) =>

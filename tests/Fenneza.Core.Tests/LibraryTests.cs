@@ -158,7 +158,10 @@ public sealed class LibraryTests : IDisposable
         Assert.True(CuebookClient.IsAllowed(new Uri("http://192.168.0.10:8080/")));
         Assert.False(CuebookClient.IsAllowed(new Uri("http://book.example/")));
 
-        var port = Random.Shared.Next(20000, 60000);
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);   // a port free on this machine
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();

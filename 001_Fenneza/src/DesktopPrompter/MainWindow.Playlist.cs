@@ -371,8 +371,8 @@ public partial class MainWindow
         }
         Entry("새 플레이리스트…", true, () =>
         {
-            var (ok, name) = TextPrompt.Ask(this, "새 플레이리스트", "이름", TodaysName());
-            if (ok && playlists.Create(name, true) is { } made)
+            var name = PromptWindow.Ask(this, "새 플레이리스트", "이름", TodaysName());
+            if (name is not null && playlists.Create(name, true) is { } made)
             {
                 ShowPlaylists(); ShowPlaylistItems(made.Id);
                 Status.Text = "담을 곡을 보관함에서 골라 끌어다 놓거나, 카드의 목록 버튼을 쓰십시오";
@@ -380,13 +380,13 @@ public partial class MainWindow
         });
         Entry("이름 바꾸기…", selected is not null, () =>
         {
-            var (ok, name) = TextPrompt.Ask(this, "이름 바꾸기", "이름", selected!.Name);
-            if (ok) { playlists.Rename(selected.Id, name); ShowPlaylists(); }
+            var name = PromptWindow.Ask(this, "이름 바꾸기", "이름", selected!.Name);
+            if (name is not null) { playlists.Rename(selected.Id, name); ShowPlaylists(); }
         });
         Entry("운영 메모…", selected is not null, () =>
         {
-            var (ok, note) = TextPrompt.Ask(this, "운영 메모", "강도, 공연 순서, 전화기 확인, 문제 시 대체곡", selected!.Memo, big: true);
-            if (ok)
+            var note = PromptWindow.Ask(this, "운영 메모", "강도, 공연 순서, 전화기 확인, 문제 시 대체곡", selected!.Memo ?? "", lines: true);
+            if (note is not null)
             {
                 playlists.SetMemo(selected.Id, note);
                 AutoSave.Note(this, playlists, () => ShowPlaylists(), text => Status.Text = text);

@@ -15,7 +15,7 @@ public partial class MainWindow : Window, IRemoteHost
     }
 
     /// <summary>출력 후보 — 화면 하나, 창, 또는 지금은 없는 화면.</summary>
-    internal sealed record OutputChoice(string Label, DisplayInfo? Display, bool Window, bool Missing = false);
+    private sealed record OutputChoice(string Label, DisplayInfo? Display, bool Window, bool Missing = false);
 
     /// <summary>점검용 통역사 — 받은 글 앞에 EN:을 붙여 그대로 돌려준다.</summary>
     private sealed class EchoTranslator : ISermonTranslator

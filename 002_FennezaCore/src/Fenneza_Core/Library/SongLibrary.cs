@@ -375,20 +375,6 @@ public sealed class SongLibrary : IDisposable
     public bool MoveToGroup(string path, IEnumerable<int> slides, int group) =>
         MoveSlides(path, slides, group, Song(path).Groups[group].Count);
 
-    /// <summary>Delete every group that holds no slide, keeping one group at least.</summary>
-    public bool PurgeEmptyGroups(string path)
-    {
-        var groups = Song(path).Groups;
-        var changed = false;
-        for (int g = groups.Count - 1, left = groups.Count; g >= 0 && left > 1; g--)
-        {
-            if (groups[g].Count > 0) continue;
-            changed |= DeleteGroup(path, g);
-            left--;
-        }
-        return changed;
-    }
-
     public bool DuplicateSlides(string path, IEnumerable<int> slides) =>
         Arrange(path, "duplicate", r => r["slides"] = Indices(slides)).Changed;
 
