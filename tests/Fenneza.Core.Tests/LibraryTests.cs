@@ -3,7 +3,9 @@ using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 using Fenneza.Cuebook;
+using Fenneza.Fonts;
 using Fenneza.Library;
+using Fenneza.Playlists;
 using Fenneza.Text;
 
 namespace Fenneza.Core.Tests;
@@ -242,5 +244,104 @@ public sealed class LibraryTests : IDisposable
 
         var grown = SlideGeometry.Proportional(new SlideFrame(100, 100, 200, 100), new SlideFrame(50, 90, 250, 110), true, true, 10);
         Assert.Equal(new SlideFrame(50, 75, 250, 125), grown);
+    }
+
+    // J8: the slide menu's four steps for a picked run — over an empty group, none past the deck's ends.
+    [Fact]
+    public void PickedSlidesStepOverEmptyGroupsAndStopAtTheEnds()
+    {
+        SlideSteps.Target? At(int group, int at) => new SlideSteps.Target(group, at);
+        SlideSteps.Target? none = null;
+        int[] counts = [2, 0, 3];
+
+        Assert.Equal((At(0, 0), At(0, 0), At(2, 0), At(2, 3)), SlideSteps.Targets(counts, [1]));
+        Assert.Equal((none, none, At(2, 0), At(2, 3)), SlideSteps.Targets(counts, [0, 1]));
+        Assert.Equal((At(0, 0), At(2, 0), none, none), SlideSteps.Targets(counts, [4, 3]));
+        Assert.Equal((At(0, 0), none, none, At(2, 3)), SlideSteps.Targets(counts, [0, 4]));   // not one run: both ends offered
+        Assert.Equal((none, none, none, none), SlideSteps.Targets(counts, [9]));
+    }
+
+    // J13: the template picker's choices — the default named after what it is, a removed template shown as the default.
+    [Fact]
+    public void TemplateChoicesNameTheDefaultAndFallBackToIt()
+    {
+        var choices = TemplateInfo.Choices([new("t1", "밝게"), new("t2", "어둡게", Default: true)]);
+
+        Assert.Equal(["기본 (어둡게)", "원본", "밝게", "어둡게"], choices.Select(c => c.Name));
+        Assert.Equal(3, TemplateInfo.ChoiceOf(choices, "T2"));
+        Assert.Equal(0, TemplateInfo.ChoiceOf(choices, "지운 템플릿"));
+        Assert.Equal(["기본 (원본)", "밝게"], TemplateInfo.Choices([new("t1", "밝게")]).Select(c => c.Name));
+    }
+
+    // J15 (and J14's credit line): a playlist's lyric sheet as saved — memo, each item's note over its song,
+    // parts in brackets, picture slides left out, a media item and an unreadable song named without words.
+    [Fact]
+    public void LyricsSheetOfAPlaylistKeepsItsOrderAndSaysWhatHasNoWords()
+    {
+        var cue = new MediaCue("", false, "", false, 1, "", "");
+        SlideInfo Slide(int group, string text, int pictures = 0) =>
+            new(group, "", text, false, true, "", "", "", "", "", pictures, cue, cue, "");
+        var song = new SongDetail("곡.fenneza", "주님", "주님", "", "", [1920, 1080], "",
+            [new("Verse 1", [0, 0, 1], 0, 1), new("", [0, 0, 1], 1, 1), new("후렴", [0, 0, 1], 2, 2)],
+            [Slide(0, " 주 하나님 "), Slide(1, "", pictures: 1), Slide(2, "나의 영혼"), Slide(2, "  ")], [],
+            Copyright: new("김", "2020", "출판"));
+        var playlist = new Playlist
+        {
+            Name = "주일 예배", Memo = " 특송 확인 ",
+            Items =
+            [
+                new PlaylistItem { Path = "곡.fenneza", Title = "주님", Note = "2절까지" },
+                new PlaylistItem { Kind = "media", Path = "광고.mp4", Title = "광고" },
+                new PlaylistItem { Path = "없는.fenneza", Title = "없는 곡" },
+            ],
+        };
+
+        var sheet = LyricsSheet.Lines(playlist, path => path == song.Path ? song : null);
+
+        Assert.Equal("주일 예배\n특송 확인\n\n1. 주님\n2절까지\n작사·작곡 김 · © 2020 출판\n\n[Verse 1]\n주 하나님\n\n\n[후렴]\n나의 영혼\n\n\n" +
+            "2. 광고\n영상·이미지\n\n3. 없는 곡\n파일 없음\n", LyricsSheet.Text(sheet));
+    }
+
+    // J18: a face is kept only whole and never while on air; half-fetched folders are swept at start.
+    [Fact]
+    public async Task FontsAreKeptOnlyWholeAndNotWhileOnAir()
+    {
+        var face = FontCatalog.Entries.First(e => e.Files.Count > 1);
+        var bad = FontCatalog.UrlOf(face.Files[1], face);
+        var (asked, broken) = (new List<Uri>(), true);
+        byte[] font = [0, 1, 0, 0, .. new byte[20]];
+        var fonts = new FontDownloads(folder, (uri, _) => { asked.Add(uri); return Task.FromResult(broken && uri == bad ? "<html>"u8.ToArray() : font); });
+        Directory.CreateDirectory(Path.Combine(folder, "halfway"));
+
+        Assert.Contains("송출 중", await fonts.Install(face, () => true));
+        Assert.Empty(asked);
+        Assert.Contains("글꼴 파일이 아님", await fonts.Install(face, () => false));
+        Assert.False(fonts.IsInstalled(face));
+        Assert.Equal(FontDownloads.State.Failed, fonts.StateOf(face).State);
+
+        broken = false;
+        Assert.Null(await fonts.Install(face, () => false));
+        Assert.Equal(face.Files.Order(StringComparer.Ordinal), fonts.FilesOf(face).Select(Path.GetFileName));
+        Assert.True(File.Exists(Path.Combine(fonts.DirectoryOf(face), "OFL.txt")));
+        fonts.SweepUnfinished();
+        Assert.Equal([fonts.DirectoryOf(face)], Directory.GetDirectories(folder));
+        Assert.Null(fonts.Remove(face, live: true));
+        Assert.NotNull(fonts.Remove(face, live: false));
+        Assert.False(fonts.IsInstalled(face));
+    }
+
+    // J22: a renamed song's usage follows it under its new path and title.
+    [Fact]
+    public void UsageFollowsARenamedSong()
+    {
+        var file = Path.Combine(folder, "song-usage.json");
+        using (var usage = new SongUsage(file))
+        {
+            usage.Record("곡/a.fenneza", "가", null, null, DateTimeOffset.Now);
+            usage.Repoint("곡/a.fenneza", "곡/b.fenneza", "나");
+        }
+
+        using var again = new SongUsage(file);
+        Assert.Equal(("곡/b.fenneza", "나"), (Assert.Single(again.Counts(null)).Path, again.Counts(null)[0].Title));
     }
 }

@@ -170,6 +170,52 @@ public sealed class LiveTests : IDisposable
         Assert.False(pace.IsSlow);
     }
 
+
+    /// J24: the settings' stage layouts — a copy made, the original deleted but never the last one,
+    /// what is left read back at the next start and handed to the stage as its scene.
+    [Fact]
+    public void StageLayoutsAreCopiedDeletedAndReadBack()
+    {
+        var file = Path.Combine(folder, "stage-layouts.json");
+        File.WriteAllText(file, """[{"id":"A","name":"예배","widgets":[{"id":"w","kind":"clock","frame":{"column":0,"row":6,"width":4,"height":2}}]}]""");
+        string copyId;
+        using (var layouts = new StageLayouts(file))
+        {
+            var copy = layouts.Duplicate(layouts.Find("A")!, "예배 사본");
+            copyId = copy.Id;
+            Assert.NotEqual("w", copy.Widgets[0].Id);
+            Assert.True(layouts.Delete("A"));
+            Assert.False(layouts.Delete(copyId));
+        }
+
+        using var again = new StageLayouts(file);
+
+        var scene = Assert.Single(again.Layouts).ToScene();
+        Assert.Equal((copyId, "예배 사본"), (again.Layouts[0].Id, (string)scene["name"]!));
+        Assert.Equal(("clock", 6), ((string)scene["widgets"]![0]!["kind"]!, (int)scene["widgets"]![0]!["frame"]!["row"]!));
+    }
+
+    /// J30: the multiview's saved tiles, mended as the window opens (unknown, overlapping and off-grid ones
+    /// dropped, the standard board when none is left), then a tile folded and put back on a free cell.
+    [Fact]
+    public void MultiviewKeepsSoundTilesAndPutsBackWhatFits()
+    {
+        var board = new MultiviewLayout([new("program", 6, 0, 6, 5), new("clock", 0, 0, 2, 2), new("preview", 5, 0, 3, 3), new("stage", 10, 6, 3, 2)]);
+
+        Assert.Equal(["program"], board.Tiles.Select(t => t.Kind));
+        Assert.Equal(MultiviewLayout.Standard, new MultiviewLayout([new("clock", 0, 0, 2, 2)]).Tiles);
+        Assert.Equal(MultiviewLayout.Standard, new MultiviewLayout(null).Tiles);
+        Assert.Empty(new MultiviewLayout([]).Tiles);
+
+        Assert.True(board.Place("stage", 4, 6));                 // 3×3 runs off the grid: the 3×2 goes in
+        Assert.Equal(new MultiviewTile("stage", 4, 6, 3, 2), board.Tiles[^1]);
+        Assert.False(board.Place("stage", 0, 0));
+        Assert.True(board.Place("preview", 5, 5));               // next to the stage only 2×1 is free
+        Assert.Equal(new MultiviewTile("preview", 5, 5, 2, 1), board.Tiles[^1]);
+        Assert.True(board.Remove(board.Tiles.First(t => t.Covers(11, 4)).Kind));
+        Assert.Equal(["program", "broadcast", "youtube"], board.Missing);
+    }
+
     /// The desk's message values, noting each time a step reads one.
     private sealed class MessageValues(List<string> heard) : IReadOnlyDictionary<string, string>
     {

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text;
 using Fenneza.Engine;
 using Fenneza.Media;
 using Fenneza.Midi;
@@ -120,5 +121,85 @@ public sealed class MediaRemoteTests : IDisposable
     {
         var refused = Assert.Throws<EngineException>(() => new ControlServer(IPAddress.Loopback, 0, null, null, null));
         Assert.False(string.IsNullOrWhiteSpace(refused.Message));
+    }
+
+    // J32: the content tab's catalogue from the site (here 127.0.0.1), shelved with the season's first,
+    // and one video fetched under its shown name; a file the site lacks leaves nothing behind.
+    [Fact]
+    public async Task ContentCatalogShelvesTheSeasonFirstAndFetchesAVideo()
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);   // a port free on this machine
+        probe.Start();
+        var site = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(site.ToString());
+        listener.Start();
+        var files = new Dictionary<string, string>
+        {
+            ["/catalog.json"] = """
+                {"version":1,"categories":[{"name":"부활","periods":[["2027-01-10","2027-01-20"]]},{"name":"성탄","periods":[["2026-12-01","2026-12-31"]]},{"name":"빈 줄","periods":[]}],
+                 "items":[{"id":"a","title":"물결","category":"평소","file":"v/a.mp4","poster":"p.jpg","bytes":4,"duration":9},
+                          {"id":"b","title":"별 · 빛","category":"성탄","file":"v/b.mp4","poster":"p.jpg","bytes":4,"duration":9},
+                          {"id":"c","title":"새벽","category":"부활","file":"v/gone.mp4","poster":"p.jpg","bytes":4,"duration":9}]}
+                """,
+            ["/v/b.mp4"] = "영상",
+        };
+        var answering = Task.Run(async () =>
+        {
+            foreach (var _ in new[] { 1, 2, 3 })
+            {
+                var context = await listener.GetContextAsync();
+                var found = files.TryGetValue(context.Request.Url!.AbsolutePath, out var body);
+                context.Response.StatusCode = found ? 200 : 404;
+                if (found) await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body!));
+                context.Response.Close();
+            }
+        });
+        using var http = new HttpClient();
+
+        var catalog = await ContentCatalog.Load(http, site);
+        var shelves = catalog.Shelves(new DateOnly(2026, 12, 24));
+        Assert.Equal([("성탄", "지금"), ("부활", "곧"), ("평소", null)], shelves.Select(s => (s.Name, s.Mark)));
+
+        var fetched = await ContentCatalog.Download(http, site, shelves[0].Items[0], folder);
+        Assert.Equal(("Fenneza · 별 빛.mp4", "영상"), (Path.GetFileName(fetched), File.ReadAllText(fetched)));
+        Directory.Delete(Path.GetDirectoryName(fetched)!, recursive: true);   // as the app does once it is moved to 배경
+        await Assert.ThrowsAsync<HttpRequestException>(() => ContentCatalog.Download(http, site, shelves[1].Items[0], folder));
+        Assert.Empty(Directory.GetDirectories(folder));
+        await answering;
+    }
+
+    // J33: the music editor's cue, held to the file's length, kept per file (any case), unchanged saves
+    // skipped, followed through a move, and an emptied cue removed.
+    [Fact]
+    public void MusicCuesAreKeptPerFileAndFollowAMove()
+    {
+        var file = Path.Combine(folder, "audio-details.json");
+        var details = new AudioDetails(file);
+        var cue = new AudioCue { Start = 2, End = 500, FadeIn = 90, LoopStart = 10, LoopEnd = 10.5 }.Fitted(180);
+        Assert.Equal((2, null, 30, null), (cue.Start, cue.End, cue.FadeIn, cue.Loop));
+
+        Assert.True(details.SetCue("음악/a.mp3", cue));
+        Assert.False(details.SetCue("음악/A.MP3", cue with { Markers = [] }));
+        details.Repoint([("음악/a.mp3", "음악/b.mp3")]);
+
+        var again = new AudioDetails(file);
+        Assert.Null(again.CueOf("음악/a.mp3"));
+        Assert.Equal(2, again.CueOf("음악/b.mp3")?.Start);
+        Assert.True(again.SetCue("음악/b.mp3", new AudioCue()));
+        Assert.Null(new AudioDetails(file).CueOf("음악/b.mp3"));
+    }
+
+    // J34: a shared window or camera named by its path: a title with dashes kept whole, a file no source.
+    [Fact]
+    public void CaptureSourcesAreToldAndNamedFromTheirPaths()
+    {
+        var window = CaptureSources.WindowPath(42, "주보 - 한글");
+        var camera = CaptureSources.CameraPath("USB 카메라");
+
+        Assert.Equal((true, 42L, "주보 - 한글"), (CaptureSources.IsScreenOrWindow(window), CaptureSources.WindowOf(window), CaptureSources.Label(window)));
+        Assert.Equal((true, false, "USB 카메라"), (CaptureSources.IsCapture(camera), CaptureSources.IsScreenOrWindow(camera), CaptureSources.Label(camera)));
+        Assert.False(CaptureSources.IsCapture(Path.Combine(folder, "camera-a.mp4")));
     }
 }
