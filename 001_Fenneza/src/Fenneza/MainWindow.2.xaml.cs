@@ -289,15 +289,7 @@ public partial class MainWindow : Window, IRemoteHost
         {
             try
             {
-                var watcher = new FileSystemWatcher(folder)
-                {
-                    IncludeSubdirectories = true,
-                    NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName,
-                };
-                FileSystemEventHandler changed = (_, _) => Dispatcher.BeginInvoke(() => { reshelve.Stop(); reshelve.Start(); });
-                watcher.Created += changed;
-                watcher.Deleted += changed;
-                watcher.Renamed += (s, e) => changed(s, e);
+                var watcher = MediaWatcher(folder);
                 watcher.EnableRaisingEvents = true;
                 linkedWatchers.Add(watcher);
             }

@@ -97,15 +97,7 @@ public partial class MainWindow
         try
         {
             Directory.CreateDirectory(AppPaths.Root);
-            shelfWatcher = new FileSystemWatcher(AppPaths.Root)
-            {
-                IncludeSubdirectories = true,
-                NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName,
-            };
-            FileSystemEventHandler changed = (_, _) => Dispatcher.BeginInvoke(() => { reshelve.Stop(); reshelve.Start(); });
-            shelfWatcher.Created += changed;
-            shelfWatcher.Deleted += changed;
-            shelfWatcher.Renamed += (s, e) => changed(s, e);
+            shelfWatcher = MediaWatcher(AppPaths.Root);
             shelfWatcher.Error += (_, _) => Dispatcher.BeginInvoke(() => { rewatch.Stop(); rewatch.Start(); });
             shelfWatcher.EnableRaisingEvents = true;
         }
@@ -113,6 +105,21 @@ public partial class MainWindow
         {
             // A media folder that cannot be watched still shows what it holds.
         }
+    }
+
+    /// <summary>A watcher over a media folder that re-reads the bin when a file in it comes, goes or is renamed.</summary>
+    private FileSystemWatcher MediaWatcher(string folder)
+    {
+        var watcher = new FileSystemWatcher(folder)
+        {
+            IncludeSubdirectories = true,
+            NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName,
+        };
+        FileSystemEventHandler changed = (_, _) => Dispatcher.BeginInvoke(() => { reshelve.Stop(); reshelve.Start(); });
+        watcher.Created += changed;
+        watcher.Deleted += changed;
+        watcher.Renamed += (s, e) => changed(s, e);
+        return watcher;
     }
 
     /// <summary>Marks the track the music card is playing.</summary>
