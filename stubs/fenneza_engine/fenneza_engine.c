@@ -13,6 +13,8 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <dirent.h>
+#include <sys/stat.h>
 
 typedef const char *text;                       /* NUL-terminated UTF-8 from the host */
 typedef struct Song { char *path, *pathq, *title, *category; struct Song *next; } Song; /* *q, title, category: JSON tokens */
@@ -138,6 +140,54 @@ static char *quote(text s)
     return t;
 }
 
+/* The text of the string at key, NULL when absent or not a string. */
+static char *text_at(text json, text key) { int n = 0; text v = field(json, key, &n); return v && *v == '"' ? unquote(v, n) : NULL; }
+static double number_at(text json, text key, double otherwise)
+{
+    int n = 0; text v = field(json, key, &n);
+    return v && (*v == '-' || (*v >= '0' && *v <= '9')) ? strtod(v, NULL) : otherwise;
+}
+static int true_at(text json, text key) { int n = 0; text v = field(json, key, &n); return v && !strncmp(v, "true", 4); }
+
+/* The items of a JSON array: for (text i = first(array); i; i = after(i)). */
+static text first(text array) { if (!array || *(array = ws(array)) != '[') return NULL; array = ws(array + 1); return *array == ']' ? NULL : array; }
+static text after(text item) { text e = span(item); if (!e || *(e = ws(e)) != ',') return NULL; return ws(e + 1); }
+
+/* Whether the JSON array at key holds the string s. */
+static int holds(text json, text key, text s)
+{
+    int n = 0;
+    for (text p = first(field(json, key, &n)), e; p && *p == '"' && (e = span(p)); p = after(p)) {
+        char *t = unquote(p, (int)(e - p)); int same = !strcmp(t, s); free(t);
+        if (same) return 1;
+    }
+    return 0;
+}
+
+/* ------------------------------------------------------------------ files */
+
+static char *slurp(FILE *f)
+{
+    char *s = NULL;
+    size_t n = 0, got;
+    do { s = realloc(s, n + 4097); n += got = fread(s + n, 1, 4096, f); } while (got == 4096);
+    s[n] = 0;
+    fclose(f);
+    return s;
+}
+
+static int spill(text path, text data)
+{
+    char *saving = fmt("%s.saving", path);
+    FILE *f = fopen(saving, "wb");
+    int ok = f && fputs(data, f) >= 0;
+    if (f && fclose(f)) ok = 0;
+    ok = ok && !rename(saving, path);
+    if (!ok) { int e = errno; remove(saving); errno = e; }
+    free(saving);
+    return ok;
+}
+
 /* ------------------------------------------------------------------ basics */
 
 uint32_t fenneza_abi_version(void) { return 1; }
@@ -226,28 +276,6 @@ char *fenneza_playlist_send(Playlists *playlists, text command)
 char *fenneza_stage_layouts(void) { return dup("{\"kinds\":[],\"presets\":[]}"); }
 
 /* ------------------------------------------------------------------ store: a JSON list in its file */
-
-static char *slurp(FILE *f)
-{
-    char *s = NULL;
-    size_t n = 0, got;
-    do { s = realloc(s, n + 4097); n += got = fread(s + n, 1, 4096, f); } while (got == 4096);
-    s[n] = 0;
-    fclose(f);
-    return s;
-}
-
-static int spill(text path, text data)
-{
-    char *saving = fmt("%s.saving", path);
-    FILE *f = fopen(saving, "wb");
-    int ok = f && fputs(data, f) >= 0;
-    if (f && fclose(f)) ok = 0;
-    ok = ok && !rename(saving, path);
-    if (!ok) { int e = errno; remove(saving); errno = e; }
-    free(saving);
-    return ok;
-}
 
 Store *fenneza_store_open(text path, text kind)
 {
@@ -344,33 +372,11 @@ char *fenneza_text_matches(text request)
  * {"rootFolderId":s,"lastCompleted":seconds since 2001,"files":{"<part folder>/<path>":{"id","size","modified"}}}.
  * diff walks each chosen part's root (in settings leaving out the manifest and the 복원-대기 staging);
  * a file is unchanged when the manifest holds it with the same size and modified time. */
-#include <dirent.h>
-#include <sys/stat.h>
 
 static const char *backup_parts[][2] = {
     {"songs", "곡"}, {"background", "배경"}, {"video", "영상"}, {"image", "이미지"},
     {"audio", "음악"}, {"slideImages", "슬라이드 이미지"}, {"settings", "설정"},
 };
-
-/* The text of the string at key, NULL when absent or not a string. */
-static char *backup_text(text json, text key) { int n = 0; text v = field(json, key, &n); return v && *v == '"' ? unquote(v, n) : NULL; }
-static double backup_number(text json, text key, double otherwise)
-{
-    int n = 0; text v = field(json, key, &n);
-    return v && (*v == '-' || (*v >= '0' && *v <= '9')) ? strtod(v, NULL) : otherwise;
-}
-/* Whether the JSON array at key holds the string s. */
-static int backup_holds(text json, text key, text s)
-{
-    int n = 0; text p = field(json, key, &n), e;
-    if (!p || *p != '[') return 0;
-    for (p = ws(p + 1); *p == '"' && (e = span(p)); p = ws(p)) {
-        char *t = unquote(p, (int)(e - p)); int same = !strcmp(t, s); free(t);
-        if (same) return 1;
-        p = ws(e); if (*p == ',') p++;
-    }
-    return 0;
-}
 
 typedef struct { char *upload; int files, unchanged; long long bytes; char *manifest; } BackupWalk;
 
@@ -389,9 +395,9 @@ static void backup_walk(BackupWalk *w, const char *dir, const char *rel, int set
             double modified = (double)(st.st_mtim.tv_sec - 978307200) + st.st_mtim.tv_nsec / 1e9;
             int n = 0; text files = w->manifest ? field(w->manifest, "files", &n) : NULL;
             text known = files ? field(files, relative, &n) : NULL;
-            char *id = known ? backup_text(known, "id") : NULL;
+            char *id = known ? text_at(known, "id") : NULL;
             w->files++; w->bytes += st.st_size;
-            if (known && backup_number(known, "size", -1) == (double)st.st_size && backup_number(known, "modified", 0) - modified < 0.01 && modified - backup_number(known, "modified", 0) < 0.01) w->unchanged++;
+            if (known && number_at(known, "size", -1) == (double)st.st_size && number_at(known, "modified", 0) - modified < 0.01 && modified - number_at(known, "modified", 0) < 0.01) w->unchanged++;
             else {
                 char *qp = quote(path), *qr = quote(relative), *qi = id ? quote(id) : dup("null");
                 w->upload = cat(w->upload, fmt("%s{\"path\":%s,\"relativePath\":%s,\"size\":%lld,\"modified\":%.3f,\"replaces\":%s}",
@@ -410,10 +416,10 @@ char *fenneza_backup_diff(text request)
     int n = 0;
     text plan = field(request, "plan", &n), roots = field(request, "roots", &n);
     if (!plan || !roots) return fail("backup diff: no plan or roots");
-    BackupWalk w = { dup("["), 0, 0, 0, backup_text(request, "manifest") };
+    BackupWalk w = { dup("["), 0, 0, 0, text_at(request, "manifest") };
     for (size_t i = 0; i < sizeof backup_parts / sizeof *backup_parts; i++) {
-        if (!backup_holds(plan, "parts", backup_parts[i][0])) continue;
-        char *root = backup_text(roots, backup_parts[i][0]);
+        if (!holds(plan, "parts", backup_parts[i][0])) continue;
+        char *root = text_at(roots, backup_parts[i][0]);
         if (root) backup_walk(&w, root, backup_parts[i][1], !strcmp(backup_parts[i][0], "settings"));
         free(root);
     }
@@ -425,8 +431,8 @@ char *fenneza_backup_diff(text request)
 char *fenneza_backup_record(text request)
 {
     int n = 0;
-    char *manifest = backup_text(request, "manifest"), *root = backup_text(request, "rootFolderId");
-    if (!root && manifest) root = backup_text(manifest, "rootFolderId");
+    char *manifest = text_at(request, "manifest"), *root = text_at(request, "rootFolderId");
+    if (!root && manifest) root = text_at(manifest, "rootFolderId");
     text completed = field(request, "completed", &n);
     char *last = completed && *completed != 'n' ? fmt("%.*s", n, completed)
                : manifest && field(manifest, "lastCompleted", &n) ? fmt("%.*s", n, field(manifest, "lastCompleted", &n)) : dup("null");
@@ -435,7 +441,7 @@ char *fenneza_backup_record(text request)
     char *written = dup("\n");                                     /* the keys written, each between newlines */
     if (p && *p == '[')
         for (p = ws(p + 1); *p == '{' && (e = span(p)); p = ws(p)) {
-            char *item = fmt("%.*s", (int)(e - p), p), *rel = backup_text(item, "relativePath"), *id = backup_text(item, "driveFileId");
+            char *item = fmt("%.*s", (int)(e - p), p), *rel = text_at(item, "relativePath"), *id = text_at(item, "driveFileId");
             int sn = 0, mn = 0; text size = field(item, "size", &sn), modified = field(item, "modified", &mn);
             char *qr = quote(rel ? rel : ""), *qi = quote(id ? id : "");
             files = cat(files, fmt("%s%s:{\"id\":%s,\"size\":%.*s,\"modified\":%.*s}", files[1] ? "," : "", qr, qi,
@@ -463,20 +469,20 @@ char *fenneza_backup_restore_plan(text request)
     int n = 0;
     text entries = field(request, "entries", &n), roots = field(request, "roots", &n), p, e;
     int overwrite = field(request, "overwrite", &n) && !strncmp(field(request, "overwrite", &n), "true", 4);
-    double free_space = backup_number(request, "free", -1);
+    double free_space = number_at(request, "free", -1);
     long long bytes = 0, count[7] = {0}, size_of[7] = {0}, spare = 100LL << 20;
     int unchanged = 0;
     char *download = dup("["), *kept = dup("[");
     if (entries && *entries == '[')
         for (p = ws(entries + 1); *p == '{' && (e = span(p)); p = ws(p)) {
-            char *item = fmt("%.*s", (int)(e - p), p), *path = backup_text(item, "path"), *id = backup_text(item, "id");
-            long long size = (long long)backup_number(item, "size", 0);
+            char *item = fmt("%.*s", (int)(e - p), p), *path = text_at(item, "path"), *id = text_at(item, "id");
+            long long size = (long long)number_at(item, "size", 0);
             char *slash = path ? strchr(path, '/') : NULL;
             for (size_t i = 0; slash && i < 7; i++) {
                 if (strncmp(path, backup_parts[i][1], (size_t)(slash - path)) || backup_parts[i][1][slash - path]) continue;
-                if (!backup_holds(request, "parts", backup_parts[i][0])) break;
+                if (!holds(request, "parts", backup_parts[i][0])) break;
                 count[i]++; size_of[i] += size;
-                char *root = backup_text(roots, backup_parts[i][0]), *destination = fmt("%s%s", root ? root : "", slash);
+                char *root = text_at(roots, backup_parts[i][0]), *destination = fmt("%s%s", root ? root : "", slash);
                 struct stat st;
                 int there = !stat(destination, &st);
                 if (there && st.st_size == size) unchanged++;
