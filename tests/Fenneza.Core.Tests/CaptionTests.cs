@@ -284,25 +284,25 @@ public sealed class CaptionTests : IDisposable
         return (listener, port);
     }
 
+    // J44: each song's slides with words are translated and written back as their translation line,
+    // the file copied aside first; a song with no words says there was nothing.
     [Fact]
-    public async Task LyricJobGoesThroughEverySongWithItsTranslator()
+    public async Task LyricJobTranslatesEverySongAndWritesItsSlides()
     {
         using var library = new SongLibrary(new LibrarySettings(folder, folder, [], folder));
-        var songs = new[] { "주 하나님 지으신 모든 세계", "내 주를 가까이 하게 함은" }
-            .Select(title => library.NewSong(new NewSongRequest(title, title))).ToList();
+        var songs = new[] { ("주 하나님 지으신 모든 세계", "주 하나님 지으신\n모든 세계\n\n내 마음 속에"), ("빈 곡", "") }
+            .Select(song => library.NewSong(new NewSongRequest(song.Item1, song.Item2))).ToList();
+        Assert.Equal(["주 하나님 지으신\n모든 세계", "내 마음 속에"], library.TranslationSources(songs[0]).Select(s => s.Text));
         var job = new LyricTranslationJob(library, songs, Path.Combine(folder, "백업"));
-        var told = new List<int>();
-        job.Changed += told.Add;
         var translator = new Translator();
 
         await job.Run(translator, TranslationLanguage.English, CancellationToken.None);
 
-        // The stand-in gives no Korean lines to translate, so each song says so and nothing is written.
-        Assert.Equal([0, 1], told);
-        Assert.All(job.States, state => Assert.IsType<LyricTranslationState.Nothing>(state));
-        Assert.Equal(0, translator.Calls);
-        Assert.Empty(job.Written);
-        Assert.Equal("새로 넣은 번역이 없습니다.", job.Summary(false));
-        Assert.Equal("Lord / have mercy", LyricTranslationJob.OneLine(" Lord \n\n have mercy\r\n"));
+        Assert.Equal(new LyricTranslationState.Done(2), job.States[0]);
+        Assert.IsType<LyricTranslationState.Nothing>(job.States[1]);
+        Assert.Equal(["EN:주 하나님 지으신 / 모든 세계", "EN:내 마음 속에"], library.Song(songs[0]).Slides.Select(s => s.Translation));
+        Assert.Equal([songs[0]], job.Written);
+        Assert.True(File.Exists(Path.Combine(folder, "백업", Path.GetFileName(songs[0]))));
+        Assert.Equal("1곡 2장에 번역 줄을 넣었습니다.", job.Summary(false));
     }
 }

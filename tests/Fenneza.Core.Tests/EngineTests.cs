@@ -1,5 +1,4 @@
 using Fenneza.Engine;
-using Fenneza.Library;
 using Fenneza.Playlists;
 
 namespace Fenneza.Core.Tests;
@@ -10,18 +9,6 @@ public sealed class EngineTests : IDisposable
     private readonly string folder = Directory.CreateTempSubdirectory("fenneza-").FullName;
 
     public void Dispose() => Directory.Delete(folder, true);
-
-    [Fact]
-    public void LibraryListsTheSongItWrote()
-    {
-        using var library = new SongLibrary(new LibrarySettings(folder, folder, [], folder));
-        var path = library.NewSong(new NewSongRequest("주 하나님 지으신 모든 세계", "주 하나님 지으신 모든 세계\n내 마음 속에 그리어 볼 때"));
-
-        var found = library.Songs("하나님");
-
-        Assert.Equal(path, Assert.Single(found.Songs).Path);
-        Assert.Equal(1, library.Status().Songs);
-    }
 
     [Fact]
     public void SavedPlaylistsOpenWithTheirItems()

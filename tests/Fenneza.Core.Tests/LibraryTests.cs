@@ -2,7 +2,9 @@ using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using Fenneza.Captions;
 using Fenneza.Cuebook;
+using Fenneza.Engine;
 using Fenneza.Fonts;
 using Fenneza.Library;
 using Fenneza.Playlists;
@@ -16,6 +18,135 @@ public sealed class LibraryTests : IDisposable
     private readonly string folder = Directory.CreateTempSubdirectory("fenneza-library-").FullName;
 
     public void Dispose() => Directory.Delete(folder, true);
+
+    private SongLibrary Library() => new(new LibrarySettings(Path.Combine(folder, "곡"), folder, [], folder));
+
+    // J9, J7: a new song's stanzas are its slides, kept in its file, so the library opened again lists it
+    // and finds it by a word of its lyrics; a song without a title is refused.
+    [Fact]
+    public void NewSongIsListedWithItsSlidesAfterTheLibraryIsReopened()
+    {
+        string path;
+        using (var library = Library())
+        {
+            path = library.NewSong(new NewSongRequest("주 하나님 지으신 모든 세계", "주 하나님 지으신 모든 세계\n내 마음 속에 그리어 볼 때\n\n \n하늘의 별 울려 퍼지는 뇌성", "찬송"));
+            library.NewSong(new NewSongRequest("내 주를 가까이", "내 주를 가까이 하게 함은"));
+            Assert.Throws<EngineException>(() => library.NewSong(new NewSongRequest(" ", "가사만")));
+        }
+
+        using var again = Library();
+        var found = Assert.Single(again.Songs("뇌성").Songs);
+        Assert.Equal((path, "찬송", 2), (found.Path, found.Category, found.Slides));
+        Assert.Equal(["주 하나님 지으신 모든 세계\n내 마음 속에 그리어 볼 때", "하늘의 별 울려 퍼지는 뇌성"], again.Song(path).Slides.Select(s => s.Text));
+        Assert.Equal(2, again.Status().Songs);
+        Assert.Equal(["찬송"], again.Songs().Categories);
+    }
+
+    // J10: a lyric .txt comes in as the app's import takes it: its text read, a song of the file's name.
+    [Fact]
+    public void LyricTextFileImportsAsASong()
+    {
+        var file = Path.Combine(folder, "은혜.txt");
+        File.WriteAllText(file, "\uFEFF1절\r\n나 같은 죄인 살리신\r\n\r\n후렴\r\n", Encoding.UTF8);
+        using var library = Library();
+
+        Assert.True(LyricDocuments.CanRead(file));
+        var (text, error) = LyricDocuments.Read(file);
+        var path = library.NewSong(new NewSongRequest(Path.GetFileNameWithoutExtension(file), text!));
+
+        Assert.Null(error);
+        Assert.Equal(["1절\n나 같은 죄인 살리신", "후렴"], library.Song(path).Slides.Select(s => s.Text));
+        Assert.Equal("은혜", Assert.Single(library.Songs().Songs).Title);
+    }
+
+    // J11, J8: the whole text set again is split again; moves and text changes undo and redo in turn.
+    [Fact]
+    public void SongTextResplitsAndUndoBringsTheOldSlidesBack()
+    {
+        using var library = Library();
+        var path = library.NewSong(new NewSongRequest("곡", "가\n\n나"));
+        string[] Texts() => [.. library.Song(path).Slides.Select(s => s.Text)];
+
+        var shown = library.SongText(path);
+        Assert.Equal("가\n\n나", shown);
+        Assert.True(library.SetSongText(path, shown, "다\n\n라\n\n마"));
+        Assert.True(library.MoveSlides(path, [2], 0, 0));
+        Assert.Equal(["마", "다", "라"], Texts());
+        Assert.False(library.DeleteSlides(path, [0, 1, 2]));   // a song keeps one slide
+
+        Assert.True(library.Undo(path).Changed);
+        Assert.Equal(["다", "라", "마"], Texts());
+        Assert.Equal((1, 1), (library.History(path).Undo, library.History(path).Redo));
+        library.Undo(path);
+        Assert.Equal(["가", "나"], Texts());
+        library.Redo(path);
+        Assert.Equal(["다", "라", "마"], Texts());
+    }
+
+    // J22: a renamed song takes the new name's file, and its category, both kept for the next opening.
+    [Fact]
+    public void RenamedAndFiledSongIsKeptSo()
+    {
+        using (var library = Library())
+        {
+            var path = library.NewSong(new NewSongRequest("옛 이름", "가"));
+            var renamed = library.Rename(path, "새 이름");
+            Assert.Equal(Path.Combine(folder, "곡", "새 이름.fenneza"), renamed);
+            Assert.False(File.Exists(path));
+            var (filed, failed) = library.SetCategory([renamed, Path.Combine(folder, "없는.fenneza")], "절기");
+            Assert.Equal((1, "없는"), (filed, Assert.Single(failed)));
+        }
+
+        using var again = Library();
+        var song = Assert.Single(again.Songs().Songs);
+        Assert.Equal(("새 이름", "절기"), (song.Title, song.Category));
+    }
+
+    // J16: songs whose titles differ only in spaces and case are one group, until the user says they differ.
+    [Fact]
+    public void DuplicatesAreSongsOfOneTitle()
+    {
+        using var library = Library();
+        var first = library.NewSong(new NewSongRequest("Amazing Grace", "가"));
+        var second = library.NewSong(new NewSongRequest("amazing  grace", "나"));
+        library.NewSong(new NewSongRequest("다른 곡", "다"));
+
+        var group = Assert.Single(library.Duplicates());
+
+        Assert.Equal([first, second], group.Paths.Order(StringComparer.Ordinal));
+        Assert.Empty(library.Duplicates(group.Pairs()));
+    }
+
+    // J19, J41: a passage looked up by abbreviation or as spoken, a word searched, a passage made a song
+    // of one slide a verse; a heard reference is named by its label; a file not of the form is refused.
+    [Fact]
+    public void BibleLooksUpSearchesAndMakesASongOfAPassage()
+    {
+        var file = Path.Combine(folder, "bible.json");
+        File.WriteAllText(file, """
+            {"attribution":"시험 번역","books":[
+             {"name":"창세기","abbreviation":"창","chapters":[["태초에 하나님이 천지를 창조하시니라"]]},
+             {"name":"요한복음","abbreviation":"요","chapters":[["태초에 말씀이 계시니라"],["가나의 혼인 잔치"],
+              ["니고데모가 밤에 왔다","하나님이 세상을 이처럼 사랑하사","아들을 보내신 것은","믿는 자는 심판을 받지 아니하고"]]}]}
+            """);
+        File.WriteAllText(Path.Combine(folder, "broken.json"), "{\"books\":3}");
+        using var library = Library();
+        using var bible = new BibleText(file);
+
+        var passage = bible.Lookup("요 3:2-3");
+        Assert.Equal(("요한복음 3:2-3", 1, 2), (passage.Label, passage.Book, passage.Slides));
+        Assert.Equal(["하나님이 세상을 이처럼 사랑하사", "아들을 보내신 것은"], passage.Verses.Select(v => v.Text));
+        Assert.Equal(4, passage.Context.Count);
+        Assert.Equal([3], bible.Lookup("요한복음 3장 3절").Verses.Select(v => v.Number));
+        var search = bible.Search("태초에");
+        Assert.Equal((2, "창 1:1"), (search.Total, search.Verses[0].Short));
+
+        var song = library.Song(bible.MakeSong(library, "요 3:2-4", showsReference: false));
+        Assert.Equal(("요한복음 3:2-4", "성경", 3), (song.Title, song.Category, song.Slides.Count));
+        Assert.Equal("믿는 자는 심판을 받지 아니하고", song.Slides[2].Text);
+        Assert.Equal(["요한복음 3:16"], SpokenPassages.In("오늘 말씀은 요한복음 3장 16절입니다"));
+        Assert.Throws<EngineException>(() => new BibleText(Path.Combine(folder, "broken.json")));
+    }
 
     [Fact]
     public void UsageCountsASongOnceADayAndByPeriod()
@@ -98,6 +229,8 @@ public sealed class LibraryTests : IDisposable
     public void SearchAndNaturalOrder()
     {
         Assert.Equal([false, false], TextSearch.Matches("  ", ["주님", "은혜"]));
+        // J2: the feature finder's line of title, place and key words matches on every word typed, case aside.
+        Assert.Equal([true, false], TextSearch.Matches("성경 BIBLE", ["성경 라이브러리 + bible 구절", "새 곡 라이브러리 + 성경"]));
         Assert.Empty(TextSearch.Matches("주님", []));
         Assert.True(NaturalOrder.Instance.Compare("Liebe2", "Liebe10") < 0);
         Assert.Equal(0, NaturalOrder.Instance.Compare("곡 0001", "곡 1"));
