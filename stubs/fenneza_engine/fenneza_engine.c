@@ -2,9 +2,11 @@
  * core runs and is tested on this machine; it is not the engine. It exports each function that
  * 002_FennezaCore/src/engine/host/Native.cs imports, with the same C signature, and answers plainly:
  * a fresh handle from each _new/_open, 0 (Native.Ok) from commands, the plainest JSON of the shape
- * its C# caller reads, blank frames. A store keeps what it was saved with, in its own file. The
+ * its C# caller reads, blank frames. A store keeps what it was saved with, in its own file; playlists,
+ * remote access, captions and music keep what their commands set and answer from it. The
  * licence check answers unlicensed with the watermark on; licence reading, machine coverage and
- * update signatures refuse; the remote server does not start. Strings returned are malloc'd UTF-8,
+ * update signatures refuse; the remote server is a plain HTTP/1.1 server, one request a connection,
+ * that hands each request to the host's callback. Strings returned are malloc'd UTF-8,
  * freed by fenneza_string_free. Build: cc -shared -fPIC -o libfenneza_engine.so fenneza_engine.c */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -14,13 +16,21 @@
 #include <stdlib.h>
 #include <string.h>
 #include <dirent.h>
+#include <pthread.h>
+#include <time.h>
+#include <arpa/inet.h>
+#include <netinet/in.h>
+#include <sys/random.h>
+#include <sys/socket.h>
 #include <sys/stat.h>
+
+int close(int fd);                              /* from unistd.h, whose dup(2) the dup below would clash with */
 
 typedef const char *text;                       /* NUL-terminated UTF-8 from the host */
 typedef struct Song { char *path, *pathq, *title, *category; struct Song *next; } Song; /* *q, title, category: JSON tokens */
 typedef struct { char *folder; Song *songs; } Library;
 typedef struct { char *path; } Store;
-typedef struct { char *lists; } Playlists;
+typedef struct { struct Playlist *lists; int count; char *selected; } Playlists;
 typedef struct { int unused; } Handle;
 
 enum { OK = 0, BAD_ARGUMENT = 1, FAILED = 3 };  /* Native.Ok, Native.BadArgument, Native.Failed */
@@ -164,6 +174,33 @@ static int holds(text json, text key, text s)
     return 0;
 }
 
+/* A copy of the JSON value at key, NULL when absent. */
+static char *value_at(text json, text key) { int n = 0; text v = field(json, key, &n); return v ? fmt("%.*s", n, v) : NULL; }
+
+/* Whether the string at key is s. */
+static int named(text json, text key, text s) { char *t = text_at(json, key); int same = t && s && !strcmp(t, s); free(t); return same; }
+
+/* The JSON object json with key set to value (a JSON token), or without key when value is NULL. */
+static char *with(text json, text key, text value)
+{
+    text p = ws(json), k, v, e;
+    char *out = dup("{"), *q = quote(key);
+    int done = 0;
+    if (p && *p == '{')
+        for (p = ws(p + 1); *p == '"' && (k = span(p)) && *(v = ws(k)) == ':' && (e = span(v + 1)); p = ws(e), p = *p == ',' ? ws(p + 1) : p) {
+            int same = (size_t)(k - p - 2) == strlen(key) && !strncmp(p + 1, key, strlen(key));
+            if (same && !value) continue;
+            out = cat(out, same ? fmt("%s%s:%s", out[1] ? "," : "", q, value) : fmt("%s%.*s", out[1] ? "," : "", (int)(e - p), p));
+            done |= same;
+        }
+    if (value && !done) out = cat(out, fmt("%s%s:%s", out[1] ? "," : "", q, value));
+    free(q);
+    return cat(out, dup("}"));
+}
+
+/* Sets key of the JSON object *json to value, which it takes (NULL removes key). */
+static void put(char **json, text key, char *value) { char *s = with(*json, key, value); free(*json); free(value); *json = s; }
+
 /* ------------------------------------------------------------------ files */
 
 static char *slurp(FILE *f)
@@ -224,7 +261,22 @@ char *fenneza_engine_stage_feed(Handle *engine) { return NULL; }
 char *fenneza_layout(text request) { return dup("{\"hiddenLines\":0}"); }
 int fenneza_picture_prepare(text path, int width, int height) { return OK; }
 int fenneza_clip_preroll(text path) { return OK; }
-double fenneza_media_duration(text path) { return 0; }
+/* A .wav's length from its header: the data chunk's bytes over the fmt chunk's bytes a second; 0 for other files. */
+double fenneza_media_duration(text path)
+{
+    FILE *f = path ? fopen(path, "rb") : NULL;
+    unsigned char h[16];
+    double rate = 0, seconds = 0;
+    if (f && fread(h, 1, 12, f) == 12 && !memcmp(h, "RIFF", 4) && !memcmp(h + 8, "WAVE", 4))
+        while (fread(h, 1, 8, f) == 8) {
+            uint32_t size = h[4] | h[5] << 8 | h[6] << 16 | (uint32_t)h[7] << 24;
+            if (!memcmp(h, "data", 4)) { seconds = rate > 0 ? size / rate : 0; break; }
+            if (!memcmp(h, "fmt ", 4) && size >= 16 && fread(h, 1, 16, f) == 16) { rate = h[8] | h[9] << 8 | h[10] << 16 | (uint32_t)h[11] << 24; size -= 16; }
+            if (fseek(f, size + (size & 1), SEEK_CUR)) break;
+        }
+    if (f) fclose(f);
+    return seconds;
+}
 int fenneza_media_upright(text path) { return 1; }
 
 /* ------------------------------------------------------------------ frames, sound, devices */
@@ -241,10 +293,78 @@ char *fenneza_displays(void) { return dup("[]"); }
 char *fenneza_sound_outputs(void) { return dup("[]"); }
 char *fenneza_sound_inputs(void) { return dup("[]"); }
 
-Handle *fenneza_music_new(text config) { return fresh(sizeof(Handle)); }
-void fenneza_music_free(Handle *music) { free(music); }
-int fenneza_music_send(Handle *music, text command) { return OK; }
-char *fenneza_music_status(Handle *music) { return NULL; }
+/* Music: the queue (paths), the current track, playing or paused, ducked, volume and repeat, as the commands set them. */
+typedef struct { char **queue, *repeat; int count, current, playing, ducked; double volume; } Music;
+
+Music *fenneza_music_new(text config) { Music *m = fresh(sizeof *m); *m = (Music){ NULL, dup("off"), 0, -1, 0, 0, 0.8 }; return m; }
+static void music_clear(Music *m) { while (m->count) free(m->queue[--m->count]); m->current = -1; m->playing = 0; }
+void fenneza_music_free(Music *m) { if (m) { music_clear(m); free(m->queue); free(m->repeat); } free(m); }
+
+static void enqueue(Music *m, text track)
+{
+    m->queue = realloc(m->queue, (size_t)(m->count + 1) * sizeof *m->queue);
+    m->queue[m->count++] = text_at(track, "path");
+    if (!m->queue[m->count - 1]) m->queue[m->count - 1] = dup("");
+}
+
+static void music_play(Music *m) { if (m->current < 0 && m->count) m->current = 0; m->playing = m->count > 0; }
+
+/* The track by steps on: past either end it wraps under "all", else the last one ends playing. */
+static void music_step(Music *m, int by)
+{
+    int to = m->current + by;
+    if (to >= 0 && to < m->count) m->current = to;
+    else if (m->count && !strcmp(m->repeat, "all")) m->current = (to + m->count) % m->count;
+    else if (by > 0) m->playing = 0;
+}
+
+int fenneza_music_send(Music *m, text command)
+{
+    int n = 0;
+    char *word = unquote(command, command ? (int)strlen(command) : 0);
+    text v;
+    if (word) {
+        if (!strcmp(word, "toggle")) { if (m->playing) m->playing = 0; else music_play(m); }
+        if (!strcmp(word, "stop") || !strcmp(word, "fadeOutAll")) m->playing = 0;
+        if (!strcmp(word, "next") || !strcmp(word, "previous")) music_step(m, word[0] == 'n' ? 1 : -1);
+        if (!strcmp(word, "clearQueue")) music_clear(m);
+    }
+    else if ((v = field(command, "setQueue", &n))) {
+        int playing = m->playing, index = (int)number_at(v, "index", 0);
+        music_clear(m);
+        for (text t = first(field(v, "tracks", &n)); t; t = after(t)) enqueue(m, t);
+        m->current = m->count ? (index < m->count ? index : m->count - 1) : -1;
+        m->playing = playing && m->count;
+    }
+    else if (field(command, "play", &n)) music_play(m);
+    else if (field(command, "pause", &n)) m->playing = 0;
+    else if ((v = field(command, "enqueue", &n))) enqueue(m, v);
+    else if ((v = field(command, "remove", &n))) {
+        int at = atoi(v);
+        if (at >= 0 && at < m->count) {
+            free(m->queue[at]);
+            memmove(m->queue + at, m->queue + at + 1, (size_t)(--m->count - at) * sizeof *m->queue);
+            if (at < m->current) m->current--;
+            if (m->current >= m->count) { m->current = -1; m->playing = 0; }
+        }
+    }
+    else if ((v = field(command, "repeat", &n)) && *v == '"') { free(m->repeat); m->repeat = unquote(v, n); }
+    else if ((v = field(command, "duck", &n))) m->ducked = true_at(v, "on");
+    else if (field(command, "volume", &n)) m->volume = number_at(command, "volume", m->volume);
+    free(word);
+    return OK;
+}
+
+char *fenneza_music_status(Music *m)
+{
+    char *queue = dup("["), *current = m->current >= 0 ? fmt("%d", m->current) : dup("null"), *repeat = quote(m->repeat);
+    for (int i = 0; i < m->count; i++) { char *q = quote(m->queue[i]); queue = cat(queue, fmt("%s%s", i ? "," : "", q)); free(q); }
+    char *answer = fmt("{\"queue\":%s],\"current\":%s,\"playing\":%s,\"position\":0,\"duration\":0,\"startTime\":0,\"endTime\":0,"
+                       "\"vamping\":false,\"ducked\":%s,\"volume\":%g,\"repeat\":%s,\"failed\":null,\"deviceMissing\":false}",
+                       queue, current, m->playing ? "true" : "false", m->ducked ? "true" : "false", m->volume, repeat);
+    free(queue); free(current); free(repeat);
+    return answer;
+}
 char *fenneza_music_analyse(text path) { return dup("{\"peaks\":[],\"loudness\":null}"); }
 
 /* ------------------------------------------------------------------ live board, playlists, stage */
@@ -262,18 +382,144 @@ char *fenneza_live_send(Handle *live, text command)
                "\"queue\":[],\"props\":[],\"captureBehind\":false}");
 }
 
-/* The playlists handed over by a "list" command are what every answer shows. */
-Playlists *fenneza_playlist_new(void) { return fresh(sizeof(Playlists)); }
-void fenneza_playlist_free(Playlists *playlists) { if (playlists) free(playlists->lists); free(playlists); }
-char *fenneza_playlist_send(Playlists *playlists, text command)
+/* Playlists: the lists a "list" command hands over (what the store read from its file), changed by
+ * each command PlaylistStore sends; every answer shows them all, the selection, and the new list's id. */
+typedef struct Playlist { char *list, **items; int count; } Playlist;  /* list: its JSON object without items */
+
+static Playlist *list_of(Playlists *p, text id)
 {
-    int n = 0, m = 0;
-    text list = field(command, "list", &n), given = list ? field(list, "playlists", &m) : NULL;
-    if (given && *given == '[') { free(playlists->lists); playlists->lists = fmt("%.*s", m, given); }
-    return fmt("{\"changed\":false,\"playlists\":%s,\"selected\":null,\"id\":null}", playlists->lists ? playlists->lists : "[]");
+    for (int i = 0; i < p->count; i++) if (named(p->lists[i].list, "id", id)) return &p->lists[i];
+    return NULL;
+}
+static int item_of(Playlist *l, text id) { for (int i = 0; l && i < l->count; i++) if (named(l->items[i], "id", id)) return i; return -1; }
+
+static void place(Playlist *l, int at, char *item)
+{
+    l->items = realloc(l->items, (size_t)(l->count + 1) * sizeof *l->items);
+    memmove(l->items + at + 1, l->items + at, (size_t)(l->count++ - at) * sizeof *l->items);
+    l->items[at] = item;
+}
+static char *take(Playlist *l, int at) { char *item = l->items[at]; memmove(l->items + at, l->items + at + 1, (size_t)(--l->count - at) * sizeof *l->items); return item; }
+
+/* The items of a JSON array put at gap, the end when gap is out of range; how many. */
+static int place_all(Playlist *l, text array, int gap)
+{
+    int n = 0;
+    if (gap < 0 || gap > l->count) gap = l->count;
+    for (text i = first(array); i; i = after(i)) place(l, gap + n++, fmt("%.*s", (int)(span(i) - i), i));
+    return n;
 }
 
-char *fenneza_stage_layouts(void) { return dup("{\"kinds\":[],\"presets\":[]}"); }
+static Playlist *add_list(Playlists *p, text json)
+{
+    int n = 0;
+    p->lists = realloc(p->lists, (size_t)(p->count + 1) * sizeof *p->lists);
+    Playlist *l = &p->lists[p->count++];
+    *l = (Playlist){ with(json, "items", NULL), NULL, 0 };
+    place_all(l, field(json, "items", &n), -1);
+    return l;
+}
+static void drop_list(Playlist *l) { while (l->count) free(take(l, 0)); free(l->items); free(l->list); }
+
+Playlists *fenneza_playlist_new(void) { return fresh(sizeof(Playlists)); }
+void fenneza_playlist_free(Playlists *p)
+{
+    if (!p) return;
+    for (int i = 0; i < p->count; i++) drop_list(&p->lists[i]);
+    free(p->lists); free(p->selected); free(p);
+}
+
+char *fenneza_playlist_send(Playlists *p, text command)
+{
+    int n = 0, changed = 0;
+    text k = ws(command), e = k && *k == '{' ? span(ws(k + 1)) : NULL;
+    char *op = e ? unquote(ws(k + 1), (int)(e - ws(k + 1))) : NULL, *made = NULL;
+    text v = op ? field(command, op, &n) : NULL;
+    char *id = text_at(v, "id"), *item = text_at(v, "item"), *from = text_at(v, "from");
+    Playlist *l = list_of(p, id);
+    int at = item_of(l, item), gap = (int)number_at(v, "gap", -1);
+    if (!op || !v) { }
+    else if (!strcmp(op, "list")) {
+        while (p->count) drop_list(&p->lists[--p->count]);
+        for (text i = first(field(v, "playlists", &n)); i; i = after(i)) add_list(p, i);
+        free(p->selected); p->selected = text_at(v, "select");
+    }
+    else if (!strcmp(op, "select")) { free(p->selected); p->selected = unquote(v, n); }
+    else if (!strcmp(op, "create") || !strcmp(op, "upsertCuebook")) {          /* a Cuebook service replaces its own list */
+        char *service = text_at(v, "serviceID");
+        l = NULL;
+        for (int i = 0; service && !l && i < p->count; i++) if (named(p->lists[i].list, "cuebookServiceID", service)) l = &p->lists[i];
+        if (l) { put(&l->list, "name", value_at(v, "name")); while (l->count) free(take(l, 0)); place_all(l, field(v, "items", &n), -1); }
+        else {
+            l = add_list(p, v);
+            put(&l->list, "select", NULL); put(&l->list, "serviceID", NULL);
+            if (service) put(&l->list, "cuebookServiceID", quote(service));
+        }
+        made = text_at(l->list, "id"); changed = 1;
+        if (true_at(v, "select")) { free(p->selected); p->selected = dup(made); }
+        free(service);
+    }
+    else if (!strcmp(op, "delete")) {
+        char *gone = unquote(v, n);
+        for (int i = 0; i < p->count && !changed; i++)
+            if (named(p->lists[i].list, "id", gone)) { drop_list(&p->lists[i]); memmove(p->lists + i, p->lists + i + 1, (size_t)(--p->count - i) * sizeof *p->lists); changed = 1; }
+        free(gone);
+    }
+    else if (!strcmp(op, "repoint") || !strcmp(op, "repointMedia") || !strcmp(op, "repair")) {
+        char *folder = text_at(v, "directory");
+        for (int i = 0; i < p->count; i++)
+            for (int j = 0; j < p->lists[i].count; j++) {
+                char **it = &p->lists[i].items[j], *path = text_at(*it, "path"), *name = path ? path + strlen(path) : NULL;
+                while (name && name > path && name[-1] != '/' && name[-1] != '\\') name--;
+                if (folder ? path && holds(v, "missing", path) && holds(v, "library", name) : named(*it, "path", from)) {
+                    char *to = folder ? fmt("%s/%s", folder, name) : NULL;
+                    put(it, "path", folder ? quote(to) : value_at(v, "to"));
+                    if (!strcmp(op, "repoint")) put(it, "title", value_at(v, "title"));
+                    free(to); changed = 1;
+                }
+                free(path);
+            }
+        free(folder);
+    }
+    else if (!l) { }
+    else if (!strcmp(op, "rename")) { put(&l->list, "name", value_at(v, "name")); changed = 1; }
+    else if (!strcmp(op, "memo")) { put(&l->list, "memo", value_at(v, "memo")); changed = 1; }
+    else if (!strcmp(op, "insert")) changed = place_all(l, field(v, "items", &n), gap) > 0;
+    else if (at < 0) { }
+    else if (!strcmp(op, "remove")) { free(take(l, at)); changed = 1; }
+    else if (!strcmp(op, "note") || !strcmp(op, "minutes")) { put(&l->items[at], op, value_at(v, op)); changed = 1; }
+    else if (!strcmp(op, "move")) {
+        int to = gap < 0 || gap > l->count ? l->count : gap;
+        if ((to -= to > at) != at) { place(l, to, take(l, at)); changed = 1; }
+    }
+    char *lists = dup("[");
+    for (int i = 0; i < p->count; i++) {
+        char *items = dup("[");
+        for (int j = 0; j < p->lists[i].count; j++) items = cat(items, fmt("%s%s", j ? "," : "", p->lists[i].items[j]));
+        items = cat(items, dup("]"));
+        lists = cat(lists, fmt("%s", i ? "," : ""));
+        lists = cat(lists, with(p->lists[i].list, "items", items));
+        free(items);
+    }
+    char *selected = p->selected && list_of(p, p->selected) ? quote(p->selected) : dup("null"), *qm = made ? quote(made) : dup("null");
+    char *answer = fmt("{\"changed\":%s,\"playlists\":%s],\"selected\":%s,\"id\":%s}", changed ? "true" : "false", lists, selected, qm);
+    free(op); free(made); free(id); free(item); free(from); free(lists); free(selected); free(qm);
+    return answer;
+}
+
+/* One plain preset, "leader", and the kinds of widget the stage shows (LiveSession.Stage's parts). */
+char *fenneza_stage_layouts(void)
+{
+    return dup("{\"kinds\":[{\"name\":\"current\",\"label\":\"지금 슬라이드\"},{\"name\":\"next\",\"label\":\"다음 슬라이드\"},"
+               "{\"name\":\"clock\",\"label\":\"시계\"},{\"name\":\"countdown\",\"label\":\"카운트다운\"},{\"name\":\"stopwatch\",\"label\":\"스톱워치\"},"
+               "{\"name\":\"message\",\"label\":\"메시지\"},{\"name\":\"notes\",\"label\":\"메모\"},{\"name\":\"chords\",\"label\":\"코드\"},"
+               "{\"name\":\"caption\",\"label\":\"자막\"}],"
+               "\"presets\":[{\"key\":\"leader\",\"name\":\"인도자\",\"widgets\":["
+               "{\"kind\":\"current\",\"frame\":{\"column\":0,\"row\":0,\"width\":8,\"height\":6}},"
+               "{\"kind\":\"next\",\"frame\":{\"column\":8,\"row\":0,\"width\":4,\"height\":3}},"
+               "{\"kind\":\"clock\",\"frame\":{\"column\":8,\"row\":3,\"width\":4,\"height\":3}},"
+               "{\"kind\":\"message\",\"frame\":{\"column\":0,\"row\":6,\"width\":12,\"height\":2}}]}]}");
+}
 
 /* ------------------------------------------------------------------ store: a JSON list in its file */
 
@@ -306,49 +552,440 @@ int fenneza_store_save(Store *store, text items)
 
 int fenneza_store_start_over(Store *store) { return spill(store->path, "[]") ? OK : failed(-1, strerror(errno)); }
 
-/* ------------------------------------------------------------------ remote: rules plain, no server */
+/* ------------------------------------------------------------------ remote: PIN and kept phones, address rules, HTTP server */
 
-Handle *fenneza_remote_access_new(text config) { return fresh(sizeof(Handle)); }
-void fenneza_remote_access_free(Handle *access) { free(access); }
-char *fenneza_remote_access_send(Handle *access, text command)
+/* SHA-256 of s as 64 hex digits. */
+static char *sha256(text s)
 {
-    return dup("{\"tokens\":[],\"tokensChanged\":false,\"guessed\":false,\"closed\":false,"
-               "\"outcome\":\"wrongPin\",\"token\":null,\"retryAfter\":0,\"valid\":false,\"revoked\":false}");
+    static const uint32_t k[64] = {
+        0x428a2f98, 0x71374491, 0xb5c0fbcf, 0xe9b5dba5, 0x3956c25b, 0x59f111f1, 0x923f82a4, 0xab1c5ed5, 0xd807aa98, 0x12835b01, 0x243185be,
+        0x550c7dc3, 0x72be5d74, 0x80deb1fe, 0x9bdc06a7, 0xc19bf174, 0xe49b69c1, 0xefbe4786, 0x0fc19dc6, 0x240ca1cc, 0x2de92c6f, 0x4a7484aa,
+        0x5cb0a9dc, 0x76f988da, 0x983e5152, 0xa831c66d, 0xb00327c8, 0xbf597fc7, 0xc6e00bf3, 0xd5a79147, 0x06ca6351, 0x14292967, 0x27b70a85,
+        0x2e1b2138, 0x4d2c6dfc, 0x53380d13, 0x650a7354, 0x766a0abb, 0x81c2c92e, 0x92722c85, 0xa2bfe8a1, 0xa81a664b, 0xc24b8b70, 0xc76c51a3,
+        0xd192e819, 0xd6990624, 0xf40e3585, 0x106aa070, 0x19a4c116, 0x1e376c08, 0x2748774c, 0x34b0bcb5, 0x391c0cb3, 0x4ed8aa4a, 0x5b9cca4f,
+        0x682e6ff3, 0x748f82ee, 0x78a5636f, 0x84c87814, 0x8cc70208, 0x90befffa, 0xa4506ceb, 0xbef9a3f7, 0xc67178f2 };
+    uint32_t h[8] = { 0x6a09e667, 0xbb67ae85, 0x3c6ef372, 0xa54ff53a, 0x510e527f, 0x9b05688c, 0x1f83d9ab, 0x5be0cd19 }, w[64], v[8];
+    size_t n = strlen(s), total = (n + 72) / 64 * 64;
+    uint8_t *m = calloc(total, 1);
+    memcpy(m, s, n);
+    m[n] = 0x80;
+    for (int i = 0; i < 8; i++) m[total - 1 - i] = (uint8_t)((uint64_t)n * 8 >> 8 * i);
+#define ROR(x, r) ((x) >> (r) | (x) << (32 - (r)))
+    for (size_t b = 0; b < total; b += 64) {
+        for (int i = 0; i < 16; i++) w[i] = (uint32_t)m[b + 4 * i] << 24 | (uint32_t)m[b + 4 * i + 1] << 16 | (uint32_t)m[b + 4 * i + 2] << 8 | m[b + 4 * i + 3];
+        for (int i = 16; i < 64; i++)
+            w[i] = w[i - 16] + (ROR(w[i - 15], 7) ^ ROR(w[i - 15], 18) ^ w[i - 15] >> 3) + w[i - 7] + (ROR(w[i - 2], 17) ^ ROR(w[i - 2], 19) ^ w[i - 2] >> 10);
+        memcpy(v, h, sizeof v);
+        for (int i = 0; i < 64; i++) {
+            uint32_t t1 = v[7] + (ROR(v[4], 6) ^ ROR(v[4], 11) ^ ROR(v[4], 25)) + ((v[4] & v[5]) ^ (~v[4] & v[6])) + k[i] + w[i];
+            uint32_t t2 = (ROR(v[0], 2) ^ ROR(v[0], 13) ^ ROR(v[0], 22)) + ((v[0] & v[1]) ^ (v[0] & v[2]) ^ (v[1] & v[2]));
+            memmove(v + 1, v, 7 * sizeof *v);
+            v[4] += t1; v[0] = t1 + t2;
+        }
+        for (int i = 0; i < 8; i++) h[i] += v[i];
+    }
+#undef ROR
+    free(m);
+    char *hex = malloc(65);
+    for (int i = 0; i < 8; i++) sprintf(hex + 8 * i, "%08x", h[i]);
+    return hex;
+}
+
+/* A fresh random token: 32 bytes as 64 hex digits. */
+static char *new_token(void)
+{
+    unsigned char r[32];
+    char *hex = malloc(65);
+    if (getrandom(r, sizeof r, 0) != (ssize_t)sizeof r) memset(r, 0, sizeof r);
+    for (int i = 0; i < 32; i++) sprintf(hex + 2 * i, "%02x", r[i]);
+    return hex;
+}
+
+/* The PIN it was opened with grants a token; a phone is kept as "sha256:<its token's fingerprint>:<granted at>". */
+typedef struct { pthread_mutex_t lock; char *pin, **kept; int count; } Access;
+
+static void keep_phone(Access *a, char *kept) { a->kept = realloc(a->kept, (size_t)(a->count + 1) * sizeof *a->kept); a->kept[a->count++] = kept; }
+
+/* Where the phone kept under fingerprint is, -1 when none is. */
+static int phone_at(Access *a, text fingerprint)
+{
+    size_t n = strlen(fingerprint);
+    for (int i = 0; n && i < a->count; i++)
+        if (!strncmp(a->kept[i], "sha256:", 7) && !strncmp(a->kept[i] + 7, fingerprint, n) && a->kept[i][7 + n] == ':') return i;
+    return -1;
+}
+
+/* Forgets the phone kept under fingerprint; whether there was one. */
+static int forget_phone(Access *a, text fingerprint)
+{
+    int i = phone_at(a, fingerprint);
+    if (i < 0) return 0;
+    free(a->kept[i]);
+    memmove(a->kept + i, a->kept + i + 1, (size_t)(--a->count - i) * sizeof *a->kept);
+    return 1;
+}
+
+Access *fenneza_remote_access_new(text config)
+{
+    int n = 0;
+    Access *a = fresh(sizeof *a);
+    pthread_mutex_init(&a->lock, NULL);
+    if (!(a->pin = text_at(config, "pin"))) a->pin = dup("");
+    for (text i = first(field(config, "tokens", &n)); i; i = after(i)) { char *t = unquote(i, (int)(span(i) - i)); if (t) keep_phone(a, t); }
+    return a;
+}
+void fenneza_remote_access_free(Access *a)
+{
+    if (!a) return;
+    while (a->count) free(a->kept[--a->count]);
+    pthread_mutex_destroy(&a->lock); free(a->kept); free(a->pin); free(a);
+}
+
+/* "state", "forgetAll", {"login":{guess,address,at}}, {"check":{token,at}}, {"revoke":token}, {"revokeKept":fingerprint}. */
+char *fenneza_remote_access_send(Access *a, text command)
+{
+    int n = 0, changed = 0, valid = 0, revoked = 0;
+    text login = field(command, "login", &n);
+    char *guess = text_at(login, "guess"), *token = text_at(field(command, "check", &n), "token"), *gone = text_at(command, "revoke");
+    char *kept = text_at(command, "revokeKept"), *granted = NULL, *print;
+    pthread_mutex_lock(&a->lock);
+    if (guess && *a->pin && !strcmp(guess, a->pin)) {
+        print = sha256(granted = new_token());
+        keep_phone(a, fmt("sha256:%s:%.0f", print, number_at(login, "at", 0)));
+        free(print); changed = 1;
+    }
+    if (token) { print = sha256(token); valid = phone_at(a, print) >= 0; free(print); }
+    if (gone) { print = sha256(gone); revoked = forget_phone(a, print); free(print); }
+    if (kept) revoked = forget_phone(a, kept);
+    if (command && !strcmp(command, "\"forgetAll\"")) { changed = a->count > 0; while (a->count) free(a->kept[--a->count]); }
+    char *tokens = dup("["), *q = granted ? quote(granted) : dup("null");
+    for (int i = 0; i < a->count; i++) { char *t = quote(a->kept[i]); tokens = cat(tokens, fmt("%s%s", i ? "," : "", t)); free(t); }
+    pthread_mutex_unlock(&a->lock);
+    char *answer = fmt("{\"tokens\":%s],\"tokensChanged\":%s,\"guessed\":false,\"closed\":false,\"outcome\":\"%s\",\"token\":%s,"
+                       "\"retryAfter\":0,\"valid\":%s,\"revoked\":%s}", tokens, changed || revoked ? "true" : "false",
+                       granted ? "granted" : "wrongPin", q, valid ? "true" : "false", revoked ? "true" : "false");
+    free(guess); free(token); free(gone); free(kept); free(granted); free(tokens); free(q);
+    return answer;
+}
+
+/* An address ControlAction.Listed names (a URL path or a MIDI pad's action) as its action; false for any other. */
+static char *action_of(text address)
+{
+    static const char *plain[] = { "next", "prev", "take", "black", "clear", "clear-all", "translation" };
+    static const char *parts[][2] = { {"chorus", "chorus"}, {"pre-chorus", "preChorus"}, {"bridge", "bridge"}, {"tag", "tag"}, {"ending", "ending"}, {"intro", "intro"} };
+    static const char *numbered[] = { "macro/", "slide/", "item/" };
+    for (size_t i = 0; i < sizeof plain / sizeof *plain; i++)
+        if (!strcmp(address, plain[i])) return fmt("{\"answer\":{\"name\":\"%s\"}}", plain[i]);
+    if (!strncmp(address, "part/verse", 10) && address[10] >= '1' && address[10] <= '9' && !address[11])
+        return fmt("{\"answer\":{\"name\":\"part\",\"part\":{\"kind\":\"verse\",\"verse\":%c}}}", address[10]);
+    for (size_t i = 0; i < sizeof parts / sizeof *parts; i++)
+        if (!strncmp(address, "part/", 5) && !strcmp(address + 5, parts[i][0]))
+            return fmt("{\"answer\":{\"name\":\"part\",\"part\":{\"kind\":\"%s\",\"verse\":0}}}", parts[i][1]);
+    for (size_t i = 0; i < sizeof numbered / sizeof *numbered; i++) {
+        size_t k = strlen(numbered[i]), digits = strspn(address + k, "0123456789");
+        if (!strncmp(address, numbered[i], k) && address[k] != '0' && digits && digits < 7 && !address[k + digits])
+            return fmt("{\"answer\":{\"name\":\"%.*s\",\"number\":%d}}", (int)k - 1, numbered[i], atoi(address + k));
+    }
+    return dup("{\"answer\":false}");
 }
 
 char *fenneza_remote_check(text question)
 {
     int n = 0;
     text pin = field(question, "isValidPin", &n);
+    char *asked;
     if (pin) return dup(n == 8 && strspn(pin + 1, "0123456789") == 6 ? "{\"answer\":true}" : "{\"answer\":false}");
-    if (field(question, "newPin", &n)) return dup("{\"answer\":\"000000\"}");
-    if (field(question, "newToken", &n) || field(question, "fingerprint", &n) || field(question, "device", &n))
-        return dup("{\"answer\":\"\"}");
+    if (field(question, "newPin", &n)) {
+        unsigned char r[6];
+        if (getrandom(r, sizeof r, 0) != (ssize_t)sizeof r) memset(r, 0, sizeof r);
+        return fmt("{\"answer\":\"%d%d%d%d%d%d\"}", r[0] % 10, r[1] % 10, r[2] % 10, r[3] % 10, r[4] % 10, r[5] % 10);
+    }
+    if ((asked = text_at(question, "parseAction"))) { char *answer = action_of(asked); free(asked); return answer; }
+    if ((asked = text_at(question, "fingerprint"))) { char *print = sha256(asked), *answer = fmt("{\"answer\":\"%s\"}", print); free(asked); free(print); return answer; }
+    if (field(question, "newToken", &n)) { char *t = new_token(), *answer = fmt("{\"answer\":\"%s\"}", t); free(t); return answer; }
+    if (field(question, "device", &n)) return dup("{\"answer\":\"\"}");
     return dup("{\"answer\":false}");
 }
 
-Handle *fenneza_remote_server_start(text config, Handle *access, void (*call)(intptr_t, text, text, intptr_t), intptr_t user)
+/* The server: each request read whole, handed to the host's callback as (kind, JSON argument, reply), answered, closed.
+ * Pages: / (the remote), /stage, /editor. POST /api/login {"pin"} grants a token; every other /api/ call carries it
+ * (X-Remote-Token, or ?t=): state, press, song, stage, editor/playlists, editor/song (the body as argument),
+ * <name>.jpg (a picture). /<key>/<address> runs a URL action ("act"). */
+typedef struct { int status; char *body; size_t length; text type; } Reply;
+typedef struct {
+    int fd, port;
+    pthread_t thread;
+    Access *access;
+    char *key, *page, *stage, *editor;
+    void (*call)(intptr_t, text, text, intptr_t);
+    intptr_t user;
+} Server;
+
+static void reply_with(Reply *r, int status, text type, const void *data, size_t length)
 {
-    return fail("the stand-in engine has no remote server");
+    if (!r) return;                                 /* a notice, which has no reply */
+    free(r->body);
+    *r = (Reply){ status, malloc(length + 1), length, type };
+    memcpy(r->body, data, length);
 }
-int fenneza_remote_server_port(Handle *server) { return 0; }
-void fenneza_remote_server_stop(Handle *server) { }
-int fenneza_remote_server_has_listeners(Handle *server, text channel) { return 0; }
-int fenneza_remote_server_publish(Handle *server, text channel, text json) { return OK; }
-void fenneza_remote_reply(Handle *reply, int status, text json) { }
-void fenneza_remote_reply_picture(Handle *reply, const uint8_t *jpeg, size_t length, text revision) { }
+void fenneza_remote_reply(Reply *r, int status, text json) { reply_with(r, status, "application/json; charset=utf-8", json, strlen(json)); }
+void fenneza_remote_reply_picture(Reply *r, const uint8_t *jpeg, size_t length, text revision) { reply_with(r, 200, "image/jpeg", jpeg, length); }
+
+/* The value of the header name in the request head r, NULL when absent. */
+static char *header(text r, text name)
+{
+    char *look = fmt("\r\n%s:", name);
+    text h = strcasestr(r, look), v = h ? h + strlen(look) + strspn(h + strlen(look), " \t") : NULL;
+    free(look);
+    return v ? fmt("%.*s", (int)strcspn(v, "\r\n"), v) : NULL;
+}
+
+/* The value of name in a query string, NULL when absent. */
+static char *parameter(text query, text name)
+{
+    size_t k = strlen(name);
+    for (text p = query; p; p = strchr(p, '&') ? strchr(p, '&') + 1 : NULL)
+        if (!strncmp(p, name, k) && p[k] == '=') return fmt("%.*s", (int)strcspn(p + k + 1, "&"), p + k + 1);
+    return NULL;
+}
+
+/* A whole request from c, its head ended by "\r\n\0" and *body after it; NULL when none came. */
+static char *request_of(int c, char **body)
+{
+    size_t n = 0, room = 4096, need = 0;
+    char *r = malloc(room + 1), *end;
+    ssize_t got;
+    while (!need || n < need) {
+        if (n == room) r = realloc(r, (room *= 2) + 1);
+        if ((got = recv(c, r + n, room - n, 0)) <= 0) break;
+        r[n += (size_t)got] = 0;
+        if (!need && (end = strstr(r, "\r\n\r\n"))) {
+            char *length = (end[2] = 0, header(r, "Content-Length"));
+            end[2] = '\r';
+            need = (size_t)(end + 4 - r) + (length ? strtoul(length, NULL, 10) : 0);
+            free(length);
+        }
+    }
+    if (!need) { free(r); return NULL; }
+    end = strstr(r, "\r\n\r\n");
+    end[2] = 0;
+    *body = end + 4;
+    return r;
+}
+
+static void login(Server *s, text body, text from, text agent, Reply *reply)
+{
+    char *pin = text_at(body, "pin"), *name = value_at(body, "name"), *qp = quote(pin ? pin : ""), *qf = quote(from);
+    char *ask = fmt("{\"login\":{\"guess\":%s,\"address\":%s,\"at\":%ld}}", qp, qf, (long)time(NULL));
+    char *got = fenneza_remote_access_send(s->access, ask), *token = text_at(got, "token");
+    if (true_at(got, "tokensChanged") || true_at(got, "guessed")) s->call(s->user, "accessChanged", got, 0);
+    if (token) {
+        char *qt = quote(token), *qa = quote(agent ? agent : ""), *granted = fmt("{\"token\":%s,\"userAgent\":%s,\"name\":%s}", qt, qa, name ? name : "null");
+        char *said = fmt("{\"token\":%s}", qt);
+        s->call(s->user, "granted", granted, 0);
+        fenneza_remote_reply(reply, 200, said);
+        free(qt); free(qa); free(granted); free(said);
+    }
+    else fenneza_remote_reply(reply, 401, "{\"error\":\"PIN이 맞지 않습니다\"}");
+    free(pin); free(name); free(qp); free(qf); free(ask); free(got); free(token);
+}
+
+static int allowed(Server *s, text token)
+{
+    char *q = quote(token ? token : ""), *ask = fmt("{\"check\":{\"token\":%s,\"at\":%ld}}", q, (long)time(NULL));
+    char *got = fenneza_remote_access_send(s->access, ask);
+    int valid = true_at(got, "valid");
+    free(q); free(ask); free(got);
+    return valid;
+}
+
+static void route(Server *s, char *r, text body, text from, Reply *reply)
+{
+    static const char *calls[][2] = { {"state", "state"}, {"press", "press"}, {"song", "song"}, {"stage", "stage"},
+                                      {"editor/playlists", "editorPlaylists"}, {"editor/song", "editorSong"} };
+    char *token = header(r, "X-Remote-Token"), *agent = header(r, "User-Agent"), *path = strchr(r, ' '), *query, *arg = NULL;
+    text kind = NULL, page;
+    size_t k = s->key ? strlen(s->key) : 0, n;
+    if (!path) { free(token); free(agent); return; }
+    path[1 + strcspn(path + 1, " \r")] = 0;
+    if ((query = strchr(++path, '?'))) *query++ = 0;
+    if (!token && query) token = parameter(query, "t");
+    n = strlen(path);
+    page = !strcmp(path, "/") ? s->page : !strcmp(path, "/stage") ? s->stage : !strcmp(path, "/editor") ? s->editor : NULL;
+    if (k && !strncmp(path + 1, s->key, k) && path[k + 1] == '/') { char *q = quote(path + k + 2); arg = fmt("{\"address\":%s}", q); free(q); kind = "act"; }
+    else if (page) reply_with(reply, 200, "text/html; charset=utf-8", page, strlen(page));
+    else if (!s->access || strncmp(path, "/api/", 5)) { }
+    else if (!strcmp(path, "/api/login")) login(s, body, from, agent, reply);
+    else if (!allowed(s, token)) fenneza_remote_reply(reply, 401, "{\"error\":\"PIN으로 먼저 연결하세요\"}");
+    else if (n > 9 && !strcmp(path + n - 4, ".jpg")) {
+        char *name = fmt("%.*s", (int)n - 9, path + 5), *q = quote(name);
+        arg = fmt("{\"name\":%s}", q); kind = "picture";
+        free(name); free(q);
+    }
+    else for (size_t i = 0; i < sizeof calls / sizeof *calls && !kind; i++)
+        if (!strcmp(path + 5, calls[i][0])) { kind = calls[i][1]; arg = dup(*ws(body) ? body : "null"); }
+    if (kind) s->call(s->user, kind, arg, (intptr_t)reply);
+    free(token); free(agent); free(arg);
+}
+
+static void send_all(int c, const char *data, size_t n)
+{
+    for (ssize_t sent; n && (sent = send(c, data, n, MSG_NOSIGNAL)) > 0; data += sent, n -= (size_t)sent) { }
+}
+
+static void *serve(void *server)
+{
+    Server *s = server;
+    struct sockaddr_in peer;
+    socklen_t size = sizeof peer;
+    char from[INET_ADDRSTRLEN];
+    for (int c; (c = accept(s->fd, (struct sockaddr *)&peer, &size)) >= 0 || errno == EINTR || errno == ECONNABORTED; size = sizeof peer) {
+        if (c < 0) continue;
+        setsockopt(c, SOL_SOCKET, SO_RCVTIMEO, &(struct timeval){ 5, 0 }, sizeof(struct timeval));
+        char *body = NULL, *r = request_of(c, &body), *head;
+        Reply reply = { 0 };
+        if (r) route(s, r, body, inet_ntop(AF_INET, &peer.sin_addr, from, sizeof from), &reply);
+        if (!reply.status) fenneza_remote_reply(&reply, 404, "{\"error\":\"없는 주소입니다\"}");
+        head = fmt("HTTP/1.1 %d %s\r\nContent-Type: %s\r\nContent-Length: %zu\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n",
+                   reply.status, reply.status == 200 ? "OK" : reply.status == 401 ? "Unauthorized" : reply.status == 404 ? "Not Found" : "Error",
+                   reply.type, reply.length);
+        send_all(c, head, strlen(head));
+        send_all(c, reply.body, reply.length);
+        close(c);
+        free(r); free(head); free(reply.body);
+    }
+    return NULL;
+}
+
+/* {"address","port","key","page","stagePage","editorPage"}; an IPv4 address. */
+Server *fenneza_remote_server_start(text config, Access *access, void (*call)(intptr_t, text, text, intptr_t), intptr_t user)
+{
+    char *address = text_at(config, "address");
+    struct sockaddr_in at = { .sin_family = AF_INET, .sin_port = htons((uint16_t)number_at(config, "port", 0)) };
+    socklen_t size = sizeof at;
+    int fd, on = 1, ok = address && inet_pton(AF_INET, address, &at.sin_addr) == 1;
+    free(address);
+    if (!ok) return fail("the stand-in's remote server takes an IPv4 address");
+    if ((fd = socket(AF_INET, SOCK_STREAM | SOCK_CLOEXEC, 0)) < 0 || setsockopt(fd, SOL_SOCKET, SO_REUSEADDR, &on, sizeof on)
+        || bind(fd, (struct sockaddr *)&at, sizeof at) || listen(fd, 16) || getsockname(fd, (struct sockaddr *)&at, &size)) {
+        int e = errno;
+        if (fd >= 0) close(fd);
+        return fail(strerror(e));
+    }
+    Server *s = fresh(sizeof *s);
+    *s = (Server){ fd, ntohs(at.sin_port), 0, access, text_at(config, "key"), text_at(config, "page"), text_at(config, "stagePage"),
+                   text_at(config, "editorPage"), call, user };
+    if (!(errno = pthread_create(&s->thread, NULL, serve, s))) return s;
+    fail(strerror(errno));
+    close(fd); free(s->key); free(s->page); free(s->stage); free(s->editor); free(s);
+    return NULL;
+}
+int fenneza_remote_server_port(Server *s) { return s ? s->port : 0; }
+void fenneza_remote_server_stop(Server *s)
+{
+    if (!s) return;
+    shutdown(s->fd, SHUT_RDWR);                     /* ends the accept; a request under way is answered first */
+    pthread_join(s->thread, NULL);
+    close(s->fd); free(s->key); free(s->page); free(s->stage); free(s->editor); free(s);
+}
+/* The pages poll; no browser listens on a channel. */
+int fenneza_remote_server_has_listeners(Server *s, text channel) { return 0; }
+int fenneza_remote_server_publish(Server *s, text channel, text json) { return OK; }
 
 /* ------------------------------------------------------------------ speech, captions, text */
 
 char *fenneza_speech_models(void) { return dup("[]"); }
 char *fenneza_speech_verify(text request) { return dup("{}"); }
-Handle *fenneza_caption_new(text config) { return fresh(sizeof(Handle)); }
-void fenneza_caption_free(Handle *caption) { free(caption); }
-char *fenneza_caption_receive(Handle *caption, text words, int is_final, double now) { return dup("{\"text\":\"\"}"); }
-char *fenneza_caption_tick(Handle *caption, double now) { return NULL; }
-int fenneza_caption_reset(Handle *caption) { return OK; }
-int fenneza_caption_configure(Handle *caption, text config) { return OK; }
-char *fenneza_caption_wrap(text request) { return dup("[]"); }
+/* Captions: the words heard, wrapped between words into lines of at most width characters (a longer word
+ * is cut), the last lines kept; a tick past the silence clears them. */
+typedef struct { int width, lines; double silence, heard; char *said, *shown; } Caption;  /* said: the final words on screen */
+
+/* The next line of s: its start in *at, its length in *n, and where the rest begins; NULL when only white space is left. */
+static text line(text s, int width, text *at, int *n)
+{
+    while (*s && strchr(" \t\r\n", *s)) s++;
+    if (!*s) return NULL;
+    text end = *at = s;
+    if (width < 1) width = 1;
+    for (int used = -1; *s && *s != '\r' && *s != '\n'; ) {
+        text w = s;
+        int chars = 0;
+        while (*w && !strchr(" \t\r\n", *w)) chars += (*w++ & 0xC0) != 0x80;
+        if (used >= 0 && used + 1 + chars > width) break;
+        if (chars > width)
+            for (w = s, chars = 0; chars < width || (*w & 0xC0) == 0x80; w++) chars += (*w & 0xC0) != 0x80;
+        used += 1 + chars; end = w;
+        for (s = w; *s == ' ' || *s == '\t'; s++) { }
+    }
+    *n = (int)(end - *at);
+    return s;
+}
+
+/* The last keep lines of s, joined by line breaks; *from: where the first of them starts in s. */
+static char *last_lines(text s, int width, int keep, text *from)
+{
+    text at, p;
+    int n, count = 0;
+    char *out = dup("");
+    for (p = s; (p = line(p, width, &at, &n)); ) count++;
+    *from = s + strlen(s);
+    for (p = s; (p = line(p, width, &at, &n)); count--)
+        if (count <= keep) { if (!*out) *from = at; out = cat(out, fmt("%s%.*s", *out ? "\n" : "", n, at)); }
+    return out;
+}
+
+static void caption_shape(Caption *c, text config)
+{
+    c->width = (int)number_at(config, "maxCharactersPerLine", c->width);
+    c->lines = (int)number_at(config, "maxLines", c->lines);
+    c->silence = number_at(config, "silenceSeconds", c->silence);
+}
+static void caption_clear(Caption *c) { free(c->said); free(c->shown); c->said = dup(""); c->shown = dup(""); }
+static char *caption_text(Caption *c) { char *q = quote(c->shown), *answer = fmt("{\"text\":%s}", q); free(q); return answer; }
+
+Caption *fenneza_caption_new(text config) { Caption *c = fresh(sizeof *c); *c = (Caption){ 22, 2, 6, 0, NULL, NULL }; caption_shape(c, config); caption_clear(c); return c; }
+void fenneza_caption_free(Caption *c) { if (c) { free(c->said); free(c->shown); } free(c); }
+int fenneza_caption_reset(Caption *c) { caption_clear(c); return OK; }
+int fenneza_caption_configure(Caption *c, text config) { caption_shape(c, config); return OK; }
+
+/* A guess stands until the next words; final words join what was said. */
+char *fenneza_caption_receive(Caption *c, text words, int is_final, double now)
+{
+    char *all = fmt("%s %s", c->said, words ? words : "");
+    text from;
+    free(c->shown); c->shown = last_lines(all, c->width, c->lines, &from);
+    if (is_final) { char *kept = dup(from); free(c->said); c->said = kept; }
+    c->heard = now;
+    free(all);
+    return caption_text(c);
+}
+
+char *fenneza_caption_tick(Caption *c, double now)
+{
+    if (*c->shown && now - c->heard >= c->silence) caption_clear(c);
+    return caption_text(c);
+}
+
+/* {"text","width"}: each paragraph's lines. */
+char *fenneza_caption_wrap(text request)
+{
+    char *s = text_at(request, "text"), *out = dup("["), *end;
+    int width = (int)number_at(request, "width", 22), n;
+    for (char *p = s; p; p = end ? end + 1 : NULL) {
+        if ((end = strchr(p, '\n'))) *end = 0;
+        char *lines = dup("[");
+        text at;
+        for (text q = p; (q = line(q, width, &at, &n)); ) {
+            char *t = fmt("%.*s", n, at), *qt = quote(t);
+            lines = cat(lines, fmt("%s%s", lines[1] ? "," : "", qt));
+            free(t); free(qt);
+        }
+        out = cat(out, fmt("%s%s]", out[1] ? "," : "", lines));
+        free(lines);
+    }
+    free(s);
+    return cat(out, dup("]"));
+}
 char *fenneza_qr(text words) { return dup("{\"size\":0,\"dark\":\"\"}"); }
 char *fenneza_lyric_text(text path) { return dup(""); }
 char *fenneza_rtf_text(text path) { return dup(""); }

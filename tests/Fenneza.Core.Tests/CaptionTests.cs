@@ -76,6 +76,24 @@ public sealed class CaptionTests : IDisposable
     }
 
     [Fact]
+    public async Task CaptionWrapsHeardWordsToItsWidthAndClearsAfterSilence()
+    {
+        var (captions, microphone) = await Listening();
+        captions.CharactersPerLine = 14;
+        captions.LineCount = 2;
+
+        microphone.Say(new Heard.Words("하나님이 세상을 이처럼", false));
+        Assert.Equal("하나님이 세상을 이처럼", captions.Caption);
+        microphone.Say(new Heard.Words("하나님이 세상을 이처럼 사랑하사 독생자를 주셨으니 이는 그를 믿는 자마다", true));
+        Assert.Equal("사랑하사 독생자를 주셨으니\n이는 그를 믿는 자마다", captions.Caption);
+
+        captions.Tick(now.AddSeconds(captions.SilenceSeconds - 1));
+        Assert.NotEqual("", captions.Caption);
+        captions.Tick(now.AddSeconds(captions.SilenceSeconds));
+        Assert.Equal("", captions.Caption);
+    }
+
+    [Fact]
     public async Task TranslatorFailureIsShownAndRetried()
     {
         var (captions, microphone) = await Listening();

@@ -23,20 +23,33 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(1, library.Status().Songs);
     }
 
+    // J38: playlists made, filled (also as the web editor adds), reordered, an item removed, noted, renamed,
+    // one deleted, the selection kept through it all, and what is left read back when the store opens again.
     [Fact]
-    public void SavedPlaylistsOpenWithTheirItems()
+    public void PlaylistsAreMadeChangedAndReadBackAfterReopening()
     {
         var file = Path.Combine(folder, "playlists.json");
-        var song = Path.Combine(folder, "곡.pro6");
-        File.WriteAllText(song, "");
-        File.WriteAllText(file, $$"""[{"id":"A","name":"주일 2부 예배","items":[{"id":"1","kind":"song","path":{{System.Text.Json.JsonSerializer.Serialize(song)}},"title":"곡","note":"2절까지"}]}]""");
+        using (var store = new PlaylistStore(file, folder))
+        {
+            var sunday = store.Create("주일 예배");
+            var gone = store.Create("지울 목록", select: false);
+            store.Insert(sunday.Id, [new PlaylistItem { Path = Path.Combine(folder, "a.fenneza"), Title = "a" },
+                                     new PlaylistItem { Path = Path.Combine(folder, "b.fenneza"), Title = "b" }]);
+            var added = store.Add("주일 예배", Path.Combine(folder, "c.fenneza"))!;
+            Assert.True(store.Move(sunday.Id, added.Id, 0));
+            Assert.False(store.Move(sunday.Id, sunday.Items[^1].Id, sunday.Items.Count + 1));   // the last one down: nothing moves
+            store.Remove(sunday.Id, sunday.Items[1].Id);
+            store.SetNote(sunday.Id, added.Id, "2절까지");
+            store.Rename(sunday.Id, "주일 2부 예배");
+            store.Delete(gone.Id);
+            Assert.Equal(sunday.Id, store.SelectedId);
+        }
 
-        using var store = new PlaylistStore(file, folder);
+        using var again = new PlaylistStore(file, folder);
 
-        var item = Assert.Single(Assert.Single(store.Playlists).Items);
-        Assert.Equal(("곡", "2절까지"), (item.Title, item.Note));
-        Assert.False(PlaylistStore.IsMissing(item));
-        Assert.Null(store.Problem);
+        var read = Assert.Single(again.Playlists);
+        Assert.Equal("주일 2부 예배", read.Name);
+        Assert.Equal([("c", "2절까지"), ("b", "")], read.Items.Select(i => (i.Title, i.Note)));
     }
 
     [Fact]

@@ -171,6 +171,21 @@ public sealed class LiveTests : IDisposable
     }
 
 
+    /// J1, J24: at the first start the stage layouts are seeded with the preset the settings name, which
+    /// ApplyStageLayout hands to the stage, and kept for the next start.
+    [Fact]
+    public void FirstStartSeedsTheStageLayoutTheSettingsName()
+    {
+        var file = Path.Combine(folder, "stage-layouts.json");
+        using (var layouts = new StageLayouts(file))
+        {
+            var seeded = Assert.Single(layouts.Layouts);
+            Assert.Same(seeded, layouts.Layouts.FirstOrDefault(l => l.Name == StageLayouts.PresetName("leader")));
+            Assert.NotEmpty(seeded.ToScene()["widgets"]!.AsArray());
+        }
+        Assert.Equal(StageLayouts.PresetName("leader"), Assert.Single(new StageLayouts(file).Layouts).Name);
+    }
+
     /// J24: the settings' stage layouts — a copy made, the original deleted but never the last one,
     /// what is left read back at the next start and handed to the stage as its scene.
     [Fact]

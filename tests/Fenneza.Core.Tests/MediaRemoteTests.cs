@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Text.Json.Nodes;
 using Fenneza.Engine;
 using Fenneza.Media;
 using Fenneza.Midi;
@@ -90,9 +91,10 @@ public sealed class MediaRemoteTests : IDisposable
         Assert.Null(SoundMeters.Reading(new float[19]));
     }
 
-    // J36: a pad being learnt takes the next message; a note off or a soft CC is not a press.
+    // J36: a pad being learnt takes the next message; a note off or a soft CC is not a press; a learnt pad
+    // runs its action, and a numbered pad the number its velocity gives.
     [Fact]
-    public void MidiPadLearnsItsTrigger()
+    public void MidiPadLearnsItsTriggerAndRunsItsAction()
     {
         var pads = new MidiControl([]);
         var binding = pads.Add();
@@ -102,6 +104,13 @@ public sealed class MediaRemoteTests : IDisposable
         Assert.Null(pads.Learning);
         Assert.Null(MidiMessage.FromShort(0x00_3C_91));  // velocity 0
         Assert.Null(MidiMessage.FromShort(0x3F_07_B0));  // CC below 64
+
+        pads.SetAction(binding.Id, "part/verse2");
+        var action = pads.Handle(note);
+        Assert.Equal(("part", "verse", 2), (action?.Name, action?.Part?.Kind, action?.Part?.Verse));
+        pads.AddProPresenterDefaults();                  // note 20 on channel 1: its velocity is the slide
+        var slide = pads.Handle(MidiMessage.FromShort(0x05_14_90)!);
+        Assert.Equal(("slide", 5), (slide?.Name, slide?.Number));
     }
 
     // J37: phones kept from earlier sessions are read back, and a phone is named from its browser.
@@ -115,12 +124,79 @@ public sealed class MediaRemoteTests : IDisposable
         Assert.Equal("iPhone (브라우저)", RemoteAccess.DeviceName("Mozilla/5.0 (iPhone; CPU iPhone OS 17_0)", " "));
     }
 
-    // J37: a server the engine cannot open says why, so ApplyControl can leave the remote off.
-    [Fact]
-    public void ControlServerThatCannotStartSaysWhy()
+    /// <summary>The desk a phone drives; it keeps the buttons pressed.</summary>
+    sealed class Desk : IRemoteHost
     {
-        var refused = Assert.Throws<EngineException>(() => new ControlServer(IPAddress.Loopback, 0, null, null, null));
-        Assert.False(string.IsNullOrWhiteSpace(refused.Message));
+        public readonly List<string> Pressed = [];
+        public Task<JsonObject> State() => Task.FromResult(new JsonObject());
+        public Task<(int Status, JsonObject? Body)> Press(string action, int? index = null, int? item = null)
+        {
+            Pressed.Add(action);
+            return Task.FromResult<(int, JsonObject?)>((200, new JsonObject()));
+        }
+        public Task<JsonObject?> Song(int item) => Task.FromResult<JsonObject?>(null);
+        public Task<JsonObject> Stage() => Task.FromResult(new JsonObject());
+        public Task<JsonArray> EditorPlaylists() => Task.FromResult(new JsonArray());
+        public Task<(int Status, JsonObject? Body)> EditorSong(string title, string lyrics, string playlist) => Task.FromResult<(int, JsonObject?)>((400, null));
+        public Task<(byte[] Jpeg, string Revision)?> Picture(string name) => Task.FromResult<(byte[], string)?>(null);
+    }
+
+    // J37: the control server opened as ApplyControl opens it, here on 127.0.0.1 at a free port: the phone's page,
+    // a wrong PIN refused, the right one granting a kept phone, a button reaching the desk, a URL action the runner.
+    [Fact]
+    public async Task RemoteServesItsPageLogsInAndRunsActions()
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);   // a port free on this machine
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var access = new RemoteAccess("482913", []);
+        var desk = new Desk();
+        var ran = new List<ControlAction>();
+        var key = ControlServer.NewKey();
+        using var server = new ControlServer(IPAddress.Loopback, port, key,
+            action => { ran.Add(action); return Task.FromResult(new JsonObject { ["ok"] = true }); },
+            new RemoteOptions(access, desk, "<title>Fenneza 리모컨</title>"));
+        string? granted = null;
+        server.Granted += (token, _, _) => granted = token;
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{server.Port}") };
+
+        Assert.Contains("리모컨", await http.GetStringAsync("/"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsync("/api/login", new StringContent("""{"pin":"000000"}"""))).StatusCode);
+        var login = await http.PostAsync("/api/login", new StringContent("""{"pin":"482913"}"""));
+        var token = JsonNode.Parse(await login.Content.ReadAsStringAsync())!["token"]!.GetValue<string>();
+        Assert.Equal(token, granted);
+        Assert.Equal(RemoteAccess.Fingerprint(token), Assert.Single(access.Phones).Fingerprint);   // the phone's name is kept under it
+
+        var press = new HttpRequestMessage(HttpMethod.Post, "/api/press") { Content = new StringContent("""{"action":"next"}""") };
+        press.Headers.Add("X-Remote-Token", token);
+        Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(press)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsync("/api/press", new StringContent("""{"action":"next"}"""))).StatusCode);
+        Assert.Equal(["next"], desk.Pressed);
+
+        Assert.Contains("\"ok\":true", await http.GetStringAsync($"/{key}/slide/3"));
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await http.GetAsync($"/{key}/slide/three")).StatusCode);
+        Assert.Equal(("slide", 3), (Assert.Single(ran).Name, ran[0].Number));
+    }
+
+    // J33: the music card's queue as its buttons leave it: two songs played, one enqueued, repeat all, stepped
+    // past the end, then paused.
+    [Fact]
+    public void MusicQueueKeepsWhatItsButtonsSet()
+    {
+        using var music = new MusicPlayer("offline");
+        music.Play(["a.mp3", "b.mp3"]);
+        music.Enqueue("c.mp3");
+        music.SetRepeat("all");
+        music.Next();
+        music.Next();
+        music.Next();
+
+        var state = music.State();
+        Assert.Equal(["a.mp3", "b.mp3", "c.mp3"], state.Queue);
+        Assert.Equal(("a.mp3", true, "all"), (state.CurrentPath, state.Playing, state.Repeat));
+        music.Toggle();
+        Assert.False(music.State().Playing);
     }
 
     // J32: the content tab's catalogue from the site (here 127.0.0.1), shelved with the season's first,

@@ -280,7 +280,7 @@ public sealed class PlaylistStore : IDisposable
     {
         var answer = engine.Send(new { create = new { id = NewId(), name, select } });
         Apply(answer);
-        return Find(answer.Id)!;
+        return Find(answer.Id ?? "") ?? throw new EngineException("플레이리스트를 만들지 못했습니다");
     }
 
     public void Rename(string id, string name) => Apply(engine.Send(new { rename = new { id, name } }));
