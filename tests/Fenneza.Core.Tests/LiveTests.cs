@@ -106,6 +106,28 @@ public sealed class LiveTests : IDisposable
         Assert.Equal(("예배를 시작합니다", "hold"), (audience["endText"]!.GetValue<string>(), audience["zero"]!.GetValue<string>()));
     }
 
+    /// J27: the look the settings save, put in the corner with a slide to show at zero, keeps its zero
+    /// action as the live session takes it; made big it is mended to the look's range and lays out the
+    /// clock; an action the session does not know does nothing.
+    [Fact]
+    public void ServiceLookKeepsItsZeroActionThroughTheSession()
+    {
+        using var library = Library();
+        var live = new LiveSession(library);
+        var look = CountdownLook.InCorner(new CountdownLook { ZeroAction = "slide", ZeroPath = "a.pro6", ZeroSlideId = "S", ZeroTitle = "주 하나님 지으신 모든 세계", ZeroNumber = 3 });
+
+        live.ServiceLook = look;
+        Assert.Equal(("topRight", false, "주 하나님 지으신 모든 세계 3번 슬라이드 띄우기"), (live.ServiceLook.Corner, live.ServiceLook.IsBig, live.ServiceLook.ZeroLabel));
+
+        live.ServiceLook = CountdownLook.Big(live.ServiceLook) with { Size = 0.5 };
+        var clock = live.ServiceLook.Apply(new(), true);
+        Assert.True(live.ServiceLook.IsBig);
+        Assert.Equal(("center", 0.35, "above", "S"), ((string)clock["countdownCorner"]!, (double)clock["scale"]!, (string)clock["labelPlace"]!, live.ServiceLook.ZeroSlideId));
+
+        live.ServiceLook = look with { ZeroAction = "jump" };
+        Assert.Equal("없음", live.ServiceLook.ZeroLabel);
+    }
+
     /// The check finds what would go wrong in the service: no output on, a linked folder gone, a file
     /// of the plan missing — and what it reads of a song that is there says nothing.
     [Fact]
@@ -195,6 +217,34 @@ public sealed class LiveTests : IDisposable
         Assert.Equal(("clock", 6), ((string)scene["widgets"]![0]!["kind"]!, (int)scene["widgets"]![0]!["frame"]!["row"]!));
     }
 
+    /// J24: a widget added where the layout has room (the top-left when it has none), moved onto
+    /// another and marked overlapping, the edit saved and read back at the next start.
+    [Fact]
+    public void StageWidgetIsPlacedMovedAndFoundOverlapping()
+    {
+        var file = Path.Combine(folder, "stage-layouts.json");
+        File.WriteAllText(file, """[{"id":"A","name":"예배","widgets":[{"id":"w","kind":"clock","frame":{"column":0,"row":0,"width":4,"height":2}}]}]""");
+        string added;
+        using (var layouts = new StageLayouts(file))
+        {
+            var layout = layouts.Find("A")!;
+            var widget = StageLayouts.Placed(layout, "nextSlide");
+            added = widget.Id;
+            Assert.Equal(new GridSpot(4, 0, 4, 2), widget.Frame);
+            Assert.Equal(new GridSpot(0, 0, 4, 2), StageLayouts.Placed(layout with { Widgets = [new("x", "clock", new(0, 0, 12, 8))] }, "clock").Frame);
+
+            var edited = layout with { Widgets = [.. layout.Widgets, widget with { Frame = new(2, 1, 4, 2) }] };
+            Assert.True(edited.Overlapping.SetEquals(["w", added]));
+            layouts.Update(edited);
+        }
+
+        using var again = new StageLayouts(file);
+
+        var read = again.Find("A")!;
+        Assert.Equal(("nextSlide", new GridSpot(2, 1, 4, 2)), (read.Widgets[1].Kind, read.Widgets[1].Frame));
+        Assert.Equal(2, read.Overlapping.Count);
+    }
+
     /// J30: the multiview's saved tiles, mended as the window opens (unknown, overlapping and off-grid ones
     /// dropped, the standard board when none is left), then a tile folded and put back on a free cell.
     [Fact]
@@ -214,6 +264,22 @@ public sealed class LiveTests : IDisposable
         Assert.Equal(new MultiviewTile("preview", 5, 5, 2, 1), board.Tiles[^1]);
         Assert.True(board.Remove(board.Tiles.First(t => t.Covers(11, 4)).Kind));
         Assert.Equal(["program", "broadcast", "youtube"], board.Missing);
+    }
+
+    /// J30: a tile dragged onto free cells moves, or grows over its own; onto cells another tile
+    /// takes, or left where it was, it is refused.
+    [Fact]
+    public void MultiviewTileMovesOnlyOntoFreeCells()
+    {
+        var board = new MultiviewLayout(MultiviewLayout.Standard);
+
+        Assert.True(board.IsFree(9, 5));
+        Assert.True(board.Commit(new("youtube", 9, 5, 3, 3)));
+        Assert.False(board.IsFree(9, 5));
+        Assert.False(board.Commit(new("stage", 0, 5, 4, 3)));    // the broadcast tile takes column 3
+        Assert.True(board.Commit(new("broadcast", 3, 5, 6, 3))); // over its own cells and the ones youtube left
+        Assert.False(board.Commit(board.Tiles[0]));
+        Assert.Equal(new MultiviewTile("broadcast", 3, 5, 6, 3), board.Tiles.Single(t => t.Kind == "broadcast"));
     }
 
     /// The desk's message values, noting each time a step reads one.

@@ -644,7 +644,9 @@ public partial class MainWindow
             templates,
             MoveMediaRoot,
             this.Opened(() => GroupKindList),
-            this.Opened(() => StageLayoutList))
+            this.Opened(() => StageLayoutList),
+            ShownSlideForZero,
+            MacroChoices)
         { Owner = this };
         Environment.SetEnvironmentVariable("FENNEZA_SETTINGS_TAB", null);
         settingsWindow.ShowDialog();

@@ -10,7 +10,8 @@ namespace Fenneza;
 /// All the outputs on one wall, laid out on the multiview grid. Each tile shows
 /// its feed's picture (the bitmaps themselves, so they move as they are drawn)
 /// and a note; the feeds are asked again twice a second. A right click folds a
-/// tile away, or puts a missing one on an empty cell, and the layout is saved.
+/// tile away, or puts a missing one on an empty cell; a tile dragged to another
+/// cell moves there, or with Shift held its far corner goes there; the layout is saved.
 public sealed class MultiviewWindow : Window
 {
     private readonly MultiviewLayout layout;
@@ -20,6 +21,7 @@ public sealed class MultiviewWindow : Window
     private readonly Dictionary<string, (Image Picture, TextBlock Note)> tiles = [];
     private readonly Dictionary<string, (ImageSource? Image, string Note)> shown = [];
     private readonly DispatcherTimer refresh = new() { Interval = TimeSpan.FromMilliseconds(500) };
+    private (MultiviewTile Tile, int Column, int Row)? dragged;
 
     public MultiviewWindow(MultiviewLayout layout, Func<string, (ImageSource?, string)> feedOf, Action<MultiviewLayout> saved)
     {
@@ -33,6 +35,9 @@ public sealed class MultiviewWindow : Window
         for (var c = 0; c < MultiviewLayout.Columns; c++) grid.ColumnDefinitions.Add(new ColumnDefinition());
         for (var r = 0; r < MultiviewLayout.Rows; r++) grid.RowDefinitions.Add(new RowDefinition());
         grid.MouseRightButtonUp += OnRightClick;
+        grid.MouseLeftButtonDown += OnDragStart;
+        grid.MouseLeftButtonUp += OnDrop;
+        grid.ToolTip = "끌어서 옮기기 · Shift를 누른 채 끌면 크기 바꾸기 · 오른쪽 클릭으로 접기 · 넣기";
         Content = grid;
         Build();
         refresh.Tick += (_, _) => Refresh();
@@ -76,11 +81,40 @@ public sealed class MultiviewWindow : Window
         }
     }
 
-    private void OnRightClick(object sender, MouseButtonEventArgs e)
+    private (int Column, int Row) CellAt(MouseEventArgs e)
     {
         var at = e.GetPosition(grid);
-        var column = Math.Clamp((int)(at.X / grid.ActualWidth * MultiviewLayout.Columns), 0, MultiviewLayout.Columns - 1);
-        var row = Math.Clamp((int)(at.Y / grid.ActualHeight * MultiviewLayout.Rows), 0, MultiviewLayout.Rows - 1);
+        return (Math.Clamp((int)(at.X / grid.ActualWidth * MultiviewLayout.Columns), 0, MultiviewLayout.Columns - 1),
+            Math.Clamp((int)(at.Y / grid.ActualHeight * MultiviewLayout.Rows), 0, MultiviewLayout.Rows - 1));
+    }
+
+    private void OnDragStart(object sender, MouseButtonEventArgs e)
+    {
+        var (column, row) = CellAt(e);
+        if (layout.Tiles.FirstOrDefault(t => t.Covers(column, row)) is not { } tile) return;
+        dragged = (tile, column, row);
+        grid.CaptureMouse();
+        e.Handled = true;
+    }
+
+    /// The dragged tile proposed where it was let go: refused on a cell another tile takes.
+    private void OnDrop(object sender, MouseButtonEventArgs e)
+    {
+        if (dragged is not { } drag) return;
+        var (tile, fromColumn, fromRow) = drag;
+        dragged = null;
+        grid.ReleaseMouseCapture();
+        var (column, row) = CellAt(e);
+        if (!layout.IsFree(column, row) && !tile.Covers(column, row)) return;
+        Change(layout.Commit(Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)
+            ? tile with { W = Math.Max(1, column - tile.X + 1), H = Math.Max(1, row - tile.Y + 1) }
+            : tile with { X = tile.X + column - fromColumn, Y = tile.Y + row - fromRow }));
+        e.Handled = true;
+    }
+
+    private void OnRightClick(object sender, MouseButtonEventArgs e)
+    {
+        var (column, row) = CellAt(e);
         var menu = new ContextMenu();
         var over = layout.Tiles.FirstOrDefault(t => t.Covers(column, row));
         if (over is not null)

@@ -33,6 +33,17 @@ public partial class SettingsWindow : Window
         [ShortcutAction.PasteSlides] = "슬라이드 붙여넣기",
     };
 
+    private static readonly Dictionary<string, string> CornerNames = new()
+    {
+        ["topLeft"] = "왼쪽 위", ["top"] = "위", ["topRight"] = "오른쪽 위",
+        ["left"] = "왼쪽", ["center"] = "가운데", ["right"] = "오른쪽",
+        ["bottomLeft"] = "왼쪽 아래", ["bottom"] = "아래", ["bottomRight"] = "오른쪽 아래",
+    };
+
+    private static readonly Dictionary<string, string> LabelPlaceNames = new() { ["inline"] = "숫자 옆", ["above"] = "숫자 위", ["below"] = "숫자 아래" };
+
+    private static readonly Dictionary<string, string> ScreenNames = new() { ["both"] = "회중 · 스테이지", ["audience"] = "회중 화면만", ["stage"] = "스테이지만" };
+
     private readonly WindowsSettings settings;
     private readonly Action applied;
     private readonly MidiControl? pads;
@@ -43,6 +54,7 @@ public partial class SettingsWindow : Window
     private readonly Func<string, Task<string>>? moveMediaRoot;
     private readonly GroupKinds? groups;
     private readonly StageLayouts? stages;
+    private readonly CountdownLook countdown;
     private readonly List<(string Name, CheckBox[] Layers)> looks = [];
     private readonly IReadOnlyList<(string Name, LiveSession.Layers Layers)> shownLooks;
     private readonly Dictionary<ShortcutAction, TextBox> shortcutBoxes = [];
@@ -53,7 +65,9 @@ public partial class SettingsWindow : Window
         Func<IReadOnlyList<string>>? midiDevices = null, Action<Window>? openFonts = null,
         Action<Window>? onRunBackup = null, Func<string>? onLoadBackups = null,
         IReadOnlyList<TemplateInfo>? templates = null, Func<string, Task<string>>? moveMediaRoot = null,
-        GroupKinds? groups = null, StageLayouts? stages = null)
+        GroupKinds? groups = null, StageLayouts? stages = null,
+        Func<(string Song, string Slide, string Title, int Number)?>? shownSlide = null,
+        Func<IReadOnlyList<(string Id, string Name)>>? macroChoices = null)
     {
         InitializeComponent();
         this.settings = settings;
@@ -72,6 +86,20 @@ public partial class SettingsWindow : Window
         TimelineOn.IsChecked = settings.TimelineOn;
         PreviewMode.IsChecked = settings.PreviewMode;
         CountdownLabel.Text = settings.ServiceCountdownLabel;
+        countdown = CountdownLook.Sane(settings.ServiceCountdownLook);
+        CountdownCorner.ItemsSource = CornerNames;
+        CountdownLabelPlace.ItemsSource = LabelPlaceNames;
+        CountdownScreens.ItemsSource = ScreenNames;
+        CountdownWarn.ItemsSource = CountdownLook.WarnChoices.Append(countdown.WarnSeconds).Distinct()
+            .Select(seconds => new KeyValuePair<int, string>(seconds, seconds == 0 ? "경고 없음" : $"{seconds}초 전부터")).ToList();
+        ShowCountdown(countdown);
+        // 0이 되면: 없음 · 저장된 것 · 지금 띄운 슬라이드 · 매크로마다
+        List<CountdownLook> zeros = [new(), countdown];
+        if (shownSlide?.Invoke() is { } slide)
+            zeros.Add(new() { ZeroAction = "slide", ZeroPath = slide.Song, ZeroSlideId = slide.Slide, ZeroTitle = slide.Title, ZeroNumber = slide.Number });
+        zeros.AddRange((macroChoices?.Invoke() ?? []).Select(m => new CountdownLook { ZeroAction = "macro", ZeroMacroId = m.Id, ZeroMacroName = m.Name }));
+        CountdownZero.ItemsSource = zeros.DistinctBy(z => (z.ZeroAction, z.ZeroPath, z.ZeroSlideId, z.ZeroMacroId)).ToList();
+        CountdownZero.SelectedIndex = countdown.ZeroAction == "none" ? 0 : 1;
 
         // 출력
         shownLooks = settings.Looks is { Count: > 0 } saved ? [.. saved.Select(l => (l.Name, l.Layers))] : LiveSession.Looks;
@@ -129,6 +157,8 @@ public partial class SettingsWindow : Window
 
         // 스테이지 · 그룹
         ShowStages();
+        if (stages is not null) StageKind.ItemsSource = StageLayouts.Kinds.Select(k => new KeyValuePair<string, string>(k.Name, k.Label)).ToList();
+        StageKind.SelectedIndex = 0;
         ShowGroups();
 
         // 파일
@@ -169,6 +199,34 @@ public partial class SettingsWindow : Window
         box.SelectedItem = chosen;
     }
 
+    private void ShowCountdown(CountdownLook look)
+    {
+        CountdownCorner.SelectedValue = look.Corner;
+        CountdownSize.Text = Number(look.Size);
+        CountdownLabelPlace.SelectedValue = look.LabelPlace;
+        CountdownEndText.Text = look.EndText;
+        CountdownWarn.SelectedValue = look.WarnSeconds;
+        CountdownScreens.SelectedValue = look.Screens;
+        CountdownBig.IsEnabled = !look.IsBig;
+    }
+
+    /// The service countdown's look as the fields have it, with the zero action chosen.
+    private CountdownLook CountdownShown(double size)
+    {
+        var zero = CountdownZero.SelectedItem as CountdownLook ?? new();
+        return countdown with
+        {
+            Corner = (string)CountdownCorner.SelectedValue, Size = size, LabelPlace = (string)CountdownLabelPlace.SelectedValue,
+            EndText = CountdownEndText.Text, WarnSeconds = (int)CountdownWarn.SelectedValue, Screens = (string)CountdownScreens.SelectedValue,
+            ZeroAction = zero.ZeroAction, ZeroPath = zero.ZeroPath, ZeroSlideId = zero.ZeroSlideId, ZeroNumber = zero.ZeroNumber,
+            ZeroTitle = zero.ZeroTitle, ZeroMacroId = zero.ZeroMacroId, ZeroMacroName = zero.ZeroMacroName,
+        };
+    }
+
+    private void OnCountdownCorner(object sender, RoutedEventArgs e) => ShowCountdown(CountdownLook.InCorner(CountdownShown(countdown.Size)));
+
+    private void OnCountdownBig(object sender, RoutedEventArgs e) => ShowCountdown(CountdownLook.Big(CountdownShown(countdown.Size)));
+
     private void AddLookRow(string name, LiveSession.Layers layers)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 2) };
@@ -208,6 +266,57 @@ public partial class SettingsWindow : Window
         StageLayoutList.ItemsSource = stages?.Layouts.ToList() ?? [];
         StageLayoutList.SelectedItem = stages?.Find(shown?.Id ?? settings.StageLayoutId ?? "") ?? stages?.Layouts.FirstOrDefault();
         StageLayoutList.IsEnabled = stages is not null;
+    }
+
+    private void OnStageChosen(object sender, SelectionChangedEventArgs e)
+    {
+        var layout = StageLayoutList.SelectedItem as StageLayoutDef;
+        var overlapping = layout?.Overlapping ?? [];
+        StageWidgets.ItemsSource = layout?.Widgets.Select(w => $"{StageLayouts.Label(w.Kind)} · {w.Frame.Column}, {w.Frame.Row} · {w.Frame.Width}×{w.Frame.Height}"
+            + (overlapping.Contains(w.Id) ? " · 겹침" : "")).ToList() ?? [];
+    }
+
+    private void OnStageWidgetChosen(object sender, SelectionChangedEventArgs e)
+    {
+        if (StageLayoutList.SelectedItem is not StageLayoutDef layout || StageWidgets.SelectedIndex < 0) return;
+        var frame = layout.Widgets[StageWidgets.SelectedIndex].Frame;
+        (StageColumn.Text, StageRow.Text, StageWidth.Text, StageHeight.Text) = ($"{frame.Column}", $"{frame.Row}", $"{frame.Width}", $"{frame.Height}");
+    }
+
+    /// The chosen layout saved with its widgets edited, the widget at <paramref name="chosen"/> picked.
+    private void StageEdited(StageLayoutDef layout, List<StageWidget> widgets, int chosen)
+    {
+        stages!.Update(layout with { Widgets = widgets });
+        Said.Text = "";
+        ShowStages();
+        StageWidgets.SelectedIndex = Math.Min(chosen, widgets.Count - 1);
+    }
+
+    private void OnStageWidgetAdd(object sender, RoutedEventArgs e)
+    {
+        if (stages is null || StageLayoutList.SelectedItem is not StageLayoutDef layout || StageKind.SelectedValue is not string kind) return;
+        StageEdited(layout, [.. layout.Widgets, StageLayouts.Placed(layout, kind)], layout.Widgets.Count);
+    }
+
+    private void OnStageWidgetRemove(object sender, RoutedEventArgs e)
+    {
+        if (stages is null || StageLayoutList.SelectedItem is not StageLayoutDef layout || StageWidgets.SelectedIndex is not (>= 0 and var at)) return;
+        StageEdited(layout, [.. layout.Widgets.Where((_, i) => i != at)], at);
+    }
+
+    private void OnStageWidgetMove(object sender, RoutedEventArgs e)
+    {
+        if (stages is null || StageLayoutList.SelectedItem is not StageLayoutDef layout || StageWidgets.SelectedIndex is not (>= 0 and var at)) return;
+        static int? Cell(TextBox box, int low, int high) => int.TryParse(box.Text.Trim(), out var n) && n >= low && n <= high ? n : null;
+        if (Cell(StageColumn, 0, StageLayouts.Columns - 1) is not { } column || Cell(StageRow, 0, StageLayouts.Rows - 1) is not { } row
+            || Cell(StageWidth, 1, StageLayouts.Columns - column) is not { } width || Cell(StageHeight, 1, StageLayouts.Rows - row) is not { } height)
+        {
+            Said.Text = $"칸은 {StageLayouts.Columns}×{StageLayouts.Rows} 격자 안의 숫자로 넣습니다";
+            return;
+        }
+        List<StageWidget> widgets = [.. layout.Widgets];
+        widgets[at] = widgets[at] with { Frame = new(column, row, width, height) };
+        StageEdited(layout, widgets, at);
     }
 
     private void OnStageDuplicate(object sender, RoutedEventArgs e)
@@ -392,6 +501,7 @@ public partial class SettingsWindow : Window
         settings.TimelineOn = TimelineOn.IsChecked == true;
         settings.PreviewMode = PreviewMode.IsChecked == true;
         if (CountdownLabel.Text.Trim().Length > 0) settings.ServiceCountdownLabel = CountdownLabel.Text.Trim();
+        settings.ServiceCountdownLook = CountdownShown(Read(CountdownSize, 0.04, 0.35) ?? countdown.Size);
 
         var edited = looks.Select(l =>
         {
