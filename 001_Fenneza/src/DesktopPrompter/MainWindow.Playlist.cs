@@ -398,8 +398,8 @@ public partial class MainWindow
         menu.Items.Add(new Separator());
         Entry("순서지 인쇄…", selected is not null, () =>
         {
-            if (selected is not null && OrderSheet(selected) is { Count: > 0 } lines)
-                LyricsPrint.Print(this, lines, $"{selected.Name} 순서지");
+            if (selected is { Items.Count: > 0 })
+                LyricsPrint.Print(this, OrderSheet(selected), $"{selected.Name} 순서지");
             else Status.Text = "인쇄할 항목이 없습니다";
         });
         Entry("순서지를 텍스트로 저장…", selected is not null, () =>

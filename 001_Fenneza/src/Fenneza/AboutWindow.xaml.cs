@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Windows;
+using Fenneza.Diagnostics;
 using Fenneza.Text;
 
 namespace Fenneza;
@@ -23,9 +25,9 @@ public partial class AboutWindow : Window
         Licence.Text = KoreanText.KeepAll(licenceSummary ?? "라이선스를 읽지 못했습니다");
         AutoCheck.IsChecked = hooks.GetAuto();
         ShowLastCheck();
-        // 송출 중에는 예배를 흔들 일을 하지 않는다 — 처음 화면은 예배 뒤에.
-        Welcome.IsEnabled = !onAir;
-        if (onAir) Note.Text = KoreanText.KeepAll("송출 중에는 처음 화면을 열지 않습니다. 예배 뒤에 누릅니다.");
+        // 송출 중에는 예배를 흔들 일을 하지 않는다 — 문제 보고와 처음 화면은 예배 뒤에.
+        Report.IsEnabled = Welcome.IsEnabled = !onAir;
+        if (onAir) Note.Text = KoreanText.KeepAll("송출 중에는 문제 보고와 처음 화면을 열지 않습니다. 예배 뒤에 누릅니다.");
     }
 
     private void ShowLastCheck() =>
@@ -40,6 +42,16 @@ public partial class AboutWindow : Window
         try { CheckResult.Text = KoreanText.KeepAll(await hooks.CheckNow()); }
         finally { CheckNow.IsEnabled = true; }
         ShowLastCheck();
+    }
+
+    /// <summary>Opens the log folder, to be sent to support with the files in it.</summary>
+    private void OnReport(object sender, RoutedEventArgs e)
+    {
+        AppLog.Flush();
+        Note.Text = KoreanText.KeepAll($"이 폴더의 기록 파일을 support@helpdesk.example 으로 보냅니다: {AppLog.Folder}");
+        if (AppLog.Folder is not { } folder) return;
+        try { Process.Start(new ProcessStartInfo("explorer.exe", $"\"{folder}\"") { UseShellExecute = true }); }
+        catch (Exception x) when (x is System.ComponentModel.Win32Exception or InvalidOperationException) { }
     }
 
     private void OnWelcome(object sender, RoutedEventArgs e)

@@ -271,6 +271,7 @@ public partial class MainWindow : Window, IRemoteHost
 
         if (libraryPlace is { } p) libraryPlace = p with { Media = folder };
         Repoint("곡 라이브러리", () => library?.SetMediaRoot(folder));
+        if (googleBackup is { } backup) backup.Service.Roots = Backup.BackupRoots.Of(AppPaths.Root, AppPaths.Songs, AppPaths.Support);
 
         shelfWatcher?.Dispose();
         WatchShelf();

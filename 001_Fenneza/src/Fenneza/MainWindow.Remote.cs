@@ -77,6 +77,10 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>잊기 in the settings: the engine lets the phone's sign-in go now, and its list, written
+    /// back on <see cref="RemoteAccess.TokensChanged"/>, no longer holds it.</summary>
+    internal void ForgetPhone(string fingerprint) => remoteAccess?.RevokeKept(fingerprint);
+
     /// <summary>Sends the phones the desk's state and the stage page its feed: what changed since
     /// the last push, or everything when <paramref name="all"/> (a browser has just started listening).</summary>
     void PushRemote(bool all)

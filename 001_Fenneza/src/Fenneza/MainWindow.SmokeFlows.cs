@@ -63,6 +63,7 @@ public partial class MainWindow
             ("화면 공유 창", () => io.uf(this)),
             ("출력 전환", () => io.ug(this)),
             ("출력 스레드", () => io.uh(this)),
+            ("방송 출력", CheckBroadcastOutput),
             ("예배 전 점검", () => io.ui(this)),
             ("미디어 순서", () => io.ud(this)),
             ("연결한 미디어", () => io.ue(this)),

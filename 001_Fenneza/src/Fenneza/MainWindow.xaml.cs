@@ -101,7 +101,7 @@ public partial class MainWindow : Window
 		Add("background", look.Background, live.Background is not null, Trim(live.Background?.Path));
 		ShowPlaylistMarks();
 		ShowLock();
-		var hidden = layerRows.Any(r => !r.Visible) ? Visibility.Visible : Visibility.Collapsed;
+		var hidden = layerRows.Any(r => !r.What) ? Visibility.Visible : Visibility.Collapsed;
 		if (ShowAllLayers.Visibility != hidden) ShowAllLayers.Visibility = hidden;
 
 		// 방송 레이어: 저장된 룩 중 지금 켜진 레이어와 정확히 일치하는 것을 콤보에 표시
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
 	{
 		if (live is null || (sender as FrameworkElement)?.Tag is not LayerRow row) return;
 		if (RefusedByLock()) return;
-		var on = !row.Visible;
+		var on = !row.What;
 		live.Look = row.Key switch
 		{
 			"logo" => live.Look with { Logo = on },

@@ -1,10 +1,13 @@
 namespace Fenneza;
 
 using System;
+using System.ComponentModel;
 using Fenneza.Media;
 
-public sealed class MarkerRow
+public sealed class MarkerRow : INotifyPropertyChanged
 {
+    string time = "";
+
     public MarkerRow(AudioMarker marker) 
     {
         Id = marker.Id;
@@ -14,5 +17,8 @@ public sealed class MarkerRow
 
     public Guid Id { get; }
     public string Name { get; set; }
-    public string Time { get; set; }
+    /// <summary>Raises its change, so a marker dragged on the wave shows its new time in its box.</summary>
+    public string Time { get => time; set { time = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Time))); } }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
 }

@@ -80,6 +80,7 @@ public sealed class Shortcuts
                 default: return null;
             }
         }
-        return Enum.TryParse<Key>(parts[^1], true, out var key) && key != Key.None ? (key, modifiers) : null;
+        var name = parts[^1] is [>= '0' and <= '9'] ? "D" + parts[^1] : parts[^1]; // "1" is Key.D1, not (Key)1
+        return Enum.TryParse<Key>(name, true, out var key) && key != Key.None ? (key, modifiers) : null;
     }
 }

@@ -34,7 +34,7 @@ public sealed partial class BackupService
     private bool restoring, autoRunHasMedia;
     private Task current = Task.CompletedTask;
 
-    public BackupRoots Roots { get; }
+    public BackupRoots Roots { get; set; }   // 미디어 저장 위치를 옮기면 새 자리로
     public BackupPlan Plan { get; set; } = new();
     public string ManifestPath => Path.Combine(Roots.Settings, ManifestName);
 
