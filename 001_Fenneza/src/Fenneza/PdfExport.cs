@@ -1,15 +1,12 @@
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Docnet.Core;
 using Docnet.Core.Converters;
 using Docnet.Core.Exceptions;
-using Docnet.Core.Models;
-using Fenneza.Library;
 
 namespace Fenneza;
 
 /// <summary>A PDF's pages as pictures, drawn by PDFium (Docnet.Core), in the shape <see cref="PowerPointExport"/> gives a deck.</summary>
-static class PdfExport
+static partial class PdfExport
 {
     public static bool IsPdf(string path) => Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase);
 
@@ -23,17 +20,8 @@ static class PdfExport
 
     static PowerPointExport.Exported Export(string pdf, string folder, Action<int, int>? progress)
     {
-        double width, height;
-        using (var natural = DocLib.Instance.GetDocReader(pdf, new PageDimensions(1.0)))
-        {
-            if (natural.GetPageCount() == 0) throw new IOException("쪽이 없는 PDF입니다");
-            using var first = natural.GetPageReader(0);
-            (width, height) = (first.GetPageWidth(), first.GetPageHeight());
-        }
-
-        var (pixelWidth, pixelHeight) = DeckImport.PageSize(width, height);
+        using var reader = Pages(pdf, out var width, out var height);
         Directory.CreateDirectory(folder);
-        using var reader = DocLib.Instance.GetDocReader(pdf, new PageDimensions(pixelWidth, pixelHeight));
         var total = reader.GetPageCount();
         var pages = new List<string>();
         for (var number = 1; number <= total; number++)
