@@ -249,17 +249,75 @@ char *fenneza_music_analyse(text path) { return dup("{\"peaks\":[],\"loudness\":
 
 /* ------------------------------------------------------------------ live board, playlists, stage */
 
-Handle *fenneza_live_new(void) { return fresh(sizeof(Handle)); }
-void fenneza_live_free(Handle *live) { free(live); }
-char *fenneza_live_scene(Handle *live, text request) { return dup("{}"); }
-char *fenneza_live_send(Handle *live, text command)
+/* The live board keeps its state as the JSON object EngineLive reads. A command naming one of its fields
+ * ({"black":true}) sets it; {"send":n} puts position n live and counts the send; toggleBlack, toggleClear
+ * and toggleClock flip their flag; a countdown keeps the target, label and service its start gives until
+ * it is stopped or, a service countdown, the service begins at or after its target. Other commands leave
+ * the board as it is. A scene is the inputs it is given. */
+typedef struct { char *state; } Board;
+
+/* json (malloc'd, freed) with key set to the JSON token value. */
+static char *put(char *json, text key, text value)
 {
-    return dup("{\"live\":null,\"words\":null,\"preview\":null,\"previewBlank\":false,\"previewMode\":false,"
+    int n = 0;
+    text v = field(json, key, &n);
+    char *s = v ? fmt("%.*s%s%s", (int)(v - json), json, value, v + n)
+                : fmt("%.*s,\"%s\":%s}", (int)(strrchr(json, '}') - json), json, key, value);
+    free(json);
+    return s;
+}
+
+/* The board with the countdown a start gives ({"until","label","service"}), or with none. */
+static char *countdown(char *state, text start)
+{
+    int n = 0;
+    text until = start ? field(start, "until", &n) : NULL;
+    char *target = until ? fmt("%.*s", n, until) : dup("null");
+    text label = start ? field(start, "label", &n) : NULL;
+    char *word = label ? fmt("%.*s", n, label) : dup("null");
+    state = put(put(put(put(state, "countdownTarget", target), "countdownPaused", "null"), "countdownLabel", word),
+                "countdownService", start && true_at(start, "service") ? "true" : "false");
+    free(target); free(word);
+    return state;
+}
+
+Board *fenneza_live_new(void)
+{
+    Board *board = fresh(sizeof *board);
+    board->state = dup("{\"live\":null,\"words\":null,\"preview\":null,\"previewBlank\":false,\"previewMode\":false,"
                "\"cleared\":false,\"black\":false,\"locked\":false,\"showsLogo\":false,\"message\":null,"
                "\"look\":{\"background\":true,\"media\":true,\"words\":true,\"props\":true,\"message\":true,\"clock\":true,\"logo\":true},"
                "\"lockRefusals\":0,\"sends\":0,\"jumps\":0,\"takes\":0,\"showsClock\":false,\"stopwatchBanked\":0,"
                "\"messageStyle\":\"overlay\",\"autoOn\":false,\"autoSeconds\":8,\"autoLoops\":true,\"autoOff\":false,"
                "\"queue\":[],\"props\":[],\"captureBehind\":false}");
+    return board;
+}
+void fenneza_live_free(Board *board) { if (board) free(board->state); free(board); }
+char *fenneza_live_scene(Board *board, text request) { return dup(request); }
+char *fenneza_live_send(Board *board, text command)
+{
+    static const char *flips[][2] = { {"\"toggleBlack\"", "black"}, {"\"toggleClear\"", "cleared"}, {"\"toggleClock\"", "showsClock"} };
+    text word = ws(command), k, v;
+    int n = 0;
+    for (size_t i = 0; i < sizeof flips / sizeof *flips; i++)
+        if (!strcmp(word, flips[i][0])) board->state = put(board->state, flips[i][1], true_at(board->state, flips[i][1]) ? "false" : "true");
+    if (!strcmp(word, "\"stopCountdown\"")) board->state = countdown(board->state, NULL);
+    char *key = *word == '{' && (k = span(ws(word + 1))) ? unquote(ws(word + 1), (int)(k - ws(word + 1))) : NULL;
+    char *value = key && (v = field(word, key, &n)) ? fmt("%.*s", n, v) : NULL;
+    if (!value) { }
+    else if (!strcmp(key, "send")) {
+        char *sends = fmt("%.0f", number_at(board->state, "sends", 0) + 1);
+        board->state = put(put(board->state, "live", value), "sends", sends);
+        free(sends);
+    }
+    else if (!strcmp(key, "startCountdown")) board->state = countdown(board->state, value);
+    else if (!strcmp(key, "serviceBegins")) {
+        if (true_at(board->state, "countdownService") && number_at(board->state, "countdownTarget", 1e300) <= number_at(value, "at", -1e300))
+            board->state = countdown(board->state, NULL);
+    }
+    else if (field(board->state, key, &n)) board->state = put(board->state, key, value);
+    free(key); free(value);
+    return dup(board->state);
 }
 
 /* The playlists handed over by a "list" command are what every answer shows. */

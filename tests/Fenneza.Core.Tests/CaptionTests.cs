@@ -284,6 +284,63 @@ public sealed class CaptionTests : IDisposable
         return (listener, port);
     }
 
+    /// <summary>Sends what a translator asks of its service to the listener on this machine.</summary>
+    private sealed class ToThisMachine(int port) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+        {
+            request.RequestUri = new UriBuilder(request.RequestUri!) { Scheme = "http", Host = "127.0.0.1", Port = port }.Uri;
+            return base.SendAsync(request, cancel);
+        }
+    }
+
+    /// <summary>J40: DeepL and OpenAI through the app's connection, Claude through its SDK's base address, each
+    /// against a listener here: the request carries the key, the language and the Korean, the reply's words come
+    /// back, and a refused key is told in the operator's words.</summary>
+    [Fact]
+    public async Task EachTranslatorAsksItsServiceAndReadsTheReply()
+    {
+        var (listener, port) = Relay();
+        using var _ = listener;
+        using var http = new HttpClient(new ToThisMachine(port));
+        var asked = new List<(string Path, string Key, string Body)>();
+        var replies = new Queue<(int, string)>([
+            (200, """{"translations":[{"detected_source_language":"KO","text":"The Lord is my shepherd"}]}"""),
+            (200, """{"id":"c","object":"chat.completion","created":0,"model":"gpt-4o-mini","choices":[{"index":0,"message":{"role":"assistant","content":"I shall not want"},"finish_reason":"stop"}]}"""),
+            (401, """{"error":{"message":"Incorrect API key","type":"invalid_request_error"}}"""),
+            (200, """{"id":"m","type":"message","role":"assistant","model":"claude-haiku","content":[{"type":"text","text":"He makes me lie down"}],"stop_reason":"end_turn","stop_sequence":null,"usage":{"input_tokens":1,"output_tokens":1}}"""),
+        ]);
+        var serving = Task.Run(async () =>
+        {
+            while (replies.TryDequeue(out var reply))
+            {
+                var context = await listener.GetContextAsync();
+                var request = context.Request;
+                asked.Add((request.Url!.AbsolutePath, request.Headers["Authorization"] ?? "",
+                    WebUtility.UrlDecode(await new StreamReader(request.InputStream).ReadToEndAsync())));
+                (context.Response.StatusCode, context.Response.ContentType) = (reply.Item1, "application/json");
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply.Item2));
+                context.Response.Close();
+            }
+        });
+
+        Assert.Equal("The Lord is my shepherd", await new DeepLTranslator(http, "deepl-key").Translate("여호와는 나의 목자시니", TranslationLanguage.English, default));
+        Assert.Equal("I shall not want", await new OpenAITranslator(http, "openai-key", null).Translate("내게 부족함이 없으리로다", TranslationLanguage.English, default));
+        var refused = await Assert.ThrowsAsync<TranslationFailure>(() => new OpenAITranslator(http, "old-key", null).Translate("그가 나를", TranslationLanguage.English, default));
+        Assert.Equal("OpenAI 키가 맞지 않습니다", refused.Message);
+        Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", $"http://127.0.0.1:{port}");
+        try { Assert.Equal("He makes me lie down", await new AnthropicTranslator("claude-key", null).Translate("푸른 풀밭에 누이시며", TranslationLanguage.English, default)); }
+        finally { Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", null); }
+        await serving;
+
+        Assert.Equal(["/v2/translate", "/v1/chat/completions", "/v1/chat/completions", "/v1/messages"], asked.Select(a => a.Path));
+        Assert.Equal(["DeepL-Auth-Key deepl-key", "Bearer openai-key", "Bearer old-key", "Bearer claude-key"], asked.Select(a => a.Key));
+        Assert.All(asked, a => Assert.Contains(a.Path == "/v2/translate" ? "target_lang=en-US" : "into English", a.Body));
+        Assert.Contains("여호와는 나의 목자시니", asked[0].Body);
+        Assert.Contains("내게 부족함이 없으리로다", asked[1].Body);
+        Assert.Contains("푸른 풀밭에 누이시며", asked[3].Body);
+    }
+
     [Fact]
     public async Task LyricJobGoesThroughEverySongWithItsTranslator()
     {

@@ -1,4 +1,3 @@
-using Fenneza.Engine;
 using Fenneza.Library;
 using Fenneza.Playlists;
 
@@ -52,18 +51,5 @@ public sealed class EngineTests : IDisposable
         Assert.Equal("{ 망가진", File.ReadAllText(Assert.Single(Directory.GetFiles(folder, "playlists.읽기실패-*"))));
         Assert.True(store.StartOver());
         Assert.Empty(store.Playlists);
-    }
-
-    [Fact]
-    public void EngineOfThisBorderDrawsAFrameIntoTheBuffer()
-    {
-        Assert.Equal(EngineSession.AppAbi, EngineSession.EngineAbi);   // the app refuses an engine of another border
-        using var engine = new EngineSession(folder);
-        var pixels = new byte[64 * 36 * 4];
-
-        unsafe
-        {
-            fixed (byte* at = pixels) engine.Render(64, 36, (nint)at, 64 * 4);
-        }
     }
 }

@@ -6,9 +6,9 @@ using Fenneza.Playlists;
 namespace Fenneza.Core.Tests;
 
 /// <summary>The live desk's jobs (J23–J31) through the core as the app calls it, on the engine stand-in.
-/// The stand-in's live board keeps no rules (its answer never moves) and its songs have no slides, so
-/// these assert what the C# decides itself: the macro's order, the timeline's modes and clock, the
-/// saved countdown's time and the service look, the service check and the stream pace.</summary>
+/// The stand-in's live board keeps only what its commands set, its scene is its inputs, and its songs have
+/// no slides, so these assert what the C# decides itself: the macro's order, the timeline's modes and clock,
+/// the countdowns and the looks, the chyron's words, the service check and the stream pace.</summary>
 public sealed class LiveTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("fenneza-live-").FullName;
@@ -89,6 +89,52 @@ public sealed class LiveTests : IDisposable
 
         Assert.Equal(new DateTimeOffset(2026, 12, 13, 11, 0, 0, TimeSpan.FromHours(9)), SavedCountdown.NextOccurrence(11 * 60, now));
         Assert.Equal(new DateTimeOffset(2026, 12, 14, 10, 30, 0, TimeSpan.FromHours(9)), SavedCountdown.NextOccurrence(10 * 60 + 30, now));
+    }
+
+    /// J27: the clock's look and the service countdown's are mended as they are set, and the countdown's lies
+    /// over the clock while it runs; on the session's clock it runs to zero, and then the service begins once
+    /// and the countdown comes down.
+    [Fact]
+    public void ServiceCountdownRunsToZeroAndComesDown()
+    {
+        using var library = Library();
+        var at = DateTimeOffset.UnixEpoch;
+        var live = new LiveSession(library, () => at)
+        {
+            ClockStyle = new LiveSession.ClockLook { Scale = 3, Corner = "어딘가", Zero = "countUp" },
+            ServiceLook = new CountdownLook { Size = 0.01, Corner = "bottom" },
+        };
+
+        live.StartCountdown(at.AddMinutes(5), LiveSession.ServiceCountdown);
+        Assert.Equal((true, TimeSpan.FromMinutes(5), "시작까지"), (live.IsServiceCountdown, live.CountdownLeft, live.CountdownLabel));
+        Assert.Equal((0.35, "topRight"), (live.ClockStyle.Scale, live.ClockStyle.Corner));
+        var clock = live.ClockInputs(true);
+        Assert.Equal(("topRight", "bottom", 0.04, "countUp"),
+            ((string)clock["corner"]!, (string)clock["countdownCorner"]!, (double)clock["scale"]!, (string)clock["zero"]!));
+        Assert.False(live.ServiceBegins());
+
+        at = at.AddMinutes(5);
+        Assert.Equal(TimeSpan.Zero, live.CountdownLeft);
+        Assert.True(live.ServiceBegins());
+        Assert.False(live.ShowsCountdown || live.IsServiceCountdown);
+        Assert.False(live.ServiceBegins());
+    }
+
+    /// J25: with no lyric on the air the chyron carries the operator's line, trimmed, and the scene the
+    /// broadcast output draws holds it with the chosen key and place.
+    [Fact]
+    public void BroadcastChyronCarriesTheOperatorsLine()
+    {
+        using var library = Library();
+        var live = new LiveSession(library)
+        {
+            LiveCaption = "  오늘의 말씀: 요한복음 3장 ",
+            Broadcast = new("blue", "top", "large"),
+        };
+
+        Assert.Equal("오늘의 말씀: 요한복음 3장", live.BroadcastText());
+        var chyron = live.Scene()["broadcast"]!;
+        Assert.Equal(("오늘의 말씀: 요한복음 3장", "blue", "top"), ((string)chyron["text"]!, (string)chyron["key"]!, (string)chyron["position"]!));
     }
 
     /// The service countdown's look says which screens show it, and a bad look read from a file is mended.
