@@ -3,8 +3,8 @@
  * 002_FennezaCore/src/engine/host/Native.cs imports, with the same C signature, and answers plainly:
  * a fresh handle from each _new/_open, 0 (Native.Ok) from commands, the plainest JSON of the shape
  * its C# caller reads, blank frames. A store keeps what it was saved with, in its own file; the
- * song library keeps each song in its file and computes slides, look-ups and matches from what it is
- * given, and the Bible reads the file it opens (see their sections); playlists, remote access,
+ * song library keeps each song in its file and computes slides, their scenes, look-ups and matches from
+ * what it is given, and the Bible reads the file it opens (see their sections); playlists, remote access,
  * captions and music keep what their commands set and answer from it. The
  * licence check answers unlicensed with the watermark on; licence reading, machine coverage and
  * update signatures refuse; the remote server is a plain HTTP/1.1 server, one request a connection,
@@ -1262,8 +1262,9 @@ int fenneza_update_verify(text path, text signature) { return failed(FAILED, "th
  *  "copyright","timeline","transition"}, a slide {"id","group":0,"label","text","quickEdit","enabled",
  *  "hotKey","notes","translation","chords","transition","pictures","clip","background","audio","musicAction"}.
  * A new song's slides are its lyrics' stanzas (split at blank lines), a deck's one a picture; all
- * slides are one group. The library holds its folder's songs from its opening (refresh reads the
- * folder again); each change is written at once, and a change of the slides can be undone. */
+ * slides are one group; a slide's scene is the song's size and one box of its words. The library holds
+ * its folder's songs from its opening (refresh reads the folder again); each change is written at once,
+ * and a change of the slides can be undone. */
 
 static Song *find(Library *library, text path)
 {
@@ -1647,7 +1648,20 @@ char *fenneza_library_refresh(Library *library)
 }
 char *fenneza_library_templates(Library *library) { return dup("[]"); }
 char *fenneza_library_fonts(Library *library) { return dup("{\"preferred\":[],\"others\":[]}"); }
-char *fenneza_library_scene(Library *library, text path, uint32_t slide) { return dup("{\"scene\":{},\"problems\":[]}"); }
+/* A slide's scene: the song's size and one box of the slide's words, as its file holds them; blank when
+ * the library holds no such song or slide. */
+char *fenneza_library_scene(Library *library, text path, uint32_t slide)
+{
+    Song *s = find(library, path);
+    int n = 0;
+    text i = s ? first(field(s->json, "slides", &n)) : NULL;
+    for (uint32_t at = 0; i && at < slide; at++) i = after(i);
+    if (!i) return dup("{\"scene\":{},\"problems\":[]}");
+    char *size = raw(s->json, "size"), *words = raw(i, "text");
+    char *answer = fmt("{\"scene\":{\"slide\":{\"size\":%s,\"boxes\":[{\"text\":%s}]}},\"problems\":[]}", size, words);
+    free(size); free(words);
+    return answer;
+}
 char *fenneza_library_template_preview(Library *library, text request) { return dup("{\"scene\":{},\"problems\":[]}"); }
 
 /* The song the request names and its slides; NULL, with the reason, when the slide at key is not one of them. */

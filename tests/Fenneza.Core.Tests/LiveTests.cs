@@ -6,9 +6,9 @@ using Fenneza.Playlists;
 namespace Fenneza.Core.Tests;
 
 /// <summary>The live desk's jobs (J23–J31) through the core as the app calls it, on the engine stand-in.
-/// The stand-in's live board keeps only what its commands set, its scene is its inputs, and its songs have
-/// no slides, so these assert what the C# decides itself: the macro's order, the timeline's modes and clock,
-/// the countdowns and the looks, the chyron's words, the service check and the stream pace.</summary>
+/// The stand-in's live board keeps only what its commands set, its scene is its inputs, and a slide's scene
+/// is its words, so these assert what the C# decides itself: the macro's order, the slide sent and its credit,
+/// the timeline's turns, the countdowns and the looks, the chyron's words, the service check and the stream pace.</summary>
 public sealed class LiveTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("fenneza-live-").FullName;
@@ -54,31 +54,36 @@ public sealed class LiveTests : IDisposable
         Assert.Equal("블랙 끄기 → 공지: 환영합니다 → 카운트다운 5분", macro.Summary());
     }
 
-    /// Recording needs an open song and a resting timeline; the track is its clock when it plays,
-    /// else the session's own; a recording with no turn saves nothing, and only a saved timeline plays.
+    /// J28: a recording keeps the slide on the air at 0:00 and each turn at the track's time; only once it is
+    /// saved on the song, as the timeline button saves it, does it play, making each turn as the track reaches it.
     [Fact]
-    public void TimelineRecordsThenPlaysOnlyWhatWasSaved()
+    public void TimelineRecordsATurnAndPlaysItBack()
     {
         using var library = Library();
-        var path = library.NewSong(new NewSongRequest("주 하나님 지으신 모든 세계", "주 하나님 지으신 모든 세계"));
-        var live = new LiveSession(library);
-        var start = DateTimeOffset.UnixEpoch;
-
-        live.StartTimelineRecording(null, start);
-        Assert.Equal(LiveSession.TimelineModes.Idle, live.TimelineMode);
-
+        var path = library.NewSong(new NewSongRequest("주 하나님 지으신 모든 세계", "주 하나님 지으신 모든 세계\n\n내 영혼이 찬양하네"));
+        double track = 0;
+        var live = new LiveSession(library) { TrackPosition = t => t == "반주.mp3" ? track : null };
         live.Open(path);
-        live.StartTimelineRecording("반주.mp3", start);
-        Assert.Equal(LiveSession.TimelineModes.Recording, live.TimelineMode);
-        Assert.False(live.PlayTimeline());
-        Assert.Equal(3, live.TimelineElapsed(start.AddSeconds(3)));
-        live.TrackPosition = track => track == "반주.mp3" ? 42.5 : null;
-        Assert.Equal(42.5, live.TimelineElapsed(start.AddSeconds(3)));
+        live.GoLive(0);
 
-        Assert.Null(live.FinishTimelineRecording());
-        Assert.Equal(LiveSession.TimelineModes.Idle, live.TimelineMode);
+        live.StartTimelineRecording("반주.mp3");
+        track = 12.5;
+        live.GoLive(1);
+        var timeline = live.FinishTimelineRecording()!;
         Assert.False(live.PlayTimeline());
-        Assert.Equal(LiveSession.TimelineModes.Idle, live.TimelineMode);
+        library.SetTimeline(path, timeline);
+        live.Reload();
+        Assert.Equal([new(0, 0), new(12.5, 1)], live.Song!.Timeline!.Cues);
+
+        track = 0;
+        Assert.True(live.PlayTimeline());
+        Assert.True(live.TimelineTick(live.TimelineElapsed()));
+        track = 12;
+        Assert.False(live.TimelineTick(live.TimelineElapsed()));
+        Assert.Equal(0, live.LivePosition);
+        track = 12.5;
+        Assert.True(live.TimelineTick(live.TimelineElapsed()));
+        Assert.Equal((1, LiveSession.TimelineModes.Idle), (live.LivePosition, live.TimelineMode));
     }
 
     /// A saved countdown to a time of day starts toward today's, or tomorrow's once today's has passed.
@@ -120,12 +125,33 @@ public sealed class LiveTests : IDisposable
         Assert.False(live.ServiceBegins());
     }
 
-    /// J25: with no lyric on the air the chyron carries the operator's line, trimmed, and the scene the
-    /// broadcast output draws holds it with the chosen key and place.
+    /// J23: the slide put live goes out in the scene with its id and words, and the copyright set in the
+    /// song's credit window rides on the song's last slide only (the placement the settings start with).
     [Fact]
-    public void BroadcastChyronCarriesTheOperatorsLine()
+    public void LiveSlideGoesOutWithItsCreditLine()
     {
         using var library = Library();
+        var path = library.NewSong(new NewSongRequest("주 하나님 지으신 모든 세계", "주 하나님 지으신 모든 세계\n\n내 영혼이 찬양하네"));
+        var live = new LiveSession(library);
+        live.Open(path);
+        if (library.SetCopyright(path, new Copyright("Stuart K. Hine", "1953", "Manna Music", "14181"))) live.Reload();
+
+        live.GoLive(0);
+        Assert.Null(live.Scene()["credit"]);
+        live.GoLive(1);
+
+        var scene = live.Scene();
+        Assert.Equal((live.Song!.Slides[1].Id, "내 영혼이 찬양하네"), ((string)scene["slide"]!["id"]!, (string)scene["slide"]!["boxes"]![0]!["text"]!));
+        Assert.Equal("작사·작곡 Stuart K. Hine · © 1953 Manna Music · CCLI 14181", (string)scene["credit"]!);
+    }
+
+    /// J25: with no lyric on the air the chyron carries the operator's line, trimmed, and the scene the
+    /// broadcast output draws holds it with the chosen key and place; a slide put live takes its place with its words.
+    [Fact]
+    public void BroadcastChyronCarriesTheLyricOnTheAirElseTheOperatorsLine()
+    {
+        using var library = Library();
+        var path = library.NewSong(new NewSongRequest("주 하나님 지으신 모든 세계", "주 하나님 지으신 모든 세계\n\n내 영혼이 찬양하네"));
         var live = new LiveSession(library)
         {
             LiveCaption = "  오늘의 말씀: 요한복음 3장 ",
@@ -135,6 +161,10 @@ public sealed class LiveTests : IDisposable
         Assert.Equal("오늘의 말씀: 요한복음 3장", live.BroadcastText());
         var chyron = live.Scene()["broadcast"]!;
         Assert.Equal(("오늘의 말씀: 요한복음 3장", "blue", "top"), ((string)chyron["text"]!, (string)chyron["key"]!, (string)chyron["position"]!));
+
+        live.Open(path);
+        live.GoLive(1);
+        Assert.Equal("내 영혼이 찬양하네", (string)live.Scene()["broadcast"]!["text"]!);
     }
 
     /// The service countdown's look says which screens show it, and a bad look read from a file is mended.
