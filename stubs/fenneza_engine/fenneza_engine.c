@@ -417,11 +417,13 @@ char *fenneza_music_analyse(text path) { return dup("{\"peaks\":[],\"loudness\":
 /* ------------------------------------------------------------------ live board, playlists, stage */
 
 /* The live board keeps its state as the JSON object EngineLive reads. A command naming one of its fields
- * ({"black":true}) sets it; {"send":n} puts position n live and counts the send; toggleBlack, toggleClear
- * and toggleClock flip their flag; a countdown keeps the target, label and service its start gives until
+ * ({"black":true}) sets it; {"send":n} and {"select":n} put position n live and count the send ("select"
+ * only stages it as the preview in preview mode), "next" and "prev" step within the open song's order, and
+ * while the output is locked each of these is refused and counted; toggleBlack, toggleClear, toggleClock,
+ * toggleLock and toggleLogo flip their flag; a countdown keeps the target, label and service its start gives until
  * it is stopped or, a service countdown, the service begins at or after its target. Other commands leave
  * the board as it is. A scene is the inputs it is given. */
-typedef struct { char *state; } Board;
+typedef struct { char *state; int slides; } Board;  /* slides: the open song's order */
 
 /* The board with the countdown a start gives ({"until","label","service"}), or with none. */
 static void countdown(char **state, text start)
@@ -430,6 +432,15 @@ static void countdown(char **state, text start)
     put(state, "countdownPaused", dup("null"));
     put(state, "countdownLabel", raw(start, "label"));
     put(state, "countdownService", dup(true_at(start, "service") ? "true" : "false"));
+}
+
+/* Position n put live and the send counted, or, while the output is locked, the refusal counted. */
+static void go(Board *board, int n)
+{
+    int locked = true_at(board->state, "locked");
+    text count = locked ? "lockRefusals" : "sends";
+    put(&board->state, count, fmt("%.0f", number_at(board->state, count, 0) + 1));
+    if (!locked) put(&board->state, "live", fmt("%d", n));
 }
 
 Board *fenneza_live_new(void)
@@ -447,19 +458,23 @@ void fenneza_live_free(Board *board) { if (board) free(board->state); free(board
 char *fenneza_live_scene(Board *board, text request) { return dup(request); }
 char *fenneza_live_send(Board *board, text command)
 {
-    static const char *flips[][2] = { {"\"toggleBlack\"", "black"}, {"\"toggleClear\"", "cleared"}, {"\"toggleClock\"", "showsClock"} };
+    static const char *flips[][2] = { {"\"toggleBlack\"", "black"}, {"\"toggleClear\"", "cleared"}, {"\"toggleClock\"", "showsClock"},
+                                      {"\"toggleLock\"", "locked"}, {"\"toggleLogo\"", "showsLogo"} };
     text word = ws(command), k, v;
     int n = 0;
     for (size_t i = 0; i < sizeof flips / sizeof *flips; i++)
         if (!strcmp(word, flips[i][0])) put(&board->state, flips[i][1], dup(true_at(board->state, flips[i][1]) ? "false" : "true"));
     if (!strcmp(word, "\"stopCountdown\"")) countdown(&board->state, NULL);
+    if (!strcmp(word, "\"close\"")) { board->slides = 0; put(&board->state, "live", dup("null")); }
+    int live = (int)number_at(board->state, "live", -1);
+    if (!strcmp(word, "\"next\"") && live + 1 < board->slides) go(board, live + 1);
+    if (!strcmp(word, "\"prev\"") && live > 0) go(board, live - 1);
     char *key = *word == '{' && (k = span(ws(word + 1))) ? unquote(ws(word + 1), (int)(k - ws(word + 1))) : NULL;
     char *value = key && (v = field(word, key, &n)) ? fmt("%.*s", n, v) : NULL;
     if (!value) { }
-    else if (!strcmp(key, "send")) {
-        put(&board->state, "sends", fmt("%.0f", number_at(board->state, "sends", 0) + 1));
-        put(&board->state, "live", value); value = NULL;
-    }
+    else if (!strcmp(key, "open")) board->slides = count(field(value, "order", &n));
+    else if (!strcmp(key, "select") && true_at(board->state, "previewMode")) { put(&board->state, "preview", value); value = NULL; }
+    else if (!strcmp(key, "send") || !strcmp(key, "select")) go(board, (int)number_at(word, key, 0));
     else if (!strcmp(key, "startCountdown")) countdown(&board->state, value);
     else if (!strcmp(key, "serviceBegins")) {
         if (true_at(board->state, "countdownService") && number_at(board->state, "countdownTarget", 1e300) <= number_at(value, "at", -1e300))

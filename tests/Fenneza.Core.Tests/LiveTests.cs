@@ -125,22 +125,28 @@ public sealed class LiveTests : IDisposable
         Assert.False(live.ServiceBegins());
     }
 
-    /// J23: the slide put live goes out in the scene with its id and words, and the copyright set in the
-    /// song's credit window rides on the song's last slide only (the placement the settings start with).
+    /// J23: the slide clicked goes out in the scene with its id and words, and the copyright set in the
+    /// song's credit window rides on the song's last slide only (the placement the settings start with);
+    /// with the output locked a click is refused, said, and the slide on the air stays.
     [Fact]
     public void LiveSlideGoesOutWithItsCreditLine()
     {
         using var library = Library();
         var path = library.NewSong(new NewSongRequest("주 하나님 지으신 모든 세계", "주 하나님 지으신 모든 세계\n\n내 영혼이 찬양하네"));
         var live = new LiveSession(library);
+        var refused = 0;
+        live.LockRefused += () => refused++;
         live.Open(path);
         if (library.SetCopyright(path, new Copyright("Stuart K. Hine", "1953", "Manna Music", "14181"))) live.Reload();
 
-        live.GoLive(0);
+        Assert.True(live.Select(0));
         Assert.Null(live.Scene()["credit"]);
-        live.GoLive(1);
+        Assert.True(live.Advance());
+        live.ToggleOutputLock();
+        Assert.False(live.Select(0));
 
         var scene = live.Scene();
+        Assert.Equal((1, 1), (live.LivePosition, refused));
         Assert.Equal((live.Song!.Slides[1].Id, "내 영혼이 찬양하네"), ((string)scene["slide"]!["id"]!, (string)scene["slide"]!["boxes"]![0]!["text"]!));
         Assert.Equal("작사·작곡 Stuart K. Hine · © 1953 Manna Music · CCLI 14181", (string)scene["credit"]!);
     }
