@@ -405,7 +405,7 @@ int fenneza_music_send(Music *m, text command)
 char *fenneza_music_status(Music *m)
 {
     char *queue = dup("["), *current = m->current >= 0 ? fmt("%d", m->current) : dup("null"), *repeat = quote(m->repeat);
-    for (int i = 0; i < m->count; i++) { char *q = quote(m->queue[i]); queue = cat(queue, fmt("%s%s", i ? "," : "", q)); free(q); }
+    for (int i = 0; i < m->count; i++) add(&queue, quote(m->queue[i]));
     char *answer = fmt("{\"queue\":%s],\"current\":%s,\"playing\":%s,\"position\":0,\"duration\":0,\"startTime\":0,\"endTime\":0,"
                        "\"vamping\":false,\"ducked\":%s,\"volume\":%g,\"repeat\":%s,\"failed\":null,\"deviceMissing\":false}",
                        queue, current, m->playing ? "true" : "false", m->ducked ? "true" : "false", m->volume, repeat);
@@ -1079,12 +1079,11 @@ char *fenneza_caption_wrap(text request)
         char *lines = dup("[");
         text at;
         for (text q = p; (q = line(q, width, &at, &n)); ) {
-            char *t = fmt("%.*s", n, at), *qt = quote(t);
-            lines = cat(lines, fmt("%s%s", lines[1] ? "," : "", qt));
-            free(t); free(qt);
+            char *t = fmt("%.*s", n, at);
+            add(&lines, quote(t));
+            free(t);
         }
-        out = cat(out, fmt("%s%s]", out[1] ? "," : "", lines));
-        free(lines);
+        add(&out, cat(lines, dup("]")));
     }
     free(s);
     return cat(out, dup("]"));
