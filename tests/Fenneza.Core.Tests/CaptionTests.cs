@@ -20,7 +20,8 @@ public sealed class CaptionTests : IDisposable
     private sealed class Microphone : ISermonListener
     {
         public Action<Heard> Say = _ => { };
-        public Task Start(Action<Heard> heard, CancellationToken cancel) { Say = heard; return Task.CompletedTask; }
+        public Action Loading = () => { };
+        public Task Start(Action<Heard> heard, CancellationToken cancel) { Loading(); Say = heard; return Task.CompletedTask; }
         public Task Stop() => Task.CompletedTask;
     }
 
@@ -193,6 +194,17 @@ public sealed class CaptionTests : IDisposable
             """.ReplaceLineEndings("\n"), captions.Srt());
         Assert.Equal("", captions.TranslatedSrt());
         Assert.False(captions.HasTranslations);
+    }
+
+    [Fact]
+    public async Task SubtitleTimesCountFromWhenTheMicrophoneOpened()
+    {
+        var captions = new SermonCaptions();
+        var microphone = new Microphone { Loading = () => now = Began.AddSeconds(5) };   // the speech model takes 5 s to load
+        await captions.Start(microphone, run => run(), () => now);
+        now = Began.AddSeconds(8);
+        microphone.Say(new Heard.Words("은혜와 평강이 있기를", true, TimeSpan.FromSeconds(1)));
+        Assert.StartsWith("1\n00:00:01,000 --> 00:00:03,000\n", captions.Srt());
     }
 
     [Fact]

@@ -404,7 +404,7 @@ public partial class MainWindow
         });
         Entry("순서지를 텍스트로 저장…", selected is not null, () =>
         {
-            if (selected is not null) LyricsPrint.Save(this, OrderSheet(selected), $"{selected.Name} 순서지");
+            if (selected is { Items.Count: > 0 }) LyricsPrint.Save(this, OrderSheet(selected), $"{selected.Name} 순서지");
             else Status.Text = "저장할 항목이 없습니다";
         });
         menu.Items.Add(new Separator());

@@ -224,12 +224,12 @@ public partial class BackupWindow : Window
         _ = ShowStorage();
     }
 
-    private void OnDisconnect(object sender, RoutedEventArgs e)
+    private async void OnDisconnect(object sender, RoutedEventArgs e)
     {
         if (MessageBox.Show(this, "구글 계정 연결을 해제합니다. 드라이브에 있는 백업은 그대로 남습니다.",
             "구글 드라이브 백업", MessageBoxButton.OKCancel, MessageBoxImage.None, MessageBoxResult.Cancel) != MessageBoxResult.OK)
             return;
-        google.SignOut();
+        await google.SignOut();
         Storage.Text = "";
         Refresh();
     }

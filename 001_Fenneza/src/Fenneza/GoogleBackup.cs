@@ -84,10 +84,12 @@ internal sealed class GoogleBackup
 
     /// <summary>계정 연결을 풉니다. 드라이브의 백업은 그대로 남고, 그 드라이브의 폴더·파일 ID를 적은 매니페스트는 지웁니다 ——
     /// 다른 계정이나 클라이언트로 다시 이으면 옛 ID가 404로 막으니 처음부터 새로 올립니다.</summary>
-    public void SignOut()
+    public async Task SignOut()
     {
         vault.Save(null);
         Use(null);
+        Service.StopNow();
+        await Service.Current;   // 돌던 백업이 끝에 매니페스트를 다시 쓰니, 멈춘 뒤에 지웁니다
         File.Delete(Service.ManifestPath);
         Service.ReadManifest();
     }

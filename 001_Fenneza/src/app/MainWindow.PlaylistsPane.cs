@@ -67,6 +67,7 @@ public partial class MainWindow
       ?? [];
     filling = true;
     PlaylistItems.ItemsSource = rows;
+    ShowPlaylistMarks();
     PlaylistItems.SelectedItem = rows.FirstOrDefault(r => r.Item.Id == keep);
     filling = false;
     PlaylistMemo.Text = KoreanText.KeepAll(selected?.Memo);

@@ -161,7 +161,6 @@ public sealed class SermonCaptions
         Pending = "";
         Translation = "";
         Lagging = null;
-        startedAt = now.Invoke();
         OpenTranscript(now.Invoke());
 
         listener = made;
@@ -201,6 +200,7 @@ public sealed class SermonCaptions
             return;
         }
 
+        startedAt = now.Invoke();
         Phase = CaptionPhase.Listening;
         Changed?.Invoke();
     }
