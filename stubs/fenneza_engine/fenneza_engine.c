@@ -25,6 +25,7 @@
 #include <netinet/in.h>
 #include <sys/random.h>
 #include <sys/socket.h>
+#include <sys/mman.h>
 #include <sys/stat.h>
 
 int close(int fd);                              /* from unistd.h, whose dup(2) the dup below would clash with */
@@ -421,9 +422,18 @@ char *fenneza_music_analyse(text path) { return dup("{\"peaks\":[],\"loudness\":
  * only stages it as the preview in preview mode), "next" and "prev" step within the open song's order, and
  * while the output is locked each of these is refused and counted; toggleBlack, toggleClear, toggleClock,
  * toggleLock and toggleLogo flip their flag; a countdown keeps the target, label and service its start gives until
- * it is stopped or, a service countdown, the service begins at or after its target. Other commands leave
- * the board as it is. A scene is the inputs it is given. */
+ * it is stopped or, a service countdown, the service begins at or after its target; paused it holds the seconds
+ * left, resumed it runs to as far from then. clearAll takes down the words, black, clear, message, background,
+ * media and props. The stopwatch banks its seconds from start to pause; reset empties it. stageBlank,
+ * stageBackground, stageMedia and stageCountdown stage a cue, clearStaged drops the staged cues, and a take puts
+ * what is staged on the air (see go_staged). Auto-advance keeps its settings, on, seconds and loops; while on it
+ * is due that many seconds after it is set or rescheduled, and a tick at or past that time names the next
+ * position (the first after the last, when it loops) and is due again. Other commands leave the board as it is.
+ * Times are seconds as sent ({"at"}), kept to the millisecond. A scene is the inputs it is given. */
 typedef struct { char *state; int slides; } Board;  /* slides: the open song's order */
+
+/* Whether the board holds a value at key, not null. */
+static int holding(Board *board, text key) { int n = 0; text v = field(board->state, key, &n); return v && *v != 'n'; }
 
 /* The board with the countdown a start gives ({"until","label","service"}), or with none. */
 static void countdown(char **state, text start)
@@ -443,6 +453,33 @@ static void go(Board *board, int n)
     if (!locked) put(&board->state, "live", fmt("%d", n));
 }
 
+/* What is staged goes on the air at the take's time: the staged slide goes live (the staged blank clears the words instead), the
+ * staged background and media go up as the background and the foreground, the staged countdown starts; a take is
+ * counted when anything was staged. While the output is locked the take is refused and counted. */
+static void go_staged(Board *board, double at)
+{
+    static const char *cues[][2] = { {"stagedBackground", "background"}, {"stagedMedia", "foreground"} };
+    char **s = &board->state, *timer = raw(*s, "stagedCountdown");
+    int preview = (int)number_at(*s, "preview", -1), blank = true_at(*s, "previewBlank"), taken = blank || preview >= 0;
+    if (true_at(*s, "locked")) { go(board, preview); free(timer); return; }
+    if (taken) put(s, "cleared", dup(blank ? "true" : "false"));
+    if (!blank && preview >= 0) go(board, preview);
+    for (size_t i = 0; i < sizeof cues / sizeof *cues; i++) {
+        char *cue = raw(*s, cues[i][0]);
+        if (strcmp(cue, "null")) { put(s, cues[i][1], cue); put(s, cues[i][0], dup("null")); taken = 1; }
+        else free(cue);
+    }
+    if (strcmp(timer, "null")) {
+        char *until = fmt("%.3f", number_at(timer, "until", at + number_at(timer, "length", 0))), *start = with(timer, "until", until);
+        countdown(s, start);
+        put(s, "stagedCountdown", dup("null"));
+        free(until); free(start);
+        taken = 1;
+    }
+    if (taken) put(s, "takes", fmt("%.0f", number_at(*s, "takes", 0) + 1));
+    free(timer);
+}
+
 Board *fenneza_live_new(void)
 {
     Board *board = fresh(sizeof *board);
@@ -460,10 +497,18 @@ char *fenneza_live_send(Board *board, text command)
 {
     static const char *flips[][2] = { {"\"toggleBlack\"", "black"}, {"\"toggleClear\"", "cleared"}, {"\"toggleClock\"", "showsClock"},
                                       {"\"toggleLock\"", "locked"}, {"\"toggleLogo\"", "showsLogo"} };
+    static const char *sets[][3] = { {"\"clearAll\"", "live", "null"}, {"\"clearAll\"", "black", "false"}, {"\"clearAll\"", "cleared", "false"},
+                                     {"\"clearAll\"", "message", "null"}, {"\"clearAll\"", "background", "null"}, {"\"clearAll\"", "clip", "null"},
+                                     {"\"clearAll\"", "foreground", "null"}, {"\"clearAll\"", "queue", "[]"}, {"\"clearAll\"", "props", "[]"},
+                                     {"\"resetStopwatch\"", "stopwatchStarted", "null"}, {"\"resetStopwatch\"", "stopwatchBanked", "0"},
+                                     {"\"stageBlank\"", "previewBlank", "true"}, {"\"clearStaged\"", "stagedBackground", "null"},
+                                     {"\"clearStaged\"", "stagedMedia", "null"}, {"\"clearStaged\"", "stagedCountdown", "null"} };
     text word = ws(command), k, v;
     int n = 0;
     for (size_t i = 0; i < sizeof flips / sizeof *flips; i++)
         if (!strcmp(word, flips[i][0])) put(&board->state, flips[i][1], dup(true_at(board->state, flips[i][1]) ? "false" : "true"));
+    for (size_t i = 0; i < sizeof sets / sizeof *sets; i++)
+        if (!strcmp(word, sets[i][0])) put(&board->state, sets[i][1], dup(sets[i][2]));
     if (!strcmp(word, "\"stopCountdown\"")) countdown(&board->state, NULL);
     if (!strcmp(word, "\"close\"")) { board->slides = 0; put(&board->state, "live", dup("null")); }
     int live = (int)number_at(board->state, "live", -1);
@@ -471,7 +516,39 @@ char *fenneza_live_send(Board *board, text command)
     if (!strcmp(word, "\"prev\"") && live > 0) go(board, live - 1);
     char *key = *word == '{' && (k = span(ws(word + 1))) ? unquote(ws(word + 1), (int)(k - ws(word + 1))) : NULL;
     char *value = key && (v = field(word, key, &n)) ? fmt("%.*s", n, v) : NULL;
+    double at = number_at(value, "at", 0);
     if (!value) { }
+    else if (!strcmp(key, "take")) go_staged(board, at);
+    else if (!strcmp(key, "stageBackground") || !strcmp(key, "stageMedia") || !strcmp(key, "stageCountdown")) {
+        char *staged = fmt("staged%s", key + 5);                /* stageMedia: stagedMedia */
+        put(&board->state, staged, value); value = NULL;
+        free(staged);
+    }
+    else if (!strcmp(key, "auto") || !strcmp(key, "reschedule")) {
+        static const char *settings[][2] = { {"on", "autoOn"}, {"seconds", "autoSeconds"}, {"loops", "autoLoops"} };
+        for (size_t i = 0; i < sizeof settings / sizeof *settings; i++)
+            if (field(value, settings[i][0], &n)) put(&board->state, settings[i][1], value_at(value, settings[i][0]));
+        put(&board->state, "autoDue", true_at(board->state, "autoOn") ? fmt("%.3f", at + number_at(board->state, "autoSeconds", 8)) : dup("null"));
+    }
+    else if (!strcmp(key, "autoTick")) {
+        int to = live + 1 < board->slides ? live + 1 : true_at(board->state, "autoLoops") ? 0 : -1;
+        int due = to >= 0 && board->slides && true_at(board->state, "autoOn") && number_at(board->state, "autoDue", 1e300) <= at;
+        put(&board->state, "autoGo", due ? fmt("%d", to) : dup("null"));
+        if (due) put(&board->state, "autoDue", fmt("%.3f", at + number_at(board->state, "autoSeconds", 8)));
+    }
+    else if (!strcmp(key, "pauseCountdown") && holding(board, "countdownTarget")) {
+        put(&board->state, "countdownPaused", fmt("%.3f", number_at(board->state, "countdownTarget", 0) - at));
+        put(&board->state, "countdownTarget", dup("null"));
+    }
+    else if (!strcmp(key, "resumeCountdown") && holding(board, "countdownPaused")) {
+        put(&board->state, "countdownTarget", fmt("%.3f", at + number_at(board->state, "countdownPaused", 0)));
+        put(&board->state, "countdownPaused", dup("null"));
+    }
+    else if (!strcmp(key, "startStopwatch") && !holding(board, "stopwatchStarted")) put(&board->state, "stopwatchStarted", fmt("%.3f", at));
+    else if (!strcmp(key, "pauseStopwatch") && holding(board, "stopwatchStarted")) {
+        put(&board->state, "stopwatchBanked", fmt("%.3f", number_at(board->state, "stopwatchBanked", 0) + at - number_at(board->state, "stopwatchStarted", at)));
+        put(&board->state, "stopwatchStarted", dup("null"));
+    }
     else if (!strcmp(key, "open")) board->slides = count(field(value, "order", &n));
     else if (!strcmp(key, "select") && true_at(board->state, "previewMode")) { put(&board->state, "preview", value); value = NULL; }
     else if (!strcmp(key, "send") || !strcmp(key, "select")) go(board, (int)number_at(word, key, 0));
@@ -657,8 +734,8 @@ int fenneza_store_start_over(Store *store) { return spill(store->path, "[]") ? O
 
 /* ------------------------------------------------------------------ remote: PIN and kept phones, address rules, HTTP server */
 
-/* SHA-256 of s as 64 hex digits. */
-static char *sha256(text s)
+/* SHA-256 of n bytes at data as 64 hex digits: whole blocks read where they lie, the padded tail from its own. */
+static char *digest(const uint8_t *data, size_t n)
 {
     static const uint32_t k[64] = {
         0x428a2f98, 0x71374491, 0xb5c0fbcf, 0xe9b5dba5, 0x3956c25b, 0x59f111f1, 0x923f82a4, 0xab1c5ed5, 0xd807aa98, 0x12835b01, 0x243185be,
@@ -668,14 +745,15 @@ static char *sha256(text s)
         0xd192e819, 0xd6990624, 0xf40e3585, 0x106aa070, 0x19a4c116, 0x1e376c08, 0x2748774c, 0x34b0bcb5, 0x391c0cb3, 0x4ed8aa4a, 0x5b9cca4f,
         0x682e6ff3, 0x748f82ee, 0x78a5636f, 0x84c87814, 0x8cc70208, 0x90befffa, 0xa4506ceb, 0xbef9a3f7, 0xc67178f2 };
     uint32_t h[8] = { 0x6a09e667, 0xbb67ae85, 0x3c6ef372, 0xa54ff53a, 0x510e527f, 0x9b05688c, 0x1f83d9ab, 0x5be0cd19 }, w[64], v[8];
-    size_t n = strlen(s), total = (n + 72) / 64 * 64;
-    uint8_t *m = calloc(total, 1);
-    memcpy(m, s, n);
-    m[n] = 0x80;
-    for (int i = 0; i < 8; i++) m[total - 1 - i] = (uint8_t)((uint64_t)n * 8 >> 8 * i);
+    size_t whole = n / 64 * 64, total = (n + 72) / 64 * 64;
+    uint8_t tail[128] = { 0 };
+    memcpy(tail, data + whole, n - whole);
+    tail[n - whole] = 0x80;
+    for (int i = 0; i < 8; i++) tail[total - whole - 1 - i] = (uint8_t)((uint64_t)n * 8 >> 8 * i);
 #define ROR(x, r) ((x) >> (r) | (x) << (32 - (r)))
     for (size_t b = 0; b < total; b += 64) {
-        for (int i = 0; i < 16; i++) w[i] = (uint32_t)m[b + 4 * i] << 24 | (uint32_t)m[b + 4 * i + 1] << 16 | (uint32_t)m[b + 4 * i + 2] << 8 | m[b + 4 * i + 3];
+        const uint8_t *m = b < whole ? data + b : tail + b - whole;
+        for (int i = 0; i < 16; i++) w[i] = (uint32_t)m[4 * i] << 24 | (uint32_t)m[4 * i + 1] << 16 | (uint32_t)m[4 * i + 2] << 8 | m[4 * i + 3];
         for (int i = 16; i < 64; i++)
             w[i] = w[i - 16] + (ROR(w[i - 15], 7) ^ ROR(w[i - 15], 18) ^ w[i - 15] >> 3) + w[i - 7] + (ROR(w[i - 2], 17) ^ ROR(w[i - 2], 19) ^ w[i - 2] >> 10);
         memcpy(v, h, sizeof v);
@@ -688,11 +766,11 @@ static char *sha256(text s)
         for (int i = 0; i < 8; i++) h[i] += v[i];
     }
 #undef ROR
-    free(m);
     char *hex = malloc(65);
     for (int i = 0; i < 8; i++) sprintf(hex + 8 * i, "%08x", h[i]);
     return hex;
 }
+static char *sha256(text s) { return digest((const uint8_t *)s, strlen(s)); }
 
 /* A fresh random token: 32 bytes as 64 hex digits. */
 static char *new_token(void)
@@ -997,8 +1075,51 @@ int fenneza_remote_server_publish(Server *s, text channel, text json) { return O
 
 /* ------------------------------------------------------------------ speech, captions, text */
 
-char *fenneza_speech_models(void) { return dup("[]"); }
-char *fenneza_speech_verify(text request) { return dup("{}"); }
+/* The speech models, heaviest first as SpeechModels.DefaultFor and Lighter read them: whisper.cpp's ggml files with
+ * the sizes and SHA-256 published at huggingface.co/ggerganov/whisper.cpp. FENNEZA_SPEECH_MODELS names a catalogue
+ * file of the same form, read instead (so a model can be offered from this machine). */
+char *fenneza_speech_models(void)
+{
+    text file = getenv("FENNEZA_SPEECH_MODELS");
+    FILE *f = file && *file ? fopen(file, "rb") : NULL;
+    if (f) return slurp(f);
+    if (file && *file) return fail(strerror(errno));
+    return dup("[{\"id\":\"turbo\",\"name\":\"정확함\",\"note\":\"가장 정확합니다. 그래픽이 있는 PC에서 씁니다.\",\"bytes\":1624555275,"
+               "\"sha256\":\"1fc70f774d38eb169993ac391eea357ef47c88757ef72ee5943879b7e8e2bc69\",\"file\":\"ggml-large-v3-turbo.bin\","
+               "\"url\":\"https://huggingface.co/ggerganov/whisper.cpp/resolve/main/ggml-large-v3-turbo.bin\"},"
+               "{\"id\":\"small\",\"name\":\"보통\",\"note\":\"어떤 PC에서도 따라갑니다.\",\"bytes\":487601967,"
+               "\"sha256\":\"1be3a9b2063867b937e64e2ec7483364a79917e157fa98c5d94b5c1fffea987b\",\"file\":\"ggml-small.bin\","
+               "\"url\":\"https://huggingface.co/ggerganov/whisper.cpp/resolve/main/ggml-small.bin\"},"
+               "{\"id\":\"base\",\"name\":\"가벼움\",\"note\":\"가장 가볍습니다. 낱말을 자주 틀립니다.\",\"bytes\":147951465,"
+               "\"sha256\":\"60ed5bc3dd14eea856493d334349b405782ddcaf0028d4b5df4088345fba2efe\",\"file\":\"ggml-base.bin\","
+               "\"url\":\"https://huggingface.co/ggerganov/whisper.cpp/resolve/main/ggml-base.bin\"}]");
+}
+
+/* {"id","path"}: the file is the catalogue's model when it has its size and, where the catalogue gives one, its SHA-256;
+ * else NULL with the reason. */
+char *fenneza_speech_verify(text request)
+{
+    char *id = text_at(request, "id"), *path = text_at(request, "path"), *models = fenneza_speech_models(), *why = NULL, *sum = NULL;
+    text model = NULL;
+    for (text i = first(models); i && !model; i = after(i)) if (named(i, "id", id)) model = i;
+    char *expected = text_at(model, "sha256");
+    FILE *f = model && path ? fopen(path, "rb") : NULL;
+    struct stat st;
+    void *bytes;
+    if (!model) why = dup("목록에 없는 음성 인식 모델입니다");
+    else if (!f || fstat(fileno(f), &st)) why = dup(strerror(errno));
+    else if ((double)st.st_size != number_at(model, "bytes", -1))
+        why = fmt("받은 파일이 %lld바이트로 모델의 %.0f바이트와 다릅니다 — 다시 받아 보세요", (long long)st.st_size, number_at(model, "bytes", -1));
+    else if (expected && *expected) {
+        if ((bytes = mmap(NULL, (size_t)st.st_size, PROT_READ, MAP_PRIVATE, fileno(f), 0)) == MAP_FAILED) why = dup(strerror(errno));
+        else { sum = digest(bytes, (size_t)st.st_size); munmap(bytes, (size_t)st.st_size); }
+        if (sum && strcasecmp(sum, expected)) why = dup("받은 파일의 SHA-256이 모델과 다릅니다 — 다시 받아 보세요");
+    }
+    char *answer = why ? fail(why) : dup("{}");
+    if (f) fclose(f);
+    free(id); free(path); free(models); free(expected); free(sum); free(why);
+    return answer;
+}
 /* Captions: the words heard, wrapped between words into lines of at most width characters (a longer word
  * is cut), the last lines kept; a tick past the silence clears them. */
 typedef struct { int width, lines; double silence, heard; char *said, *shown; } Caption;  /* said: the final words on screen */

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.WebSockets;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using Fenneza.Captions;
@@ -357,6 +359,53 @@ public sealed class CaptionTests : IDisposable
         Assert.Contains("여호와는 나의 목자시니", asked[0].Body);
         Assert.Contains("내게 부족함이 없으리로다", asked[1].Body);
         Assert.Contains("푸른 풀밭에 누이시며", asked[3].Body);
+    }
+
+    [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libc")] private static extern int unsetenv(string name);
+
+    /// <summary>Sets a variable the engine reads with getenv, which .NET's own setter leaves alone on Linux.</summary>
+    private static void EngineVariable(string name, string? value) { if (value is null) unsetenv(name); else setenv(name, value, 1); }
+
+    /// J1/J39: the engine's catalogue offers turbo, small and base, heaviest first, so the start has a model and the
+    /// lag advice a lighter one; with FENNEZA_SPEECH_MODELS naming a catalogue of a model served here, a download whose
+    /// bytes are not the catalogue's is refused with the engine's reason and its .part removed, and the right one is kept.
+    [Fact]
+    public async Task SpeechModelIsKeptOnlyWhenTheEngineFindsTheCatalogueBytes()
+    {
+        Assert.Equal(["turbo", "small", "base"], SpeechModels.All.Select(m => m.Id));
+        Assert.Equal(("turbo", "base", "small"), (SpeechModels.DefaultFor(true).Id, SpeechModels.DefaultFor(false).Id, SpeechModels.Lighter(SpeechModels.All[0])!.Id));
+
+        var (listener, port) = Relay();
+        using var _ = listener;
+        byte[] right = "말씀"u8.ToArray(), wrong = [.. right.Reverse()];
+        var model = SpeechModels.Find("base")! with { Size = right.Length, Sha256 = Convert.ToHexStringLower(SHA256.HashData(right)),
+            FileName = "ggml-test.bin", Url = new Uri($"http://127.0.0.1:{port}/ggml-test.bin") };
+        var catalogue = Path.Combine(folder, "models.json");
+        File.WriteAllText(catalogue, $$"""[{"id":"base","name":"가벼움","note":"","bytes":{{model.Size}},"sha256":"{{model.Sha256}}","file":"{{model.FileName}}","url":"{{model.Url}}"}]""");
+        var serving = Task.Run(async () =>
+        {
+            foreach (var body in new[] { wrong, right })
+            {
+                var context = await listener.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+        using var http = new HttpClient();
+        var models = new SpeechModels(Path.Combine(folder, "음성인식"), http);
+        var before = Environment.GetEnvironmentVariable("FENNEZA_SPEECH_MODELS");
+        EngineVariable("FENNEZA_SPEECH_MODELS", catalogue);
+        try
+        {
+            var refused = await Assert.ThrowsAsync<InvalidDataException>(() => models.Download(model));
+            Assert.Equal("받은 파일의 SHA-256이 모델과 다릅니다 — 다시 받아 보세요", refused.Message);
+            Assert.False(File.Exists(models.PathOf(model) + ".part") || models.Has(model));
+            await models.Download(model);
+            Assert.True(models.Has(model));
+        }
+        finally { EngineVariable("FENNEZA_SPEECH_MODELS", before); }
+        await serving;
     }
 
     // J44: each song's slides with words are translated and written back as their translation line,

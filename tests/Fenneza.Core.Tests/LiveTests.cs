@@ -151,6 +151,75 @@ public sealed class LiveTests : IDisposable
         Assert.Equal("작사·작곡 Stuart K. Hine · © 1953 Manna Music · CCLI 14181", (string)scene["credit"]!);
     }
 
+    /// J23: in preview mode a clicked slide is only staged; TAKE puts it on the air, and 모두 지우기 takes the slide,
+    /// black and clear down again.
+    [Fact]
+    public void PreviewTakePutsTheStagedSlideLive()
+    {
+        using var library = Library();
+        var path = library.NewSong(new NewSongRequest("주 하나님 지으신 모든 세계", "주 하나님 지으신 모든 세계\n\n내 영혼이 찬양하네"));
+        var live = new LiveSession(library) { PreviewMode = true };
+        live.Open(path);
+
+        live.Select(1);
+        Assert.Equal((null, 1), (live.LivePosition, live.PreviewPosition));
+        Assert.True(live.Take());
+        Assert.Equal("내 영혼이 찬양하네", (string)live.Scene()["slide"]!["boxes"]![0]!["text"]!);
+        live.ToggleBlack();
+        live.ToggleClear();
+        live.ClearAll();
+        Assert.Equal((null, false, false), (live.LivePosition, live.IsBlack, live.IsCleared));
+    }
+
+    /// J28: auto-advance keeps what the popup set, and each tick once its seconds have passed turns to the next
+    /// slide, back to the first after the last while it loops; before then a tick does nothing.
+    [Fact]
+    public void AutoAdvanceStepsOnTicks()
+    {
+        using var library = Library();
+        var path = library.NewSong(new NewSongRequest("주 하나님 지으신 모든 세계", "주 하나님 지으신 모든 세계\n\n내 영혼이 찬양하네"));
+        var at = DateTimeOffset.UnixEpoch;
+        var live = new LiveSession(library, () => at);
+        live.Open(path);
+        live.GoLive(0);
+
+        live.AutoAdvanceSeconds = 5;
+        live.AutoAdvanceOn = true;
+        Assert.Equal((true, 5, true), (live.AutoAdvanceOn, live.AutoAdvanceSeconds, live.AutoAdvanceLoops));
+        at = at.AddSeconds(4);
+        Assert.False(live.AutoAdvanceTick());
+        at = at.AddSeconds(1);
+        Assert.True(live.AutoAdvanceTick());
+        Assert.Equal(1, live.LivePosition);
+        at = at.AddSeconds(5);
+        Assert.True(live.AutoAdvanceTick());
+        Assert.Equal((0, true), (live.LivePosition, live.AutoAdvanceOn));
+    }
+
+    /// J27: the stopwatch counts only while it runs, its seconds banked across a pause; a paused countdown holds
+    /// what was left, and resumed runs on from it.
+    [Fact]
+    public void StopwatchBanksItsRunsAndAPausedCountdownHolds()
+    {
+        using var library = Library();
+        var at = DateTimeOffset.UnixEpoch;
+        var live = new LiveSession(library, () => at);
+
+        live.StartStopwatch();
+        live.StartCountdown(TimeSpan.FromMinutes(5));
+        at = at.AddMinutes(1);
+        live.PauseStopwatch();
+        live.PauseCountdown();
+        at = at.AddMinutes(10);
+        Assert.Equal((TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(4)), (live.StopwatchElapsed, live.CountdownLeft));
+        live.StartStopwatch();
+        live.ResumeCountdown();
+        at = at.AddMinutes(1);
+        Assert.Equal((TimeSpan.FromMinutes(2), TimeSpan.FromMinutes(3)), (live.StopwatchElapsed, live.CountdownLeft));
+        live.ResetStopwatch();
+        Assert.Null(live.StopwatchElapsed);
+    }
+
     /// J25: with no lyric on the air the chyron carries the operator's line, trimmed, and the scene the
     /// broadcast output draws holds it with the chosen key and place; a slide put live takes its place with its words.
     [Fact]
