@@ -1278,7 +1278,10 @@ int fenneza_update_verify(text path, text signature) { return failed(FAILED, "th
  * A new song's slides are its lyrics' stanzas (split at blank lines), a deck's one a picture; all
  * slides are one group; a slide's scene is the song's size and one box of its words. The library holds
  * its folder's songs from its opening (refresh reads the folder again); each change is written at once,
- * and a change of the slides can be undone. */
+ * and a change of the slides can be undone. The file also keeps the song's groups, "groups":[{"name","color"}]
+ * (none: one unnamed grey group), a slide's "group" its index there; their slides stand together in the
+ * groups' order, and fenneza_library_song answers each group with its first slide and count. A change of
+ * the groups or the size can be undone too. */
 
 static Song *find(Library *library, text path)
 {
@@ -1399,6 +1402,14 @@ static char *cue(text path, text fit)
 /* A copy of a slide under a new id. */
 static char *renumbered(text slide, int id) { char *s = dup(slide); put(&s, "id", fmt("\"%d\"", id)); return s; }
 static char *retexted(text slide, text words) { char *s = dup(slide); put(&s, "text", quote(words)); return s; }
+static char *in_group(char *slide, text like) { put(&slide, "group", raw(like, "group")); return slide; }
+
+/* The song's groups as its file keeps them ({"name","color"}); one unnamed grey group when it keeps none. */
+static char *groups_of(text json)
+{
+    char *groups = value_at(json, "groups");
+    return groups ? groups : dup("[{\"name\":\"\",\"color\":[0.5,0.5,0.5]}]");
+}
 
 static int next_id(char **slides, int n)
 {
@@ -1419,6 +1430,31 @@ static char *stanzas(text words, int id)
         if (!*e) break;
     }
     free(stanza);
+    return cat(list, dup("]"));
+}
+
+/* The slides of the array, the one at index one (every one when whole) broken into slides of per lines,
+ * the new ones in its group. */
+static char *relined(text array, int per, int one, int whole)
+{
+    int n = 0;
+    char **slides = items(array, &n), *list = dup("[");
+    int id = next_id(slides, n);
+    for (int i = 0; i < n; i++) {
+        char *words = text_at(slides[i], "text"), *chunk = dup("");
+        int lines = 0, firsts = 1;
+        for (text p = words, e; per > 0 && (whole || i == one) && p; p = *e ? e + 1 : NULL) {
+            e = strchrnul(p, '\n');
+            chunk = cat(chunk, fmt("%s%.*s", lines++ ? "\n" : "", (int)(e - p), p));
+            if (lines < per && *e) continue;
+            add(&list, in_group(firsts ? retexted(slides[i], chunk) : slide(id++, chunk), slides[i]));
+            free(chunk); chunk = dup("");
+            lines = firsts = 0;
+        }
+        if (firsts) add(&list, dup(slides[i]));
+        free(words); free(chunk);
+    }
+    free_all(slides, n);
     return cat(list, dup("]"));
 }
 
@@ -1536,11 +1572,13 @@ void fenneza_library_free(Library *library)
     free(library);
 }
 
-/* A title only makes one blank slide; "blank" none at all. */
+/* A title only makes one blank slide; "blank" none at all. With "splitsLong" a stanza of more than "lines"
+ * lines is broken as reline breaks it. */
 char *fenneza_library_new_song(Library *library, text song)
 {
     char *words = text_at(song, "lyrics"), *slides = true_at(song, "blank") ? dup("[]") : stanzas(words ? words : "", 1);
     if (!strcmp(slides, "[]") && !true_at(song, "blank")) { free(slides); slides = cat(dup("["), cat(slide(1, ""), dup("]"))); }
+    if (true_at(song, "splitsLong")) { char *whole = slides; slides = relined(whole, (int)number_at(song, "lines", 0), -1, 1); free(whole); }
     free(words);
     return file_song(library, song, slides, NULL);
 }
@@ -1575,13 +1613,12 @@ char *fenneza_library_status(Library *library)
 /* The folder's songs holding every word of the query in their title or words, in the category when one is given. */
 char *fenneza_library_songs(Library *library, text query)
 {
-    int n = 0, m = 0, t = 0, c = 0;
-    char *words = text_at(query, "query"), *songs = dup("["), *kinds = dup("[");
-    text category = field(query, "category", &m);
-    if (category && *category != '"') category = NULL;
+    int n = 0, t = 0;
+    char *words = text_at(query, "query"), *songs = dup("["), *kinds = dup("["), *category = text_at(query, "category");
     for (Song *s = library->songs; s; s = s->next) {
-        text title = str(s->json, "title", &t), kind = str(s->json, "category", &c);
-        char *name = unquote(title, t), *all = cat(fmt("%s\n", name), lyrics(s->json)), *token = fmt("%.*s", c, kind);
+        text title = str(s->json, "title", &t);
+        char *name = unquote(title, t), *all = cat(fmt("%s\n", name), lyrics(s->json)), *kind = text_at(s->json, "category");
+        char *token = quote(kind ? kind : "");
         int slides = 0, pictures = 0, worded = 0;
         for (text i = first(field(s->json, "slides", &n)); i; i = after(i), slides++) {
             char *said = text_at(i, "text");
@@ -1589,31 +1626,39 @@ char *fenneza_library_songs(Library *library, text query)
             worded |= said && *ws(said);
             free(said);
         }
-        if (listed(library, s) && c > 2 && !strstr(kinds, token)) add(&kinds, dup(token));
-        if (listed(library, s) && matches(all, words ? words : "") && (!category || (c == m && !strncmp(kind, category, (size_t)m)))) {
+        if (listed(library, s) && kind && *kind && !strstr(kinds, token)) add(&kinds, dup(token));
+        if (listed(library, s) && matches(all, words ? words : "") && (!category || (kind && !strcmp(kind, category)))) {
             char *path = quote(s->path);
             add(&songs, fmt("{\"path\":%s,\"title\":%.*s,\"documentTitle\":null,\"category\":%s,\"slides\":%d,\"pictures\":%d,"
                             "\"modified\":null,\"imageDeck\":%s}", path, t, title, token, slides, pictures, pictures && !worded ? "true" : "false"));
             free(path);
         }
-        free(name); free(all); free(token);
+        free(name); free(all); free(kind); free(token);
     }
     char *answer = fmt("{\"songs\":%s],\"categories\":%s]}", songs, kinds);
-    free(words); free(songs); free(kinds);
+    free(words); free(songs); free(kinds); free(category);
     return answer;
 }
 
-/* Blank when the path is unknown. */
+/* Blank when the path is unknown. Each group comes with its first slide and count, its slides being together
+ * in the order of the groups. */
 char *fenneza_library_song(Library *library, text path)
 {
     Song *s = find(library, path);
     text json = s ? s->json : "{\"title\":\"\",\"category\":\"\",\"templateID\":\"\",\"size\":[1920,1080],\"notes\":\"\",\"slides\":[],\"arrangements\":[]}";
-    int n = 0, t = 0;
+    int n = 0, t = 0, k = 0, start = 0;
     text title = str(json, "title", &t);
-    char *q = quote(path ? path : "");
-    char *answer = fmt("{\"path\":%s,\"storedTitle\":%.*s,\"groups\":[{\"name\":\"\",\"color\":[0.5,0.5,0.5],\"first\":0,\"count\":%d}],%s",
-                       q, t, title, count(field(json, "slides", &n)), ws(json) + 1);
-    free(q);
+    char *kept = groups_of(json), **groups = items(kept, &k);
+    for (int g = 0; g < k; g++) {
+        int held = 0;
+        for (text i = first(field(json, "slides", &n)); i; i = after(i)) held += number_at(i, "group", 0) == g;
+        put(&groups[g], "first", fmt("%d", start));
+        put(&groups[g], "count", fmt("%d", held));
+        start += held;
+    }
+    char *q = quote(path ? path : ""), *all = joined(groups, k), *song = with(json, "groups", all);
+    char *answer = fmt("{\"path\":%s,\"storedTitle\":%.*s,%s", q, t, title, ws(song) + 1);
+    free_all(groups, k); free(kept); free(q); free(all); free(song);
     return answer;
 }
 
@@ -1651,7 +1696,8 @@ char *fenneza_library_rename(Library *library, text request)
     free(title); free(folder); free(q);
     return answer;
 }
-char *fenneza_library_import_presentation(Library *library, text import) { return echo(import, "path", "path", "\"\""); }
+/* A .pro or .pro6 is refused with the reason: the stand-in decodes no ProPresenter file. */
+char *fenneza_library_import_presentation(Library *library, text import) { return fail("the stand-in engine does not decode ProPresenter files (.pro, .pro6)"); }
 char *fenneza_library_styled_face(Library *library, text asked) { return echo(asked, "name", "name", "\"\""); }
 char *fenneza_library_set_default_template(Library *library, text choice) { return echo(choice, "id", "default", "null"); }
 
@@ -1735,7 +1781,7 @@ char *fenneza_library_split_slide(Library *library, text request)
     put(&slides[at], "text", raw(request, "before"));
     slides = realloc(slides, (size_t)(n + 1) * sizeof *slides);
     memmove(slides + at + 2, slides + at + 1, (size_t)(n - at - 1) * sizeof *slides);
-    slides[at + 1] = slide(id, rest ? rest : "");
+    slides[at + 1] = in_group(slide(id, rest ? rest : ""), slides[at]);
     free(rest);
     return changed(reslide(s, slides, n + 1));
 }
@@ -1806,26 +1852,10 @@ char *fenneza_library_set_song_text(Library *library, text request)
 char *fenneza_library_reline(Library *library, text request)
 {
     Song *s = asked(library, request);
-    int n = 0, k = 0, per = (int)number_at(request, "lines", 0), one = (int)number_at(request, "slide", -1), whole = true_at(request, "whole");
+    int k = 0;
     if (!s) return NULL;
-    char **slides = items(field(s->json, "slides", &k), &n), *list = dup("[");
-    int id = next_id(slides, n);
-    for (int i = 0; i < n; i++) {
-        char *words = text_at(slides[i], "text"), *chunk = dup("");
-        int lines = 0, firsts = 1;
-        for (text p = words, e; per > 0 && (whole || i == one) && p; p = *e ? e + 1 : NULL) {
-            e = strchrnul(p, '\n');
-            chunk = cat(chunk, fmt("%s%.*s", lines++ ? "\n" : "", (int)(e - p), p));
-            if (lines < per && *e) continue;
-            add(&list, firsts ? retexted(slides[i], chunk) : slide(id++, chunk));
-            free(chunk); chunk = dup("");
-            lines = firsts = 0;
-        }
-        if (firsts) add(&list, dup(slides[i]));
-        free(words); free(chunk);
-    }
-    free_all(slides, n);
-    int change = set(s, "slides", cat(list, dup("]")), 1);
+    char *list = relined(field(s->json, "slides", &k), (int)number_at(request, "lines", 0), (int)number_at(request, "slide", -1), true_at(request, "whole"));
+    int change = set(s, "slides", list, 1);
     return change < 0 ? fail(strerror(errno)) : fmt("{\"changed\":%s,\"skipped\":[]}", change ? "true" : "false");
 }
 
@@ -1869,25 +1899,75 @@ char *fenneza_library_set_song_background(Library *library, text request)
     return reslide(s, slides, n) < 0 ? fail(strerror(errno)) : fmt("{\"changed\":%d}", placed);
 }
 
-/* move, delete (never the last slide), duplicate, paste, add_after and copy work on the slides, all of
- * group 0; undo and redo step through the slides' changes; history only tells their depths. */
+/* The group operations, op without its "group_": add makes the slide's group, from the slide on, a new group
+ * after it (the group itself takes the name and colour when the slide begins it); new puts the slides picked in
+ * a new group after the last one's; rename, color, delete (its slides go to the group before, the first group's
+ * to the next) and move (to "to") work on the group asked. Slides stay together in the order of their groups. */
+static int regroup(Song *s, text op, text request, char **slides, int n, const char *mark, int last)
+{
+    int g = (int)number_at(request, "group", -1), to = (int)number_at(request, "to", -1), one = (int)number_at(request, "slide", -1);
+    int *in = malloc(((size_t)n + 1) * sizeof *in), done = 1;
+    char *kept = groups_of(s->json), *name = raw(request, "name"), *color = value_at(request, "color");
+    Playlist parts = { NULL, NULL, 0 };                         /* the groups, as a list's items */
+    place_all(&parts, kept, -1);
+    for (int i = 0; i < n; i++) in[i] = (int)number_at(slides[i], "group", 0);
+    int splitting = !strcmp(op, "add") && one >= 0 && one < n, gathering = !strcmp(op, "new") && last >= 0;
+    if (splitting && (one == 0 || in[one - 1] != in[one])) {
+        put(&parts.items[in[one]], "name", dup(name));
+        if (color) put(&parts.items[in[one]], "color", dup(color));
+    }
+    else if (splitting || gathering) {
+        g = in[splitting ? one : last];
+        place(&parts, g + 1, fmt("{\"name\":%s,\"color\":%s}", name, color ? color : "[0.5,0.5,0.5]"));
+        for (int i = 0; i < n; i++) in[i] = gathering && mark[i] ? g + 1 : in[i] + (in[i] > g || (splitting && in[i] == g && i >= one));
+    }
+    else if (g < 0 || g >= parts.count) done = 0;
+    else if (!strcmp(op, "rename")) put(&parts.items[g], "name", dup(name));
+    else if (!strcmp(op, "color") && color) put(&parts.items[g], "color", dup(color));
+    else if (!strcmp(op, "delete") && parts.count > 1) {
+        free(take(&parts, g));
+        for (int i = 0; i < n; i++) in[i] -= in[i] > g || (in[i] == g && g > 0);
+    }
+    else if (!strcmp(op, "move") && to >= 0 && to < parts.count) {
+        place(&parts, to, take(&parts, g));
+        for (int i = 0; i < n; i++) { int y = in[i] - (in[i] > g); in[i] = in[i] == g ? to : y + (y >= to); }
+    }
+    else done = 0;
+    char *json = done ? dup(s->json) : NULL, *list = dup("[");
+    for (int p = 0; done && p < parts.count; p++)
+        for (int i = 0; i < n; i++) if (in[i] == p) { put(&slides[i], "group", fmt("%d", p)); add(&list, dup(slides[i])); }
+    if (done) { put(&json, "groups", joined(parts.items, parts.count)); put(&json, "slides", cat(list, dup("]"))); }
+    else free(list);
+    drop_list(&parts); free(in); free(kept); free(name); free(color);
+    return done ? update(s, json, 1) : 0;
+}
+
+/* move and paste put slides in a group, at a place within it; delete (never the last slide), duplicate (the
+ * copies in the last one's group), add_after and copy work on the slides; the group operations on the groups;
+ * resize sets the song's size, and the slides named with it fill their background, as refit sets the fit of the
+ * slides named; undo and redo step through these changes; history only tells their depths. */
 char *fenneza_library_arrange(Library *library, text request)
 {
     Song *s = asked(library, request);
     if (!s) return NULL;
     int n = 0, m = 0, k = 0, picked = 0, last = -1, change = 0;
     char *op = text_at(request, "op"), *copied = NULL, **slides = items(field(s->json, "slides", &k), &n);
-    char **pasted = items(field(request, "pasted", &k), &m), *mark = calloc((size_t)n + 1, 1);
+    char **pasted = items(field(request, "pasted", &k), &m), *mark = calloc((size_t)n + 1, 1), *kept = groups_of(s->json);
     for (text i = first(field(request, "slides", &k)); i; i = after(i)) {
         long j = strtol(i, NULL, 10);
         if (j >= 0 && j < n && !mark[j]) { mark[j] = 1; picked++; last = j > last ? (int)j : last; }
     }
     int at = (int)number_at(request, "at", 0), one = (int)number_at(request, "slide", -1), id = next_id(slides, n);
-    int placed = number_at(request, "group", 0) == 0 && at >= 0 && at <= n;
+    int group = (int)number_at(request, "group", 0), before = 0, held = 0;
+    for (int i = 0; i < n; i++) { int g = (int)number_at(slides[i], "group", 0); before += g < group; held += g == group; }
+    int placed = group >= 0 && group < count(kept) && at >= 0 && at <= held;
+    at += before;
     text o = op ? op : "";
     int moving = !strcmp(o, "move") && picked && placed, deleting = !strcmp(o, "delete") && picked && picked < n;
     int copying = !strcmp(o, "duplicate") && picked, pasting = !strcmp(o, "paste") && m && placed;
     int adding = !strcmp(o, "add_after") && one >= 0 && one < n;
+    for (int j = 0; j < n && moving; j++) if (mark[j]) put(&slides[j], "group", fmt("%d", group));
+    for (int j = 0; j < m && pasting; j++) put(&pasted[j], "group", fmt("%d", group));
     if (!strcmp(o, "undo") || !strcmp(o, "redo")) change = step(s, *o == 'r');
     else if (!strcmp(o, "copy")) {
         copied = dup("[");
@@ -1899,12 +1979,25 @@ char *fenneza_library_arrange(Library *library, text request)
             for (int j = 0; moving && i == at && j < n; j++) if (mark[j]) add(&list, dup(slides[j]));
             for (int j = 0; pasting && i == at && j < m; j++) add(&list, renumbered(pasted[j], id++));
             if (i < n && !(mark[i] && (moving || deleting))) add(&list, dup(slides[i]));
-            for (int j = 0; copying && i == last && j < n; j++) if (mark[j]) add(&list, renumbered(slides[j], id++));
-            if (adding && i == one) add(&list, slide(id++, ""));
+            for (int j = 0; copying && i == last && j < n; j++) if (mark[j]) add(&list, in_group(renumbered(slides[j], id++), slides[last]));
+            if (adding && i == one) add(&list, in_group(slide(id++, ""), slides[one]));
         }
         change = set(s, "slides", cat(list, dup("]")), 1);
+    } else if (!strncmp(o, "group_", 6)) change = regroup(s, o + 6, request, slides, n, mark, last);
+    else if (!strcmp(o, "resize") || !strcmp(o, "refit")) {
+        int refit = !strcmp(o, "refit");
+        char *json = dup(s->json), *fit = refit ? text_at(request, "fit") : dup("fill");
+        for (int i = 0; i < n && fit; i++) {
+            text was = field(slides[i], "background", &k);
+            char *cue = mark[i] && was && *was == '{' ? fmt("%.*s", k, was) : NULL;
+            if (cue) { put(&cue, "fit", quote(fit)); put(&slides[i], "background", cue); }
+        }
+        put(&json, "slides", joined(slides, n));
+        if (!refit) put(&json, "size", fmt("[%g,%g]", number_at(request, "width", 0), number_at(request, "height", 0)));
+        change = update(s, json, 1);
+        free(fit);
     }
-    free_all(slides, n); free_all(pasted, m); free(mark); free(op);
+    free_all(slides, n); free_all(pasted, m); free(mark); free(op); free(kept);
     if (change < 0) { free(copied); return fail(strerror(errno)); }
     char *answer = fmt("{\"changed\":%s,\"undo\":%d,\"redo\":%d%s%s}", change ? "true" : "false", s->undos, s->redos,
                        copied ? ",\"slides\":" : "", copied ? copied : "");
@@ -1984,21 +2077,27 @@ char *fenneza_library_restore_slide(Library *library, text request) { return dup
  * A reference is "<name or abbreviation> <chapter>[:<verse>][-[<chapter>:]<verse>]", 장 and 절 may
  * follow the numbers ("요한복음 3장 16절"); a chapter alone is all of it. A passage's song has one
  * slide a verse, filed under the category 성경; its preview counts one page a verse. Spoken
- * references are those a text names by a book's full name, in the Bible opened last. */
+ * references are those a text names by one of the 66 books' Korean names, no Bible opened. */
 
 typedef struct { char *name, *abbreviation; text chapters; } Book;
 typedef struct { char *json, *attribution; Book *books; int count; } Bible;
 typedef struct { int book, chapter, verse, end_chapter, end_verse; text end; } Place;   /* verse 0: none */
 
-static Bible *heard;                            /* the Bible last opened */
-static pthread_mutex_t heard_lock = PTHREAD_MUTEX_INITIALIZER;
+/* The 66 books by their Korean names, for the references heard. */
+static Book canon[] = {
+    {"창세기"}, {"출애굽기"}, {"레위기"}, {"민수기"}, {"신명기"}, {"여호수아"}, {"사사기"}, {"룻기"}, {"사무엘상"}, {"사무엘하"},
+    {"열왕기상"}, {"열왕기하"}, {"역대상"}, {"역대하"}, {"에스라"}, {"느헤미야"}, {"에스더"}, {"욥기"}, {"시편"}, {"잠언"},
+    {"전도서"}, {"아가"}, {"이사야"}, {"예레미야"}, {"예레미야애가"}, {"에스겔"}, {"다니엘"}, {"호세아"}, {"요엘"}, {"아모스"},
+    {"오바댜"}, {"요나"}, {"미가"}, {"나훔"}, {"하박국"}, {"스바냐"}, {"학개"}, {"스가랴"}, {"말라기"},
+    {"마태복음"}, {"마가복음"}, {"누가복음"}, {"요한복음"}, {"사도행전"}, {"로마서"}, {"고린도전서"}, {"고린도후서"}, {"갈라디아서"},
+    {"에베소서"}, {"빌립보서"}, {"골로새서"}, {"데살로니가전서"}, {"데살로니가후서"}, {"디모데전서"}, {"디모데후서"}, {"디도서"},
+    {"빌레몬서"}, {"히브리서"}, {"야고보서"}, {"베드로전서"}, {"베드로후서"}, {"요한일서"}, {"요한이서"}, {"요한삼서"}, {"유다서"},
+    {"요한계시록"} };
+static Bible heard = { NULL, NULL, canon, sizeof canon / sizeof *canon };
 
 void fenneza_bible_free(Bible *bible)
 {
     if (!bible) return;
-    pthread_mutex_lock(&heard_lock);
-    if (heard == bible) heard = NULL;
-    pthread_mutex_unlock(&heard_lock);
     for (int i = 0; i < bible->count; i++) { free(bible->books[i].name); free(bible->books[i].abbreviation); }
     free(bible->books); free(bible->json); free(bible->attribution); free(bible);
 }
@@ -2024,9 +2123,6 @@ Bible *fenneza_bible_open(text path)
         return fail("not a Bible file: {\"books\":[{\"name\",\"abbreviation\",\"chapters\":[[verse,…],…]}]} expected");
     }
     bible->attribution = raw(bible->json, "attribution");
-    pthread_mutex_lock(&heard_lock);
-    heard = bible;
-    pthread_mutex_unlock(&heard_lock);
     return bible;
 }
 
@@ -2197,15 +2293,13 @@ char *fenneza_bible_spoken(text words)
 {
     Place at;
     char *found = dup("[");
-    pthread_mutex_lock(&heard_lock);
-    for (text p = words; heard && p && *p; ) {
-        if (locate(heard, p, 1, &at)) {
-            char *name = label(heard, &at), *q = quote(name);
+    for (text p = words; p && *p; ) {
+        if (locate(&heard, p, 1, &at)) {
+            char *name = label(&heard, &at), *q = quote(name);
             add(&found, fmt("{\"label\":%s}", q));
             free(name); free(q);
             p = at.end;
         } else do p++; while ((*p & 0xC0) == 0x80);
     }
-    pthread_mutex_unlock(&heard_lock);
     return cat(dup("{\"references\":"), cat(found, dup("]}")));
 }

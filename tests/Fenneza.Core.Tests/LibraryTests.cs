@@ -213,7 +213,7 @@ public sealed class LibraryTests : IDisposable
         Assert.Equal("원본", File.ReadAllText(Path.Combine(backup, Path.GetFileName(paths[0]))));
 
         // A library already at the size asked for is left as it is, with no backup.
-        var same = LibraryResize.All(library, songs, 1920, 1080, Path.Combine(folder, "같은 크기"));
+        var same = LibraryResize.All(library, songs, 1280, 720, Path.Combine(folder, "같은 크기"));
         Assert.Equal((0, 2), (same.Changed, same.Skipped));
         Assert.False(Directory.Exists(Path.Combine(folder, "같은 크기")));
     }
@@ -477,4 +477,70 @@ public sealed class LibraryTests : IDisposable
         using var again = new SongUsage(file);
         Assert.Equal(("곡/b.fenneza", "나"), (Assert.Single(again.Counts(null)).Path, again.Counts(null)[0].Title));
     }
+
+    // J7: a category is one by its text however it was written; choosing 성경 lists the passage song too.
+    [Fact]
+    public void ChoosingACategoryListsThePassageSongInIt()
+    {
+        var file = Path.Combine(folder, "bible.json");
+        File.WriteAllText(file, """{"books":[{"name":"요한복음","abbreviation":"요","chapters":[["태초에 말씀이 계시니라"]]}]}""");
+        using var library = Library();
+        using var bible = new BibleText(file);
+        var song = library.NewSong(new NewSongRequest("말씀", "가", "성경"));
+        var passage = bible.MakeSong(library, "요 1:1", showsReference: false);
+
+        Assert.Equal(["성경"], library.Songs().Categories);
+        Assert.Equal([song, passage], library.Songs("", "성경").Songs.Select(s => s.Path).Order(StringComparer.Ordinal));
+    }
+
+    // J8, J22: a group made from a slide on, renamed, and the song's size are kept in its file; a change undoes.
+    [Fact]
+    public void GroupsAndSizeAreKeptWithTheSong()
+    {
+        string path;
+        using (var library = Library())
+        {
+            path = library.NewSong(new NewSongRequest("곡", "가\n\n나\n\n다"));
+            Assert.True(library.AddGroup(path, 1, "후렴", [1, 0, 0]));
+            Assert.True(library.RenameGroup(path, 1, "브릿지"));
+            Assert.True(library.Undo(path).Changed);
+            Assert.Equal("후렴", library.Song(path).Groups[1].Name);
+            library.Redo(path);
+            Assert.True(library.Resize(path, 1280, 720));
+        }
+
+        using var again = Library();
+        var song = again.Song(path);
+        Assert.Equal([("", 0, 1), ("브릿지", 1, 2)], song.Groups.Select(g => (g.Name, g.First, g.Count)));
+        Assert.Equal([0, 1, 1], song.Slides.Select(s => s.Group));
+        Assert.Equal([1280.0, 720], song.Size);
+    }
+
+    // J9: a new song's stanza longer than the lines chosen is broken so, unless it is kept whole.
+    [Fact]
+    public void NewSongBreaksLongStanzasIntoTheLinesChosen()
+    {
+        using var library = Library();
+        var split = library.NewSong(new NewSongRequest("나눔", "1\n2\n3\n\n4", Lines: 2));
+        var whole = library.NewSong(new NewSongRequest("통째", "1\n2\n3", Lines: 2, SplitsLong: false));
+
+        Assert.Equal(["1\n2", "3", "4"], library.Song(split).Slides.Select(s => s.Text));
+        Assert.Single(library.Song(whole).Slides);
+    }
+
+    // J10: a ProPresenter file is refused with the reason, which the import shows.
+    [Fact]
+    public void ProPresenterFileIsRefusedWithTheReason()
+    {
+        using var library = Library();
+        var file = Path.Combine(folder, "찬양.pro6");
+
+        Assert.True(SongLibrary.IsPresentation(file));
+        Assert.Contains("ProPresenter", Assert.Throws<EngineException>(() => library.ImportPresentation(file)).Message);
+    }
+
+    // J41: references are heard by the books' Korean names with no Bible opened.
+    [Fact]
+    public void HeardReferencesAreFoundWithNoBibleOpen() =>
+        Assert.Equal(["로마서 8:28", "시편 23"], SpokenPassages.In("로마서 8장 28절 말씀과 시편 23편을 봅시다"));
 }
