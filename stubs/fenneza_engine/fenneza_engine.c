@@ -32,7 +32,9 @@ int close(int fd);                              /* from unistd.h, whose dup(2) t
 typedef const char *text;                       /* NUL-terminated UTF-8 from the host */
 enum { DEPTH = 50 };                            /* the changes a song can undo */
 typedef struct Song { char *path, *json, *undo[DEPTH], *redo[DEPTH]; int undos, redos; struct Song *next; } Song;
-typedef struct { char *folder, *unreadable; Song *songs; } Library;  /* unreadable: quoted paths, comma-joined */
+typedef struct { char *folder, *unreadable; Song *songs; char *templates, *chosen, *fonts, *downloaded; } Library;
+/* unreadable: quoted paths, comma-joined; templates: the looks' file, chosen: the default look's id; fonts: the font
+ * folders told of, a JSON array, downloaded: the folder of downloaded faces */
 typedef struct { char *path; } Store;
 typedef struct { struct Playlist *lists; int count; char *selected; } Playlists;
 typedef struct { int unused; } Handle;
@@ -1274,9 +1276,10 @@ int fenneza_update_verify(text path, text signature) { return failed(FAILED, "th
  * fenneza_library_song answers less path, storedTitle and groups:
  * {"title","category","templateID","size":[1920,1080],"notes","slides":[slide],"arrangements":[],
  *  "copyright","timeline","transition"}, a slide {"id","group":0,"label","text","quickEdit","enabled",
- *  "hotKey","notes","translation","chords","transition","pictures","clip","background","audio","musicAction"}.
+ *  "hotKey","notes","translation","chords","transition","pictures","clip","background","audio","musicAction"},
+ * and once the designer or a template has touched it "elements" (the designer's, less "shown") and "template".
  * A new song's slides are its lyrics' stanzas (split at blank lines), a deck's one a picture; all
- * slides are one group; a slide's scene is the song's size and one box of its words. The library holds
+ * slides are one group; a slide's scene is the song's size and its elements' words and pictures. The library holds
  * its folder's songs from its opening (refresh reads the folder again); each change is written at once,
  * and a change of the slides can be undone. */
 
@@ -1523,6 +1526,11 @@ Library *fenneza_library_open(text config)
     Library *library = fresh(sizeof *library);
     library->folder = songs ? unquote(songs, n) : NULL;
     if (!library->folder) library->folder = dup("");
+    library->templates = text_at(config, "templates");
+    if (!library->templates) library->templates = dup("");
+    library->chosen = text_at(config, "defaultTemplate");
+    library->fonts = value_at(config, "fonts");
+    library->downloaded = text_at(config, "downloadedFonts");
     mkdir(library->folder, 0777);
     scan(library);
     return library;
@@ -1533,6 +1541,7 @@ void fenneza_library_free(Library *library)
     if (!library) return;
     for (Song *s = library->songs, *next; s; s = next) { next = s->next; drop(s); }
     free(library->folder); free(library->unreadable);
+    free(library->templates); free(library->chosen); free(library->fonts); free(library->downloaded);
     free(library);
 }
 
@@ -1562,13 +1571,21 @@ char *fenneza_library_new_deck(Library *library, text deck)
     return file_song(library, deck, cat(slides, dup("]")), NULL);
 }
 
+/* The looks kept in the library's templates file, a JSON array ("[]" before the first is saved). */
+static char *looks(Library *library)
+{
+    FILE *f = fopen(library->templates, "rb");
+    return f ? slurp(f) : dup("[]");
+}
+
 char *fenneza_library_status(Library *library)
 {
-    int count = 0;
-    for (Song *s = library->songs; s; s = s->next) count += listed(library, s);
-    char *folder = quote(library->folder);
-    char *answer = fmt("{\"folder\":%s,\"songs\":%d,\"templates\":0,\"problems\":[],\"unreadable\":[%s]}", folder, count, library->unreadable);
-    free(folder);
+    int songs = 0;
+    for (Song *s = library->songs; s; s = s->next) songs += listed(library, s);
+    char *folder = quote(library->folder), *all = looks(library);
+    char *answer = fmt("{\"folder\":%s,\"songs\":%d,\"templates\":%d,\"problems\":[],\"unreadable\":[%s]}", folder, songs, count(all),
+                       library->unreadable);
+    free(folder); free(all);
     return answer;
 }
 
@@ -1653,27 +1670,123 @@ char *fenneza_library_rename(Library *library, text request)
 }
 char *fenneza_library_import_presentation(Library *library, text import) { return echo(import, "path", "path", "\"\""); }
 char *fenneza_library_styled_face(Library *library, text asked) { return echo(asked, "name", "name", "\"\""); }
-char *fenneza_library_set_default_template(Library *library, text choice) { return echo(choice, "id", "default", "null"); }
+/* The choice is kept: the cards mark it the default. */
+char *fenneza_library_set_default_template(Library *library, text choice)
+{
+    free(library->chosen);
+    library->chosen = text_at(choice, "id");
+    return echo(choice, "id", "default", "null");
+}
 
 char *fenneza_library_refresh(Library *library)
 {
     int change = scan(library);
     return fmt("{\"changed\":%s,\"unreadable\":[%s]}", change ? "true" : "false", library->unreadable);
 }
-char *fenneza_library_templates(Library *library) { return dup("[]"); }
-char *fenneza_library_fonts(Library *library) { return dup("{\"preferred\":[],\"others\":[]}"); }
-/* A slide's scene: the song's size and one box of the slide's words, as its file holds them; blank when
- * the library holds no such song or slide. */
+/* The looks' cards: id, name and whether it is the default chosen. */
+static char *cards(text all, text chosen)
+{
+    char *list = dup("[");
+    for (text i = first(all); i; i = after(i)) {
+        char *card = pick(i, "id", "name", NULL);
+        put(&card, "default", dup(named(i, "id", chosen) ? "true" : "false"));
+        add(&list, card);
+    }
+    return cat(list, dup("]"));
+}
+
+/* The look of id, a copy; NULL when none is kept. */
+static char *look_of(Library *library, text id)
+{
+    char *all = looks(library), *look = NULL;
+    for (text i = first(all), e; i && !look && (e = span(i)); i = after(i)) if (named(i, "id", id)) look = fmt("%.*s", (int)(e - i), i);
+    free(all);
+    return look;
+}
+
+char *fenneza_library_templates(Library *library)
+{
+    char *all = looks(library), *answer = cards(all, library->chosen);
+    free(all);
+    return answer;
+}
+
+/* The font files (.ttf, .otf, .ttc) of folder and of its own folders (a downloaded face has one), by their names less
+ * the ending, each once: those under the downloaded faces' folder are the others, the rest preferred. */
+static void faces(Library *library, text folder, int deeper, char **preferred, char **others)
+{
+    DIR *d = opendir(folder);
+    char **list = library->downloaded && !strncmp(folder, library->downloaded, strlen(library->downloaded)) ? others : preferred;
+    for (struct dirent *e; d && (e = readdir(d)); ) {
+        if (*e->d_name == '.') continue;
+        struct stat st;
+        char *path = fmt("%s/%s", folder, e->d_name), *dot = strrchr(e->d_name, '.');
+        if (deeper && !stat(path, &st) && S_ISDIR(st.st_mode)) faces(library, path, 0, preferred, others);
+        else if (dot && strlen(dot) == 4 && strcasestr(".ttf.otf.ttc", dot)) {
+            char *name = fmt("%.*s", (int)(dot - e->d_name), e->d_name), *q = quote(name);
+            if (strstr(*list, q)) free(q); else add(list, q);
+            free(name);
+        }
+        free(path);
+    }
+    if (d) closedir(d);
+}
+
+/* The faces of the folders told of. */
+char *fenneza_library_fonts(Library *library)
+{
+    char *preferred = dup("["), *others = dup("[");
+    for (text i = first(library->fonts), e; i && (e = span(i)); i = after(i)) {
+        char *folder = unquote(i, (int)(e - i));
+        if (folder) faces(library, folder, 1, &preferred, &others);
+        free(folder);
+    }
+    char *answer = fmt("{\"preferred\":%s],\"others\":%s]}", preferred, others);
+    free(preferred); free(others);
+    return answer;
+}
+
+/* A slide's elements: those it keeps, or one text element the song's size, its uuid the slide's id. That words
+ * element holds the slide's own words. */
+static char *elements(text song, text slide)
+{
+    int n = 0, m = 0;
+    char *id = text_at(slide, "id"), *kept = value_at(slide, "elements"), **each = items(kept, &m);
+    if (!kept) {
+        text w = first(field(song, "size", &n)), h = w ? after(w) : NULL;
+        char *uuid = raw(slide, "id");
+        each = malloc(sizeof *each);
+        each[m++] = fmt("{\"uuid\":%s,\"kind\":\"text\",\"frame\":{\"x\":0,\"y\":0,\"width\":%g,\"height\":%g}}", uuid,
+                        w ? strtod(w, NULL) : 1920, h ? strtod(h, NULL) : 1080);
+        free(uuid);
+    }
+    for (int i = 0; i < m; i++) if (named(each[i], "uuid", id)) put(&each[i], "text", raw(slide, "text"));
+    char *list = joined(each, m);
+    free_all(each, m); free(id); free(kept);
+    return list;
+}
+
+/* A slide's scene: the song's size, a box of each text element's words and frame and each picture, as its file
+ * holds them; blank when the library holds no such song or slide. */
 char *fenneza_library_scene(Library *library, text path, uint32_t slide)
 {
     Song *s = find(library, path);
-    int n = 0;
+    int n = 0, m = 0;
     text i = s ? first(field(s->json, "slides", &n)) : NULL;
     for (uint32_t at = 0; i && at < slide; at++) i = after(i);
     if (!i) return dup("{\"scene\":{},\"problems\":[]}");
-    char *size = raw(s->json, "size"), *words = raw(i, "text");
-    char *answer = fmt("{\"scene\":{\"slide\":{\"size\":%s,\"boxes\":[{\"text\":%s}]}},\"problems\":[]}", size, words);
-    free(size); free(words);
+    char *size = raw(s->json, "size"), *list = elements(s->json, i), **each = items(list, &m), *boxes = dup("["), *pictures = dup("[");
+    for (int e = 0; e < m; e++) {
+        text f = field(each[e], "frame", &n);
+        char *words = raw(each[e], "text"), *file = raw(each[e], "path");
+        if (named(each[e], "kind", "text"))
+            add(&boxes, fmt("{\"text\":%s,\"frame\":[%g,%g,%g,%g]}", words, number_at(f, "x", 0), number_at(f, "y", 0),
+                            number_at(f, "width", 0), number_at(f, "height", 0)));
+        if (named(each[e], "kind", "image")) add(&pictures, fmt("{\"kind\":\"picture\",\"path\":%s}", file));
+        free(words); free(file);
+    }
+    char *answer = fmt("{\"scene\":{\"slide\":{\"size\":%s,\"boxes\":%s],\"elements\":%s]}},\"problems\":[]}", size, boxes, pictures);
+    free(size); free(list); free_all(each, m); free(boxes); free(pictures);
     return answer;
 }
 char *fenneza_library_template_preview(Library *library, text request) { return dup("{\"scene\":{},\"problems\":[]}"); }
@@ -1707,7 +1820,28 @@ char *fenneza_library_set_template(Library *library, text choice)
     return s ? changed(set(s, "templateID", fmt("%.*s", m, look), 0)) : NULL;
 }
 
-char *fenneza_library_bake_slides(Library *library, text request) { return dup("{\"changed\":false}"); }
+/* Each listed slide takes the look: it keeps its id as "template", and its text elements the look's face, size and colour. */
+char *fenneza_library_bake_slides(Library *library, text request)
+{
+    static const char *from[] = { "fontName", "fontSize", "textColor" }, *to[] = { "fontName", "pointSize", "color" };
+    Song *s = asked(library, request);
+    if (!s) return NULL;
+    int n = 0, k = 0;
+    char *id = text_at(request, "template"), *look = look_of(library, id), **slides = items(field(s->json, "slides", &k), &n);
+    for (text i = first(field(request, "slides", &k)); i && look; i = after(i)) {
+        long j = strtol(i, NULL, 10);
+        if (j < 0 || j >= n) continue;
+        int m = 0;
+        char *list = elements(s->json, slides[j]), **each = items(list, &m);
+        for (int e = 0; e < m; e++)
+            for (int f = 0; f < 3 && named(each[e], "kind", "text"); f++) if (field(look, from[f], &k)) put(&each[e], to[f], raw(look, from[f]));
+        put(&slides[j], "elements", joined(each, m));
+        put(&slides[j], "template", quote(id));
+        free(list); free_all(each, m);
+    }
+    free(id); free(look);
+    return changed(reslide(s, slides, n));
+}
 
 /* Only the fields given change. */
 char *fenneza_library_set_slide(Library *library, text request)
@@ -1913,7 +2047,20 @@ char *fenneza_library_arrange(Library *library, text request)
 }
 
 char *fenneza_library_set_media_root(Library *library, text request) { return dup("{}"); }
-char *fenneza_library_font_folder(Library *library, text change) { return dup("{}"); }
+/* A folder that arrived is told of from now on, one that went no longer. */
+char *fenneza_library_font_folder(Library *library, text change)
+{
+    char *folder = text_at(change, "folder"), *list = dup("[");
+    for (text i = first(library->fonts), e; i && (e = span(i)); i = after(i)) {
+        char *f = unquote(i, (int)(e - i));
+        if (strcmp(f, folder ? folder : "")) add(&list, quote(f));
+        free(f);
+    }
+    if (folder && true_at(change, "present")) add(&list, quote(folder));
+    free(library->fonts); free(folder);
+    library->fonts = cat(list, dup("]"));
+    return dup("{}");
+}
 
 /* A title with its spaces gone and its letters small, to tell songs of one title. */
 static char *folded(text json)
@@ -1967,16 +2114,124 @@ char *fenneza_library_song_text(Library *library, text path)
     return answer;
 }
 
-char *fenneza_library_template(Library *library, text id) { return dup("{}"); }
+char *fenneza_library_template(Library *library, text id)
+{
+    char *look = look_of(library, id);
+    return look ? look : fail("the library keeps no template of that id");
+}
 char *fenneza_library_broadcast_template(Library *library, text id) { return dup("{}"); }
-char *fenneza_library_save_template(Library *library, text look) { return dup("[]"); }
-char *fenneza_library_delete_template(Library *library, text id) { return dup("[]"); }
+
+/* The looks kept again without the one of id, or with look in its place (last when it is new); answers their cards. */
+static char *relook(Library *library, text id, text look)
+{
+    int n = 0, placed = 0;
+    char *all = looks(library), **list = items(all, &n), *kept = dup("[");
+    for (int i = 0; i < n; i++)
+        if (!named(list[i], "id", id)) add(&kept, dup(list[i]));
+        else if (look) { add(&kept, dup(look)); placed = 1; }
+    if (look && !placed) add(&kept, dup(look));
+    kept = cat(kept, dup("]"));
+    char *answer = spill(library->templates, kept) ? cards(kept, library->chosen) : fail(strerror(errno));
+    free(all); free_all(list, n); free(kept);
+    return answer;
+}
+
+char *fenneza_library_save_template(Library *library, text look)
+{
+    char *id = text_at(look, "id"), *answer = relook(library, id, look);
+    free(id);
+    return answer;
+}
+char *fenneza_library_delete_template(Library *library, text id) { return relook(library, id, NULL); }
+
+/* A slide's elements for the designer, each shown at its frame; its version is a digest of the slide as kept. */
 char *fenneza_library_slide_elements(Library *library, text request)
 {
-    return dup("{\"size\":[1920,1080],\"version\":\"\",\"templated\":false,\"elements\":[],\"notes\":null}");
+    Song *s; int n, at, m = 0, k = 0;
+    char **slides = slides_at(library, request, "index", &s, &n, &at);
+    if (!slides) return NULL;
+    char *list = elements(s->json, slides[at]), **each = items(list, &m);
+    for (int i = 0; i < m; i++) put(&each[i], "shown", raw(each[i], "frame"));
+    char *shown = joined(each, m), *size = raw(s->json, "size"), *version = sha256(slides[at]), *notes = raw(slides[at], "notes");
+    char *answer = fmt("{\"size\":%s,\"version\":\"%s\",\"templated\":%s,\"elements\":%s,\"notes\":%s}", size, version,
+                       field(slides[at], "template", &k) ? "true" : "false", shown, notes);
+    free(list); free_all(each, m); free(shown); free(size); free(version); free(notes); free_all(slides, n);
+    return answer;
 }
-char *fenneza_library_edit_slide(Library *library, text request) { return dup("{\"before\":{},\"version\":\"\"}"); }
-char *fenneza_library_restore_slide(Library *library, text request) { return dup("{\"before\":{},\"version\":\"\"}"); }
+
+/* One designer edit on the slide: notes sets its notes; addText, addShape and addPicture add an element of the
+ * edit's fields (a text, a shape, an image); the others find theirs by uuid: delete takes it away, duplicate adds
+ * a copy under the uuid "copy" at the frame given, order puts it at place "to" (0 the back, past the end the
+ * front), and the rest set the fields they name (shadow and outline on or off and their parts, placedByHand as
+ * templatePlaced). The words element gives the slide its words. */
+static void redesign(char **slide, text song, text edit)
+{
+    static const char *keys[] = { "frame", "text", "fontName", "pointSize", "lineSpacing", "tracking", "color",
+                                  "alignment", "verticalAlignment", "fit", "opacity", "allCaps", "shrinks" };
+    static const char *kinds[][2] = { { "addText", "text" }, { "addShape", "shape" }, { "addPicture", "image" } };
+    static const char *parts[][3] = { { "shadowBlur", "shadow", "blur" }, { "shadowAlpha", "shadow", "alpha" },
+                                      { "outlineWidth", "outline", "width" }, { "outlineColor", "outline", "color" } };
+    if (named(edit, "op", "notes")) { put(slide, "notes", raw(edit, "text")); return; }
+    int m = 0, k = 0, at = -1;
+    char *uuid = text_at(edit, "uuid"), *id = text_at(*slide, "id"), *list = elements(song, *slide), **each = items(list, &m);
+    each = realloc(each, (size_t)(m + 1) * sizeof *each);
+    for (int i = 0; i < m; i++) if (named(each[i], "uuid", uuid)) at = i;
+    for (int i = 0; i < 3; i++) if (named(edit, "op", kinds[i][0])) { each[m] = with(edit, "op", NULL); put(&each[m++], "kind", quote(kinds[i][1])); }
+    if (at >= 0 && named(edit, "op", "delete")) { free(each[at]); memmove(each + at, each + at + 1, (size_t)(--m - at) * sizeof *each); }
+    else if (at >= 0 && named(edit, "op", "duplicate")) { each[m] = dup(each[at]); put(&each[m], "uuid", raw(edit, "copy")); put(&each[m++], "frame", raw(edit, "frame")); }
+    else if (at >= 0 && named(edit, "op", "order")) {
+        double to = number_at(edit, "to", at);
+        char *moved = each[at];
+        memmove(each + at, each + at + 1, (size_t)(m - at - 1) * sizeof *each);
+        at = to < 0 ? 0 : to > m - 1 ? m - 1 : (int)to;
+        memmove(each + at + 1, each + at, (size_t)(m - 1 - at) * sizeof *each);
+        each[at] = moved;
+    } else if (at >= 0) {
+        for (size_t i = 0; i < sizeof keys / sizeof *keys; i++) if (field(edit, keys[i], &k)) put(&each[at], keys[i], raw(edit, keys[i]));
+        if (field(edit, "shadow", &k)) put(&each[at], "shadow", true_at(edit, "shadow") ? dup("{\"blur\":5,\"alpha\":1}") : NULL);
+        if (field(edit, "outline", &k))
+            put(&each[at], "outline", true_at(edit, "outline") ? dup("{\"width\":4,\"color\":{\"red\":0,\"green\":0,\"blue\":0,\"alpha\":1}}") : NULL);
+        for (int i = 0; i < 4; i++) {
+            char *whole = field(edit, parts[i][0], &k) ? value_at(each[at], parts[i][1]) : NULL;
+            if (whole) { put(&whole, parts[i][2], raw(edit, parts[i][0])); put(&each[at], parts[i][1], whole); }
+        }
+        if (field(edit, "placedByHand", &k)) put(&each[at], "templatePlaced", raw(edit, "placedByHand"));
+    }
+    for (int i = 0; i < m; i++) if (named(each[i], "uuid", id)) put(slide, "text", raw(each[i], "text"));
+    put(slide, "elements", joined(each, m));
+    free_all(each, m); free(list); free(uuid); free(id);
+}
+
+/* The slides given back to the song, the one at at changed; answers it as it was before (freed) and its version now. */
+static char *redone(Song *s, char **slides, int n, int at, char *before)
+{
+    char *version = sha256(slides[at]);
+    int change = reslide(s, slides, n);
+    char *answer = change < 0 ? fail(strerror(errno)) : fmt("{\"before\":%s,\"version\":\"%s\"}", before, version);
+    free(before); free(version);
+    return answer;
+}
+
+char *fenneza_library_edit_slide(Library *library, text request)
+{
+    Song *s; int n, at, k = 0;
+    char **slides = slides_at(library, request, "index", &s, &n, &at);
+    if (!slides) return NULL;
+    char *before = dup(slides[at]);
+    for (text e = first(field(request, "edits", &k)); e; e = after(e)) redesign(&slides[at], s->json, e);
+    return redone(s, slides, n, at, before);
+}
+
+/* The slide given takes its place again. */
+char *fenneza_library_restore_slide(Library *library, text request)
+{
+    Song *s; int n, at;
+    char **slides = slides_at(library, request, "index", &s, &n, &at);
+    if (!slides) return NULL;
+    char *before = slides[at];
+    slides[at] = raw(request, "slide");
+    return redone(s, slides, n, at, before);
+}
 
 /* ------------------------------------------------------------------ Bible
  * The Bible file is plain JSON: {"attribution":"…","books":[{"name":"요한복음","abbreviation":"요",

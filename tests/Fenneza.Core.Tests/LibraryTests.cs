@@ -477,4 +477,48 @@ public sealed class LibraryTests : IDisposable
         using var again = new SongUsage(file);
         Assert.Equal(("곡/b.fenneza", "나"), (Assert.Single(again.Counts(null)).Path, again.Counts(null)[0].Title));
     }
+
+    // J12: the designer's text and frame edits are kept in the song's file and read back as the editor reads them;
+    // its undo puts the slide back as it was.
+    [Fact]
+    public void SlideDesignerEditsAreKeptAndPutBack()
+    {
+        using var library = Library();
+        var path = library.NewSong(new NewSongRequest("곡", "주 하나님"));
+        var layout = library.SlideElements(path, 0);
+        var words = Assert.Single(layout.Elements);
+        Assert.Equal(("text", "주 하나님", new SlideFrame(0, 0, 1920, 1080)), (words.Kind, words.Text, words.Frame));
+
+        var (before, version) = library.EditSlide(path, 0, layout.Version, [new JsonObject { ["op"] = "text", ["uuid"] = words.Uuid, ["text"] = "지으신 세계" }]);
+        var frame = new JsonObject { ["x"] = 100, ["y"] = 50, ["width"] = 800, ["height"] = 300 };
+        version = library.EditSlide(path, 0, version, [new JsonObject { ["op"] = "frame", ["uuid"] = words.Uuid, ["frame"] = frame }]).Version;
+        using (var again = Library())
+        {
+            var kept = Assert.Single(again.SlideElements(path, 0).Elements);
+            Assert.Equal(("지으신 세계", new SlideFrame(100, 50, 800, 300)), (kept.Text, kept.Shown));
+        }
+
+        library.RestoreSlide(path, 0, version, before);
+        Assert.Equal(words, Assert.Single(library.SlideElements(path, 0).Elements));
+    }
+
+    // J13, fonts: a look saved in a face of the fonts folder is listed and read again from its file, made the
+    // default, placed on a slide, and deleted.
+    [Fact]
+    public void TemplateIsSavedListedPlacedAndDeleted()
+    {
+        var fonts = Directory.CreateDirectory(Path.Combine(folder, "글꼴")).FullName;
+        File.WriteAllBytes(Path.Combine(fonts, "NanumMyeongjo.ttf"), []);
+        SongLibrary Open() => new(new LibrarySettings(Path.Combine(folder, "곡"), folder, [fonts], Path.Combine(folder, "templates.json")));
+        using (var library = Open())
+            library.SaveTemplate(new JsonObject { ["id"] = "A", ["name"] = "예배", ["fontName"] = Assert.Single(library.Fonts().Preferred) });
+
+        using var again = Open();
+        Assert.Equal("A", again.SetDefaultTemplate("A"));
+        Assert.Equal([new TemplateInfo("A", "예배", true)], again.Templates());
+        var path = again.NewSong(new NewSongRequest("곡", "가"));
+        Assert.True(again.BakeSlides(path, "A", [0]));
+        Assert.Equal("NanumMyeongjo", again.SlideElements(path, 0).Elements[0].FontName);
+        Assert.Empty(again.DeleteTemplate("A"));
+    }
 }
