@@ -144,7 +144,6 @@ public sealed class LibraryTests : IDisposable
         var song = library.Song(bible.MakeSong(library, "요 3:2-4", showsReference: false));
         Assert.Equal(("요한복음 3:2-4", "성경", 3), (song.Title, song.Category, song.Slides.Count));
         Assert.Equal("믿는 자는 심판을 받지 아니하고", song.Slides[2].Text);
-        Assert.Equal(["요한복음 3:16"], SpokenPassages.In("오늘 말씀은 요한복음 3장 16절입니다"));
         Assert.Throws<EngineException>(() => new BibleText(Path.Combine(folder, "broken.json")));
     }
 

@@ -18,7 +18,7 @@ public sealed class LiveTests : IDisposable
     private SongLibrary Library() => new(new LibrarySettings(folder, folder, [], folder));
 
     /// A macro's steps run in the order they were put in: the music callback, the message's
-    /// words filled from the desk's values, the countdown reading the session's clock.
+    /// words filled from the desk's values, the countdown reading the session's clock, the logo up and down.
     [Fact]
     public void MacroRunsItsStepsInOrder()
     {
@@ -28,12 +28,13 @@ public sealed class LiveTests : IDisposable
         var macro = new Macro
         {
             Name = "예배 시작",
-            Steps = [new("stopMusic"), new("message", Text: "{교회} 환영합니다"), new("countdown", Minutes: 5), new("stopMusic")],
+            Steps = [new("logoOn"), new("stopMusic"), new("message", Text: "{교회} 환영합니다"), new("countdown", Minutes: 5), new("logoOff"), new("stopMusic")],
         };
+        live.Logo = "logo.png";
 
-        live.Run(macro, () => heard.Add("stopMusic"), new MessageValues(heard));
+        live.Run(macro, () => heard.Add(live.ShowsLogo ? "stopMusic, logo on" : "stopMusic"), new MessageValues(heard));
 
-        Assert.Equal(["stopMusic", "message", "countdown", "stopMusic"], heard);
+        Assert.Equal(["stopMusic, logo on", "message", "countdown", "stopMusic"], heard);
     }
 
     /// What the macro window hands back is what the next start reads, steps and their values kept.

@@ -91,7 +91,7 @@ public sealed partial class LiveSession(SongLibrary library, Func<DateTimeOffset
         return true;
     }
 
-    public bool ShowsLogo { get => core.State.ShowsLogo; private set => core.Send(new { logo = value }); }
+    public bool ShowsLogo { get => core.State.ShowsLogo; private set => core.Send(new { showsLogo = value }); }
 
     /// The logo corner image (ADR-0039), and the surface the scene paints it on.
 
