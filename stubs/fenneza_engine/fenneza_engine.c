@@ -421,18 +421,33 @@ char *fenneza_music_analyse(text path) { return dup("{\"peaks\":[],\"loudness\":
 
 /* The live board keeps its state as the JSON object EngineLive reads. A command naming one of its fields
  * ({"black":true}) sets it; {"send":n} and {"select":n} put position n live and count the send ("select"
- * only stages it as the preview in preview mode), "next" and "prev" step within the open song's order, and
- * while the output is locked each of these is refused and counted; toggleBlack, toggleClear, toggleClock,
- * toggleLock and toggleLogo flip their flag; a countdown keeps the target, label and service its start gives until
- * it is stopped or, a service countdown, the service begins at or after its target; paused it holds the seconds
- * left, resumed it runs to as far from then. clearAll takes down the words, black, clear, message, background,
- * media and props. The stopwatch banks its seconds from start to pause; reset empties it. stageBlank,
- * stageBackground, stageMedia and stageCountdown stage a cue, clearStaged drops the staged cues, and a take puts
- * what is staged on the air (see go_staged). Auto-advance keeps its settings, on, seconds and loops; while on it
- * is due that many seconds after it is set or rescheduled, and a tick at or past that time names the next
- * position (the first after the last, when it loops) and is due again. Other commands leave the board as it is.
- * Times are seconds as sent ({"at"}), kept to the millisecond. A scene is the inputs it is given. */
-typedef struct { char *state; int slides; } Board;  /* slides: the open song's order */
+ * only stages it as the preview in preview mode, and drops a staged blank), "next" and "prev" step within the open
+ * song's order, and while the output is locked each of these is refused and counted. open and reflow hand the board
+ * the song (its slides with their group and hot key, its groups' names) and its order; after a reflow the slide on
+ * the air stays where it is when it still stands there, else goes to the nearest position holding its id, else keeps
+ * its position while the order reaches it, and is sent again ("resend") when its words changed; moved follows the
+ * song's path. jump (a part: "chorus", "preChorus", "bridge", "tag", "ending", "intro", or {"verse":n}, named by a
+ * group in English or Korean: Chorus 1, 후렴, Pre-Cho, Verse 2, 2절...), partKey (a group whose name begins with
+ * the letter) and hotKey (a slide's hot key, case aside) put live the nearest position they name, ahead of the live
+ * one first, behind only when none is ahead, and count the jump; one naming nothing does nothing. toggleBlack,
+ * toggleClear, toggleClock, toggleLock and toggleLogo flip their flag; a countdown keeps the target, label and
+ * service its start gives until it is stopped or, a service countdown, the service begins while it is paused or at
+ * or after its target; paused it holds the seconds left, resumed it runs to as far from then. showMessage sets the
+ * message and its style, hideMessage takes it down; setBackground sets the background, adoptBackground the open
+ * song's slide n's; playMedia puts its cue up as the foreground, playQueue the first of its cues with them all as the
+ * queue, and foregroundEnded the next in the queue (none: the foreground goes); a new foreground plays at its own
+ * level, transportLevel sets the level it plays at. foregroundEnd sets the foreground's end, refit the fit of what
+ * is up with that path; clearMedia takes down the foreground, clip and queue; toggleProp puts a path in props or
+ * takes it out, clearProps empties them; share takes the capture down when it is up, else puts it up as the
+ * background while captureBehind, else as the foreground; while the output is locked playMedia, playQueue and share
+ * are refused and counted. clearAll takes down the words, black, clear, message, background, media and props. The
+ * stopwatch banks its seconds from start to pause; reset empties it. stageBlank, stageBackground, stageMedia and
+ * stageCountdown stage a cue, clearStaged drops the staged cues, and a take puts what is staged on the air (see
+ * go_staged). Auto-advance keeps its settings, on, seconds and loops; while on it is due that many seconds after it
+ * is set or rescheduled, and a tick at or past that time names the next position (the first after the last, when it
+ * loops) and is due again. Other commands leave the board as it is. Times are seconds as sent ({"at"}), kept to the
+ * millisecond. A scene is the inputs it is given. */
+typedef struct { char *state, *song; int slides; } Board;  /* song: the open song and its order ({"song","order"}), slides: the order's length */
 
 /* Whether the board holds a value at key, not null. */
 static int holding(Board *board, text key) { int n = 0; text v = field(board->state, key, &n); return v && *v != 'n'; }
@@ -446,13 +461,73 @@ static void countdown(char **state, text start)
     put(state, "countdownService", dup(true_at(start, "service") ? "true" : "false"));
 }
 
+/* One more in the board's count at key. */
+static void counted(Board *board, text key) { put(&board->state, key, fmt("%.0f", number_at(board->state, key, 0) + 1)); }
+
+/* Whether the output is locked, the refusal counted when it is. */
+static int refused(Board *board) { int locked = true_at(board->state, "locked"); if (locked) counted(board, "lockRefusals"); return locked; }
+
 /* Position n put live and the send counted, or, while the output is locked, the refusal counted. */
-static void go(Board *board, int n)
+static void go(Board *board, int n) { if (!refused(board)) { counted(board, "sends"); put(&board->state, "live", fmt("%d", n)); } }
+
+/* The open song's slide at position p, a copy; NULL when there is none. */
+static char *slide_at(Board *board, int p)
 {
-    int locked = true_at(board->state, "locked");
-    text count = locked ? "lockRefusals" : "sends";
-    put(&board->state, count, fmt("%.0f", number_at(board->state, count, 0) + 1));
-    if (!locked) put(&board->state, "live", fmt("%d", n));
+    int n = 0, m = 0, at;
+    char **order = items(field(board->song, "order", &n), &m), **slides = items(field(field(board->song, "song", &n), "slides", &n), &n);
+    char *slide = p >= 0 && p < m && (at = atoi(order[p])) >= 0 && at < n ? dup(slides[at]) : NULL;
+    free_all(order, m); free_all(slides, n);
+    return slide;
+}
+
+/* Tests of a slide, its group's name and what is wanted: a part ("chorus", or {"verse":n}) a group names, the
+ * letter a group's name begins with, the slide's hot key, its id. */
+typedef int Test(text slide, text group, text want);
+static int part(text slide, text group, text want)
+{
+    static const char *parts[][3] = { {"\"chorus\"", "chorus", "후렴"}, {"\"preChorus\"", "pre", "프리코러스"}, {"\"bridge\"", "bridge", "브릿지"},
+                                      {"\"tag\"", "tag", "태그"}, {"\"ending\"", "ending", "엔딩"}, {"\"intro\"", "intro", "전주"}, {"{", "verse", "절"} };
+    for (size_t i = 0; i < sizeof parts / sizeof *parts; i++)
+        if (!strncmp(want, parts[i][0], strlen(parts[i][0])))
+            return (!strncasecmp(group, parts[i][1], strlen(parts[i][1])) || strstr(group, parts[i][2]))
+                   && (*want != '{' || atoi(group + strcspn(group, "0123456789")) == (int)number_at(want, "verse", 0));
+    return 0;
+}
+static int initial(text slide, text group, text want) { return *want && !strncasecmp(group, want, strlen(want)); }
+static int keyed(text slide, text group, text want) { char *key = text_at(slide, "hotKey"); int same = key && *want && !strcasecmp(key, want); free(key); return same; }
+static int ided(text slide, text group, text want) { return named(slide, "id", want); }
+
+/* Whether the slide at position p passes the test. */
+static int passes(Board *board, int p, Test *test, text want)
+{
+    int n = 0;
+    char *slide = slide_at(board, p), **groups = items(field(field(board->song, "song", &n), "groups", &n), &n);
+    int g = slide ? (int)number_at(slide, "group", -1) : -1;
+    char *group = g >= 0 && g < n ? unquote(groups[g], (int)strlen(groups[g])) : dup("");
+    int ok = slide && test(slide, group, want);
+    free(slide); free(group); free_all(groups, n);
+    return ok;
+}
+
+/* The position nearest the live one whose slide passes the test: ahead first, behind only when none is ahead; -1 when none. */
+static int nearest(Board *board, Test *test, text want)
+{
+    int live = (int)number_at(board->state, "live", -1), p = live + 1;
+    while (p < board->slides && !passes(board, p, test, want)) p++;
+    if (p < board->slides) return p;
+    for (p = live - 1; p >= 0 && !passes(board, p, test, want); p--) ;
+    return p;
+}
+
+/* Position p put live as a jump, counted; none (-1) does nothing. */
+static void jump(Board *board, int p) { if (p >= 0 && !refused(board)) { counted(board, "jumps"); go(board, p); } }
+
+/* cue (taken; NULL: none) put up as the foreground at its own level, queue (taken) behind it. */
+static void foreground(Board *board, char *cue, char *queue)
+{
+    put(&board->state, "foreground", cue ? cue : dup("null"));
+    put(&board->state, "queue", queue);
+    put(&board->state, "transportLevel", dup("null"));
 }
 
 /* What is staged goes on the air at the take's time: the staged slide goes live (the staged blank clears the words instead), the
@@ -465,6 +540,7 @@ static void go_staged(Board *board, double at)
     int preview = (int)number_at(*s, "preview", -1), blank = true_at(*s, "previewBlank"), taken = blank || preview >= 0;
     if (true_at(*s, "locked")) { go(board, preview); free(timer); return; }
     if (taken) put(s, "cleared", dup(blank ? "true" : "false"));
+    put(s, "previewBlank", dup("false"));
     if (!blank && preview >= 0) go(board, preview);
     for (size_t i = 0; i < sizeof cues / sizeof *cues; i++) {
         char *cue = raw(*s, cues[i][0]);
@@ -478,7 +554,7 @@ static void go_staged(Board *board, double at)
         free(until); free(start);
         taken = 1;
     }
-    if (taken) put(s, "takes", fmt("%.0f", number_at(*s, "takes", 0) + 1));
+    if (taken) counted(board, "takes");
     free(timer);
 }
 
@@ -490,10 +566,10 @@ Board *fenneza_live_new(void)
                "\"look\":{\"background\":true,\"media\":true,\"words\":true,\"props\":true,\"message\":true,\"clock\":true,\"logo\":true},"
                "\"lockRefusals\":0,\"sends\":0,\"jumps\":0,\"takes\":0,\"showsClock\":false,\"stopwatchBanked\":0,"
                "\"messageStyle\":\"overlay\",\"autoOn\":false,\"autoSeconds\":8,\"autoLoops\":true,\"autoOff\":false,"
-               "\"queue\":[],\"props\":[],\"captureBehind\":false}");
+               "\"queue\":[],\"props\":[],\"captureBehind\":false,\"transportLevel\":null}");
     return board;
 }
-void fenneza_live_free(Board *board) { if (board) free(board->state); free(board); }
+void fenneza_live_free(Board *board) { if (board) { free(board->state); free(board->song); } free(board); }
 char *fenneza_live_scene(Board *board, text request) { return dup(request); }
 char *fenneza_live_send(Board *board, text command)
 {
@@ -504,15 +580,22 @@ char *fenneza_live_send(Board *board, text command)
                                      {"\"clearAll\"", "foreground", "null"}, {"\"clearAll\"", "queue", "[]"}, {"\"clearAll\"", "props", "[]"},
                                      {"\"resetStopwatch\"", "stopwatchStarted", "null"}, {"\"resetStopwatch\"", "stopwatchBanked", "0"},
                                      {"\"stageBlank\"", "previewBlank", "true"}, {"\"clearStaged\"", "stagedBackground", "null"},
-                                     {"\"clearStaged\"", "stagedMedia", "null"}, {"\"clearStaged\"", "stagedCountdown", "null"} };
+                                     {"\"clearStaged\"", "stagedMedia", "null"}, {"\"clearStaged\"", "stagedCountdown", "null"},
+                                     {"\"clearMedia\"", "foreground", "null"}, {"\"clearMedia\"", "clip", "null"}, {"\"clearMedia\"", "queue", "[]"},
+                                     {"\"clearProps\"", "props", "[]"} };
     text word = ws(command), k, v;
-    int n = 0;
+    int n = 0, m = 0;
     for (size_t i = 0; i < sizeof flips / sizeof *flips; i++)
         if (!strcmp(word, flips[i][0])) put(&board->state, flips[i][1], dup(true_at(board->state, flips[i][1]) ? "false" : "true"));
     for (size_t i = 0; i < sizeof sets / sizeof *sets; i++)
         if (!strcmp(word, sets[i][0])) put(&board->state, sets[i][1], dup(sets[i][2]));
     if (!strcmp(word, "\"stopCountdown\"")) countdown(&board->state, NULL);
-    if (!strcmp(word, "\"close\"")) { board->slides = 0; put(&board->state, "live", dup("null")); }
+    if (!strcmp(word, "\"close\"")) { board->slides = 0; free(board->song); board->song = NULL; put(&board->state, "live", dup("null")); }
+    if (!strcmp(word, "\"foregroundEnded\"")) {
+        char **queue = items(field(board->state, "queue", &n), &m);
+        foreground(board, m > 1 ? dup(queue[1]) : NULL, m > 1 ? joined(queue + 1, m - 1) : dup("[]"));
+        free_all(queue, m);
+    }
     int live = (int)number_at(board->state, "live", -1);
     if (!strcmp(word, "\"next\"") && live + 1 < board->slides) go(board, live + 1);
     if (!strcmp(word, "\"prev\"") && live > 0) go(board, live - 1);
@@ -551,12 +634,86 @@ char *fenneza_live_send(Board *board, text command)
         put(&board->state, "stopwatchBanked", fmt("%.3f", number_at(board->state, "stopwatchBanked", 0) + at - number_at(board->state, "stopwatchStarted", at)));
         put(&board->state, "stopwatchStarted", dup("null"));
     }
-    else if (!strcmp(key, "open")) board->slides = count(field(value, "order", &n));
-    else if (!strcmp(key, "select") && true_at(board->state, "previewMode")) { put(&board->state, "preview", value); value = NULL; }
+    else if (!strcmp(key, "open") || !strcmp(key, "reflow")) {
+        char *on = slide_at(board, live), *id = text_at(on, "id");
+        free(board->song); board->song = value; value = NULL;
+        board->slides = count(field(board->song, "order", &n));
+        if (*key == 'r') {
+            int to = !on ? -1 : passes(board, live, ided, id) ? live : nearest(board, ided, id);
+            if (on && to < 0 && live < board->slides) to = live;
+            char *now = slide_at(board, to), *was = text_at(on, "text"), *words = text_at(now, "text");
+            if (on) put(&board->state, "live", to >= 0 ? fmt("%d", to) : dup("null"));
+            put(&board->state, "resend", now && strcmp(was, words) ? fmt("%d", to) : dup("null"));
+            free(now); free(was); free(words);
+        }
+        free(on); free(id);
+    }
+    else if (!strcmp(key, "moved") && board->song) {
+        char *song = raw(board->song, "song"), *from = text_at(value, "from"), *path = text_at(song, "path");
+        if (from && path && !strcasecmp(from, path)) { put(&song, "path", raw(value, "to")); put(&board->song, "song", song); song = NULL; }
+        free(song); free(from); free(path);
+    }
+    else if (!strcmp(key, "jump")) jump(board, nearest(board, part, value));
+    else if (!strcmp(key, "partKey") || !strcmp(key, "hotKey")) {
+        char *letter = unquote(value, (int)strlen(value));
+        if (letter) jump(board, nearest(board, *key == 'p' ? initial : keyed, letter));
+        free(letter);
+    }
+    else if (!strcmp(key, "select") && true_at(board->state, "previewMode")) {
+        put(&board->state, "preview", value); value = NULL;
+        put(&board->state, "previewBlank", dup("false"));
+    }
+    else if (!strcmp(key, "showMessage")) { put(&board->state, "message", raw(value, "text")); put(&board->state, "messageStyle", raw(value, "style")); }
+    else if (!strcmp(key, "hideMessage")) put(&board->state, "message", dup("null"));
+    else if (!strcmp(key, "setBackground")) { put(&board->state, "background", value); value = NULL; }
+    else if (!strcmp(key, "adoptBackground")) {
+        char **slides = items(field(field(board->song, "song", &n), "slides", &n), &m);
+        int at = atoi(value);
+        if (at >= 0 && at < m) put(&board->state, "background", raw(slides[at], "background"));
+        free_all(slides, m);
+    }
+    else if (!strcmp(key, "playMedia") && !refused(board)) { foreground(board, value, dup("[]")); value = NULL; }
+    else if (!strcmp(key, "playQueue") && !refused(board)) {
+        text cue = first(value);
+        foreground(board, cue ? fmt("%.*s", (int)(span(cue) - cue), cue) : NULL, value); value = NULL;
+    }
+    else if (!strcmp(key, "foregroundEnd") && holding(board, "foreground")) {
+        char *cue = raw(board->state, "foreground");
+        put(&cue, "end", value); value = NULL;
+        put(&board->state, "foreground", cue);
+    }
+    else if (!strcmp(key, "refit")) {
+        static const char *cues[] = { "background", "clip", "foreground" };
+        char *path = text_at(value, "path");
+        for (size_t i = 0; i < sizeof cues / sizeof *cues; i++)
+            if (path && named(field(board->state, cues[i], &n), "path", path)) {
+                char *cue = raw(board->state, cues[i]);
+                put(&cue, "fit", raw(value, "fit"));
+                put(&board->state, cues[i], cue);
+            }
+        free(path);
+    }
+    else if (!strcmp(key, "toggleProp")) {
+        char **props = items(field(board->state, "props", &n), &m), *kept = dup("[");
+        int had = 0;
+        for (int i = 0; i < m; i++) if (strcmp(props[i], value)) add(&kept, dup(props[i])); else had = 1;
+        if (!had) add(&kept, dup(value));
+        put(&board->state, "props", cat(kept, dup("]")));
+        free_all(props, m);
+    }
+    else if (!strcmp(key, "share") && !refused(board)) {
+        char *path = text_at(value, "path");
+        if (named(field(board->state, "foreground", &n), "path", path)) put(&board->state, "foreground", dup("null"));
+        else if (named(field(board->state, "background", &n), "path", path)) put(&board->state, "background", dup("null"));
+        else if (true_at(board->state, "captureBehind")) { put(&board->state, "background", value); value = NULL; }
+        else { foreground(board, value, dup("[]")); value = NULL; }
+        free(path);
+    }
     else if (!strcmp(key, "send") || !strcmp(key, "select")) go(board, (int)number_at(word, key, 0));
     else if (!strcmp(key, "startCountdown")) countdown(&board->state, value);
     else if (!strcmp(key, "serviceBegins")) {
-        if (true_at(board->state, "countdownService") && number_at(board->state, "countdownTarget", 1e300) <= number_at(value, "at", -1e300))
+        if (true_at(board->state, "countdownService") && (holding(board, "countdownPaused")
+                                                           || number_at(board->state, "countdownTarget", 1e300) <= number_at(value, "at", -1e300)))
             countdown(&board->state, NULL);
     }
     else if (field(board->state, key, &n)) { put(&board->state, key, value); value = NULL; }

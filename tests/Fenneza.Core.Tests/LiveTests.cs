@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using Fenneza.Library;
 using Fenneza.Live;
 using Fenneza.Playlists;
+using Fenneza.Remote;
 
 namespace Fenneza.Core.Tests;
 
@@ -169,6 +170,51 @@ public sealed class LiveTests : IDisposable
         live.ToggleClear();
         live.ClearAll();
         Assert.Equal((null, false, false), (live.LivePosition, live.IsBlack, live.IsCleared));
+    }
+
+    /// J36, J37, J8: the remote's part/verse2 and part/chorus walk the song by its groups, the nearest chorus ahead
+    /// first and behind once none is ahead; a slide's hot key typed while live jumps to it, a letter naming nothing does not.
+    [Fact]
+    public void PartsAndHotKeysMoveTheLiveSlide()
+    {
+        using var library = Library();
+        var path = library.NewSong(new NewSongRequest("주 하나님 지으신 모든 세계", "주 하나님 지으신\n\n내 영혼이 찬양하네\n\n저 수풀 속 산길을\n\n내 영혼이 찬양하네"));
+        foreach (var (slide, name) in new[] { (0, "Verse 1"), (1, "Chorus"), (2, "2절"), (3, "Chorus") }) library.AddGroup(path, slide, name);
+        library.SetSlide(path, 0, hotKey: "A");
+        var live = new LiveSession(library);
+        live.Open(path);
+        live.GoLive(0);
+        PartKind Part(string address) => ControlAction.Parse(address)!.Part!.Value;
+
+        Assert.True(live.JumpTo(Part("part/verse2")));
+        Assert.Equal(2, live.LivePosition);
+        live.JumpTo(Part("part/chorus"));
+        Assert.Equal(3, live.LivePosition);
+        live.JumpTo(Part("part/chorus"));
+        Assert.Equal(1, live.LivePosition);
+        Assert.False(live.GoToHotKey("z") || live.JumpTo(Part("part/bridge")));
+        Assert.True(live.GoToHotKey("a"));
+        Assert.Equal((0, "주 하나님 지으신"), (live.LivePosition, (string)live.Scene()["slide"]!["boxes"]![0]!["text"]!));
+    }
+
+    /// J32: a background clicked and a media playlist played go up, the playlist moving on as a clip ends;
+    /// 모두 지우기 takes them all down.
+    [Fact]
+    public void PlayedMediaGoesUpAndClearAllTakesItDown()
+    {
+        using var library = Library();
+        var live = new LiveSession(library);
+        var photo = new MediaCue(Path.Combine(folder, "배경.jpg"), false, "image", true, 1, "loop", "fill");
+        string[] clips = [Path.Combine(folder, "광고.mp4"), Path.Combine(folder, "광고 2.mp4")];
+
+        live.SetBackground(photo);
+        live.PlayInSequence(clips, 0);
+        Assert.Equal((photo, clips[0], 2), (live.Background, live.PlayingVideo!.Path, live.MediaQueue.Count));
+        live.ForegroundEnded();
+        Assert.Equal((clips[1], 1), (live.Foreground!.Path, live.MediaQueue.Count));
+
+        live.ClearAll();
+        Assert.Equal((null, null, 0), (live.Background, live.Foreground, live.MediaQueue.Count));
     }
 
     /// J28: auto-advance keeps what the popup set, and each tick once its seconds have passed turns to the next
