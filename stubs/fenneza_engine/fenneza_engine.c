@@ -1405,7 +1405,10 @@ int fenneza_update_verify(text path, text signature) { return failed(FAILED, "th
  * and a change of the slides can be undone. The file also keeps the song's groups, "groups":[{"name","color"}]
  * (none: one unnamed grey group), a slide's "group" its index there; their slides stand together in the
  * groups' order, and fenneza_library_song answers each group with its first slide and count. A change of
- * the groups or the size can be undone too. */
+ * the groups or the size can be undone too. A new song asking "bakesDefault" and naming no template has the default
+ * look chosen (set_default_template, or the library's "defaultTemplate") placed on its slides as bake_slides places it.
+ * The designer's edits and put-backs send the slide's version (a digest of it written plainly) and are refused, with
+ * the reason, when it is not the slide's current one. */
 
 static Song *find(Library *library, text path)
 {
@@ -1702,15 +1705,16 @@ void fenneza_library_free(Library *library)
     free(library);
 }
 
+static char *defaulted(Library *library, text request, char *slides);
 /* A title only makes one blank slide; "blank" none at all. With "splitsLong" a stanza of more than "lines"
- * lines is broken as reline breaks it. */
+ * lines is broken as reline breaks it. With "bakesDefault" and no template named, each slide takes the default look. */
 char *fenneza_library_new_song(Library *library, text song)
 {
     char *words = text_at(song, "lyrics"), *slides = true_at(song, "blank") ? dup("[]") : stanzas(words ? words : "", 1);
     if (!strcmp(slides, "[]") && !true_at(song, "blank")) { free(slides); slides = cat(dup("["), cat(slide(1, ""), dup("]"))); }
     if (true_at(song, "splitsLong")) { char *whole = slides; slides = relined(whole, (int)number_at(song, "lines", 0), -1, 1); free(whole); }
     free(words);
-    return file_song(library, song, slides, NULL);
+    return file_song(library, song, defaulted(library, song, slides), NULL);
 }
 
 /* One slide a picture, its background, with the page's note. */
@@ -1837,7 +1841,7 @@ char *fenneza_library_rename(Library *library, text request)
 /* A .pro or .pro6 is refused with the reason: the stand-in decodes no ProPresenter file. */
 char *fenneza_library_import_presentation(Library *library, text import) { return fail("the stand-in engine does not decode ProPresenter files (.pro, .pro6)"); }
 char *fenneza_library_styled_face(Library *library, text asked) { return echo(asked, "name", "name", "\"\""); }
-/* The choice is kept: the cards mark it the default. */
+/* The choice is kept: the cards mark it the default, and new songs take it. */
 char *fenneza_library_set_default_template(Library *library, text choice)
 {
     free(library->chosen);
@@ -1987,27 +1991,47 @@ char *fenneza_library_set_template(Library *library, text choice)
     return s ? changed(set(s, "templateID", fmt("%.*s", m, look), 0)) : NULL;
 }
 
-/* Each listed slide takes the look: it keeps its id as "template", and its text elements the look's face, size and colour. */
-char *fenneza_library_bake_slides(Library *library, text request)
+/* The slide of the song takes the look of id: it keeps id as "template", and its text elements the look's face, size
+ * and colour. */
+static void bake(text song, char **slide, text id, text look)
 {
     static const char *from[] = { "fontName", "fontSize", "textColor" }, *to[] = { "fontName", "pointSize", "color" };
+    int m = 0, k = 0;
+    char *list = elements(song, *slide), **each = items(list, &m);
+    for (int e = 0; e < m; e++)
+        for (int f = 0; f < 3 && named(each[e], "kind", "text"); f++) if (field(look, from[f], &k)) put(&each[e], to[f], raw(look, from[f]));
+    put(slide, "elements", joined(each, m));
+    put(slide, "template", quote(id));
+    free(list); free_all(each, m);
+}
+
+/* Each listed slide takes the look. */
+char *fenneza_library_bake_slides(Library *library, text request)
+{
     Song *s = asked(library, request);
     if (!s) return NULL;
     int n = 0, k = 0;
     char *id = text_at(request, "template"), *look = look_of(library, id), **slides = items(field(s->json, "slides", &k), &n);
     for (text i = first(field(request, "slides", &k)); i && look; i = after(i)) {
         long j = strtol(i, NULL, 10);
-        if (j < 0 || j >= n) continue;
-        int m = 0;
-        char *list = elements(s->json, slides[j]), **each = items(list, &m);
-        for (int e = 0; e < m; e++)
-            for (int f = 0; f < 3 && named(each[e], "kind", "text"); f++) if (field(look, from[f], &k)) put(&each[e], to[f], raw(look, from[f]));
-        put(&slides[j], "elements", joined(each, m));
-        put(&slides[j], "template", quote(id));
-        free(list); free_all(each, m);
+        if (j >= 0 && j < n) bake(s->json, &slides[j], id, look);
     }
     free(id); free(look);
     return changed(reslide(s, slides, n));
+}
+
+/* The new song's slides (freed), each with the default look chosen when the request bakes it and names no template. */
+static char *defaulted(Library *library, text request, char *slides)
+{
+    int n = 0, k = 0;
+    char *look = true_at(request, "bakesDefault") && str(request, "template", &k) && k < 3 ? look_of(library, library->chosen) : NULL;
+    if (!look) return slides;
+    char **each = items(slides, &n);
+    for (int i = 0; i < n; i++) bake(request, &each[i], library->chosen, look);
+    free(slides); free(look);
+    slides = joined(each, n);
+    free_all(each, n);
+    return slides;
 }
 
 /* Only the fields given change. */
@@ -2358,7 +2382,20 @@ char *fenneza_library_save_template(Library *library, text look)
 }
 char *fenneza_library_delete_template(Library *library, text id) { return relook(library, id, NULL); }
 
-/* A slide's elements for the designer, each shown at its frame; its version is a digest of the slide as kept. */
+/* A slide's version: a digest of it written plainly (each string as quote writes it, no white space between tokens),
+ * the same for the slide the host sends back however it escapes its strings. */
+static char *version_of(text slide)
+{
+    char *plain = dup(""), *t, *version;
+    for (text p = ws(slide), e; p && *p; p = ws(e))
+        if (*p == '"' && (e = span(p)) && (t = unquote(p, (int)(e - p)))) { plain = cat(plain, quote(t)); free(t); }
+        else { e = p + 1 + strcspn(p + 1, "\" \t\r\n"); plain = cat(plain, fmt("%.*s", (int)(e - p), p)); }
+    version = sha256(plain);
+    free(plain);
+    return version;
+}
+
+/* A slide's elements for the designer, each shown at its frame, and its version. */
 char *fenneza_library_slide_elements(Library *library, text request)
 {
     Song *s; int n, at, m = 0, k = 0;
@@ -2366,7 +2403,7 @@ char *fenneza_library_slide_elements(Library *library, text request)
     if (!slides) return NULL;
     char *list = elements(s->json, slides[at]), **each = items(list, &m);
     for (int i = 0; i < m; i++) put(&each[i], "shown", raw(each[i], "frame"));
-    char *shown = joined(each, m), *size = raw(s->json, "size"), *version = sha256(slides[at]), *notes = raw(slides[at], "notes");
+    char *shown = joined(each, m), *size = raw(s->json, "size"), *version = version_of(slides[at]), *notes = raw(slides[at], "notes");
     char *answer = fmt("{\"size\":%s,\"version\":\"%s\",\"templated\":%s,\"elements\":%s,\"notes\":%s}", size, version,
                        field(slides[at], "template", &k) ? "true" : "false", shown, notes);
     free(list); free_all(each, m); free(shown); free(size); free(version); free(notes); free_all(slides, n);
@@ -2419,17 +2456,28 @@ static void redesign(char **slide, text song, text edit)
 /* The slides given back to the song, the one at at changed; answers it as it was before (freed) and its version now. */
 static char *redone(Song *s, char **slides, int n, int at, char *before)
 {
-    char *version = sha256(slides[at]);
+    char *version = version_of(slides[at]);
     int change = reslide(s, slides, n);
     char *answer = change < 0 ? fail(strerror(errno)) : fmt("{\"before\":%s,\"version\":\"%s\"}", before, version);
     free(before); free(version);
     return answer;
 }
 
+/* The song the request names and its slides; NULL, with the reason, when the slide at "index" is not one of them or
+ * the "version" sent is not the slide's current one. */
+static char **current(Library *library, text request, Song **s, int *n, int *at)
+{
+    char **slides = slides_at(library, request, "index", s, n, at), *version = slides ? version_of(slides[*at]) : NULL;
+    int stale = version && !named(request, "version", version);
+    free(version);
+    if (stale) { free_all(slides, *n); return fail("the slide changed since it was read; read it again"); }
+    return slides;
+}
+
 char *fenneza_library_edit_slide(Library *library, text request)
 {
     Song *s; int n, at, k = 0;
-    char **slides = slides_at(library, request, "index", &s, &n, &at);
+    char **slides = current(library, request, &s, &n, &at);
     if (!slides) return NULL;
     char *before = dup(slides[at]);
     for (text e = first(field(request, "edits", &k)); e; e = after(e)) redesign(&slides[at], s->json, e);
@@ -2440,7 +2488,7 @@ char *fenneza_library_edit_slide(Library *library, text request)
 char *fenneza_library_restore_slide(Library *library, text request)
 {
     Song *s; int n, at;
-    char **slides = slides_at(library, request, "index", &s, &n, &at);
+    char **slides = current(library, request, &s, &n, &at);
     if (!slides) return NULL;
     char *before = slides[at];
     slides[at] = raw(request, "slide");

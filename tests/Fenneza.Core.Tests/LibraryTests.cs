@@ -544,8 +544,8 @@ public sealed class LibraryTests : IDisposable
     public void HeardReferencesAreFoundWithNoBibleOpen() =>
         Assert.Equal(["로마서 8:28", "시편 23"], SpokenPassages.In("로마서 8장 28절 말씀과 시편 23편을 봅시다"));
 
-    // J12: the designer's text and frame edits are kept in the song's file and read back as the editor reads them;
-    // its undo puts the slide back as it was.
+    // J12: the designer's text and frame edits are kept in the song's file and read back as the editor reads them,
+    // an edit of a slide changed since it was read is refused, and its undo puts the slide back as it was.
     [Fact]
     public void SlideDesignerEditsAreKeptAndPutBack()
     {
@@ -558,6 +558,7 @@ public sealed class LibraryTests : IDisposable
         var (before, version) = library.EditSlide(path, 0, layout.Version, [new JsonObject { ["op"] = "text", ["uuid"] = words.Uuid, ["text"] = "지으신 세계" }]);
         var frame = new JsonObject { ["x"] = 100, ["y"] = 50, ["width"] = 800, ["height"] = 300 };
         version = library.EditSlide(path, 0, version, [new JsonObject { ["op"] = "frame", ["uuid"] = words.Uuid, ["frame"] = frame }]).Version;
+        Assert.Throws<EngineException>(() => library.EditSlide(path, 0, layout.Version, [new JsonObject { ["op"] = "notes", ["text"] = "" }]));
         using (var again = Library())
         {
             var kept = Assert.Single(again.SlideElements(path, 0).Elements);
@@ -582,9 +583,22 @@ public sealed class LibraryTests : IDisposable
         using var again = Open();
         Assert.Equal("A", again.SetDefaultTemplate("A"));
         Assert.Equal([new TemplateInfo("A", "예배", true)], again.Templates());
-        var path = again.NewSong(new NewSongRequest("곡", "가"));
+        var path = again.NewSong(new NewSongRequest("곡", "가", BakesDefault: false));
         Assert.True(again.BakeSlides(path, "A", [0]));
         Assert.Equal("NanumMyeongjo", again.SlideElements(path, 0).Elements[0].FontName);
         Assert.Empty(again.DeleteTemplate("A"));
+    }
+
+    // J13: a new song made as the app makes it takes the look the library chose as its default on each slide.
+    [Fact]
+    public void NewSongTakesTheDefaultLook()
+    {
+        using var library = new SongLibrary(new LibrarySettings(Path.Combine(folder, "곡"), folder, [], Path.Combine(folder, "templates.json")));
+        library.SaveTemplate(new JsonObject { ["id"] = "A", ["name"] = "예배", ["fontName"] = "NanumMyeongjo" });
+        library.SetDefaultTemplate("A");
+        var path = library.NewSong(new NewSongRequest("곡", "가\n\n나", BakesDefault: true));
+
+        var looks = new[] { 0, 1 }.Select(i => library.SlideElements(path, i)).Select(l => (l.Templated, l.Elements[0].FontName));
+        Assert.Equal([(true, "NanumMyeongjo"), (true, "NanumMyeongjo")], looks);
     }
 }
