@@ -100,7 +100,7 @@ public sealed class LiveTests : IDisposable
 
     /// J27: the clock's look and the service countdown's are mended as they are set, and the countdown's lies
     /// over the clock while it runs; on the session's clock it runs to zero, and then the service begins once
-    /// and the countdown comes down.
+    /// and the countdown comes down, as a paused one does.
     [Fact]
     public void ServiceCountdownRunsToZeroAndComesDown()
     {
@@ -124,6 +124,11 @@ public sealed class LiveTests : IDisposable
         Assert.Equal(TimeSpan.Zero, live.CountdownLeft);
         Assert.True(live.ServiceBegins());
         Assert.False(live.ShowsCountdown || live.IsServiceCountdown);
+        Assert.False(live.ServiceBegins());
+
+        live.StartCountdown(at.AddMinutes(5), LiveSession.ServiceCountdown);
+        live.PauseCountdown();
+        Assert.True(live.ServiceBegins());
         Assert.False(live.ServiceBegins());
     }
 
@@ -153,8 +158,8 @@ public sealed class LiveTests : IDisposable
         Assert.Equal("작사·작곡 Stuart K. Hine · © 1953 Manna Music · CCLI 14181", (string)scene["credit"]!);
     }
 
-    /// J23: in preview mode a clicked slide is only staged; TAKE puts it on the air, and 모두 지우기 takes the slide,
-    /// black and clear down again.
+    /// J23: in preview mode a clicked slide is only staged; TAKE puts it on the air, a staged blank goes once it is
+    /// taken, and 모두 지우기 takes the slide, black and clear down again.
     [Fact]
     public void PreviewTakePutsTheStagedSlideLive()
     {
@@ -167,6 +172,11 @@ public sealed class LiveTests : IDisposable
         Assert.Equal((null, 1), (live.LivePosition, live.PreviewPosition));
         Assert.True(live.Take());
         Assert.Equal("내 영혼이 찬양하네", (string)live.Scene()["slide"]!["boxes"]![0]!["text"]!);
+        live.StageBlank();
+        live.Take();
+        live.Select(0);
+        Assert.True(live.Take());
+        Assert.Equal((0, false), (live.LivePosition, live.IsCleared));
         live.ToggleBlack();
         live.ToggleClear();
         live.ClearAll();
