@@ -1862,16 +1862,18 @@ void fenneza_library_free(Library *library)
     free(library);
 }
 
-static char *defaulted(Library *library, text request, char *slides);
+static char *defaulted(Library *library, text song, char *slides, int from);
 /* A title only makes one blank slide; "blank" none at all. With "splitsLong" a stanza of more than "lines"
  * lines is broken as reline breaks it. With "bakesDefault" and no template named, each slide takes the default look. */
 char *fenneza_library_new_song(Library *library, text song)
 {
+    int k = 0;
     char *words = text_at(song, "lyrics"), *slides = true_at(song, "blank") ? dup("[]") : stanzas(words ? words : "", 1);
     if (!strcmp(slides, "[]") && !true_at(song, "blank")) { free(slides); slides = cat(dup("["), cat(slide(1, ""), dup("]"))); }
     if (true_at(song, "splitsLong")) { char *whole = slides; slides = relined(whole, (int)number_at(song, "lines", 0), -1, 1); free(whole); }
     free(words);
-    return file_song(library, song, defaulted(library, song, slides), NULL);
+    int bakes = true_at(song, "bakesDefault") && str(song, "template", &k) && k < 3;
+    return file_song(library, song, bakes ? defaulted(library, song, slides, 0) : slides, NULL);
 }
 
 /* One slide a picture, its background, with the page's note. */
@@ -2177,14 +2179,14 @@ char *fenneza_library_bake_slides(Library *library, text request)
     return changed(reslide(s, slides, n));
 }
 
-/* The new song's slides (freed), each with the default look chosen when the request bakes it and names no template. */
-static char *defaulted(Library *library, text request, char *slides)
+/* The song's slides (freed), those numbered from "from" on with the default look chosen, when one is kept. */
+static char *defaulted(Library *library, text song, char *slides, int from)
 {
-    int n = 0, k = 0;
-    char *look = true_at(request, "bakesDefault") && str(request, "template", &k) && k < 3 ? look_of(library, library->chosen) : NULL;
+    int n = 0;
+    char *look = look_of(library, library->chosen);
     if (!look) return slides;
     char **each = items(slides, &n);
-    for (int i = 0; i < n; i++) bake(request, &each[i], library->chosen, look);
+    for (int i = 0; i < n; i++) { char *id = text_at(each[i], "id"); if (id && atoi(id) >= from) bake(song, &each[i], library->chosen, look); free(id); }
     free(slides); free(look);
     slides = joined(each, n);
     free_all(each, n);
@@ -2273,25 +2275,27 @@ char *fenneza_library_set_copyright(Library *library, text request)
     return keep_on_song(library, request, "copyright", pick(request, "author", "copyrightYear", "publisher", "songNumber", NULL));
 }
 
-/* The song's slides become the new words' stanzas. */
+/* The song's slides become the new words' stanzas, each with the default look chosen. */
 char *fenneza_library_set_song_text(Library *library, text request)
 {
     Song *s = asked(library, request);
     char *words = s ? text_at(request, "text") : NULL;
     if (!s) return NULL;
-    int change = set(s, "slides", stanzas(words ? words : "", 1), 1);
+    int change = set(s, "slides", defaulted(library, s->json, stanzas(words ? words : "", 1), 0), 1);
     free(words);
     return changed(change);
 }
 
-/* The slide asked (every one when "whole") broken into slides of so many lines. */
+/* The slide asked (every one when "whole") broken into slides of so many lines, those split off with the default look chosen. */
 char *fenneza_library_reline(Library *library, text request)
 {
     Song *s = asked(library, request);
-    int k = 0;
+    int k = 0, n = 0;
     if (!s) return NULL;
-    char *list = relined(field(s->json, "slides", &k), (int)number_at(request, "lines", 0), (int)number_at(request, "slide", -1), true_at(request, "whole"));
-    int change = set(s, "slides", list, 1);
+    char **was = items(field(s->json, "slides", &k), &n), *list = relined(field(s->json, "slides", &k), (int)number_at(request, "lines", 0),
+                                                                        (int)number_at(request, "slide", -1), true_at(request, "whole"));
+    int change = set(s, "slides", defaulted(library, s->json, list, next_id(was, n)), 1);
+    free_all(was, n);
     return change < 0 ? fail(strerror(errno)) : fmt("{\"changed\":%s,\"skipped\":[]}", change ? "true" : "false");
 }
 
@@ -2378,9 +2382,27 @@ static int regroup(Song *s, text op, text request, char **slides, int n, const c
     return done ? update(s, json, 1) : 0;
 }
 
+/* The frames of the elements a slide keeps, scaled by sx across and sy down. */
+static void scaled(char **slide, double sx, double sy)
+{
+    int m = 0;
+    char *kept = value_at(*slide, "elements"), **each = items(kept, &m);
+    for (int e = 0; e < m; e++) {
+        char *f = value_at(each[e], "frame");
+        if (!f) continue;
+        put(&f, "x", fmt("%g", number_at(f, "x", 0) * sx));
+        put(&f, "y", fmt("%g", number_at(f, "y", 0) * sy));
+        put(&f, "width", fmt("%g", number_at(f, "width", 0) * sx));
+        put(&f, "height", fmt("%g", number_at(f, "height", 0) * sy));
+        put(&each[e], "frame", f);
+    }
+    if (kept) put(slide, "elements", joined(each, m));
+    free(kept); free_all(each, m);
+}
+
 /* move and paste put slides in a group, at a place within it; delete (never the last slide), duplicate (the
  * copies in the last one's group), add_after and copy work on the slides; the group operations on the groups;
- * resize sets the song's size, and the slides named with it fill their background, as refit sets the fit of the
+ * resize sets the song's size, scaling the frames its slides keep, and the slides named with it fill their background, as refit sets the fit of the
  * slides named; undo and redo step through these changes; history only tells their depths. */
 char *fenneza_library_arrange(Library *library, text request)
 {
@@ -2428,6 +2450,9 @@ char *fenneza_library_arrange(Library *library, text request)
             char *cue = mark[i] && was && *was == '{' ? fmt("%.*s", k, was) : NULL;
             if (cue) { put(&cue, "fit", quote(fit)); put(&slides[i], "background", cue); }
         }
+        text w = first(field(s->json, "size", &k)), h = w ? after(w) : NULL;
+        for (int i = 0; i < n && !refit; i++) scaled(&slides[i], number_at(request, "width", 0) / (w ? strtod(w, NULL) : 1920),
+                                                    number_at(request, "height", 0) / (h ? strtod(h, NULL) : 1080));
         put(&json, "slides", joined(slides, n));
         if (!refit) put(&json, "size", fmt("[%g,%g]", number_at(request, "width", 0), number_at(request, "height", 0)));
         change = update(s, json, 1);

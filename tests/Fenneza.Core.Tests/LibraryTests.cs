@@ -492,7 +492,8 @@ public sealed class LibraryTests : IDisposable
         Assert.Equal([song, passage], library.Songs("", "성경").Songs.Select(s => s.Path).Order(StringComparer.Ordinal));
     }
 
-    // J8, J22: a group made from a slide on, renamed, and the song's size are kept in its file; a change undoes.
+    // J8, J22: a group made from a slide on, renamed, and the song's size are kept in its file, a kept frame scaled
+    // to the size; a change undoes.
     [Fact]
     public void GroupsAndSizeAreKeptWithTheSong()
     {
@@ -505,6 +506,9 @@ public sealed class LibraryTests : IDisposable
             Assert.True(library.Undo(path).Changed);
             Assert.Equal("후렴", library.Song(path).Groups[1].Name);
             library.Redo(path);
+            var layout = library.SlideElements(path, 0);
+            var frame = new JsonObject { ["x"] = 960, ["y"] = 540, ["width"] = 960, ["height"] = 540 };
+            library.EditSlide(path, 0, layout.Version, [new JsonObject { ["op"] = "frame", ["uuid"] = layout.Elements[0].Uuid, ["frame"] = frame }]);
             Assert.True(library.Resize(path, 1280, 720));
         }
 
@@ -513,6 +517,7 @@ public sealed class LibraryTests : IDisposable
         Assert.Equal([("", 0, 1), ("브릿지", 1, 2)], song.Groups.Select(g => (g.Name, g.First, g.Count)));
         Assert.Equal([0, 1, 1], song.Slides.Select(s => s.Group));
         Assert.Equal([1280.0, 720], song.Size);
+        Assert.Equal(new SlideFrame(640, 360, 640, 360), again.SlideElements(path, 0).Elements[0].Frame);
     }
 
     // J9: a new song's stanza longer than the lines chosen is broken so, unless it is kept whole.
@@ -544,7 +549,7 @@ public sealed class LibraryTests : IDisposable
         Assert.Equal(["로마서 8:28", "시편 23"], SpokenPassages.In("로마서 8장 28절 말씀과 시편 23편을 봅시다"));
 
     // J12: the designer's text and frame edits are kept in the song's file and read back as the editor reads them,
-    // an edit of a slide changed since it was read is refused, and its undo puts the slide back as it was.
+    // an edit of a slide changed since it was read is refused, and its undo puts the slide back as it was, and back again.
     [Fact]
     public void SlideDesignerEditsAreKeptAndPutBack()
     {
@@ -564,8 +569,10 @@ public sealed class LibraryTests : IDisposable
             Assert.Equal(("지으신 세계", new SlideFrame(100, 50, 800, 300)), (kept.Text, kept.Shown));
         }
 
-        library.RestoreSlide(path, 0, version, before);
+        var (after, undone) = library.RestoreSlide(path, 0, version, before);
         Assert.Equal(words, Assert.Single(library.SlideElements(path, 0).Elements));
+        library.RestoreSlide(path, 0, undone, after);
+        Assert.Equal("지으신 세계", Assert.Single(library.SlideElements(path, 0).Elements).Text);
     }
 
     // J13, fonts: a look saved in a face of the fonts folder is listed and read again from its file, made the
@@ -588,7 +595,8 @@ public sealed class LibraryTests : IDisposable
         Assert.Empty(again.DeleteTemplate("A"));
     }
 
-    // J13: a new song made as the app makes it takes the look the library chose as its default on each slide.
+    // J13: a new song made as the app makes it takes the look the library chose as its default on each slide, and
+    // keeps it when its words are set again or re-broken.
     [Fact]
     public void NewSongTakesTheDefaultLook()
     {
@@ -597,7 +605,11 @@ public sealed class LibraryTests : IDisposable
         library.SetDefaultTemplate("A");
         var path = library.NewSong(new NewSongRequest("곡", "가\n\n나", BakesDefault: true));
 
-        var looks = new[] { 0, 1 }.Select(i => library.SlideElements(path, i)).Select(l => (l.Templated, l.Elements[0].FontName));
-        Assert.Equal([(true, "NanumMyeongjo"), (true, "NanumMyeongjo")], looks);
+        IEnumerable<(bool, string?)> Looks() =>
+            library.Song(path).Slides.Select((_, i) => library.SlideElements(path, i)).Select(l => (l.Templated, l.Elements[0].FontName));
+        Assert.Equal([(true, "NanumMyeongjo"), (true, "NanumMyeongjo")], Looks());
+        Assert.True(library.SetSongText(path, "가\n\n나", "다\n라\n\n마"));
+        Assert.True(library.Reline(path, 0, 1));
+        Assert.Equal([(true, "NanumMyeongjo"), (true, "NanumMyeongjo"), (true, "NanumMyeongjo")], Looks());
     }
 }

@@ -601,6 +601,7 @@ public partial class MainWindow
         var settingsWindow = new SettingsWindow(settings,
             () =>
             {
+                library?.SetDefaultTemplate(settings.DefaultTemplate!);
                 ApplyLoudnessMatch();
                 ShowLookList();
                 if (live is not null)
