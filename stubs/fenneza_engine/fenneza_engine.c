@@ -2286,7 +2286,8 @@ char *fenneza_library_set_song_text(Library *library, text request)
     return changed(change);
 }
 
-/* The slide asked (every one when "whole") broken into slides of so many lines, those split off with the default look chosen. */
+/* The slide asked (every one when "whole") broken into slides of so many lines, those split off with the default
+ * look chosen. */
 char *fenneza_library_reline(Library *library, text request)
 {
     Song *s = asked(library, request);
@@ -2402,8 +2403,8 @@ static void scaled(char **slide, double sx, double sy)
 
 /* move and paste put slides in a group, at a place within it; delete (never the last slide), duplicate (the
  * copies in the last one's group), add_after and copy work on the slides; the group operations on the groups;
- * resize sets the song's size, scaling the frames its slides keep, and the slides named with it fill their background, as refit sets the fit of the
- * slides named; undo and redo step through these changes; history only tells their depths. */
+ * resize sets the song's size, scaling the frames its slides keep, and the slides named with it fill their
+ * background, as refit sets the fit of the slides named; undo and redo step through these changes; history only tells their depths. */
 char *fenneza_library_arrange(Library *library, text request)
 {
     Song *s = asked(library, request);
