@@ -429,8 +429,8 @@ public partial class MainWindow
         ShowAutoAdvance();
     }
 
-    void OnAutoAdvanceSlower(object sender, RoutedEventArgs e) => StepAutoAdvance(-1);
-    void OnAutoAdvanceFaster(object sender, RoutedEventArgs e) => StepAutoAdvance(+1);
+    void OnAutoAdvanceSlower(object sender, RoutedEventArgs e) => StepAutoAdvance(+1);
+    void OnAutoAdvanceFaster(object sender, RoutedEventArgs e) => StepAutoAdvance(-1);
 
     void StepAutoAdvance(int by)
     {
