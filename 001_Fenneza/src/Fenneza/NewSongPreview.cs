@@ -66,6 +66,7 @@ public sealed class NewSongPreview : IDisposable
     {
         try { using var process = Process.GetProcessById(id); return !process.HasExited; }
         catch (Exception e) when (e is ArgumentException or InvalidOperationException) { return false; }
+        catch (System.ComponentModel.Win32Exception) { return true; }   // a live process this user may not inspect
     }
 
     /// 슬라이드마다 그림 하나 — 그룹이 시작되는 슬라이드에만 그 그룹 이름이 붙는다. 창이 이미
