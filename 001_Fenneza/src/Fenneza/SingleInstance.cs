@@ -34,7 +34,7 @@ internal static class SingleInstance
 			foreach (var arg in args) writer.WriteLine(arg);
 			writer.WriteLine();
 			writer.Flush();
-			using var reader = new StreamReader(pipe, Encoding.UTF8);
+			using var reader = new StreamReader(pipe, Encoding.UTF8, leaveOpen: true);
 			var answer = reader.ReadLineAsync();
 			return answer.Wait(TimeSpan.FromSeconds(5)) && answer.Result == "ok" ? Outcome.HandedOver : Outcome.NotAnswering;
 		}
