@@ -71,6 +71,7 @@ internal sealed class ThreadedOutput : IOutput
         this.name = name;
         this.onAir = onAir ?? (() => true);
         this.onProblem = fail;
+        this.aside = aside;
 
         thread = new Thread(() => Run(display, width, height, aside))
         {
