@@ -696,25 +696,27 @@ public partial class TemplateWindow : Window
 
     private void OnShadowSwitched(object sender, RoutedEventArgs e)
     {
-        draft["shadow"] = new JsonObject
+        var shadow = draft["shadow"] as JsonObject ?? new JsonObject
         {
-            ["isEnabled"] = ShadowOn.IsChecked == true,
             ["radius"] = 24.0,
             ["color"] = Rgba(0, 0, 0, 1),
             ["offsetX"] = 2.0,
             ["offsetY"] = -2.0,
         };
+        shadow["isEnabled"] = ShadowOn.IsChecked == true;
+        draft["shadow"] = shadow;
         ShowDraft();
     }
 
     private void OnStrokeSwitched(object sender, RoutedEventArgs e)
     {
-        draft["stroke"] = new JsonObject
+        var stroke = draft["stroke"] as JsonObject ?? new JsonObject
         {
-            ["isEnabled"] = StrokeOn.IsChecked == true,
             ["width"] = 3.0,
             ["color"] = Rgba(0, 0, 0, 1),
         };
+        stroke["isEnabled"] = StrokeOn.IsChecked == true;
+        draft["stroke"] = stroke;
         ShowDraft();
     }
 
@@ -730,7 +732,7 @@ public partial class TemplateWindow : Window
         else
         {
             // enabled=false를 실제로 적어 간다
-            var off = LightPlate();
+            var off = draft["plate"] as JsonObject ?? LightPlate();
             off["isEnabled"] = false;
             draft["plate"] = off;
         }
