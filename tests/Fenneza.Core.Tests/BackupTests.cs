@@ -113,6 +113,12 @@ public sealed class BackupTests : IDisposable
         Assert.Equal(overwrite ? ["곡/a.fenneza", "설정/s.json"] : ["설정/s.json"], applied.Restored);
         if (overwrite) Assert.Equal("on this pc", File.ReadAllText(Path.Combine(applied.KeptAt!, "곡", "a.fenneza")));
         Assert.False(Directory.Exists(staging));
+
+        // A ticket whose top level is not an object restores nothing and is put away.
+        Directory.CreateDirectory(staging);
+        File.WriteAllText(Path.Combine(staging, PendingRestore.TicketName), "[]");
+        Assert.Empty(PendingRestore.ApplyIfWaiting(roots, DateTimeOffset.Now)!.Restored);
+        Assert.False(Directory.Exists(staging));
     }
 
     [Fact]

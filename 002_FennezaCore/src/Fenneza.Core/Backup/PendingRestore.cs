@@ -123,8 +123,8 @@ public static class PendingRestore
             }
             break;
         }
-        var overwrite = ticket?["overwrite"] is JsonValue ow && ow.TryGetValue<bool>(out var o) && o;
-        var paths = (ticket?["paths"] as JsonArray
+        var overwrite = (ticket as JsonObject)?["overwrite"] is JsonValue ow && ow.TryGetValue<bool>(out var o) && o;
+        var paths = ((ticket as JsonObject)?["paths"] as JsonArray
                      ?? new JsonArray()).Select(p => p is JsonValue v && v.TryGetValue<string>(out var s) ? s : null)
                                         .OfType<string>().ToList();
 
