@@ -24,7 +24,8 @@ public sealed class CaptionTests : IDisposable
         public Action<Heard> Say = _ => { };
         public Action Loading = () => { };
         public Task Start(Action<Heard> heard, CancellationToken cancel) { Loading(); Say = heard; return Task.CompletedTask; }
-        public Task Stop() => Task.CompletedTask;
+        public Task Stopping = Task.CompletedTask;
+        public Task Stop() => Stopping;
     }
 
     /// <summary>Puts "EN:" before the Korean, after failing as often as it is told to.</summary>
@@ -76,6 +77,18 @@ public sealed class CaptionTests : IDisposable
         await captions.Stop();
         Assert.Equal(CaptionPhase.Off, captions.Phase);
         Assert.Equal(["오늘 말씀은 요한복음입니다", "하나님이 세상을"], File.ReadAllLines(captions.TranscriptPath!));
+
+        // A lost connection started again before its listener has stopped keeps the new service's transcript.
+        var stopping = new TaskCompletionSource();
+        var lost = new Microphone { Stopping = stopping.Task };
+        await captions.Start(lost, run => run(), () => now);
+        lost.Say(new Heard.Failed("연결 끊김"));
+        now = Began.AddMinutes(5);
+        await captions.Start(microphone, run => run(), () => now);
+        stopping.SetResult();
+        microphone.Say(new Heard.Words("다시 시작합니다", true));
+        await captions.Stop();
+        Assert.Equal(["다시 시작합니다"], File.ReadAllLines(captions.TranscriptPath!));
     }
 
     [Fact]

@@ -214,7 +214,7 @@ public sealed class SermonCaptions
             return;
         }
 
-        session++;
+        int mine = ++session;
         Phase = CaptionPhase.Off;
         Level = 0;
         Pending = "";
@@ -236,7 +236,7 @@ public sealed class SermonCaptions
             }
         }
 
-        CloseTranscript();
+        if (session == mine) CloseTranscript();
     }
 
     /// <summary>Takes something heard. Called on the UI thread via <see cref="Start"/>'s post.</summary>
