@@ -771,7 +771,7 @@ public sealed partial class LiveSession(SongLibrary library, Func<DateTimeOffset
     /// second block; the Korean–English line template always asks for lines.
     public bool TranslationInLines { get; set; }
 
-    /// The SongSelect copyright's place in the song (ADR-0055; #179's place list): none,
+    /// The SongSelect copyright's place in the song (ADR-0055): none,
     /// on the first lyric, the last, both, or every lyric.
     /// Settings stage designer (ADR-0052) chose which of them every song's audience surface
     /// draws.

@@ -71,7 +71,7 @@ public sealed class SpeechModels
 
     public string Folder { get; }
 
-    /// <summary>What we start with — the best one that will run well enough (P3-3).</summary>
+    /// <summary>What we start with — the best one that will run well enough.</summary>
     public static SpeechModel DefaultFor(bool modernCpu) =>
         modernCpu ? All[0] : (Find("base") ?? All[0]);
 
