@@ -61,14 +61,14 @@ public sealed class SermonCaptions
     public int CharactersPerLine
     {
         get => composer.MaxCharactersPerLine;
-        set { composer.MaxCharactersPerLine = Math.Clamp(value, 14, 36); Publish(); }
+        set { composer.MaxCharactersPerLine = Math.Clamp(value, CaptionLayout.MinCharacters, CaptionLayout.MaxCharacters); Publish(); }
     }
 
     /// <summary>How many lines may be on screen at once.</summary>
     public int LineCount
     {
         get => composer.MaxLines;
-        set { composer.MaxLines = Math.Clamp(value, 1, 3); Publish(); }
+        set { composer.MaxLines = Math.Clamp(value, CaptionLayout.MinLines, CaptionLayout.MaxLines); Publish(); }
     }
 
     /// <summary>
@@ -77,7 +77,7 @@ public sealed class SermonCaptions
     public double SilenceSeconds
     {
         get => composer.SilenceTimeout.TotalSeconds;
-        set => composer.SilenceTimeout = TimeSpan.FromSeconds(Math.Clamp(value, 3, 15));
+        set => composer.SilenceTimeout = TimeSpan.FromSeconds(Math.Clamp(value, CaptionLayout.MinSilence, CaptionLayout.MaxSilence));
     }
 
     /// <summary>The speech-to-text connection we are listening through.</summary>
