@@ -303,14 +303,14 @@ public sealed class SermonCaptions
 
         if (text.Length == 0) Translation = "";
 
-        string image = Translates && Display != CaptionDisplay.Korean
+        string shown = Translates && Display != CaptionDisplay.Korean
             ? TranslatedCaption.Text(text, Translation, Display, Language.CharactersPerLine, TranslationLines)
             : text;
 
-        if (image == Caption) return;
+        if (shown == Caption) return;
 
-        Caption = image;
-        CaptionChanged?.Invoke(image);
+        Caption = shown;
+        CaptionChanged?.Invoke(shown);
     }
 
     readonly List<string> heardPassages = [];

@@ -42,29 +42,29 @@ public sealed class SafeJsonFile
             return null;
         }
 
-        T? Result = Parsed<T>(bytes, options);
-        if (Result is not null) return Result;
+        T? loaded = Parsed<T>(bytes, options);
+        if (loaded is not null) return loaded;
 
         // 망가진 파일은 옆에 사본으로 두고 .bak을 읽어 본다
-        bool Side = Aside(bytes);
+        bool keptAside = Aside(bytes);
         try
         {
             if (File.Exists(BackupPath))
             {
-                T? Holder = Parsed<T>(File.ReadAllBytes(BackupPath), options);
-                if (Holder is not null)
+                T? backup = Parsed<T>(File.ReadAllBytes(BackupPath), options);
+                if (backup is not null)
                 {
                     FromBackup = true;
                     Problem = what + " 파일이 망가져 바로 전에 저장한 것으로 시작 · 망가진 파일은 옆에 사본";
-                    return Holder;
+                    return backup;
                 }
             }
         }
         catch (Exception problem) when (problem is IOException or UnauthorizedAccessException) { }
 
         // 사본을 만들지 못했으면 원래 파일을 덮어쓰지 않도록 저장을 막는다
-        ReadOnly = !Side;
-        Problem = Side
+        ReadOnly = !keptAside;
+        Problem = keptAside
             ? what + " 파일을 읽지 못해 기본값으로 시작 · 원래 파일은 옆에 사본"
             : what + " 파일을 읽지 못해 기본값으로 시작 · 사본을 만들 수 없어 그 파일은 그대로 둠";
         return null;

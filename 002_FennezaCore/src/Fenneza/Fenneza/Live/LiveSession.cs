@@ -881,16 +881,16 @@ public sealed partial class LiveSession(SongLibrary library, Func<DateTimeOffset
             : LivePosition is int at ? (at + 1 < Order.Count ? at + 1 : null)
             : Order.Count > 0 ? 0 : null;
         if (Song is null || after is not int position || position >= Order.Count) return Array.Empty<string>();
-        var delta = new List<string>();
+        var pictures = new List<string>();
         try
         {
             foreach (var picture in SceneAt(position)?["slide"]?["elements"]?.AsArray() ?? new())
-                if (picture?["kind"]?.GetValue<string>() == "picture" && picture["path"]?.GetValue<string>() is { } p) delta.Add(p);
+                if (picture?["kind"]?.GetValue<string>() == "picture" && picture["path"]?.GetValue<string>() is { } p) pictures.Add(p);
         }
         catch (EngineException) { }
         // The lyric's background picture follows its own pictures.
-        if (Song.Slides[Order[position]].Background is { Kind: "image" } backdrop) delta.Add(backdrop.Path);
-        var list = delta.Distinct(StringComparer.OrdinalIgnoreCase).Where(File.Exists).ToList();
+        if (Song.Slides[Order[position]].Background is { Kind: "image" } backdrop) pictures.Add(backdrop.Path);
+        var list = pictures.Distinct(StringComparer.OrdinalIgnoreCase).Where(File.Exists).ToList();
         return list;
     }
 

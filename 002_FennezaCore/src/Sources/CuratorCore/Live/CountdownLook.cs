@@ -76,8 +76,8 @@ public sealed record CountdownLook
 		{
 			Corner = Places.Contains(look.Corner) ? look.Corner : d.Corner,
 			Size = double.IsFinite(look.Size) ? Math.Clamp(look.Size, 0.04, 0.35) : d.Size,
-			Color = Acc(look.Color, d.Color),
-			WarnColor = Acc(look.WarnColor, d.WarnColor),
+			Color = SaneColor(look.Color, d.Color),
+			WarnColor = SaneColor(look.WarnColor, d.WarnColor),
 			LabelPlace = look.LabelPlace is "inline" or "above" or "below" ? look.LabelPlace : d.LabelPlace,
 			EndText = look.EndText ?? "",
 			WarnSeconds = Math.Clamp(look.WarnSeconds, 0, 3600), // an hour is past any session
@@ -107,6 +107,6 @@ public sealed record CountdownLook
 	}
 
 	// Colours: anything that is not four finite numbers falls back, not refuses.
-	internal static double[] Acc(double[]? c, double[] fallback)
+	internal static double[] SaneColor(double[]? c, double[] fallback)
 		=> c is { Length: 4 } && c.All(double.IsFinite) ? [.. c.Select(v => Math.Clamp(v, 0, 1))] : fallback;
 }
