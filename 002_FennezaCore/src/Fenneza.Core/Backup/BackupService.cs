@@ -307,8 +307,7 @@ public sealed partial class BackupService
     {
         var client = drive() ?? throw new DriveException("구글 계정이 연결되지 않았습니다.");
         var root = await Retrying(() => client.Folder(Plan.FolderName, null, cancel), cancel).ConfigureAwait(false);
-        var (entries, versions) = await Versions(client, root, cancel).ConfigureAwait(false);
-        return (entries, versions);
+        return await Versions(client, root, cancel).ConfigureAwait(false);
     }
 
     /// <summary>버전 이름(설정-yyyyMMdd-HHmmss.zip) → 날짜(이 컴퓨터의 시간). 다른 모양의 것은 null.</summary>

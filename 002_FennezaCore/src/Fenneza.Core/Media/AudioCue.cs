@@ -87,7 +87,7 @@ public sealed record AudioCue
             var b = Math.Clamp(le, 0, duration);
             if (b - a >= 1) { loopStart = a; loopEnd = b; }      // a stale or too-short loop plays nothing
         }
-        var fittedCue = this with
+        return this with
         {
             Start = start,
             End = end,
@@ -97,7 +97,6 @@ public sealed record AudioCue
             LoopStart = loopStart,
             LoopEnd = loopEnd,
         };
-        return fittedCue;
     }
 
     /// <summary><c>m:ss</c>, seconds kept.</summary>

@@ -677,8 +677,7 @@ public sealed class SongLibrary : IDisposable
 
     private static string Text(nint answer)
     {
-        var text = Native.Take(answer) ?? throw new EngineException(Native.LastError() ?? "엔진 오류");
-        return text;
+        return Native.Take(answer) ?? throw new EngineException(Native.LastError() ?? "엔진 오류");
     }
 
     private static JsonNode Node(nint answer) => JsonNode.Parse(Text(answer))!;

@@ -890,8 +890,7 @@ public sealed partial class LiveSession(SongLibrary library, Func<DateTimeOffset
         catch (EngineException) { }
         // The lyric's background picture follows its own pictures.
         if (Song.Slides[Order[position]].Background is { Kind: "image" } backdrop) pictures.Add(backdrop.Path);
-        var list = pictures.Distinct(StringComparer.OrdinalIgnoreCase).Where(File.Exists).ToList();
-        return list;
+        return pictures.Distinct(StringComparer.OrdinalIgnoreCase).Where(File.Exists).ToList();
     }
 
     /// The videos staged to go with the coming lyric, across background and media alike.

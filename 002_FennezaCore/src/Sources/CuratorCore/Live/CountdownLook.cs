@@ -72,7 +72,7 @@ public sealed record CountdownLook
 	{
 		var d = new CountdownLook();
 		if (look is null) return d;
-		var l = look with
+		return look with
 		{
 			Corner = Places.Contains(look.Corner) ? look.Corner : d.Corner,
 			Size = double.IsFinite(look.Size) ? Math.Clamp(look.Size, 0.04, 0.35) : d.Size,
@@ -84,7 +84,6 @@ public sealed record CountdownLook
 			Screens = look.Screens is "both" or "audience" or "stage" ? look.Screens : d.Screens,
 			ZeroAction = look.ZeroAction is "none" or "slide" or "macro" ? look.ZeroAction : "none",
 		};
-		return l;
 	}
 
 	/// What the countdown theme writes into its clock. One place, so the look decides the fields.
