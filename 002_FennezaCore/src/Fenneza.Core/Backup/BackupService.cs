@@ -98,7 +98,7 @@ public sealed partial class BackupService
                 Remember(manifest);
                 return true;
             }
-            catch (Exception ex) when ((ex is IOException or UnauthorizedAccessException) && tries < VersionsKept)
+            catch (Exception ex) when ((ex is IOException or UnauthorizedAccessException) && tries < 10)
             {
                 Thread.Sleep(100);
             }
