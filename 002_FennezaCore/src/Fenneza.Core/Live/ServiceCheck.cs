@@ -76,8 +76,7 @@ public static class ServiceCheck
             for (var i = 0; i < song.Slides.Count; i++)
             {
                 var slide = song.Slides[i];
-                var seenPaths = new[] { slide.Background, slide.Clip };
-                foreach (var cue in seenPaths)
+                foreach (var cue in new[] { slide.Background, slide.Clip })
                     if (cue is not null && !cue.Exists)
                         missing.Add(Path.GetFileName(cue.Path));
                 if (slide.Audio is { Length: > 0 } audio && !File.Exists(audio))

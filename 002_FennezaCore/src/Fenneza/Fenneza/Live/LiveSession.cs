@@ -314,7 +314,7 @@ public sealed partial class LiveSession(SongLibrary library, Func<DateTimeOffset
         // because the deck may have been edited since.
         var fresh = !(sent is (var deck, var at) && deck == Song.Path && at == row);
         sentSlide = slide["slide"]?.DeepClone();
-        if (sentSlide is JsonObject sug) sug["id"] = slideInfo.Id;
+        if (sentSlide is JsonObject sentObject) sentObject["id"] = slideInfo.Id;
         sentTranslation = slideInfo.Translation;
         sent = (Song.Path, row);
         sentFrom = (Song, Order, position);
