@@ -314,7 +314,7 @@ public sealed partial class LiveSession(SongLibrary library, Func<DateTimeOffset
         // because the deck may have been edited since.
         var fresh = !(sent is (var deck, var at) && deck == Song.Path && at == row);
         sentSlide = slide["slide"]?.DeepClone();
-        if (sentSlide is JsonObject sug) sug["id"] = slideInfo.Id;
+        if (sentSlide is JsonObject sentObject) sentObject["id"] = slideInfo.Id;
         sentTranslation = slideInfo.Translation;
         sent = (Song.Path, row);
         sentFrom = (Song, Order, position);
@@ -771,7 +771,7 @@ public sealed partial class LiveSession(SongLibrary library, Func<DateTimeOffset
     /// second block; the Korean–English line template always asks for lines.
     public bool TranslationInLines { get; set; }
 
-    /// The SongSelect copyright's place in the song (ADR-0055; #179's place list): none,
+    /// The SongSelect copyright's place in the song (ADR-0055): none,
     /// on the first lyric, the last, both, or every lyric.
     /// Settings stage designer (ADR-0052) chose which of them every song's audience surface
     /// draws.
@@ -881,17 +881,16 @@ public sealed partial class LiveSession(SongLibrary library, Func<DateTimeOffset
             : LivePosition is int at ? (at + 1 < Order.Count ? at + 1 : null)
             : Order.Count > 0 ? 0 : null;
         if (Song is null || after is not int position || position >= Order.Count) return Array.Empty<string>();
-        var delta = new List<string>();
+        var pictures = new List<string>();
         try
         {
             foreach (var picture in SceneAt(position)?["slide"]?["elements"]?.AsArray() ?? new())
-                if (picture?["kind"]?.GetValue<string>() == "picture" && picture["path"]?.GetValue<string>() is { } p) delta.Add(p);
+                if (picture?["kind"]?.GetValue<string>() == "picture" && picture["path"]?.GetValue<string>() is { } p) pictures.Add(p);
         }
         catch (EngineException) { }
         // The lyric's background picture follows its own pictures.
-        if (Song.Slides[Order[position]].Background is { Kind: "image" } backdrop) delta.Add(backdrop.Path);
-        var list = delta.Distinct(StringComparer.OrdinalIgnoreCase).Where(File.Exists).ToList();
-        return list;
+        if (Song.Slides[Order[position]].Background is { Kind: "image" } backdrop) pictures.Add(backdrop.Path);
+        return pictures.Distinct(StringComparer.OrdinalIgnoreCase).Where(File.Exists).ToList();
     }
 
     /// The videos staged to go with the coming lyric, across background and media alike.
