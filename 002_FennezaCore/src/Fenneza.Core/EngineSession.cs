@@ -123,10 +123,10 @@ public sealed class EngineSession : IDisposable
         => Check(Locked(() => Native.StreamLevel(Live, new JsonObject { ["id"] = id, ["level"] = Math.Clamp(level, 0, 1) }.ToJsonString())));
 
     /// <summary>Warm a background's pixels for the NEXT preroll so the picture isn't missing when the show reaches it.</summary>
-    public static bool PreparePicture(string path, int width, int height) => Native.PicturePrepare(path, width, height) == 0;
+    public static bool PreparePicture(string path, int width, int height) => Native.PicturePrepare(path, width, height) == Native.Ok;
 
     /// <summary>Decode and verify a clip BEFORE it is named to the coasting gap.</summary>
-    public static bool PrerollClip(string path) => Native.ClipPreroll(path) == 0;
+    public static bool PrerollClip(string path) => Native.ClipPreroll(path) == Native.Ok;
     /// <summary>Stop the public stream; the recorder/player remain independent.</summary>
     public void StopStream() => Check(Locked(() => Native.StreamStop(Live)));
     /// <summary>Attach / replace / detach the player feeding the stream's mixer→engine audio lane (idempotent; same ordering rule as UseSound). Clips carry their own sound (StartClip).</summary>
@@ -204,6 +204,6 @@ public sealed class EngineSession : IDisposable
     private T Locked<T>(Func<T> call) { lock (gate) return call(); }
     private static void Check(int code)
     {
-        if (code != 0) throw new EngineException(Native.LastError() ?? $"엔진 오류 {code}");
+        if (code != Native.Ok) throw new EngineException(Native.LastError() ?? $"엔진 오류 {code}");
     }
 }

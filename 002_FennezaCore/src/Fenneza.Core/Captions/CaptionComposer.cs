@@ -58,7 +58,7 @@ public sealed class CaptionComposer
 
     void Configure()
     {
-        if (Native.CaptionConfigure(caption, Config()) != 0)
+        if (Native.CaptionConfigure(caption, Config()) != Native.Ok)
             throw new EngineException(Native.LastError() ?? "자막 모양을 바꾸지 못했습니다");
     }
 

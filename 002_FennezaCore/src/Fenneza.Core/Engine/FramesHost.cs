@@ -20,7 +20,7 @@ public static class FrameSources
         {
             fixed (byte* p = bgra)
             {
-                if (Native.FramesPush(id, (uint)width, (uint)height, p, (nuint)stride) != 0)
+                if (Native.FramesPush(id, (uint)width, (uint)height, p, (nuint)stride) != Native.Ok)
                     throw new EngineException(Native.LastError() ?? "프레임을 넘기지 못했습니다");
             }
         }
@@ -34,7 +34,7 @@ public static class FrameSources
     /// </summary>
     public static void CaptureStart(string id, int kind, long handle)
     {
-        if (Native.CaptureStart(id, kind, handle) != 0)
+        if (Native.CaptureStart(id, kind, handle) != Native.Ok)
             throw new EngineException(Native.LastError() ?? "화면을 가져오지 못했습니다");
     }
 

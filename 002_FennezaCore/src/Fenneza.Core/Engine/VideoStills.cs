@@ -12,7 +12,7 @@ public static class VideoStills
         if (width <= 0 || height <= 0) return null;
         byte[] bgra = new byte[width * height * 4];
         fixed (byte* pixels = bgra)
-            return Native.VideoStill(path, at, (uint)width, (uint)height, fill ? 1 : 0, pixels, (nuint)(width * 4)) == 0
+            return Native.VideoStill(path, at, (uint)width, (uint)height, fill ? 1 : 0, pixels, (nuint)(width * 4)) == Native.Ok
                 ? bgra
                 : null;
     }

@@ -163,6 +163,6 @@ public sealed class MusicPlayer : IDisposable
 
     private static void Check(int code)
     {
-        if (code != 0) throw new EngineException(Native.LastError() ?? $"음악 오류 {code}");
+        if (code != Native.Ok) throw new EngineException(Native.LastError() ?? $"음악 오류 {code}");
     }
 }

@@ -104,7 +104,7 @@ public sealed class SafeList<T> : IDisposable
         var json = JsonSerializer.Serialize(items, Json);
         int rc;
         lock (gate) rc = Native.StoreSave(Live, json);
-        if (rc != 0) throw new EngineException(Native.LastError() ?? "저장하지 못했습니다");
+        if (rc != Native.Ok) throw new EngineException(Native.LastError() ?? "저장하지 못했습니다");
         FromBackup = false;
     }
 
