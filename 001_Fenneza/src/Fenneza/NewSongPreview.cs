@@ -20,7 +20,7 @@ namespace Fenneza;
 public sealed record PreviewSlide(string? Group, ImageSource Picture);
 
 /// A small temp library on the side, asking the engine to draw a new song the same way the real
-/// save will (0979), so the user sees the slides before they are made. The temp library has no
+/// save will, so the user sees the slides before they are made. The temp library has no
 /// starter packs. Only one call runs at a time.
 public sealed class NewSongPreview : IDisposable
 {
@@ -40,14 +40,14 @@ public sealed class NewSongPreview : IDisposable
         folder = Path.Combine(Path.GetTempPath(), $"Fenneza 새 곡 미리보기 {Environment.ProcessId}-{Guid.NewGuid():N}");
     }
 
-    /// The one place the temp library lives — clean-up deletes only these folders (0994), never by
+    /// The one place the temp library lives — clean-up deletes only these folders, never by
     /// guessing which <code>Fenneza …</code> folders belong to this program.
     internal string Folder => folder;
 
     /// Clean-up for the folders a run left behind by being ended before its window could close.
     /// A run that has since died takes its folder with it; one that still lives keeps its folder,
     /// and with it whatever a window there is still drawing from. A folder with no run number in
-    /// it is not one of these folders at all (0994).
+    /// it is not one of these folders at all.
     public static void SweepLeftovers()
     {
         try
@@ -140,7 +140,7 @@ public sealed class NewSongPreview : IDisposable
     }
 }
 
-/// The "create a new song" window (0979/6020/6021). Nothing on it changes a song until "생성" presses;
+/// The "create a new song" window. Nothing on it changes a song until "생성" presses;
 /// the lyrics can be pasted, typed, or read from a saved 가사 파일 or text; the preview on the right
 /// is drawn by the real engine, from a temp library.
 public partial class NewSongWindow : Window
@@ -149,7 +149,7 @@ public partial class NewSongWindow : Window
     private readonly DispatcherTimer previewSoon = new() { Interval = TimeSpan.FromMilliseconds(350) };
     private int previewAsked;
     /// What this Fenneza has already pasted or prefilled in — so coming back to a clipboard that
-    /// hasn't changed doesn't keep replacing something that has been edited (0826). The clipboard
+    /// hasn't changed doesn't keep replacing something that has been edited. The clipboard
     /// is the *system* clipboard, so this lives in memory while the program runs.
     private static string? usedClipboard;
     private bool prefilled;
@@ -209,7 +209,7 @@ public partial class NewSongWindow : Window
         for (var k = 0; k < pictures.Count; k++)
         {
             var cell = new StackPanel { Margin = new Thickness(0, 0, 6, 10) };
-            // 그룹이 바뀌는 슬라이드에는 그 이름이 붙는다 — 눈으로 보아 나뉜 곳이 옳은지 알 수 있게(0979).
+            // 그룹이 바뀌는 슬라이드에는 그 이름이 붙는다 — 눈으로 보아 나뉜 곳이 옳은지 알 수 있게.
             if (pictures[k].Group is { } group)
                 cell.Children.Add(new Border
                 {
@@ -261,7 +261,7 @@ public partial class NewSongWindow : Window
 
     /// Prefills the lyrics (and the title, if none yet) from the clipboard, but only when what is
     /// there differs from what was last filled in — so coming back to a Fenneza already opened
-    /// doesn't replace edited lyrics, while a different clipboard still always fills the box (0826).
+    /// doesn't replace edited lyrics, while a different clipboard still always fills the box.
     private void PrefillFromClipboard()
     {
         if (Lyrics.Text.Length > 0 || ClipboardText() is not { } text
@@ -295,7 +295,7 @@ public partial class NewSongWindow : Window
         if (LyricDocuments.CanRead(choose.FileName)) (text, why) = LyricDocuments.Read(choose.FileName);
         else if (WordText.IsOldWord(choose.FileName) && WordText.Installed)
         {
-            // A 97–2003 file is read through Word (0235).
+            // A 97–2003 file is read through Word.
             var parts = await WordText.Read(new[] { choose.FileName });
             (text, why) = parts is { Count: 1 } ? (parts[0].Item2, parts[0].Item3) : ((string?)null, (string?)null);
         }
@@ -306,7 +306,7 @@ public partial class NewSongWindow : Window
     }
 
     /// Empties the lyrics box and takes back the one-use title it was filled with — so a song's
-    /// own title isn't carried off next to an unrelated empty text (0826).
+    /// own title isn't carried off next to an unrelated empty text.
     private void OnEmpty(object sender, RoutedEventArgs e)
     {
         Lyrics.Text = "";
@@ -345,7 +345,7 @@ public partial class NewSongWindow : Window
 }
 
 /// Paints the program output with the engine, only when its picture has changed or a frame is
-/// forced (0872/0933).
+/// forced.
 internal sealed class ProgramPainter : IOutputPainter
 {
     private Engine.EngineSession engine;
