@@ -33,7 +33,7 @@ public partial class MainWindow
     private async Task<IEnumerable<string>> SmokeFlows()
     {
         var tests = new SmokeTests(this);
-        var widgets = new io(this);
+        var steps = new SmokeSteps(this);
         var flows = new List<(string Name, Func<Task<string>> Run)>
         {
             ("둘러보기", SmokeTour),
@@ -60,17 +60,17 @@ public partial class MainWindow
             ("새 곡 닫기", SmokeNewSongClose),
             ("반쪽 끌어 놓기", SmokeDropHalves),
             ("곡 배경", SmokeSongBackground),
-            ("화면 공유 창", () => io.uf(this)),
-            ("출력 전환", () => io.ug(this)),
-            ("출력 스레드", () => io.uh(this)),
+            ("화면 공유 창", () => SmokeSteps.ShareScreen(this)),
+            ("출력 전환", () => SmokeSteps.RedrawAfterFailedDraw(this)),
+            ("출력 스레드", () => SmokeSteps.OutputThread(this)),
             ("방송 출력", CheckBroadcastOutput),
-            ("예배 전 점검", () => io.ui(this)),
-            ("미디어 순서", () => io.ud(this)),
-            ("연결한 미디어", () => io.ue(this)),
+            ("예배 전 점검", () => SmokeSteps.PreServiceCheck(this)),
+            ("미디어 순서", () => SmokeSteps.CustomMediaOrder(this)),
+            ("연결한 미디어", () => SmokeSteps.LinkedMediaFile(this)),
             ("영상 칸", PrepareVideoCard),
             ("공유 칸", PrepareSharedCard),
-            ("자막 다시 듣기", widgets.CaptionReplaySmoke),
-            ("자막과 출력 부하", widgets.CaptionFrameLoadSmoke),
+            ("자막 다시 듣기", steps.CaptionReplaySmoke),
+            ("자막과 출력 부하", steps.CaptionFrameLoadSmoke),
         };
         var lines = new List<string>();
         foreach (var (name, run) in flows)
@@ -100,7 +100,7 @@ public partial class MainWindow
         private readonly MainWindow bye = bye;
     }
 
-    private sealed partial class io(MainWindow bye)
+    private sealed partial class SmokeSteps(MainWindow bye)
     {
         private readonly MainWindow bye = bye;
     }

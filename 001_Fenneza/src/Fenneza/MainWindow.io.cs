@@ -7,9 +7,9 @@ namespace Fenneza;
 
 public partial class MainWindow
 {
-    private sealed partial class io
+    private sealed partial class SmokeSteps
     {
-        public static async Task<string> uf(MainWindow bye)
+        public static async Task<string> ShareScreen(MainWindow bye)
         {
             var air = bye.OnAir;
             var screen = bye.ToggleShareScreen();
@@ -23,7 +23,7 @@ public partial class MainWindow
             return $"{title}: 회중 화면과 같은 그림, 송출로 치지 않음, 다시 누르면 닫힘";
         }
 
-        public static async Task<string> ug(MainWindow bye)
+        public static async Task<string> RedrawAfterFailedDraw(MainWindow bye)
         {
             var output = bye.output;
             if (output is null || bye.live.Song is null) throw new InvalidOperationException("시험용 출력 창·곡이 없음");
@@ -55,7 +55,7 @@ public partial class MainWindow
             return $"정지 화면에서 다음 슬라이드의 그리기가 {missed}번 실패해도 다음 프레임에 다시 그림({later}장)";
         }
 
-        public static async Task<string> uh(MainWindow bye)
+        public static async Task<string> OutputThread(MainWindow bye)
         {
             var output = bye.output;
             if (output is null) throw new InvalidOperationException("시험용 출력 창이 없음");
@@ -92,7 +92,7 @@ public partial class MainWindow
             return $"메인 스레드를 {seconds:0.0}초 세웠는데 출력 창은 {drawn}장을 그렸다(평소 2초에 {normal}장; {stage}; WPF 호출 {output.Calls}번, 한 장에 평균 {output.MeanDrawMilliseconds:0.0}ms, 크기 {bye.outputSize.Width}×{bye.outputSize.Height}, WPF 그리기 등급 {RenderCapability.Tier >> 16})";
         }
 
-        public static async Task<string> ui(MainWindow bye)
+        public static async Task<string> PreServiceCheck(MainWindow bye)
         {
             var window = bye.OpenServiceCheck();
             try
@@ -108,7 +108,7 @@ public partial class MainWindow
             finally { window.Close(); }
         }
 
-        public static async Task<string> ud(MainWindow bye)
+        public static async Task<string> CustomMediaOrder(MainWindow bye)
         {
             ((ToggleButton)bye.ShelfBackground).IsChecked = true;
             bye.ShowBackgrounds();
@@ -136,7 +136,7 @@ public partial class MainWindow
             }
         }
 
-        public static async Task<string> ue(MainWindow bye)
+        public static async Task<string> LinkedMediaFile(MainWindow bye)
         {
             var picture = Directory.EnumerateFiles(Path.Combine(AppPaths.Root, "배경"), "*.png").FirstOrDefault();
             if (picture is null) return "배경 폴더에 그림이 없어 건너뜀";

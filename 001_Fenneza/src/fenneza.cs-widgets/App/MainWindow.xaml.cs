@@ -14,7 +14,7 @@ namespace Fenneza;
 
 public partial class MainWindow : IRemoteHost
 {
-    sealed partial class io
+    sealed partial class SmokeSteps
     {
         internal async Task<string> CaptionReplaySmoke()
         {
