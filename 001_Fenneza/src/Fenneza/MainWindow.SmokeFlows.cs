@@ -95,13 +95,13 @@ public partial class MainWindow
     private static int MediaCount(string folder, MediaStore.Kind kind) =>
         Directory.Exists(folder) ? Directory.EnumerateFiles(folder).Count(f => MediaStore.KindOf(f) == kind) : 0;
 
-    private sealed partial class SmokeTests(MainWindow bye)
+    private sealed partial class SmokeTests(MainWindow main)
     {
-        private readonly MainWindow bye = bye;
+        private readonly MainWindow main = main;
     }
 
-    private sealed partial class SmokeSteps(MainWindow bye)
+    private sealed partial class SmokeSteps(MainWindow main)
     {
-        private readonly MainWindow bye = bye;
+        private readonly MainWindow main = main;
     }
 }
