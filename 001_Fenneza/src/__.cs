@@ -429,11 +429,11 @@ public partial class MainWindow : Window, IRemoteHost
         StatusHz.Text = $"{1000.0 / frameInterval:0}";
         StatusCpu.Text = $"{Math.Clamp(percent, 0, 100):0}";
         StatusMemory.Text = $"{self.WorkingSet64 / 1024 / 1024:0}";
-        if (Power.Now() is { } plan)
+        if (Power.Now() is { } power)
         {
             StatusPower.Visibility = Visibility.Visible;
-            StatusPower.Text = plan.Text;
-            StatusPower.Foreground = (Brush)FindResource(plan.Danger ? "Danger" : plan.Warning ? "Warning" : "SecondaryText");
+            StatusPower.Text = power.Text;
+            StatusPower.Foreground = (Brush)FindResource(power.Danger ? "Danger" : power.Warning ? "Warning" : "SecondaryText");
         }
         else StatusPower.Visibility = Visibility.Collapsed;
     }

@@ -202,12 +202,12 @@ public partial class MainWindow : Window, Fenneza.Remote.IRemoteHost
                     "Pretendard, Malgun Gothic, Segoe UI"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
                 void Line(string text, double size, Brush brush, double y, FontWeight weight)
                 {
-                    var jigi = new FormattedText(text,
+                    var formatted = new FormattedText(text,
                         System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
                         new Typeface(face.FontFamily, FontStyles.Normal, weight, FontStretches.Normal),
                         size, brush, 1)
                     { TextAlignment = System.Windows.TextAlignment.Center, MaxTextWidth = card.Width - 20 };
-                    draw.DrawText(jigi, new System.Windows.Point(card.X + 10, y));
+                    draw.DrawText(formatted, new System.Windows.Point(card.X + 10, y));
                 }
                 // 제목 한 줄, 아래 영어 한 줄, 그리고 주소.
                 Line("실시간 번역 자막", 30, Brushes.Black,

@@ -98,9 +98,9 @@ public partial class MainWindow : Window, IRemoteHost
         var current = MediaLists.Find(mediaList);
         if (current is not null)
         {
-            var out_ = new MenuItem { Header = "이 목록에서 빼기" };
-            out_.Click += (_, _) => { MediaLists.Remove(current.Id, tile.Path); ShowBackgrounds(); };
-            menu.Items.Add(out_);
+            var takeOut = new MenuItem { Header = "이 목록에서 빼기" };
+            takeOut.Click += (_, _) => { MediaLists.Remove(current.Id, tile.Path); ShowBackgrounds(); };
+            menu.Items.Add(takeOut);
         }
 
         AddLinkEntries(menu, tile);

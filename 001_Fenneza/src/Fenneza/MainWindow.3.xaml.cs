@@ -95,14 +95,14 @@ public partial class MainWindow : Window, IRemoteHost
             {
                 var folder = Path.Combine(AppPaths.Root, to);
                 Directory.CreateDirectory(folder);
-                var to1 = MediaStore.FreeName(path, folder); // 이름이 겹치면 겹치지 않는 이름을 받습니다
-                File.Move(path, to1);
+                var destination = MediaStore.FreeName(path, folder); // 이름이 겹치면 겹치지 않는 이름을 받습니다
+                File.Move(path, destination);
 
                 // 이름·맞춤·목록은 경로에 매여 있으니 따라다니게 합니다
-                MediaNames.Move(path, to1);
-                if (settings.MediaFits.Remove(path, out var fromFit)) settings.MediaFits[to1] = fromFit;
-                MediaLists.Repoint(path, to1);
-                playlists?.RepointMedia(path, to1);
+                MediaNames.Move(path, destination);
+                if (settings.MediaFits.Remove(path, out var fromFit)) settings.MediaFits[destination] = fromFit;
+                MediaLists.Repoint(path, destination);
+                playlists?.RepointMedia(path, destination);
                 moved++;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -53,7 +53,7 @@ public partial class MainWindow : Window, IRemoteHost
                     rev = SlideRevision(open, open.Slides[live.Order[ordinal]], null);
                     break;
                 }
-                case ["slide", string lib, string hymn] when int.TryParse(lib, out int row) && int.TryParse(hymn, out int index):
+                case ["slide", string rowText, string indexText] when int.TryParse(rowText, out int row) && int.TryParse(indexText, out int index):
                 {
                     if (playlists?.Selected is not { } plist || row < 0 || row >= plist.Items.Count
                         || plist.Items[row].Kind != "song") return null;

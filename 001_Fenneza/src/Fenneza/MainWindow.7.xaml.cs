@@ -91,10 +91,10 @@ public partial class MainWindow
         var linked = Path.Combine(Path.GetTempPath(), $"fenneza-smoke-linked-{Environment.ProcessId}");
         Directory.CreateDirectory(linked);
         var picture = Path.Combine(linked, "연결한 그림.png");
-        var someone = Directory.EnumerateFiles(Path.Combine(AppPaths.Root, "배경"), "*.png").FirstOrDefault();
-        if (someone is null) return "배경 폴더에 그림이 없어 건너뜀";
-        File.Copy(someone, picture, true);
-        var store = Path.GetFullPath(someone);
+        var sample = Directory.EnumerateFiles(Path.Combine(AppPaths.Root, "배경"), "*.png").FirstOrDefault();
+        if (sample is null) return "배경 폴더에 그림이 없어 건너뜀";
+        File.Copy(sample, picture, true);
+        var store = Path.GetFullPath(sample);
         try
         {
             ShelfBackground.IsChecked = true;

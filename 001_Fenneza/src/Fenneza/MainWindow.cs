@@ -198,7 +198,7 @@ public partial class MainWindow : Window, IRemoteHost
     DateTime stageDrawn;
     MacroStore macros;
     ControlServer? control;
-    (int Port, string Cani, string Pin) controlOpened;
+    (int Port, string Key, string Pin) controlOpened;
     RemoteAccess remoteAccess;
     Bonjour? bonjour;
     MidiControl midi;

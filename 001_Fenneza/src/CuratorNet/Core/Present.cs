@@ -68,10 +68,10 @@ static class PresentTiming {
         var parts = key[4..].Split('#');
         if (parts.Length < 3) return null;
         try {
-            using var ed = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+            using var parameters = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                 @"SYSTEM\CurrentControlSet\Enum\" + parts[0] + @"\" + parts[1] +
                 @"\" + parts[2] + @"\Device Parameters");
-            return ed?.GetValue("EDID") as byte[];
+            return parameters?.GetValue("EDID") as byte[];
         } catch (Exception f) when (f is System.Security.SecurityException or
             UnauthorizedAccessException or System.IO.IOException) { return null; }
     }
