@@ -77,11 +77,11 @@ public partial class MainWindow : Window
 	{
 		if (live is null) return;
 		var look = live.Look;
-		void Add(string key, bool what, bool on, string detail)
+		void Add(string key, bool allowed, bool on, string detail)
 		{
 			if (!layerRows.Any(r => r.Key == key)) return;
 			var row = layerRows.First(r => r.Key == key);
-			row.What = what;
+			row.Allowed = allowed;
 			row.Visible = on;
 			row.Detail = detail;
 		}
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
 		Add("background", look.Background, live.Background is not null, Trim(live.Background?.Path));
 		ShowPlaylistMarks();
 		ShowLock();
-		var hidden = layerRows.Any(r => !r.What) ? Visibility.Visible : Visibility.Collapsed;
+		var hidden = layerRows.Any(r => !r.Allowed) ? Visibility.Visible : Visibility.Collapsed;
 		if (ShowAllLayers.Visibility != hidden) ShowAllLayers.Visibility = hidden;
 
 		// 방송 레이어: 저장된 룩 중 지금 켜진 레이어와 정확히 일치하는 것을 콤보에 표시
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
 	{
 		if (live is null || (sender as FrameworkElement)?.Tag is not LayerRow row) return;
 		if (RefusedByLock()) return;
-		var on = !row.What;
+		var on = !row.Allowed;
 		live.Look = row.Key switch
 		{
 			"logo" => live.Look with { Logo = on },

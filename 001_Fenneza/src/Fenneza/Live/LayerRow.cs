@@ -5,17 +5,17 @@ using Fenneza.Media;
 namespace Fenneza;
 
 /// <summary>One row of the layers card: a layer of the output (<see cref="Key"/>), whether
-/// the look lets it show (<see cref="What"/>), whether it holds something now
+/// the look lets it show (<see cref="Allowed"/>), whether it holds something now
 /// (<see cref="Visible"/>) and what that is (<see cref="Detail"/>).</summary>
 public sealed class LayerRow(string key, string title) : INotifyPropertyChanged
 {
-    bool what = true, visible;
+    bool allowed = true, visible;
     string detail = "";
 
     public string Key { get; } = key;
     public string Title { get; } = title;
 
-    public bool What { get => what; set => Set(ref what, value); }
+    public bool Allowed { get => allowed; set => Set(ref allowed, value); }
     public bool Visible { get => visible; set => Set(ref visible, value); }
 
     public string Detail
