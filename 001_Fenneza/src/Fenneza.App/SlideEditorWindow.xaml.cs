@@ -12,7 +12,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Fenneza.Engine;
 using Fenneza.Library;
-using WinPath = System.IO.Path;
+using Path = System.IO.Path;
 using Fenneza.Text;
 
 namespace Fenneza;
@@ -841,7 +841,7 @@ public partial class SlideEditorWindow : Window
         {
             Title = "슬라이드에 넣을 그림",
             Filter = "그림|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp;*.heic;*.tif;*.tiff|모든 파일|*.*",
-            InitialDirectory = WinPath.Combine(AppPaths.Root, "이미지")
+            InitialDirectory = Path.Combine(AppPaths.Root, "이미지")
         };
         if (open.ShowDialog(this) != true)
             return;

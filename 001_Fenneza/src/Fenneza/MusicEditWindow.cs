@@ -4,9 +4,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using MediaColor = System.Windows.Media.Color;
-using MediaPoint = System.Windows.Point;
-using MediaRectangle = System.Windows.Shapes.Rectangle;
 
 namespace Fenneza;
 
@@ -342,8 +339,8 @@ public sealed class MusicEditWindow : Window
         var muted = Resource("SecondaryText");
         if (draft.Loop is var (loopFrom, loopTo))
         {
-            var loopRange = new MediaRectangle { Width = Math.Max(X(loopTo) - X(loopFrom), 1), Height = WaveHeight };
-            loopRange.Fill = new SolidColorBrush(MediaColor.FromArgb(51, 76, 154, 255));
+            var loopRange = new Rectangle { Width = Math.Max(X(loopTo) - X(loopFrom), 1), Height = WaveHeight };
+            loopRange.Fill = new SolidColorBrush(Color.FromArgb(51, 76, 154, 255));
             Canvas.SetLeft(loopRange, X(loopFrom));
             wave.Children.Add(loopRange);
         }
@@ -363,8 +360,8 @@ public sealed class MusicEditWindow : Window
                     for (int j = from; j < to && j < peaks.Count; j++) peak = Math.Max(peak, peaks[j]);
                     double x = (i + 0.5) * width / bars, height = Math.Max(peak * 56, 0.5);
                     var target = x >= start && x <= end ? into : outside;
-                    target.BeginFigure(new MediaPoint(x, WaveHeight / 2 - height), false, false);
-                    target.LineTo(new MediaPoint(x, WaveHeight / 2 + height), true, false);
+                    target.BeginFigure(new Point(x, WaveHeight / 2 - height), false, false);
+                    target.LineTo(new Point(x, WaveHeight / 2 + height), true, false);
                 }
             }
             double thickness = Math.Max(1, width / bars * 0.6);
@@ -388,7 +385,7 @@ public sealed class MusicEditWindow : Window
 
         void Edge(double x, Brush brush, string label, string tag)
         {
-            var bar = new MediaRectangle { Width = 3, Height = WaveHeight, Fill = brush, Tag = tag, Cursor = Cursors.SizeWE };
+            var bar = new Rectangle { Width = 3, Height = WaveHeight, Fill = brush, Tag = tag, Cursor = Cursors.SizeWE };
             Canvas.SetLeft(bar, x - 1.5);
             wave.Children.Add(bar);
             var caption = new TextBlock { Text = label, FontSize = 10, Foreground = brush, IsHitTestVisible = false };
@@ -413,7 +410,7 @@ public sealed class MusicEditWindow : Window
 
     private void OnWaveDown(object sender, MouseButtonEventArgs e)
     {
-        if (e.OriginalSource is MediaRectangle { Tag: string tag })
+        if (e.OriginalSource is Rectangle { Tag: string tag })
         {
             dragging = tag;
             wave.CaptureMouse();

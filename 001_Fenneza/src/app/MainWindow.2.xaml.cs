@@ -20,7 +20,6 @@ using TextBox = System.Windows.Controls.TextBox;
 using Path = System.IO.Path;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
-using FileIO = System.IO.File;
 using Window = System.Windows.Window;
 
 namespace Fenneza;
@@ -110,7 +109,7 @@ public partial class MainWindow
                         Send();
                         for (var keep = 0; keep < 20; keep++)
                         {
-                                try { FileIO.Delete(video); break; }
+                                try { File.Delete(video); break; }
                                 catch (System.IO.IOException) { await Task.Delay(100); }
                         }
                 }
