@@ -60,8 +60,8 @@ public partial class MainWindow
         rightClicked = songs[1];
         var targets = SongTargets();
         FillSongMenu();
-        string? menu = ((HeaderedItemsControl)AddSongMenu).Header as string;
-        bool nameOff = !((UIElement)RenameSongMenu).IsEnabled;
+        string? menu = AddSongMenu.Header as string;
+        bool nameOff = !RenameSongMenu.IsEnabled;
         const string one = "스모크 여러 곡";
         string wasFirst = songs[0].Category;
         string wasSecond = songs[1].Category;

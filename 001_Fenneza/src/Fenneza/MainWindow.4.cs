@@ -272,7 +272,7 @@ public partial class MainWindow
             var folder = Path.GetFileName(Path.GetDirectoryName(result.Copied[0]));
             if (folder is not null && folder != shelf)
             {
-                (folder switch { "음악" => ShelfMusic, "영상" => ShelfVideo, "이미지" => ShelfImage, _ => (RadioButton)ShelfBackground }).IsChecked = true;
+                (folder switch { "음악" => ShelfMusic, "영상" => ShelfVideo, "이미지" => ShelfImage, _ => ShelfBackground }).IsChecked = true;
                 return;
             }
         }

@@ -175,9 +175,9 @@ public partial class MainWindow
             var shown = window.Shown;
             // 타일 수는 설정한 배치대로, 프로그램 타일은 송출 그림 그대로.
             var expected = new Live.MultiviewLayout(settings.MultiviewTiles).Tiles.Count;
-            if (shown.Count != expected || shown.GetValueOrDefault("program").Item1 != (object)program)
+            if (shown.Count != expected || shown.GetValueOrDefault("program").Item1 != program)
                 throw new InvalidOperationException($"타일 {shown.Count}개, 프로그램 그림 "
-                                                    + (shown.GetValueOrDefault("program").Item1 == (object)program ? "같음" : "다름"));
+                                                    + (shown.GetValueOrDefault("program").Item1 == program ? "같음" : "다름"));
             // 스테이지 타일에 실제로 그림이 그려졌는지 밝은 점을 셉니다.
             var stage = shown.GetValueOrDefault("stage").Item1 as System.Windows.Media.Imaging.BitmapSource;
             var bright = 0;

@@ -130,7 +130,7 @@ public partial class MainWindow
         documentFiles
             .Select(file => (file, LyricDocuments.CanRead(file)
                 ? LyricDocuments.Read(file)
-                : ((string)null!, LyricDocuments.WhyNot(file))))
+                : (null!, LyricDocuments.WhyNot(file))))
             .ToList();
 
     private static string TakeInEmbedded(string file, bool onAirAtDrop, string open) =>

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Windows;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 
 namespace Fenneza;
@@ -110,7 +109,7 @@ public partial class MainWindow
 
         public static async Task<string> CustomMediaOrder(MainWindow main)
         {
-            ((ToggleButton)main.ShelfBackground).IsChecked = true;
+            main.ShelfBackground.IsChecked = true;
             main.ShowBackgrounds();
             await Task.Delay(300);
             var files = main.backgrounds.Select(b => b.Path).ToList();
@@ -143,7 +142,7 @@ public partial class MainWindow
             var outside = Path.Combine(Path.GetTempPath(), $"fenneza-smoke-연결 파일-{Environment.ProcessId}.png");
             File.Copy(picture, outside, true);
             var inside = Path.Combine(AppPaths.Root, "배경", Path.GetFileName(outside));
-            ((ToggleButton)main.ShelfBackground).IsChecked = true;
+            main.ShelfBackground.IsChecked = true;
             try
             {
                 main.Links.Link([outside]);

@@ -297,9 +297,9 @@ public partial class NewSongWindow : Window
         {
             // A 97–2003 file is read through Word.
             var parts = await WordText.Read(new[] { choose.FileName });
-            (text, why) = parts is { Count: 1 } ? (parts[0].Item2, parts[0].Item3) : ((string?)null, (string?)null);
+            (text, why) = parts is { Count: 1 } ? (parts[0].Item2, parts[0].Item3) : (null, null);
         }
-        else (text, why) = ((string?)null, LyricDocuments.WhyNot(choose.FileName));
+        else (text, why) = (null, LyricDocuments.WhyNot(choose.FileName));
         if (!string.IsNullOrWhiteSpace(text))
             Adopt(text, Path.GetFileNameWithoutExtension(choose.FileName).Normalize(System.Text.NormalizationForm.FormC));
         else MessageBox.Show(this, $"{Path.GetFileName(choose.FileName)}: {why ?? "글이 없음"}", "새 곡", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -73,7 +73,7 @@ public sealed class SoundMeter : FrameworkElement
     protected override void OnRender(DrawingContext drawing)
     {
         var pairs = streaming
-        ? new[] { (room, "회중" as string), (stream, "송출") }
+        ? new[] { (room, "회중"), (stream, "송출") }
         : new[] { (room, (string?)null) };   // 송출하지 않으면 이름표 없이 한 벌
 
         for (var i = 0; i < pairs.Length; i++)

@@ -78,7 +78,7 @@ public partial class MainWindow
             SongDetail? song = live.Song;
             if (song is null) { return; }
             int slideAt = song.Slides.Select(static (s, i) => (Slide: s, Index: i))
-                .FirstOrDefault(p => p.Slide.Id == look.ZeroSlideId, (Slide: (SlideInfo)null!, Index: -1)).Index;
+                .FirstOrDefault(p => p.Slide.Id == look.ZeroSlideId, (Slide: null!, Index: -1)).Index;
             // The stamp was not found (the song changed under the id) — the number it put the
             // slide at is a place to try before doing nothing at all.
             slideAt = slideAt >= 0 ? slideAt : look.ZeroNumber - 1;

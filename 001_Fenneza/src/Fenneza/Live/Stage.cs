@@ -93,7 +93,7 @@ namespace Fenneza
             {
                 var at = SavedCountdown.NextOccurrence(minuteOfDay, DateTimeOffset.Now);
                 if (live.PreviewMode) live.StageCountdown(at);
-                else live.StartCountdown(at, (string?)null);
+                else live.StartCountdown(at, null);
             }
             else if (live.PreviewMode) live.StageCountdown(TimeSpan.FromMinutes(item.Minutes));
             else live.StartCountdown(TimeSpan.FromMinutes(item.Minutes));
