@@ -391,8 +391,8 @@ public partial class MainWindow
             return;
         }
         // A passage sent straight from the Bible shows its stored title.
-        var saving = Path.GetFileName(Path.GetDirectoryName(open.Path)) == "성경 바로 송출";
-        SongTitle.Text = saving ? open.StoredTitle : open.Title ?? open.StoredTitle;
+        var scripture = Path.GetFileName(Path.GetDirectoryName(open.Path)) == "성경 바로 송출";
+        SongTitle.Text = scripture ? open.StoredTitle : open.Title ?? open.StoredTitle;
     }
 
     private void OpenBrowsed(SlideItem item)

@@ -86,8 +86,8 @@ public sealed class SoundMeter : FrameworkElement
         drawing.DrawEllipse(level.LimitedDb < 0 ? Red : DotOff,
             null, new Point(frame.X + frame.Width / 2, frame.Y + 3), 3, 3);
 
-        var g = label is null ? 0.0 : 14.0;
-        var area = new Rect(frame.X, frame.Y + 6 + 3, frame.Width, Math.Max(0, frame.Height - 6 - 3 - g));
+        var labelHeight = label is null ? 0.0 : 14.0;
+        var area = new Rect(frame.X, frame.Y + 6 + 3, frame.Width, Math.Max(0, frame.Height - 6 - 3 - labelHeight));
         var col = (area.Width - 2) / 2;
         DrawBar(drawing, new Rect(area.X, area.Y, col, area.Height), level.RmsLeft, level.PeakLeft);
         DrawBar(drawing, new Rect(area.X + col + 2, area.Y, col, area.Height), level.RmsRight, level.PeakRight);

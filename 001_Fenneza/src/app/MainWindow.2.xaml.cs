@@ -156,8 +156,8 @@ public partial class MainWindow
                         Share(shareScreens[0]);
                         Expect(live.Foreground == null && !shareScreens[0].IsOn, "한 번 더 누르면 내려감");
                         // 이 창 자신의 핸들과 이름으로 창 공유를 띄움
-                        var handleText = new WindowInteropHelper(this).Handle.ToInt64();
-                        var windowPath = CaptureSources.WindowPath(handleText, own);
+                        var handle = new WindowInteropHelper(this).Handle.ToInt64();
+                        var windowPath = CaptureSources.WindowPath(handle, own);
                         Share(new ShareRow("window", own, "", windowPath));
                         await Task.Delay(TimeSpan.FromSeconds(2));
                         ShowVideo();

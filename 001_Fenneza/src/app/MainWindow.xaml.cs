@@ -235,8 +235,8 @@ public partial class MainWindow : Window, IRemoteHost
         UpdateButton.IsEnabled = false;
         try
         {
-            var moving = new Progress<double>(share => UpdateButton.Content = $"받는 중 {share:P0}");
-            var installer = await UpdateFeed.Download(Web, release, UpdateFolder, moving);
+            var progress = new Progress<double>(share => UpdateButton.Content = $"받는 중 {share:P0}");
+            var installer = await UpdateFeed.Download(Web, release, UpdateFolder, progress);
             if (OnAir) { readyInstaller = installer; UpdateButton.Content = "송출 뒤 업데이트 설치"; UpdateButton.IsEnabled = true; Status.Text = KoreanText.KeepAll("업데이트를 받아 두었습니다. 송출을 모두 끈 뒤 '송출 뒤 업데이트 설치'를 누릅니다."); return; }
             Install(installer);
         }
