@@ -66,7 +66,7 @@ public partial class MainWindow
                 await Task.Delay(TimeSpan.FromSeconds(0.6));
                 var still = engine!.Clip();
                 Check(still is { Paused: true } && still!.Position == paused
-                        && (VideoPlay.Content as string) == "\uE768",
+                        && (VideoPlay.Content as string) == PlayGlyph,
                         $"멈춤 단추: 그 자리에 서 있고 단추는 재생 모양: {engine!.Clip()?.Position:0.00} / {paused:0.00}");
                 OnVideoPlay(this, new RoutedEventArgs());
                 await Task.Delay(TimeSpan.FromSeconds(0.4));
@@ -77,10 +77,10 @@ public partial class MainWindow
                 var soundOut = EngineSession.SoundOutputs().Count > 0;
                 Check(live.TransportMuted
                         && (soundOut ? engine!.Clip() is { HasSound: true, Volume: 0 } : engine!.Clip() is { HasSound: false })
-                        && (VideoMute.Content as string) == "\uE74F",
+                        && (VideoMute.Content as string) == MuteGlyph,
                         $"음소거: 소리 0, 단추 모양 바뀜 (소리 장치 {(soundOut ? "있음" : "없음")}, 영상 소리 {engine!.Clip()?.HasSound} · {engine!.Clip()?.Volume:0.0})");
                 OnVideoMute(this, new RoutedEventArgs());
-                Check(!live.TransportMuted && (VideoMute.Content as string) == "\uE767", "음소거 풀기");
+                Check(!live.TransportMuted && (VideoMute.Content as string) == VolumeGlyph, "음소거 풀기");
                 // 끝나면 블랙으로 바꿔도 자리는 그대로 이어짐
                 var wheel = engine!.Clip().Position;
                 ChangeVideoEnd("black");

@@ -166,7 +166,7 @@ public partial class MainWindow : Window, IRemoteHost
             this.VideoRemaining.Text = "공유 중";
             this.VideoRemaining.ClearValue(TextBlock.ForegroundProperty);
             this.VideoEndText.Text = CaptureSources.Label(playing.Path) ?? "";
-            this.VideoPlay.Content = state.Paused ? "\uE768" : "\uE769";
+            this.VideoPlay.Content = state.Paused ? PlayGlyph : PauseGlyph;
             this.VideoPlay.ToolTip = state.Paused ? "이어서 보이기" : "화면 멈추기";
             string note = this.engine.ProblemWith(new[] { "가져오지 못했습니다", "열지 못했습니다", "끊겼습니다", "끝났습니다" });
             if (note is not null && note != this.sharingProblem)
@@ -201,11 +201,11 @@ public partial class MainWindow : Window, IRemoteHost
               {
                   this.VideoSeek.Value = Math.Min(state.Position, this.VideoSeek.Maximum);
               }
-              this.VideoPlay.Content = state.Paused || state.Finished ? "\uE768" : "\uE769";
+              this.VideoPlay.Content = state.Paused || state.Finished ? PlayGlyph : PauseGlyph;
               this.VideoPlay.ToolTip = state.Finished ? "다시 재생" : state.Paused ? "재생" : "멈춤";
               bool muted = this.live.TransportMuted;
               this.VideoMute.IsEnabled = state.HasSound;
-              this.VideoMute.Content = muted ? "\uE74F" : "\uE767";
+              this.VideoMute.Content = muted ? MuteGlyph : VolumeGlyph;
               this.VideoMute.ToolTip = muted ? "소리 켜기" : "음소거";
               this.VideoVolume.IsEnabled = state.HasSound && !muted;
               if (!Held(this.VideoVolume))
@@ -228,7 +228,7 @@ public partial class MainWindow : Window, IRemoteHost
         this.VideoRemaining.Text = "공유 중";
         this.VideoRemaining.ClearValue(TextBlock.ForegroundProperty);
         this.VideoEndText.Text = CaptureSources.Label(video.Path) ?? "";
-        this.VideoPlay.Content = held ? "\uE768" : "\uE769";
+        this.VideoPlay.Content = held ? PlayGlyph : PauseGlyph;
         this.VideoPlay.ToolTip = held ? "이어서 보이기" : "화면 멈추기";
     }
 

@@ -23,7 +23,7 @@ namespace Fenneza
                 var visibility = on ? Visibility.Visible : Visibility.Collapsed;
                 if (dot.Visibility != visibility) dot.Visibility = visibility;
             }
-            Dot(TabDot_media, Card_video.Visibility == Visibility.Visible && VideoPlay.Content as string == "\uE769");
+            Dot(TabDot_media, Card_video.Visibility == Visibility.Visible && VideoPlay.Content as string == PauseGlyph);
             var noVideo = Card_video.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
             if (NoVideoText.Visibility != noVideo) NoVideoText.Visibility = noVideo;
             Dot(TabDot_music, Music.Playing);
