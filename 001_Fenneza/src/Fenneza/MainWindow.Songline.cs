@@ -119,15 +119,15 @@ public partial class MainWindow
             if (transparent) // a checkerboard behind it, fixed in the still's own space
             {
                 var group = new DrawingGroup();
-                group.Children.Add(new ImageDrawing(Checkerboard, new Rect(0, 0, 480, 270)));
-                group.Children.Add(new ImageDrawing(buffer, new Rect(0, 0, 480, 270)));
+                group.Children.Add(new ImageDrawing(Checkerboard, new Rect(0, 0, ThumbnailWidth, ThumbnailHeight)));
+                group.Children.Add(new ImageDrawing(buffer, new Rect(0, 0, ThumbnailWidth, ThumbnailHeight)));
                 var drawing = new DrawingImage(group);
                 drawing.Freeze();
                 return drawing;
             }
             if (clip is null) return buffer;
 
-            var over = new Rect(0, 0, 480, 270);
+            var over = new Rect(0, 0, ThumbnailWidth, ThumbnailHeight);
             var view = new DrawingGroup();
             view.Children.Add(new ImageDrawing(clip, over));
             view.Children.Add(new ImageDrawing(buffer, over));

@@ -209,7 +209,7 @@ public partial class MainWindow
       return;
     var backing = previewPicture.Clone();
     backing.Freeze();
-    var area = new Rect(0, 0, 640, 360);
+    var area = new Rect(0, 0, RemoteWidth, RemoteHeight);
     var drawing = new DrawingGroup();
     drawing.Children.Add(new ImageDrawing(frame, area));
     drawing.Children.Add(new ImageDrawing(backing, area));
