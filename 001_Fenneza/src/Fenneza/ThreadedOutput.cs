@@ -245,11 +245,11 @@ internal sealed class ThreadedOutput : IOutput
             if (elapsedMs - frameMinute >= 60_000)
             {
                 frameMinute = elapsedMs;
-                long lost1 = Failed - failedAtMinute;
-                failedAtMinute += lost1;
+                long failedThisMinute = Failed - failedAtMinute;
+                failedAtMinute += failedThisMinute;
                 string? line = frameTimes.Take();
                 if (line is not null)
-                    AppLog.Note("frames", lost1 > 0 ? $"{name} {line} · 실패 {lost1}" : name + " " + line);
+                    AppLog.Note("frames", failedThisMinute > 0 ? $"{name} {line} · 실패 {failedThisMinute}" : name + " " + line);
             }
         }
         else

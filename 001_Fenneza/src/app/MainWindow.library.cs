@@ -299,10 +299,10 @@ public partial class MainWindow
                 }
                 made = library.NewDeck(title, exported.Pages, exported.Notes, DeckImport.Fit(exported.Width, exported.Height), null, videos, objects);
                 AsWritten.Stamp(made);
-                var moving = videos.Sum(v => v.Count);
+                var videoCount = videos.Sum(v => v.Count);
                 var asObjects = objects != null ? objects.Count(o => o != null) : 0;
-                said.Add($"{title}: {exported.Pages.Count}장 가져왔습니다" + (moving > 0 ? $" · 영상 {moving}개" : "") + (asObjects > 0 ? $" · 글자·그림으로 {asObjects}장" : ""));
-                AppLog.Note("import", $"파워포인트 · {title} · {exported.Pages.Count}장 · 영상 {moving}개 · 글자·그림으로 {asObjects}장");
+                said.Add($"{title}: {exported.Pages.Count}장 가져왔습니다" + (videoCount > 0 ? $" · 영상 {videoCount}개" : "") + (asObjects > 0 ? $" · 글자·그림으로 {asObjects}장" : ""));
+                AppLog.Note("import", $"파워포인트 · {title} · {exported.Pages.Count}장 · 영상 {videoCount}개 · 글자·그림으로 {asObjects}장");
             }
             catch (Exception ex) when (PowerPointExport.IsItsError(ex) || PdfExport.IsItsError(ex) || ex is EngineException)
             {
