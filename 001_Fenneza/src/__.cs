@@ -212,9 +212,8 @@ public partial class MainWindow : Window, IRemoteHost
                 pick.Items.Add(new MenuItem { Header = label + " — 어디에 띄울까요?", IsEnabled = false });
                 foreach (var choice in open)
                 {
-                    var picked = choice;
                     var item = new MenuItem { Header = choice.Label };
-                    item.Click += (_, _) => list.SelectedItem = picked;
+                    item.Click += (_, _) => list.SelectedItem = choice;
                     pick.Items.Add(item);
                 }                                                                           // क्यो: no item pre-checked — the combo still shows 끄기
                 pick.IsOpen = true;

@@ -47,9 +47,8 @@ public partial class MainWindow : Window, IRemoteHost
         {
             var moveHere = new MenuItem { Header = "옮기기" };
             var current = Path.GetFileName(Path.GetDirectoryName(path));
-            foreach (var bin in ShelvesFor(path).Where(s => s != current))
+            foreach (var shelfName in ShelvesFor(path).Where(s => s != current))
             {
-                var shelfName = bin;
                 var item = new MenuItem { Header = shelfName };
                 item.Click += (_, _) => MoveMedia([path], shelfName);
                 moveHere.Items.Add(item);
@@ -133,9 +132,8 @@ public partial class MainWindow : Window, IRemoteHost
         {
             var moveHere = new MenuItem { Header = "옮기기" };
 
-            foreach (var bin in new[] { "배경", "이미지", "영상" }.Where(s => s != shelf && stored.All(p => ShelvesFor(p).Contains(s))))
+            foreach (var shelfName in new[] { "배경", "이미지", "영상" }.Where(s => s != shelf && stored.All(p => ShelvesFor(p).Contains(s))))
             {
-                var shelfName = bin;
                 var item = new MenuItem { Header = shelfName };
                 item.Click += (_, _) => MoveMedia(stored, shelfName);
                 moveHere.Items.Add(item);

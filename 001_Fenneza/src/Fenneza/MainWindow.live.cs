@@ -38,9 +38,8 @@ public partial class MainWindow
             var tidy = new MenuItem { Header = "빈 그룹 지우기" };
             foreach (var g in empty)
             {
-                var group = g;
                 tidy.Items.Add(Entry($"{song.Groups[g].Name} 그룹", true,
-                    () => Arranged(() => library!.DeleteGroup(song.Path, group))));
+                    () => Arranged(() => library!.DeleteGroup(song.Path, g))));
             }
             into.Add(tidy);
         }
@@ -167,8 +166,7 @@ public partial class MainWindow
         googleBackup = new(settings);
         googleBackup.Reported += said => Dispatcher.BeginInvoke(() => Status.Text = KoreanText.KeepAll(said));
         googleBackup.Service.StartPeriodic(() => streamingNow);
-        var pending = App.Restored;
-        if (pending is { } done && done.Restored.Count + done.Left.Count > 0)
+        if (App.Restored is { } done && done.Restored.Count + done.Left.Count > 0)
         {
             string said = $"백업에서 {done.Restored.Count}개 복원함" +
                 (done.KeptAt is not null ? " · 바뀌기 전 파일은 따로 보관" : "") +

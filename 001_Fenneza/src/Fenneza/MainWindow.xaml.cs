@@ -234,10 +234,9 @@ public partial class MainWindow : Window
 		menu.Items.Add(new Separator());
 		foreach (var seconds in new[] { 0.0, 0.2, 0.3, 0.5, 0.8, 1.0, 1.5, 2.0, 3.0 })
 		{
-			var chosen = seconds;
 			var item = new MenuItem { Header = seconds == 0 ? "컷 (바로)" : $"{seconds:0.#}초",
 				IsChecked = Math.Abs(live.TransitionSeconds - seconds) < 0.05 };
-			item.Click += (_, _) => { live.TransitionSeconds = chosen; settings.TransitionSeconds = chosen; settings.Save(); ShowLayers(); };
+			item.Click += (_, _) => { live.TransitionSeconds = seconds; settings.TransitionSeconds = seconds; settings.Save(); ShowLayers(); };
 			menu.Items.Add(item);
 		}
 		menu.IsOpen = true;

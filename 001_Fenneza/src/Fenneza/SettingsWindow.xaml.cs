@@ -250,8 +250,7 @@ public partial class SettingsWindow : Window
                 ? " · " + DateTimeOffset.FromUnixTimeSeconds(at).ToLocalTime().ToString("M월 d일") : "";
             var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
             var forget = new Button { Content = "잊기", Padding = new Thickness(8, 1, 8, 1) };
-            var kept = token;
-            forget.Click += (_, _) => { (Owner as MainWindow)?.ForgetPhone(hash); tokens.Remove(kept); phoneNames.Remove(hash); ShowPhones(); };
+            forget.Click += (_, _) => { (Owner as MainWindow)?.ForgetPhone(hash); tokens.Remove(token); phoneNames.Remove(hash); ShowPhones(); };
             DockPanel.SetDock(forget, Dock.Right);
             row.Children.Add(forget);
             row.Children.Add(new TextBlock { Text = phoneNames.GetValueOrDefault(hash, "이름 없는 휴대폰") + seen, VerticalAlignment = VerticalAlignment.Center });
