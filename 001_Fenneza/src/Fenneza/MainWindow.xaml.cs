@@ -226,9 +226,8 @@ public partial class MainWindow : Window
 		var menu = new ContextMenu { PlacementTarget = TransitionChip, Placement = PlacementMode.Bottom };
 		foreach (var (style, label) in new[] { ("dissolve", "디졸브"), ("rise", "올라오기"), ("push", "밀기"), ("zoom", "확대") })
 		{
-			var chosen = style;
 			var item = new MenuItem { Header = label, IsChecked = live.TransitionStyle == style };
-			item.Click += (_, _) => { live.TransitionStyle = chosen; settings.TransitionStyle = chosen; settings.Save(); ShowLayers(); };
+			item.Click += (_, _) => { live.TransitionStyle = style; settings.TransitionStyle = style; settings.Save(); ShowLayers(); };
 			menu.Items.Add(item);
 		}
 		menu.Items.Add(new Separator());
