@@ -90,11 +90,10 @@ public sealed class FeatureFinderWindow : Window
             bool[] hits;
             try
             {
-                string searchQuery = typed;
                 List<string> phrases = [];
                 phrases.AddRange(from feature in features
                                  select string.Join(" ", new[] { feature.Title, feature.Place }.Concat(feature.Keywords)));
-                hits = Fenneza.Text.TextSearch.Matches(searchQuery, phrases);
+                hits = Fenneza.Text.TextSearch.Matches(typed, phrases);
             }
             catch (Engine.EngineException)    // 찾기가 안 되면 제목만으로 거른다.
             {

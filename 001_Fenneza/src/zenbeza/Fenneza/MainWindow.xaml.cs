@@ -378,8 +378,7 @@ public partial class MainWindow : Window, IRemoteHost
         })
         {
             MenuItem item = new() { Header = label, IsChecked = video.End == value };
-            string chosen = value;
-            item.Click += (_, _) => this.ChangeVideoEnd(chosen);
+            item.Click += (_, _) => this.ChangeVideoEnd(value);
             menu.Items.Add(item);
         }
         menu.IsOpen = true;
@@ -438,16 +437,15 @@ public partial class MainWindow : Window, IRemoteHost
         })
         {
             MenuItem item = new() { Header = label, IsChecked = (media.Fit ?? "fit") == value };
-            string chosen = value;
             item.Click += (_, _) =>
             {
               if (!this.live.AllowTransport())
               {
                   return;
               }
-              this.settings.MediaFits[media.Path] = chosen;
+              this.settings.MediaFits[media.Path] = value;
               this.settings.Save();
-              this.live.Refit(media.Path, chosen);
+              this.live.Refit(media.Path, value);
               this.Send();
             };
             menu.Items.Add(item);
