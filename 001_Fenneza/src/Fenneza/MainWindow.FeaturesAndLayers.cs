@@ -77,11 +77,11 @@ public partial class MainWindow : Window
 	{
 		if (live is null) return;
 		var look = live.Look;
-		void Add(string key, bool what, bool on, string detail)
+		void Add(string key, bool allowed, bool on, string detail)
 		{
 			if (!layerRows.Any(r => r.Key == key)) return;
 			var row = layerRows.First(r => r.Key == key);
-			row.What = what;
+			row.Allowed = allowed;
 			row.Visible = on;
 			row.Detail = detail;
 		}
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
 		Add("background", look.Background, live.Background is not null, Trim(live.Background?.Path));
 		ShowPlaylistMarks();
 		ShowLock();
-		var hidden = layerRows.Any(r => !r.What) ? Visibility.Visible : Visibility.Collapsed;
+		var hidden = layerRows.Any(r => !r.Allowed) ? Visibility.Visible : Visibility.Collapsed;
 		if (ShowAllLayers.Visibility != hidden) ShowAllLayers.Visibility = hidden;
 
 		// 방송 레이어: 저장된 룩 중 지금 켜진 레이어와 정확히 일치하는 것을 콤보에 표시
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
 	{
 		if (live is null || (sender as FrameworkElement)?.Tag is not LayerRow row) return;
 		if (RefusedByLock()) return;
-		var on = !row.What;
+		var on = !row.Allowed;
 		live.Look = row.Key switch
 		{
 			"logo" => live.Look with { Logo = on },
@@ -226,18 +226,16 @@ public partial class MainWindow : Window
 		var menu = new ContextMenu { PlacementTarget = TransitionChip, Placement = PlacementMode.Bottom };
 		foreach (var (style, label) in new[] { ("dissolve", "디졸브"), ("rise", "올라오기"), ("push", "밀기"), ("zoom", "확대") })
 		{
-			var chosen = style;
 			var item = new MenuItem { Header = label, IsChecked = live.TransitionStyle == style };
-			item.Click += (_, _) => { live.TransitionStyle = chosen; settings.TransitionStyle = chosen; settings.Save(); ShowLayers(); };
+			item.Click += (_, _) => { live.TransitionStyle = style; settings.TransitionStyle = style; settings.Save(); ShowLayers(); };
 			menu.Items.Add(item);
 		}
 		menu.Items.Add(new Separator());
 		foreach (var seconds in new[] { 0.0, 0.2, 0.3, 0.5, 0.8, 1.0, 1.5, 2.0, 3.0 })
 		{
-			var chosen = seconds;
 			var item = new MenuItem { Header = seconds == 0 ? "컷 (바로)" : $"{seconds:0.#}초",
 				IsChecked = Math.Abs(live.TransitionSeconds - seconds) < 0.05 };
-			item.Click += (_, _) => { live.TransitionSeconds = chosen; settings.TransitionSeconds = chosen; settings.Save(); ShowLayers(); };
+			item.Click += (_, _) => { live.TransitionSeconds = seconds; settings.TransitionSeconds = seconds; settings.Save(); ShowLayers(); };
 			menu.Items.Add(item);
 		}
 		menu.IsOpen = true;

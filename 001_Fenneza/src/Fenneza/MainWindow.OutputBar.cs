@@ -212,9 +212,8 @@ public partial class MainWindow : Window, IRemoteHost
                 pick.Items.Add(new MenuItem { Header = label + " — 어디에 띄울까요?", IsEnabled = false });
                 foreach (var choice in open)
                 {
-                    var picked = choice;
                     var item = new MenuItem { Header = choice.Label };
-                    item.Click += (_, _) => list.SelectedItem = picked;
+                    item.Click += (_, _) => list.SelectedItem = choice;
                     pick.Items.Add(item);
                 }                                                                           // क्यो: no item pre-checked — the combo still shows 끄기
                 pick.IsOpen = true;
@@ -429,11 +428,11 @@ public partial class MainWindow : Window, IRemoteHost
         StatusHz.Text = $"{1000.0 / frameInterval:0}";
         StatusCpu.Text = $"{Math.Clamp(percent, 0, 100):0}";
         StatusMemory.Text = $"{self.WorkingSet64 / 1024 / 1024:0}";
-        if (Power.Now() is { } plan)
+        if (Power.Now() is { } power)
         {
             StatusPower.Visibility = Visibility.Visible;
-            StatusPower.Text = plan.Text;
-            StatusPower.Foreground = (Brush)FindResource(plan.Danger ? "Danger" : plan.Warning ? "Warning" : "SecondaryText");
+            StatusPower.Text = power.Text;
+            StatusPower.Foreground = (Brush)FindResource(power.Danger ? "Danger" : power.Warning ? "Warning" : "SecondaryText");
         }
         else StatusPower.Visibility = Visibility.Collapsed;
     }

@@ -91,10 +91,10 @@ public partial class MainWindow
         var linked = Path.Combine(Path.GetTempPath(), $"fenneza-smoke-linked-{Environment.ProcessId}");
         Directory.CreateDirectory(linked);
         var picture = Path.Combine(linked, "연결한 그림.png");
-        var someone = Directory.EnumerateFiles(Path.Combine(AppPaths.Root, "배경"), "*.png").FirstOrDefault();
-        if (someone is null) return "배경 폴더에 그림이 없어 건너뜀";
-        File.Copy(someone, picture, true);
-        var store = Path.GetFullPath(someone);
+        var sample = Directory.EnumerateFiles(Path.Combine(AppPaths.Root, "배경"), "*.png").FirstOrDefault();
+        if (sample is null) return "배경 폴더에 그림이 없어 건너뜀";
+        File.Copy(sample, picture, true);
+        var store = Path.GetFullPath(sample);
         try
         {
             ShelfBackground.IsChecked = true;
@@ -175,9 +175,9 @@ public partial class MainWindow
             var shown = window.Shown;
             // 타일 수는 설정한 배치대로, 프로그램 타일은 송출 그림 그대로.
             var expected = new Live.MultiviewLayout(settings.MultiviewTiles).Tiles.Count;
-            if (shown.Count != expected || shown.GetValueOrDefault("program").Item1 != (object)program)
+            if (shown.Count != expected || shown.GetValueOrDefault("program").Item1 != program)
                 throw new InvalidOperationException($"타일 {shown.Count}개, 프로그램 그림 "
-                                                    + (shown.GetValueOrDefault("program").Item1 == (object)program ? "같음" : "다름"));
+                                                    + (shown.GetValueOrDefault("program").Item1 == program ? "같음" : "다름"));
             // 스테이지 타일에 실제로 그림이 그려졌는지 밝은 점을 셉니다.
             var stage = shown.GetValueOrDefault("stage").Item1 as System.Windows.Media.Imaging.BitmapSource;
             var bright = 0;

@@ -20,7 +20,6 @@ using TextBox = System.Windows.Controls.TextBox;
 using Path = System.IO.Path;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
-using FileIO = System.IO.File;
 using Window = System.Windows.Window;
 
 namespace Fenneza;
@@ -67,7 +66,7 @@ public partial class MainWindow
                 await Task.Delay(TimeSpan.FromSeconds(0.6));
                 var still = engine!.Clip();
                 Check(still is { Paused: true } && still!.Position == paused
-                        && (VideoPlay.Content as string) == "\uE768",
+                        && (VideoPlay.Content as string) == PlayGlyph,
                         $"멈춤 단추: 그 자리에 서 있고 단추는 재생 모양: {engine!.Clip()?.Position:0.00} / {paused:0.00}");
                 OnVideoPlay(this, new RoutedEventArgs());
                 await Task.Delay(TimeSpan.FromSeconds(0.4));
@@ -78,10 +77,10 @@ public partial class MainWindow
                 var soundOut = EngineSession.SoundOutputs().Count > 0;
                 Check(live.TransportMuted
                         && (soundOut ? engine!.Clip() is { HasSound: true, Volume: 0 } : engine!.Clip() is { HasSound: false })
-                        && (VideoMute.Content as string) == "\uE74F",
+                        && (VideoMute.Content as string) == MuteGlyph,
                         $"음소거: 소리 0, 단추 모양 바뀜 (소리 장치 {(soundOut ? "있음" : "없음")}, 영상 소리 {engine!.Clip()?.HasSound} · {engine!.Clip()?.Volume:0.0})");
                 OnVideoMute(this, new RoutedEventArgs());
-                Check(!live.TransportMuted && (VideoMute.Content as string) == "\uE767", "음소거 풀기");
+                Check(!live.TransportMuted && (VideoMute.Content as string) == VolumeGlyph, "음소거 풀기");
                 // 끝나면 블랙으로 바꿔도 자리는 그대로 이어짐
                 var wheel = engine!.Clip().Position;
                 ChangeVideoEnd("black");
@@ -110,7 +109,7 @@ public partial class MainWindow
                         Send();
                         for (var keep = 0; keep < 20; keep++)
                         {
-                                try { FileIO.Delete(video); break; }
+                                try { File.Delete(video); break; }
                                 catch (System.IO.IOException) { await Task.Delay(100); }
                         }
                 }
@@ -157,8 +156,8 @@ public partial class MainWindow
                         Share(shareScreens[0]);
                         Expect(live.Foreground == null && !shareScreens[0].IsOn, "한 번 더 누르면 내려감");
                         // 이 창 자신의 핸들과 이름으로 창 공유를 띄움
-                        var handleText = new WindowInteropHelper(this).Handle.ToInt64();
-                        var windowPath = CaptureSources.WindowPath(handleText, own);
+                        var handle = new WindowInteropHelper(this).Handle.ToInt64();
+                        var windowPath = CaptureSources.WindowPath(handle, own);
                         Share(new ShareRow("window", own, "", windowPath));
                         await Task.Delay(TimeSpan.FromSeconds(2));
                         ShowVideo();

@@ -73,7 +73,7 @@ public sealed class SoundMeter : FrameworkElement
     protected override void OnRender(DrawingContext drawing)
     {
         var pairs = streaming
-        ? new[] { (room, "회중" as string), (stream, "송출") }
+        ? new[] { (room, "회중"), (stream, "송출") }
         : new[] { (room, (string?)null) };   // 송출하지 않으면 이름표 없이 한 벌
 
         for (var i = 0; i < pairs.Length; i++)
@@ -86,8 +86,8 @@ public sealed class SoundMeter : FrameworkElement
         drawing.DrawEllipse(level.LimitedDb < 0 ? Red : DotOff,
             null, new Point(frame.X + frame.Width / 2, frame.Y + 3), 3, 3);
 
-        var g = label is null ? 0.0 : 14.0;
-        var area = new Rect(frame.X, frame.Y + 6 + 3, frame.Width, Math.Max(0, frame.Height - 6 - 3 - g));
+        var labelHeight = label is null ? 0.0 : 14.0;
+        var area = new Rect(frame.X, frame.Y + 6 + 3, frame.Width, Math.Max(0, frame.Height - 6 - 3 - labelHeight));
         var col = (area.Width - 2) / 2;
         DrawBar(drawing, new Rect(area.X, area.Y, col, area.Height), level.RmsLeft, level.PeakLeft);
         DrawBar(drawing, new Rect(area.X + col + 2, area.Y, col, area.Height), level.RmsRight, level.PeakRight);
