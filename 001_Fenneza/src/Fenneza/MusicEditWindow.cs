@@ -226,12 +226,12 @@ public sealed class MusicEditWindow : Window
         panel.SetValue(MarginProperty, new Thickness(0, 2, 0, 2));
 
         var name = new FrameworkElementFactory(typeof(TextBox));
-        name.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding(nameof(MarkerRow.Name)) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.LostFocus });
+        name.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding(nameof(MarkerRow.Name)) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged });
         name.SetValue(WidthProperty, 140.0);
         name.AddHandler(LostFocusEvent, new RoutedEventHandler((_, _) => Dispatcher.BeginInvoke(new Action(Changed))));
 
         var time = new FrameworkElementFactory(typeof(TextBox));
-        time.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding(nameof(MarkerRow.Time)) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.LostFocus });
+        time.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding(nameof(MarkerRow.Time)) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged });
         time.SetValue(WidthProperty, 70.0);
         time.SetValue(MarginProperty, new Thickness(8, 0, 0, 0));
         time.AddHandler(LostFocusEvent, new RoutedEventHandler((_, _) => Dispatcher.BeginInvoke(new Action(Changed))));
